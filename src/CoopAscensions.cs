@@ -392,6 +392,54 @@ internal static partial class CoopAscensions
         }
     }
 
+    // One who stayed without a finished setup: the model field restored, then the whole setup
+    // again with the extra's hero selected.
+    private static bool SetUpAgain(Entity e, int slot, CharactersType hero, CharacterSkinData skin, Ascension a, Component comp)
+    {
+        try
+        {
+            // Unlike RetryModelSetup, the reference is always assigned back, even when it was
+            // already set.
+            var model = e.PlayerPrefabReference ?? e.GetComponentInChildren<PlayerPrefabReferences>();
+            if (model == null)
+            {
+                Plugin.Log.LogWarning($"[Ascension] P{slot + 1}'s {a.Name}: the hero has no model to copy.");
+                return false;
+            }
+            e.PlayerPrefabReference = model;
+            if (string.IsNullOrEmpty(model.SpawnedCharacterSkinId) && skin != null)
+                model.SpawnedCharacterSkinId = skin.CharacterSkinID;
+            // The component's model field is restored before the routine is built, so the routine
+            // sees it.
+            a.SetModel(comp, model);
+            var profiles = Global.PlayerProfile.SelectedCharacter;
+            var saved = profiles.CharacterIdAsEnum;
+            try
+            {
+                profiles.CharacterIdAsEnum = hero;
+                var routine = a.Routine(comp, e);
+                if (routine == null)
+                {
+                    Plugin.Log.LogWarning($"[Ascension] P{slot + 1}'s {a.Name}: nothing to run.");
+                    // Returning false here means no follow-up check is queued for this ascension.
+                    return false;
+                }
+                JobRunner.Instance.StartCoroutine(routine);
+            }
+            finally
+            {
+                profiles.CharacterIdAsEnum = saved;
+            }
+            Plugin.Log.LogInfo($"[Ascension] P{slot + 1}'s {a.Name} set up again.");
+            return true;
+        }
+        catch (Exception e2)
+        {
+            Plugin.Log.LogWarning($"[Ascension] P{slot + 1}'s {a.Name} setup: {e2.Message}");
+            return false;
+        }
+    }
+
     internal static void Sync(Entity e, int slot)
     {
         if (e == null) return;

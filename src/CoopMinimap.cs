@@ -1,3 +1,4 @@
+using System;
 using HarmonyLib;
 using UnityEngine;
 using UnityEngine.UI;
@@ -377,6 +378,38 @@ namespace SoulstoneCoop
                 found = it.Id;
             }
             return found;
+        }
+
+        private static bool TryTint(int id, Color color, bool log)
+        {
+            System.Collections.Generic.List<Item> items = Items();
+            foreach (Item item in items)
+            {
+                if (item.Id != id) continue;
+                // The item exists but its view is not created yet; the next second's tick retries.
+                if (item.References == IntPtr.Zero) { Miss(id, $"item found (type {item.Type}) but no picture yet"); return false; }
+
+                var refs = new MinimapItemReferences(item.References);
+                RectTransform rt = refs.RectTransform;
+                if (rt == null) { Miss(id, "no picture yet"); return false; }
+
+                int n = 0;
+                System.Collections.Generic.List<string> changed = log ? new() : null;
+                foreach (Graphic graphic in rt.GetComponentsInChildren<Graphic>(includeInactive: true))
+                {
+                    // Only the colour is replaced, so faded or hidden parts of the icon stay as the
+                    // asset made them.
+                    Color c = new(color.r, color.g, color.b, graphic.color.a);  // the alpha stays the asset's
+                    if (graphic.color != c) graphic.color = c;
+                    n++;
+                    changed?.Add($"'{graphic.name}' {graphic.GetIl2CppType().Name}{(graphic.gameObject.activeInHierarchy ? "" : " (off)")}");
+                }
+                if (log) Plugin.Log.LogInfo($"[Minimap] icon {id} tinted: {n} picture(s) {string.Join(", ", changed!)}.");
+                // Success needs at least one graphic; an icon with none is retried each tick.
+                return n > 0;
+            }
+            Miss(id, $"not among the {items.Count} minimap items");
+            return false;
         }
 
         /// <summary>Logs that an icon was not tinted, at most once every ten seconds per icon.</summary>

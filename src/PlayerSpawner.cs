@@ -122,8 +122,8 @@ internal static class PlayerSpawner
             {
                 // An online peer brings its own weapon and skin.
                 var gear = OnlineSession.GearOf(netSteamId);
-                if (!string.IsNullOrEmpty(gear.weaponId)) weaponId = gear.weaponId;
-                if (!string.IsNullOrEmpty(gear.skinId)) skinId = gear.skinId;
+                if (!string.IsNullOrEmpty(gear.weapon)) weaponId = gear.weapon;
+                if (!string.IsNullOrEmpty(gear.skin)) skinId = gear.skin;
                 Info($"P{slot + 1} ({hero}) uses their own weapon '{weaponId}', skin '{skinId}'.");
             }
             CharacterSkinData? skin = null;

@@ -1,3 +1,4 @@
+using System;
 using HarmonyLib;
 using LiteNetLib;
 using LiteNetLib.Utils;

@@ -51,7 +51,7 @@ namespace SoulstoneCoop.Online
                     body[2 + i * 5] = (byte)tiers[i].Tier;
                     BitConverter.TryWriteBytes(new Span<byte>(body, 3 + i * 5, 4), cur);
                 }
-                OnlineSession.SendGuests(body);
+                OnlineSession.SendGuests(body, true);
             }
             catch { }
         }

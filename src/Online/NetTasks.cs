@@ -471,14 +471,14 @@ internal static class NetTasks
                     // The copy is removed before the game call, so a repeated end message, or a
                     // game call that throws, does not act on it twice.
                     _copies.Remove(id);
-                    NetTaskGoals.GuestEnded(id, won: true);
+                    NetTaskGoals.GuestEnded(id, completed: true);
                     copy.CompleteTask();
                     Plugin.Log.LogInfo($"[Tasks] host's task #{id} completed: completed here.");
                 }
                 else if (b[1] == KindCancel)
                 {
                     _copies.Remove(id);
-                    NetTaskGoals.GuestEnded(id, won: false);
+                    NetTaskGoals.GuestEnded(id, completed: false);
                     copy.CancelTask();
                     Plugin.Log.LogInfo($"[Tasks] host's task #{id} cancelled: cancelled here.");
                 }

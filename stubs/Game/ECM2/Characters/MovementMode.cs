@@ -1,0 +1,10 @@
+// Stand-in for ECM2's MovementMode (the character controller package in Assembly-CSharp): only the members the plug-in uses.
+
+namespace ECM2.Characters
+{
+    public enum MovementMode
+    {
+        None,
+        Walking,
+    }
+}

@@ -1,0 +1,36 @@
+// Stand-in for the game's LocalizationManager (Assembly-CSharp): the current language and its strings
+// by key hash; only the members the plug-in uses. No fonts are loaded here.
+using Il2CppSystem.Collections.Generic;
+using TMPro;
+using UnityEngine;
+
+public static class LocalizationManager
+{
+    public static string CurrentLanguageCode = "";
+    public static Dictionary<int, string> _strings = new Dictionary<int, string>();
+
+    public static bool TryGetFontByType(FontType type, out TMP_FontAsset font, out Material material)
+    {
+        font = null;
+        material = null;
+        return false;
+    }
+
+    public static bool TryGetLocalizedString(string key, out string value)
+    {
+        value = null;
+        return key != null && _strings.TryGetValue(KeyHash(key), out value);
+    }
+
+    public static bool TryGetLocalizedString(CharactersType characterId, out string value) => TryGetLocalizedString(characterId.ToString(), out value);
+
+    public static string GetLocalizedStringOrDefaultToKey(string key) => TryGetLocalizedString(key, out var value) ? value : key;
+
+    // The key of a string in _strings: a stable 32-bit FNV-1a hash of its name (the stand-in's own).
+    private static int KeyHash(string key)
+    {
+        uint hash = 2166136261;
+        foreach (char c in key) { hash ^= c; hash *= 16777619; }
+        return unchecked((int)hash);
+    }
+}

@@ -1,0 +1,15 @@
+// Stand-in for the game's LootUtil (Assembly-CSharp): the funnel of loot rolls, only the members the
+// plug-in uses.
+using System;
+using Il2CppSystem.Collections.Generic;
+using UnityEngine;
+
+public static class LootUtil
+{
+    // Rolling and spawning loot is the game's; the stand-in does nothing.
+    public static void ProcessLoot(int experience, float prestige, PlayerProfileCurrencies currencies,
+        List<ItemDropRuntimeData> possibleItems, List<PowerUpRequest> powerUps, Vector3 sourcePosition,
+        bool instant, int experienceInterval) { }
+
+    public static void AddItemToEntity(Entity entity, ItemId itemId, int amount) { }
+}

@@ -1,0 +1,42 @@
+// Stand-in for the game's UnitUtil (Assembly-CSharp): only the members the plug-in uses.
+using UnityEngine;
+
+public static class UnitUtil
+{
+    /// <summary>Adds healthChange to the target's health, kept between 0 and its maximum; at 0 the
+    /// target is killed.</summary>
+    public static void ChangeEntityHealth(Entity attackerEntity, Entity targetEntity, float healthChange, bool isDirect,
+        out float effectiveHealthChange, out float absorbedDamage, out bool isImmune)
+    {
+        effectiveHealthChange = 0f;
+        absorbedDamage = 0f;
+        isImmune = false;
+        var health = targetEntity != null ? targetEntity._health : null;
+        if (health == null || health.HasBeenKilled) return;
+        float max = targetEntity._stats != null ? targetEntity._stats.GetMaxHealth() : float.MaxValue;
+        float before = health.CurrentHealth;
+        health.CurrentHealth = Mathf.Clamp(before + healthChange, 0f, Mathf.Max(before, max));
+        effectiveHealthChange = health.CurrentHealth - before;
+        if (health.CurrentHealth <= 0f) health.HasBeenKilled = true;
+    }
+
+    public static float CalculatePushbackForceMultiplier(StatsComponent casterStats, StatsComponent targetStats) => 1f;
+
+    /// <summary>The summoned entity's summoner is the caster.</summary>
+    public static void SetupSummonStats(Entity casterEntity, Entity summonedEntity, Entity originalSummonPrefab)
+    {
+        if (summonedEntity != null) summonedEntity.Summoner = new EntityReference(casterEntity);
+    }
+
+    /// <summary>A skill's area scale: 1 plus its area modifier, times 1 plus its multiplicative one.</summary>
+    public static float GetAdjustedScale(SkillModifiersTrait modifiers, StatsComponent stats)
+    {
+        var m = modifiers != null ? modifiers.Modifiers : null;
+        return m == null ? 1f : (1f + m.AreaModifier) * (1f + m.AreaMultiplicativeModifier);
+    }
+
+    public static Transform GetTargetTransform(Entity entity, PlaceholderType placeholderType) => entity != null ? entity.transform : null;
+
+    public static void ApplyGenericEnemyScaling(Entity entity, bool isElite, bool scaleHealth, bool scaleDamage, bool scaleSpeed) { }
+    public static void ApplyGenericGameModeEnemyScaling(Entity entity) { }
+}

@@ -1,0 +1,6 @@
+// Stand-in for the game's namespace fbm.MapSelection.Events (Assembly-CSharp): the plug-in imports it but names none
+// of its types, so this internal marker only keeps the namespace present.
+namespace fbm.MapSelection.Events
+{
+    internal static class NamespaceMarker { }
+}

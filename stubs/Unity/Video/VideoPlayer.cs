@@ -1,0 +1,21 @@
+// Stand-in for UnityEngine.Video.VideoPlayer (UnityEngine.VideoModule): Prepare, Play and Stop set the
+// states the player reports; no video is decoded.
+using System;
+
+namespace UnityEngine.Video
+{
+    public sealed class VideoPlayer : Behaviour
+    {
+        private bool _prepared, _playing;
+
+        public VideoPlayer() { }
+        public VideoPlayer(IntPtr pointer) : base(pointer) { }
+
+        public bool isPrepared => _prepared;
+        public bool isPlaying => _playing;
+
+        public void Prepare() => _prepared = true;
+        public void Play() { _prepared = true; _playing = true; }
+        public void Stop() { _playing = false; _prepared = false; }
+    }
+}
