@@ -2,9 +2,10 @@
 using System;
 using UnityEngine;
 
-Console.WriteLine("[example] stand-in game: main menu");
-SceneManagement_LoadMainMenu();
+BepInEx.Paths.BepInExRootPath = System.IO.Path.Combine(AppContext.BaseDirectory, "BepInEx");
+var plugin = new SoulstoneCoop.Plugin();
+plugin.Load();
+UnityEngine.SceneManagement.SceneManager.LoadScene("MainMenu");
+new GameObject("GameLoop").AddComponent<GameLoop>();
 for (int i = 0; i < 60; i++) EngineLoop.Frame();
 Console.WriteLine("[example] done");
-
-static void SceneManagement_LoadMainMenu() => UnityEngine.SceneManagement.SceneManager.LoadScene("MainMenu");

@@ -191,6 +191,28 @@ internal static class CoopBossTransitions
         }
     }
 
+    /// <summary>On a guest: true while the host's transition plays on this copy of the boss,
+    /// so the host's positions don't drag it out of its scene. A transition still running
+    /// StuckSeconds after it started here is taken as stuck, and the copy follows the host
+    /// again.</summary>
+    internal static bool FrozenCopy(Entity e)
+    {
+        if (_mirroredBoss == 0 || e == null || e.Pointer != _mirroredBoss) return false;
+        try
+        {
+            bool playing = _mirrored != null && !_mirrored.WasCollected && _mirrored.gameObject.activeInHierarchy;
+            if (playing && UnityEngine.Time.unscaledTime - _mirroredAt < StuckSeconds) return true;
+            Info(playing
+                ? $"{e.name}: transition '{_mirrored.name}' still running after {StuckSeconds:0} s: the copy follows the host again."
+                : $"{e.name}: transition over, the copy follows the host again.");
+        }
+        catch { }
+        // Forgotten, so the check costs nothing until the next transition.
+        _mirroredBoss = 0;
+        _mirrored = null;
+        return false;
+    }
+
     private static int IndexOf(MasteryBossComponent boss, PhaseTransition t)
     {
         // Inactive children are included so the index matches the one Receive computes on the

@@ -20,6 +20,7 @@ internal static partial class CoopBosses
     /// </summary>
     private static readonly Queue<Entity> _targets = new(); // positions for the lords being spawned now
     private static readonly List<BossPrefabs> _lordBag = [];        // boss types still to hand out
+    private static readonly List<BossPrefabs> _lordKinds = [];      // the distinct boss types of the map's list
     // Never both of these in the same wave if there is any other choice.
     private static readonly string[] _neverTogether = ["BossNameMedusa", "BossNamePlaguebringer"];
     private static readonly HashSet<string> _prevSpawn = [];
@@ -156,6 +157,61 @@ internal static partial class CoopBosses
         _lordBag.Clear();
         _lordBag.AddRange(fresh);
         _lordBag.AddRange(repeat); // bosses of the previous spawn go behind the others
+    }
+
+    /// <summary>The first <paramref name="total"/> entries of the processor's lord list become
+    /// this spawn's lords, dealt from the bag: every boss kind comes once before any comes again.
+    /// The kinds are the game's list as first seen for this processor; a shorter list grows.</summary>
+    private static void ExtendLordList(BossSpawnProcessor p, int total)
+    {
+        try
+        {
+            var list = p.BossList;
+            if (list == null || total <= 0) return;
+            // A new processor (a new map) starts a new bag from its own list.
+            if (_bagOf != p.Pointer)
+            {
+                _bagOf = p.Pointer;
+                _lordBag.Clear();
+                _prevSpawn.Clear();
+                _lordKinds.Clear();
+                var names = new HashSet<string>();
+                for (int i = 0; i < list.Count; i++)
+                    if (list[i] != null && names.Add(list[i].BossNameId)) _lordKinds.Add(list[i]);
+            }
+            if (_lordKinds.Count == 0) return;
+            if (!_loggedLordList)
+            {
+                _loggedLordList = true;
+                Info($"lord list: {_lordKinds.Count} kind(s) ({string.Join(", ", _lordKinds.Select(b => b.BossNameId))}), dealt from a shuffled bag.");
+            }
+            var drawn = new List<string>();
+            for (int i = 0; i < total; i++)
+            {
+                if (_lordBag.Count == 0)
+                {
+                    // Refilled in the middle of a spawn, the kinds already dealt in it go behind
+                    // the others instead, so the spawn repeats none while it can help it.
+                    if (drawn.Count > 0)
+                    {
+                        _prevSpawn.Clear();
+                        foreach (var n in drawn) _prevSpawn.Add(n);
+                    }
+                    RefillBag(_lordKinds);
+                }
+                var b = _lordBag[0];
+                _lordBag.RemoveAt(0);
+                if (i < list.Count) list[i] = b; else list.Add(b);
+                drawn.Add(b.BossNameId);
+            }
+            SeparatePair(list, _lordKinds, 0, total);
+            var spawn = new List<string>();
+            for (int i = 0; i < total; i++) spawn.Add(list[i]?.BossNameId);
+            _prevSpawn.Clear();
+            foreach (var n in spawn) if (n != null) _prevSpawn.Add(n);
+            Info($"lords of this spawn: {string.Join(", ", spawn)}.");
+        }
+        catch (System.Exception ex) { Plugin.Log.LogWarning("[Lords] lord list: " + ex.Message); }
     }
 
     [HarmonyFinalizer]
@@ -410,6 +466,7 @@ internal static partial class CoopBosses
         _bossRoom = null;
         _lordBag.Clear();
         _bagOf = System.IntPtr.Zero;
+        _lordKinds.Clear();
         _prevSpawn.Clear();
         _loggedLordList = false;
     }

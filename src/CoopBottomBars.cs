@@ -63,6 +63,7 @@ namespace SoulstoneCoop
         private static Dictionary<nint, (Vector2 pos, Vector3 scale)> _ascensionHome = new(); // pointer -> original's home
         private static readonly Dictionary<nint, Pieces> _pieces = new(); // container pointer -> its laid-out pieces
         private static bool _uniqueDone;
+        private static readonly HashSet<nint> _panelAsked = new(); // copies PanelFor has seen
         private static float _nextRunes;
         private static RectTransform _sideButtons;            // Collected-Resources-Holder: Inventory and Powers
         private static Vector2 _sideButtonsHome;
@@ -465,6 +466,48 @@ namespace SoulstoneCoop
             if (card.HealthValue != null) card.HealthValue.text = Mathf.CeilToInt(Math.Max(0f, h.CurrentHealth)).ToString();
         }
 
+        // Each slot of the card shows the player's own skill in the same place of their skill slots
+        // (the slots a rune adds come after the base ones, so the rune slot takes the first of
+        // them): its icon when the skill or its level changes, its cooldown on every tick, and the
+        // frame in the player's colour. Slots past the player's skills are emptied.
+        private static void UpdateSkills(Card c, Entity e)
+        {
+            var slots = e._playerSkillSlots?.Slots;
+            int count = slots?.Count ?? 0;
+            // More skills than the card was built for: the card is built again on the next check,
+            // and until then the skills past its end aren't shown.
+            if (count > c.Max && !c.LoggedOverflow)
+            {
+                c.LoggedOverflow = true;
+                Plugin.Log.LogWarning($"[Bars] P{_cards.IndexOf(c) + 1} has {count} skills, the bar shows {c.Max}.");
+            }
+            for (int k = 0; k < c.Items.Count && k < c.Max; k++)
+            {
+                var item = c.Items[k];
+                if (item == null) continue;
+                Skill skill = k < count ? slots[k] : null;
+                int level = skill != null ? skill.SkillLevel : -1;
+                // Pointers are compared, since two wrappers can stand for the same skill.
+                nint had = item.SlotSkill != null ? item.SlotSkill.Pointer : IntPtr.Zero;
+                nint now = skill != null ? skill.Pointer : IntPtr.Zero;
+                if (had != now || item.LastSkilLevel != level)
+                {
+                    item.SlotSkill = skill;
+                    item.LastSkilLevel = level;
+                    if (item.SkillIcon != null)
+                    {
+                        var sprite = skill != null ? CoopHud.IconFor(e, skill.SkillName) : null;
+                        item.SkillIcon.sprite = sprite;
+                        item.SkillIcon.enabled = sprite != null;
+                    }
+                }
+                if (item.CooldownFill != null)
+                    item.CooldownFill.fillAmount = skill != null && skill.Cooldown > 0f
+                        ? Mathf.Clamp01(skill.RemainingCooldown / skill.Cooldown) : 0f;
+                TintSlot(item, c.Color);
+            }
+        }
+
         private static void TintSlot(SkillBarItemReferencesSurvivors item, Color c)
         {
             var icon = item.GetComponent<Image>();
@@ -592,6 +635,26 @@ namespace SoulstoneCoop
                 Plugin.Log.LogInfo($"[Bars] unique-skill panels: {_ascension.childCount}");
             }
             catch (Exception ex) { Plugin.Log.LogWarning("[Bars] unique-skill panels: " + ex.Message); }
+        }
+
+        // A guest's copy of an online player that came in after the match's unique-skill panels were
+        // made gets its own panel the same way, once per copy.
+        internal static void PanelFor(Entity e)
+        {
+            if (e == null || !_uniqueDone || _ascension == null || _gpm == null) return;
+            if (!_panelAsked.Add(e.Pointer)) return;
+            int slot = CoopPlayers.SlotOf(e);
+            // Player 1's panel is the original's; a slot that already owns one keeps it.
+            if (slot <= 0 || _uniqueOwner.ContainsValue(slot)) return;
+            try
+            {
+                var before = Children(_ascension);
+                _gpm.SetupUniqueSkillsUI(e);
+                int added = 0;
+                foreach (var p in Children(_ascension)) if (!before.Contains(p)) { _uniqueOwner[p] = slot; added++; }
+                Plugin.Log.LogInfo($"[Bars] unique-skill panel for P{slot + 1}: {added} new panel(s).");
+            }
+            catch (Exception ex) { Plugin.Log.LogWarning("[Bars] unique-skill panel: " + ex.Message); }
         }
 
         private static HashSet<nint> Children(Transform t)
@@ -984,7 +1047,7 @@ namespace SoulstoneCoop
             _deathGuard = null; _dash = null; _skillsSrc = null; _healthSrc = null;
             // The sources are cleared so the next Build finds them again from a fresh
             // Bottom-Holder.
-            if (!keepUniquePanels) { _ascensionHome.Clear(); _uniqueOwner.Clear(); _uniqueDone = false; }
+            if (!keepUniquePanels) { _ascensionHome.Clear(); _uniqueOwner.Clear(); _panelAsked.Clear(); _uniqueDone = false; }
             _xpSpikes = null; _xp = null; _level = null; _pieces.Clear(); _sideButtonParts.Clear(); _sideTarget = null; _nextSide = 0;
             _pending = null; _ownPending = null; _ownPendingLabel = null; _pendingHider = null; _sideButtons = null;
             _gpm = null; _bottom = null; _built = false;

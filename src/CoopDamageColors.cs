@@ -304,6 +304,78 @@ namespace SoulstoneCoop
         }
         private static bool _loggedGame;
 
+        // The panel's active numbers, after its update. A number is new when its item wasn't seen yet
+        // or has more time left than last frame. A new one is matched to what was asked for on its spot
+        // and drawn with the hitting player's material, or with a striped one for damage over time on
+        // something a player hit. Ours keep their material while they run. An item that shows a new
+        // number, and every item once the feature is off, gets the game's look back.
+        private static void PaintAll(Il2CppSystem.Collections.Generic.List<WorldSpaceOverheadCombatTextItemReferences> items, bool regular)
+        {
+            if (items == null) return;
+            try
+            {
+                if (Time.time >= _nextPrune)
+                {
+                    _nextPrune = Time.time + 5f;
+                    Prune();
+                }
+                for (int i = 0; i < items.Count; i++)
+                {
+                    var item = items[i];
+                    if (item == null) continue;
+                    var text = item.GetComponentInChildren<TMPro.TMP_Text>();
+                    if (text == null) continue;
+                    nint ptr = item.Pointer;
+                    float left = item.TimeRemaining;
+                    bool fresh = !_remain.TryGetValue(ptr, out float before) || left > before;
+                    _remain[ptr] = left;
+
+                    // Per item: Normal and Color are the game's look of it, Crit the material put on
+                    // it here (the player's normal or critical variant, or a striped one).
+                    if (_items.TryGetValue(ptr, out var look))
+                    {
+                        if (fresh || !On)
+                        {
+                            // Only a look the game hasn't replaced by itself is given back.
+                            if (text.fontSharedMaterial == look.Crit)
+                            {
+                                text.fontSharedMaterial = look.Normal;
+                                text.color = look.Color;
+                            }
+                            _items.Remove(ptr);
+                        }
+                        else
+                        {
+                            // A running number of ours: our material back if the game drew its own,
+                            // and the vertex color white at the game's alpha.
+                            if (text.fontSharedMaterial != look.Crit) text.fontSharedMaterial = look.Crit;
+                            var vc = text.color;
+                            if (vc.r != 1f || vc.g != 1f || vc.b != 1f) text.color = new Color(1f, 1f, 1f, vc.a);
+                            continue;
+                        }
+                    }
+                    if (!fresh || !On || !TakeAsked(item.TransformToFollowPosition, out var asked)) continue;
+
+                    Material game = text.fontSharedMaterial;
+                    Material mine = null;
+                    if (asked.Kind == CombatTextType.Default && asked.Slot >= 0) mine = Ours(game, asked.Slot, asked.Crit);
+                    else if (IsDot(asked.Kind) && asked.LastSlot >= 0) mine = Striped(game, asked.Kind);
+                    if (mine == null) continue;                // someone else's hit: the game's number
+                    _items[ptr] = (game, text.color, mine);
+                    text.fontSharedMaterial = mine;
+                    // The vertex color multiplies the face color, so it goes white (at the game's
+                    // alpha) and the material's color shows as it is.
+                    text.color = new Color(1f, 1f, 1f, text.color.a);
+                    if (!_loggedFirst)
+                    {
+                        _loggedFirst = true;
+                        Plugin.Log.LogInfo($"[DamageColors] first number in a player's color: {asked.Kind}{(asked.Crit ? " crit" : "")} of P{(asked.Slot >= 0 ? asked.Slot : asked.LastSlot) + 1} ({(regular ? "regular" : "stacked")} panel, material '{mine.name}').");
+                    }
+                }
+            }
+            catch (Exception ex) { Fail(ex); }
+        }
+
         // What was asked for, kept for ten frames (at most 512), so the number the game's panel
         // draws for it is found whenever that is.
         private static void Remember(Vector3 pos, int slot, bool crit, CombatTextType kind, int lastSlot)

@@ -78,6 +78,94 @@ internal static class CoopDashPips
         _rows[slot] = row;
         return row;
     }
+    // A spent charge's pip stays faintly shown, so the row keeps its length.
+    private const float SpentAlpha = 0.25f;
+
+    /// <summary>
+    /// Keeps one player's dash row on their bar: one pip per dash charge the hero can hold,
+    /// each fading toward full while its charge is ready and toward dim once it is spent.
+    /// </summary>
+    internal static void Update(WorldSpaceOverheadHealthBarItemReferences item, int slot, Entity player)
+    {
+        if (item == null || player == null) return;
+        nint follow = player.transform.Pointer;
+        // A pooled bar can be handed to another entity, and a slot can pass to another player
+        // when someone leaves, so a row that no longer matches its bar and player is built again.
+        if (_rows.TryGetValue(slot, out var row)
+            && (row.Item != item.Pointer || row.Follow != follow || row.Root == null))
+        {
+            Remove(slot);
+            row = null;
+        }
+        row ??= Build(item, slot, player);
+        if (row == null) return;
+        if (row.Character == null) row.Character = player._character;
+        if (row.Character == null) return;
+
+        int max = Math.Max(0, row.Character.MaxDashCharges);
+        if (row.Pips.Count != max)
+        {
+            Fill(row, max);
+            Plugin.Log.LogInfo($"[Dash] P{slot + 1}: {row.Pips.Count} dash pip(s) on the bar.");
+        }
+
+        int ready = Math.Clamp(row.Character.CurrentDashCharges, 0, row.Pips.Count);
+        // Unscaled, like the rest of the HUD, so the pips settle while the game is paused too.
+        float step = FadeSpeed * Time.unscaledDeltaTime;
+        for (int i = 0; i < row.Pips.Count; i++)
+        {
+            var pip = row.Pips[i];
+            if (pip == null) continue;
+            var group = pip.GetComponent<CanvasGroup>();
+            if (group == null) continue;
+            group.alpha = Mathf.MoveTowards(group.alpha, i < ready ? 1f : SpentAlpha, step);
+        }
+    }
+
+    /// <summary>
+    /// Grows or cuts the row to count pips. New pips are copies of the game's own dash pip,
+    /// set side by side one row-height apart and moved onto the row's layer.
+    /// </summary>
+    private static void Fill(Row row, int count)
+    {
+        while (row.Pips.Count > count)
+        {
+            var last = row.Pips[row.Pips.Count - 1];
+            if (last != null) UnityEngine.Object.Destroy(last.gameObject);
+            row.Pips.RemoveAt(row.Pips.Count - 1);
+        }
+        var template = GameManagerUtil.GameplayUIManager?.GameplayPanel?.DashChargePanel?
+            .GetComponentInChildren<DashChargeItem>(true);
+        // Without the game's pip there is nothing to copy; the row stays short and is filled on a
+        // later frame.
+        if (template == null) return;
+        while (row.Pips.Count < count)
+        {
+            int i = row.Pips.Count;
+            var go = UnityEngine.Object.Instantiate(template.gameObject, row.Root, false);
+            go.name = $"CoopDashPip_{i + 1}";
+            go.SetActive(true);
+            var rect = go.GetComponent<RectTransform>();
+            if (rect != null)
+            {
+                // Square pips as tall as the row, left to right from its pivot, a fifth of a pip
+                // apart.
+                rect.anchorMin = rect.anchorMax = new Vector2(0f, 0.5f);
+                rect.pivot = new Vector2(0f, 0.5f);
+                rect.sizeDelta = new Vector2(Units, Units);
+                rect.anchoredPosition = new Vector2(i * Units * 1.2f, 0f);
+                rect.localScale = Vector3.one;
+                rect.localRotation = Quaternion.identity;
+            }
+            // A new pip starts invisible and fades in.
+            var group = go.GetComponent<CanvasGroup>() ?? go.AddComponent<CanvasGroup>();
+            group.alpha = 0f;
+            // The world UI camera draws only the hull's layer; the copy comes from the screen HUD.
+            SetLayer(go, row.Root.gameObject.layer);
+            row.Pips.Add(go.GetComponent<DashChargeItem>());
+        }
+    }
+
     private static void SetLayer(GameObject go, int layer)
     {
         go.layer = layer;

@@ -65,6 +65,31 @@ namespace SoulstoneCoop
             }
         }
 
+        private static void Show(CharacterScreenListItem item, int slot)
+        {
+            // A mark is built the first time its item is taken, and again when Unity has destroyed
+            // the old one with the screen.
+            if (!_marks.TryGetValue(item.Pointer, out Mark mark) || mark.Root == null || mark.Root.WasCollected)
+            {
+                mark = Build(item);
+                _marks[item.Pointer] = mark;
+            }
+            // The edges, the tag and the icon take the colour of the slot holding the hero; the
+            // icon is tinted from its saved colour, so showing again never tints it twice.
+            Color color = CoopPlayers.ColorOf(slot);
+            foreach (Image edge in mark.Edges)
+                edge.color = color;
+            mark.Tag.text = $"P{slot + 1}";
+            mark.Tag.color = color;
+            if (item.CharacterIcon != null)
+                item.CharacterIcon.color = Color.Lerp(mark.IconColor, color, 0.5f);
+            if (!mark.Root.activeSelf)
+            {
+                mark.Root.SetActive(true);
+                Plugin.Log.LogInfo($"[Setup] hero screen: {item.CharacterId} marked as taken by P{slot + 1}.");
+            }
+        }
+
         private static void Hide(CharacterScreenListItem item)
         {
             // Marks are keyed by the item's native pointer; an item that never got a mark needs
@@ -74,6 +99,9 @@ namespace SoulstoneCoop
             if (mark.Root != null && !mark.Root.WasCollected && mark.Root.activeSelf)
             {
                 mark.Root.SetActive(false);
+                // The icon gets back the colour it had before the mark tinted it.
+                if (item.CharacterIcon != null)
+                    item.CharacterIcon.color = mark.IconColor;
                 Plugin.Log.LogInfo($"[Setup] hero screen: {item.CharacterId} mark removed.");
             }
         }

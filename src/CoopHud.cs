@@ -244,7 +244,7 @@ internal static partial class CoopHud
 
     // The skill name is looked up as a PowerUpData id. Without data, the
     // sprite is loaded by the name alone.
-    private static Sprite IconFor(Entity e, string skillName)
+    internal static Sprite IconFor(Entity e, string skillName)
     {
         if (string.IsNullOrEmpty(skillName)) return null;
         // Only sprites that were found are cached, so a skill that failed to load is looked up
@@ -292,6 +292,110 @@ internal static partial class CoopHud
     }
 
     private static bool _dashFailed;
+
+    // The bars that follow a player's transform, with that player's slot. Worked out once a frame,
+    // since both the panel's update and our LateUpdate ask for it. A bar we tinted that now
+    // follows someone else gets the game's look back.
+    private static void FindPlayerBars(Il2CppSystem.Collections.Generic.List<WorldSpaceOverheadHealthBarItemReferences> items,
+        Il2CppSystem.Collections.Generic.List<Entity> players)
+    {
+        if (_playerBarsFrame == Time.frameCount) return;
+        _playerBarsFrame = Time.frameCount;
+        _playerBars.Clear();
+        if (items == null || players == null) return;
+
+        // One transform per slot; the players past the fourth get no bar of their own.
+        for (int s = 0; s < _playerTransforms.Length; s++)
+        {
+            var p = s < players.Count ? players[s] : null;
+            _playerTransforms[s] = p != null ? p.transform.Pointer : IntPtr.Zero;
+        }
+
+        for (int i = 0; i < items.Count; i++)
+        {
+            var item = items[i];
+            var ft = item?.TransformToFollow;
+            if (ft == null) continue;
+            nint follow = ft.Pointer;
+            int slot = Array.IndexOf(_playerTransforms, follow);
+            if (slot < 0)
+            {
+                // A pooled bar handed on to an enemy or an ally keeps none of our colour.
+                if (_barOwner.Remove(item.Pointer)) UntintWorldBar(item);
+                continue;
+            }
+            _playerBars.Add(new PlayerBar(item, follow, slot));
+            if (_barOwner.TryGetValue(item.Pointer, out var owner) && owner.Follow == follow && owner.Slot == slot) continue;
+            // The bar changed hands between players: the texture of the one before goes.
+            if (owner.Follow != IntPtr.Zero) UntintWorldBar(item);
+            _barOwner[item.Pointer] = (follow, slot);
+            // The first bars found are logged, then no more, so a long match doesn't fill the log.
+            if (_loggedBars < 8)
+            {
+                _loggedBars++;
+                Plugin.Log.LogInfo($"[HUD] P{slot + 1}'s overhead bar found.");
+            }
+        }
+    }
+
+    // A hero out of the match: the bars over it lose our colour and are hidden, and it is
+    // forgotten as their owner. Also used for the last hero left, whose co-op bar goes too.
+    internal static void DropBarOf(Entity e)
+    {
+        if (e == null) return;
+        try
+        {
+            _nextBarCheck.Remove(e.Pointer);
+            nint follow = e.transform.Pointer;
+            var items = GameManagerUtil.GameplayUIManager?.WorldSpaceHealthBarPanel?.ActiveItems;
+            int dropped = 0;
+            for (int i = 0; items != null && i < items.Count; i++)
+            {
+                var item = items[i];
+                var ft = item?.TransformToFollow;
+                if (ft == null || ft.Pointer != follow) continue;
+                UntintWorldBar(item);
+                HideWorldBar(item);
+                _barOwner.Remove(item.Pointer);
+                dropped++;
+            }
+            // Bars no longer in the panel are forgotten too.
+            var gone = new List<nint>();
+            foreach (var kv in _barOwner)
+                if (kv.Value.Follow == follow) gone.Add(kv.Key);
+            foreach (var k in gone) _barOwner.Remove(k);
+            // The list of this frame may still hold the hero's bar: it is found again.
+            _playerBarsFrame = -1;
+            Plugin.Log.LogInfo($"[HUD] {e.name}'s overhead bar dropped ({dropped}).");
+        }
+        catch (Exception ex) { Plugin.Log.LogWarning("[HUD] drop bar: " + ex.Message); }
+    }
+
+    // A hero back in the match: its bar is owned again under the hero's present slot and shown,
+    // and a hero without one may ask for a bar at once.
+    internal static void RestoreBarOf(Entity e)
+    {
+        if (e == null) return;
+        try
+        {
+            _nextBarCheck.Remove(e.Pointer);
+            int slot = CoopPlayers.SlotOf(e);
+            nint follow = e.transform.Pointer;
+            var items = GameManagerUtil.GameplayUIManager?.WorldSpaceHealthBarPanel?.ActiveItems;
+            for (int i = 0; slot >= 0 && items != null && i < items.Count; i++)
+            {
+                var item = items[i];
+                var ft = item?.TransformToFollow;
+                if (ft == null || ft.Pointer != follow) continue;
+                _barOwner[item.Pointer] = (follow, slot);
+                item.Alpha = 1f;
+                item.TweenTime = 5f;
+            }
+            _playerBarsFrame = -1;
+        }
+        catch (Exception ex) { Plugin.Log.LogWarning("[HUD] restore bar: " + ex.Message); }
+    }
+
     // A pooled bar can be handed to another entity. We only paint it while it
     // still follows the transform we saw it on.
     private static bool StillFollows(PlayerBar b)

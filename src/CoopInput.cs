@@ -701,6 +701,83 @@ internal static partial class CoopInput
         return new Vector2(Vector3.Dot(dir, right), Vector3.Dot(dir, fwd));
     }
 
+    // The controllers' manual aim sits this far out along the stick; Input.MouseAimMaxDistance
+    // holds the keyboard's aim to the same reach by default.
+    private const float StickAimReach = 5f;
+    // Auto-aim turns toward the nearest enemy within this distance of the hero.
+    private const float AutoAimRange = 12f;
+
+    /// <summary>
+    /// Aims an extra player's character and places their crosshair. The manual aim (their stick,
+    /// their peer's look, or the mouse through MouseLook) comes first, and it holds for
+    /// Input.MouseAimHoldSeconds after it stops; then the nearest enemy (auto-aim); then the way
+    /// the character walks. The character turns toward a manual or auto aim through its own aim
+    /// target, and with its movement otherwise.
+    /// </summary>
+    private static void AimExtra(Entity e, int slot, bool keyboard, PlayerCharacter pc, Vector2 look, Vector3 fwd, Vector3 right)
+    {
+        nint key = pc.Pointer;
+        Vector3 pos = e.transform.position;
+        float now = Time.unscaledTime;
+
+        if (keyboard)
+        {
+            // MouseLook has already kept the mouse's point within MouseAimMaxDistance and for the
+            // hold time; once it gives none, the manual aim is over.
+            if (MouseAimPoint != null) _lastManualAim[key] = (MouseAimPoint.Value, now);
+            else _lastManualAim.Remove(key);
+        }
+        else if (look.sqrMagnitude >= 0.04f)
+        {
+            // A stick under 0.2 long counts as centred, as for the movement.
+            var dir = right * look.x + fwd * look.y;
+            dir.y = 0f;
+            _lastManualAim[key] = (pos + dir.normalized * StickAimReach, now);
+        }
+
+        AimSource source = AimSource.None;
+        Vector3 point = pos;
+        if (_lastManualAim.TryGetValue(key, out var manual) && now - manual.at <= Plugin.MouseAimHoldSeconds.Value)
+        {
+            source = AimSource.Manual;
+            point = manual.point;
+        }
+        else if (AIUtil.TryGetEntityByDistanceCondition(pos, Team.Enemy | Team.Boss, AutoAimRange, out Entity target) && target != null)
+        {
+            source = AimSource.AutoAim;
+            point = target.transform.position;
+        }
+        else
+        {
+            var walk = pc.MovementDirection;
+            walk.y = 0f;
+            if (walk.sqrMagnitude > 0.0001f)
+            {
+                source = AimSource.Movement;
+                point = pos + walk.normalized * StickAimReach;
+            }
+        }
+
+        if (source == AimSource.Manual || source == AimSource.AutoAim)
+        {
+            // One aim target per character, made on first use and again after its scene unloaded
+            // it; a new one is handed to the character even if it is already turning to a target.
+            bool made = false;
+            if (!_aimTargets.TryGetValue(key, out var aimAt) || aimAt == null)
+            {
+                aimAt = new GameObject($"CoopAimTarget_P{slot + 1}").transform;
+                _aimTargets[key] = aimAt;
+                made = true;
+            }
+            aimAt.position = new Vector3(point.x, pos.y, point.z);
+            if (made || pc._rotationMode != RotationMode.OrientToTarget) pc.SetRotationMode(RotationMode.OrientToTarget, aimAt);
+        }
+        else if (pc._rotationMode != RotationMode.OrientToMovement)
+            pc.SetRotationMode(RotationMode.OrientToMovement, null);
+
+        CoopCrosshair.Set(e, slot, source == AimSource.None ? null : point);
+    }
+
     /// <summary>
     /// Turns off every gamepad but the given player's (for a test device, only pads some
     /// player holds), and with lockMouse the keyboard and mouse too when another player holds

@@ -94,6 +94,10 @@ static class CoopLevelTurns
             // Changes of less than 0.5 experience at the same level are not worth a send. A level
             // change always goes out.
             if (level == _sentLevel && Mathf.Abs(cur - _sentXp) < 0.5f) return;
+            // Each level reached since the last send is the next player's pick. The match's first
+            // send only sets where the levels start.
+            if (_sentLevel >= 0)
+                for (int l = _sentLevel + 1; l <= level; l++) HandTurn(l);
             _sentLevel = level; _sentXp = cur;
 
             // The layout is type, then level (Int32) at 1, current experience (Single) at 5 and
@@ -122,6 +126,31 @@ static class CoopLevelTurns
     }
 
     // --- host side ---
+
+    /// <summary>A level the host reached is the pick of the next player in turn. A guest's is sent
+    /// to him and taken out of the host's queue; a local player's is tracked, so CoopLevelUp gives
+    /// him the request of that level.</summary>
+    static void HandTurn(int level)
+    {
+        var players = GameManagerUtil.PlayerEntities;
+        if (players is null || players.Count == 0) return;
+        int slot = _next++ % players.Count;
+        if (CoopPlayers.NetPeer.TryGetValue(CoopPlayers.DeviceOf(slot), out ulong peer))
+        {
+            // The layout ReceiveTurn reads: type, then the level (Int32) at 1.
+            var b = new byte[5];
+            b[0] = MsgLevelTurn;
+            BitConverter.TryWriteBytes(b.AsSpan(1, 4), level);
+            Online.OnlineSession.SendTo(peer, b, true);
+            RemoveRequest(level);
+            Info($"level {level}: P{slot + 1}'s pick, handed to {Online.OnlineSession.Name(peer)}.");
+        }
+        else
+        {
+            Tracked.Add((slot, level));
+            Info($"level {level}: P{slot + 1}'s pick.");
+        }
+    }
 
     [HarmonyPatch(typeof(GameManagerUtil), nameof(GameManagerUtil.StartMatch))]
     [HarmonyPostfix]

@@ -140,9 +140,9 @@ namespace SoulstoneCoop
                 {
                     // owner[i] < 0 keeps two tracked entries of the same level from claiming the
                     // same request.
-                    if (owner[i] < 0 && reqs[i].SpecialSource == 0 && reqs[i].PlayerLevel == tracked[t].Item1)
+                    if (owner[i] < 0 && reqs[i].SpecialSource == 0 && reqs[i].PlayerLevel == tracked[t].level)
                     {
-                        owner[i] = local.Contains(tracked[t].Item2) ? tracked[t].Item2 : local[0];
+                        owner[i] = local.Contains(tracked[t].playerId) ? tracked[t].playerId : local[0];
                         break;
                     }
                 }
@@ -314,6 +314,60 @@ namespace SoulstoneCoop
             _allReplaceable.Add(item);
             Info($"replace items: added item {_allReplaceable.Count} for a player with more skill slots than P1 (layout group {layoutGroup}).");
             return true;
+        }
+
+        /// <summary>
+        /// The panel's replace items fitted to a player's skill slots: one item per slot. Copies are added for a
+        /// player with more slots than there are items, and the items past his count are hidden and left out of
+        /// the panel's list.
+        /// </summary>
+        private static void FitReplaceableItems(LevelUpPanelManager panel, Entity player)
+        {
+            try
+            {
+                var items = panel.ReplaceableSkillItems;
+                var slots = player?._playerSkillSlots?.Slots;
+                if (items == null || slots == null) return;
+                // The items are taken once per list object, so a later fit can give back what an
+                // earlier one left out of it.
+                if (_replaceableOf != items.Pointer)
+                {
+                    _replaceableOf = items.Pointer;
+                    _allReplaceable.Clear();
+                    _hiddenReplaceable.Clear();
+                    for (int i = 0; i < items.Count; i++)
+                        if (items[i] != null) _allReplaceable.Add(items[i]);
+                }
+                if (_allReplaceable.Count == 0) return;
+                int want = slots.Count;
+                while (_allReplaceable.Count < want && AddReplaceableItem()) { }
+                int shown = Math.Min(want, _allReplaceable.Count);
+                int before = items.Count;
+                // Only the items hidden here are shown again. An item the game itself turned off
+                // stays off.
+                foreach (var go in _hiddenReplaceable)
+                    if (go != null) go.SetActive(true);
+                _hiddenReplaceable.Clear();
+                // The panel's own list is refilled in place, because the game keeps reading that
+                // same object.
+                items.Clear();
+                for (int i = 0; i < _allReplaceable.Count; i++)
+                {
+                    var item = _allReplaceable[i];
+                    if (item == null) continue;
+                    if (i < shown)
+                    {
+                        items.Add(item);
+                        continue;
+                    }
+                    if (!item.gameObject.activeSelf) continue;
+                    item.gameObject.SetActive(false);
+                    _hiddenReplaceable.Add(item.gameObject);
+                }
+                if (items.Count != before)
+                    Info($"replace items: {items.Count} of {_allReplaceable.Count} for {want} skill slot(s).");
+            }
+            catch (Exception e) { Plugin.Log.LogWarning($"[LevelUp] replace items: {e.Message}"); }
         }
 
         /// <summary>
@@ -528,6 +582,39 @@ namespace SoulstoneCoop
                 Info($"option cards: {_allCards.Count} before the game's cut for P1's runes.");
             }
             catch (Exception e) { Plugin.Log.LogWarning($"[LevelUp] option cards snapshot: {e.Message}"); }
+        }
+
+        /// <summary>
+        /// The option cards fitted to a player's own count, the game's 3 plus his card change, from the snapshot
+        /// taken before the game's cut: cards past his count are hidden and left out of the panel's list, and
+        /// cards the cut took are given back.
+        /// </summary>
+        private static void FitOptionCards(LevelUpPanelManager panel, Entity player)
+        {
+            var items = panel.Items;
+            // A snapshot of another list (or none yet) has nothing to give this one.
+            if (items == null || _allCards.Count == 0 || _cardsOf != items.Pointer) return;
+            _fitting = true;
+            try
+            {
+                int change = player?._inventory?.InventoryData?.PowerUpSlotChange ?? 0;
+                // Example: a card change of 1 shows 4 cards, as many as the snapshot holds at most.
+                int count = Mathf.Clamp(3 + change, 1, _allCards.Count);
+                items.Clear();
+                for (int i = 0; i < _allCards.Count; i++)
+                {
+                    var card = _allCards[i];
+                    if (card == null) continue;
+                    bool shown = i < count;
+                    if (shown) items.Add(card);
+                    if (card.gameObject.activeSelf != shown) card.gameObject.SetActive(shown);
+                }
+                if (count != _lastCardCount)
+                    Info($"option cards: {count} of {_allCards.Count} (card change {change}).");
+                _lastCardCount = count;
+            }
+            catch (Exception e) { Plugin.Log.LogWarning($"[LevelUp] option cards: {e.Message}"); }
+            finally { _fitting = false; }
         }
 
         /// <summary>

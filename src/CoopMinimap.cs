@@ -58,6 +58,28 @@ namespace SoulstoneCoop
         private static readonly System.Collections.Generic.Dictionary<int, float> _nextMiss = new System.Collections.Generic.Dictionary<int, float>();
 
         /// <summary>
+        /// The MinimapManager's icon entries as they are now, read into _items: id, type, the
+        /// pointer of the followed transform and of the picture, Zero where there is none. The
+        /// same list is refilled on every call.
+        /// </summary>
+        private static System.Collections.Generic.List<Item> Items()
+        {
+            _items.Clear();
+            var list = MinimapManager._items;
+            var elements = list?._elements;
+            // Only the first Count entries of the backing array are in use.
+            for (int i = 0; elements != null && i < list.Count && i < elements.Length; i++)
+            {
+                var it = elements[i];
+                if (it == null) continue;
+                _items.Add(new Item(it.ItemId, it.Type,
+                    it.TransformToFollow != null ? it.TransformToFollow.Pointer : IntPtr.Zero,
+                    it.References != null ? it.References.Pointer : IntPtr.Zero));
+            }
+            return _items;
+        }
+
+        /// <summary>
         /// Keeps the collected graphics of the game's icon of P1 disabled, every frame,
         /// and drops those that have been destroyed.
         /// </summary>

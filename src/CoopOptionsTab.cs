@@ -465,6 +465,39 @@ internal static partial class CoopOptionsTab
     }
 
     /// <summary>
+    /// A camera style's row (2 players, or 3-4 with many): a copy of the Interface page's minimap position row, its
+    /// dropdown listing the three styles, its right edge lined up with the checkboxes of the rows below. False (nothing
+    /// left behind) when the copy has no dropdown.
+    /// </summary>
+    static bool StyleDropdownRow(bool many, Transform page, Transform interfacePanel, Transform mapRoot, TMP_Dropdown mapDd, TooltipReferences tip, float y, RectTransform checkbox)
+    {
+        var row = CloneRow(mapRoot, page, interfacePanel, y,
+            () => many ? Loc.T("Camera (3-4 players)", "Câmera (3-4 jogadores)") : Loc.T("Camera (2 players)", "Câmera (2 jogadores)"),
+            tip != null ? tip.transform : null, mapDd.transform);
+        var dd = Counterpart<TMP_Dropdown>(mapRoot, row.Root.transform, mapDd);
+        if (dd == null)
+        {
+            UnityEngine.Object.Destroy(row.Root);
+            return false;
+        }
+        row.Tip = Counterpart<TooltipReferences>(mapRoot, row.Root.transform, tip);
+        // A fresh event drops the listeners cloned from the game's row, which would change the minimap's position.
+        dd.onValueChanged = new TMP_Dropdown.DropdownEvent();
+        dd.options.Clear();
+        // Option i is style i, as StyleName and the clamps to 0..2 assume.
+        for (var i = 0; i < 3; i++) dd.options.Add(new TMP_Dropdown.OptionData(StyleName((CoopSplitScreen.CameraStyle)i)));
+        dd.SetValueWithoutNotify((int)CoopSplitScreen.StyleOf(many));
+        dd.RefreshShownValue();
+        dd.onValueChanged.AddListener((UnityEngine.Events.UnityAction<int>)((int v) => PickStyle(many, (CoopSplitScreen.CameraStyle)Mathf.Clamp(v, 0, 2))));
+        AlignRight(row, dd, checkbox, true);
+        row.Dropdown = dd;
+        row.Details = () => StyleDetails(many);
+        _styleDds[many ? 1 : 0] = dd;
+        _rows.Add(row);
+        return true;
+    }
+
+    /// <summary>
     /// Lines a dropdown's right edge up with the checkbox's, with the row's layout turned off, and moves the row's tooltip
     /// icon to just left of the dropdown.
     /// </summary>

@@ -7,7 +7,8 @@ namespace SoulstoneCoop;
 
 /// <summary>
 /// Sharing between the players in the same match. Health that one of them gathers heals the other standing
-/// players too, each through their own pickup. The skill being cast is tracked while its cast runs.
+/// players too, each through their own pickup. The skill being cast is tracked while its cast runs, so a buff
+/// that a player's own cast gives them goes to the other standing players too.
 /// </summary>
 internal static class CoopSharing
 {
@@ -70,6 +71,49 @@ internal static class CoopSharing
     private static void CastPre(Skill skillToCast, out Skill __state) { __state = _skill; _skill = skillToCast; }
     [HarmonyFinalizer, HarmonyPatch(typeof(SkillCasterComponent), nameof(SkillCasterComponent.CastSkillAtTarget))]
     private static Exception CastEnd(Exception __exception, Skill __state) { _skill = __state; return __exception; }
+
+    // ----- 3) buffs: what a player's own cast gives them goes to the other ones too -----
+
+    /// <summary>
+    /// A buff that a player gains while casting a skill of their own skill bar (a unique skill is not in the bar)
+    /// is given to every other standing player too, while the group fits the shared screen (not split).
+    /// </summary>
+    [HarmonyPostfix, HarmonyPatch(typeof(BuffStatusComponent), nameof(BuffStatusComponent.ApplyBuff))]
+    private static void BuffGained(BuffStatusComponent __instance, BuffStatusType type, float duration)
+    {
+        // _sharingBuff stops the recursion: the calls below run this postfix again.
+        if (_sharingBuff || !Plugin.SharedBuffs.Value || _skill == null || __instance == null || !Active()) return;
+        _sharingBuff = true;
+        try
+        {
+            if (CoopSplitScreen.Split) return;
+            var players = GameManagerUtil.PlayerEntities;
+            Entity gainer = null;
+            for (int i = 0; i < players.Count && gainer == null; i++)
+            {
+                var buffs = players[i] != null ? players[i].BuffStatus : default;
+                if (buffs.HasReference && buffs.Reference != null && buffs.Reference.Pointer == __instance.Pointer) gainer = players[i];
+            }
+            // Only a gain from the gainer's own cast counts: the skill being cast is in their bar.
+            if (gainer == null || !InSkillBar(gainer, _skill)) return;
+            for (int i = 0; i < players.Count; i++)
+            {
+                var p = players[i];
+                if (!Standing(p) || p.Pointer == gainer.Pointer) continue;
+                var buffs = p.BuffStatus;
+                if (buffs.HasReference && buffs.Reference != null) buffs.Reference.ApplyBuff(type, duration);
+            }
+            if (!_loggedBuff)
+            {
+                _loggedBuff = true;
+                Plugin.Log.LogInfo($"[Sharing] P{CoopPlayers.SlotOf(gainer) + 1}'s {_skill.SkillName} buff ({type}, {duration:0.#} s) given to the other players.");
+            }
+        }
+        catch (Exception ex) { Plugin.Log.LogWarning($"[Sharing] buff: {ex.Message}"); }
+        finally { _sharingBuff = false; }
+    }
+
+    private static bool _loggedBuff;
 
     /// <summary>
     /// Area skills that spread over a distance and duration can fail inside OnUpdate. The exception is

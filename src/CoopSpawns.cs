@@ -158,6 +158,77 @@ namespace SoulstoneCoop
             }
         }
 
+        /// <summary>
+        /// Every enemy the game spawns outside the map events is a wave enemy: it is tracked, and with
+        /// SplitSpawnsBetweenPlayers it is moved in turns next to each standing player. Each game spawn
+        /// also brings its share of extra copies: regular enemies by the enemy factor (times the pace),
+        /// elites by the elite factor, never above the enemy factor. The fractions carry over between
+        /// spawns.
+        /// </summary>
+        [HarmonyPostfix]
+        [HarmonyPatch(typeof(EnemyPrefabsUtil), "SpawnEnemyEntity")]
+        private static void WaveEnemySpawned(EntityByEnemyPrefabData prefabData, float delay, bool isElite, Vector3 position, Entity __result)
+        {
+            // Event spawners' enemies are not waves, and a guest's copies of the host's enemies are
+            // the host's business.
+            if (__result == null || _inEvent > 0 || Online.NetEnemies.MakingPuppet || !Active())
+            {
+                return;
+            }
+            try
+            {
+                Track(__result, _inExtra);
+                if (Plugin.SplitSpawns.Value)
+                {
+                    MoveToNextPlayer(__result, 1.0f);
+                }
+                // The extra copies come back through this postfix with _inExtra set: tracked and
+                // moved, but no copies of their own.
+                if (_inExtra)
+                {
+                    return;
+                }
+                float enemies = EnemyMultiplier();
+                int copies;
+                if (isElite)
+                {
+                    // With the defaults and two players: min(1.5, 2.5) gives half an extra elite per
+                    // elite, so every second elite brings one more.
+                    _eliteAcc += System.Math.Min(EliteMultiplier(), enemies) - 1.0f;
+                    copies = (int)_eliteAcc;
+                    _eliteAcc -= copies;
+                }
+                else
+                {
+                    // With the default 1.5 and two players each regular enemy brings 1.5 more at
+                    // pace 1: one, then two, then one...
+                    _extraAcc += (enemies - 1.0f) * Pace;
+                    copies = (int)_extraAcc;
+                    _extraAcc -= copies;
+                }
+                if (copies <= 0)
+                {
+                    return;
+                }
+                _inExtra = true;
+                try
+                {
+                    for (int i = 0; i < copies; i++)
+                    {
+                        EnemyPrefabsUtil.SpawnEnemyEntity(prefabData, delay, isElite, position);
+                    }
+                }
+                finally
+                {
+                    _inExtra = false;
+                }
+            }
+            catch (System.Exception ex)
+            {
+                Plugin.Log.LogWarning($"[Spawn] wave enemy: {ex.Message}");
+            }
+        }
+
         private static readonly HashSet<nint> _scaledQueues = new HashSet<nint>();
 
         private static bool ShouldScale(Il2CppSystem.Object component, out float mult)
@@ -604,6 +675,17 @@ namespace SoulstoneCoop
                 Alive = alive;
                 _peakAlive = System.Math.Max(_peakAlive, alive);
                 UpdatePace(alive);
+                int elites = GameManagerUtil.EliteEntities?.Count ?? 0;
+                _peakElitesWindow = System.Math.Max(_peakElitesWindow, elites);
+                _peakElitesMatch = System.Math.Max(_peakElitesMatch, elites);
+                // Every 30 s a summary: the peak of elites is that of the 30 s just gone.
+                if (Time.unscaledTime >= _nextCensusLog)
+                {
+                    _nextCensusLog = Time.unscaledTime + 30.0f;
+                    Plugin.Log.LogInfo($"[Census] alive {alive} ({fromExtra} extra), bodies {bodies}, peak alive {_peakAlive}; spawned {_spawnedGame} by the game + {_spawnedExtra} extra; " +
+                                       $"elites peak {_peakElitesWindow} (match {_peakElitesMatch}); pace {Pace:0.00} (shortfall {_lastError:0.00}).");
+                    _peakElitesWindow = 0;
+                }
             }
             catch (System.Exception ex)
             {

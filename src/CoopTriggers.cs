@@ -61,6 +61,70 @@ internal static class CoopTriggers
         return false;
     }
 
+    // The game fills a circle only for P1. Before each trigger's update, a free circle with
+    // another standing hero inside is assigned to that hero as its interacting entity, so the
+    // game's own hold runs for them; the hero lets go when they step out or go down.
+    [HarmonyPatch(typeof(InteractableOneTimeTrigger), nameof(InteractableOneTimeTrigger.OnUpdate))]
+    [HarmonyPrefix]
+    private static void AnyHero(InteractableOneTimeTrigger __instance)
+    {
+        if (_failed || !Plugin.AnyPlayerTriggers.Value || __instance == null || CoopPlayers.Extras.Count == 0) return;
+        try
+        {
+            if (!CoopInput.InMatch()) return;
+            var t = __instance;
+            // The colliders are looked up once per trigger and match.
+            if (!_colliders.TryGetValue(t.Pointer, out var cols))
+            {
+                cols = t.ColliderHolder != null ? (Collider[])t.ColliderHolder.GetComponentsInChildren<Collider>(true) : new Collider[0];
+                _colliders[t.Pointer] = cols;
+            }
+            if (_assigned.TryGetValue(t.Pointer, out nint mine))
+            {
+                var held = t.InteractingEntity;
+                if (held != null && held.Pointer == mine)
+                {
+                    if (CoopPlayers.IsStanding(held) && Inside(cols, held.transform.position))
+                    {
+                        LogBar(t, held);
+                        return;
+                    }
+                    // A hold still running is given up; a trigger that already fired stays as it is.
+                    if (t.State == InteractableTriggerState.ASSIGNED || t.State == InteractableTriggerState.Working)
+                    {
+                        t.InteractingEntity = null;
+                        t.InteractingEntityTargetTransform = null;
+                        t.State = InteractableTriggerState.IDLE;
+                    }
+                }
+                // Let go, or taken over by the game (P1 stepped in).
+                _assigned.Remove(t.Pointer);
+            }
+            // Only a free circle is assigned; P1's own hold is the game's.
+            if (t.InteractingEntity != null || t.State != InteractableTriggerState.IDLE) return;
+            var players = GameManagerUtil.PlayerEntities;
+            for (int i = 1; i < players.Count; i++)
+            {
+                var p = players[i];
+                if (p == null || !CoopPlayers.IsStanding(p) || !Inside(cols, p.transform.position)) continue;
+                t.InteractingEntity = p;
+                t.InteractingEntityTargetTransform = p.transform;
+                t.State = InteractableTriggerState.ASSIGNED;
+                _assigned[t.Pointer] = p.Pointer;
+                // One line per trigger and player in a match.
+                if (_logged.Add((long)t.Pointer * CoopPlayers.Max + i))
+                    Plugin.Log.LogInfo($"[Triggers] P{i + 1} is filling '{t.name}' ({t.InteractionTime:0.0} s).");
+                return;
+            }
+        }
+        catch (System.Exception e)
+        {
+            // One failure turns the job off for the session, so it doesn't throw every frame.
+            _failed = true;
+            Plugin.Log.LogWarning($"[Triggers] any-player fill: {e.Message}");
+        }
+    }
+
     [HarmonyPatch(typeof(GameManagerUtil), nameof(GameManagerUtil.StartMatch))]
     [HarmonyPostfix]
     private static void NewMatch()

@@ -2,6 +2,8 @@ using System;
 using System.Diagnostics;
 using System.Runtime.InteropServices;
 using System.Text;
+using HarmonyLib;
+using UnityEngine;
 
 namespace SoulstoneCoop
 {
@@ -91,5 +93,63 @@ namespace SoulstoneCoop
         private static float _at = -1f;
         private static bool _done;
         private static int _try;
+
+        /// <summary>
+        /// From the first frames on, once a second: the window is restored if minimized, lifted over the
+        /// other windows and made the foreground window, until it is in front or the tries are spent.
+        /// </summary>
+        [HarmonyPostfix]
+        [HarmonyPatch(typeof(GameLoop), nameof(GameLoop.Update))]
+        private static void RaiseAtLaunch()
+        {
+            if (_done || Time.unscaledTime < _at) return;
+            _at = Time.unscaledTime + 1f;
+            _try++;
+            try
+            {
+                var h = FindGameWindow();
+                if (h == IntPtr.Zero)
+                {
+                    if (_try >= Tries) { _done = true; Plugin.Log.LogInfo("[Window] the game window was not found."); }
+                    return;
+                }
+                if (GetForegroundWindow() != h)
+                {
+                    if (IsIconic(h)) ShowWindow(h, SW_RESTORE);
+                    else if (!IsWindowVisible(h)) ShowWindow(h, SW_SHOW);
+                    // Windows lets only the thread that has the input hand the foreground on, so
+                    // ours joins the foreground window's input while it asks.
+                    uint other = GetWindowThreadProcessId(GetForegroundWindow(), out _);
+                    uint mine = GetCurrentThreadId();
+                    bool joined = other != 0 && other != mine && AttachThreadInput(mine, other, true);
+                    try
+                    {
+                        // Topmost and back again lifts the window over the others without keeping
+                        // it above them.
+                        SetWindowPos(h, TopMost, 0, 0, 0, 0, NoMoveNoSize);
+                        SetWindowPos(h, NotTopMost, 0, 0, 0, 0, NoMoveNoSize);
+                        BringWindowToTop(h);
+                        SetForegroundWindow(h);
+                    }
+                    finally
+                    {
+                        if (joined) AttachThreadInput(mine, other, false);
+                    }
+                }
+                bool front = GetForegroundWindow() == h;
+                if (front || _try >= Tries)
+                {
+                    _done = true;
+                    Plugin.Log.LogInfo(front ? $"[Window] the game window is in front (try {_try} of {Tries})."
+                                             : $"[Window] the game window is still behind after {Tries} tries.");
+                }
+            }
+            catch (Exception e)
+            {
+                // Without the user32 calls (not Windows, no desktop) there is nothing to raise.
+                _done = true;
+                Plugin.Log.LogWarning("[Window] " + e.Message);
+            }
+        }
     }
 }

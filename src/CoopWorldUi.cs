@@ -96,6 +96,23 @@ internal static partial class CoopWorldUi
     private static Vector3 _pxRight, _pxUp;
     private static nint _pixelCam;
 
+    // One screen pixel along x and along y as a world vector of the UI camera, worked out once a frame for each
+    // camera. The world UI camera is orthographic, so a pixel is the same size at every depth.
+    private static void Pixel(Camera ui, out Vector3 right, out Vector3 up)
+    {
+        if (_pixelFrame != Time.frameCount || _pixelCam != ui.Pointer)
+        {
+            _pixelFrame = Time.frameCount;
+            _pixelCam = ui.Pointer;
+            float z = ui.nearClipPlane;
+            Vector3 origin = ui.ScreenToWorldPoint(new Vector3(0f, 0f, z));
+            _pxRight = ui.ScreenToWorldPoint(new Vector3(1f, 0f, z)) - origin;
+            _pxUp = ui.ScreenToWorldPoint(new Vector3(0f, 1f, z)) - origin;
+        }
+        right = _pxRight;
+        up = _pxUp;
+    }
+
     // Split-screen world UI off: stands the mod back and restores any item it had put on another layer.
     private static bool Idle()
     {

@@ -33,6 +33,8 @@ namespace SoulstoneCoop
         /// Null until Load runs; anything that logs earlier than Load would fail.
         /// </summary>
         internal static BepInEx.Logging.ManualLogSource Log;
+        // The same log under the name the Steam and network code uses.
+        internal static BepInEx.Logging.ManualLogSource StaticLog => Log;
 
         /// <summary>
         /// During the match each player only uses their own device; P1 keeps keyboard and mouse
@@ -55,6 +57,9 @@ namespace SoulstoneCoop
         // the game's own and this mod's every this many seconds (10-20), on every PC
         // at once, logging the fps at each switch. 0 = off.
         internal static BepInEx.Configuration.ConfigEntry<int> TestSoulstoneSwitchSeconds;
+        // TESTING AID: extra one-time log lines for checking a feature at work
+        // (e.g. the first wave enemy moved next to another player). Off by default.
+        internal static BepInEx.Configuration.ConfigEntry<bool> Debug;
         // The match doesn't pause on lost focus so the world keeps running while you
         // are away; off by default.
         internal static BepInEx.Configuration.ConfigEntry<bool> KeepRunningUnfocused;
@@ -254,6 +259,7 @@ namespace SoulstoneCoop
             SharedXp = Config.Bind("Coop", "SharedXp", true, "Every player picks up XP crystals and the XP goes to a single shared level.");
             DirectSoulstones = Config.Bind("Coop", "DirectSoulstones", true, "The blue minor soulstones a dead enemy gives each hero go straight into that hero's soulstones, with no flying crystal (same amount; saves processing with many players). Off = the game's own.");
             TestSoulstoneSwitchSeconds = Config.Bind("Testing", "TestSoulstoneSwitchSeconds", 0, "Testing aid (owner, 04/11): in a match, the blue soulstones switch between the game's own and DirectSoulstones every this many seconds (10-20), on every PC together, with fps logged at each switch ([SoulstoneAB]). 0 = off.");
+            Debug = Config.Bind("Testing", "Debug", false, "Testing aid: extra one-time log lines that show a feature at work (e.g. the first wave enemy moved next to another player).");
             XpCrystalsMax = Config.Bind("Coop", "XpCrystalsMax", 400, "Most XP crystals on the ground at once (saves processing). Past it, a new crystal's XP goes straight to the team instead of dropping; nothing is lost (0 = no limit).");
             // Worked factors at 1.5: with 2 players 1 + 1.5 = 2.5x; the 3rd adds 2/3 of 1.5 = 1.0
             // for 3.5x; the 4th adds half of 1.5 = 0.75 for 4.25x.
@@ -414,7 +420,7 @@ namespace SoulstoneCoop
             {
                 // The Online classes are only patched when OnlineEnabled is on, so with it off
                 // none of their hooks run.
-                Patch(typeof(Online.SteamDispatch), "online.dispatch");
+                Patch(typeof(Steam.SteamRunCallbacksPatch), "online.dispatch");
                 Patch(typeof(Online.OnlineSession), "online.session");
                 Patch(typeof(Online.OnlineFlow), "online.flow");
                 Patch(typeof(Online.NetStart), "online.start");

@@ -1,7 +1,6 @@
 using System;
 using BepInEx.Unity.IL2CPP.Utils;
 using HarmonyLib;
-using SoulstoneCoop.Net;
 using UnityEngine;
 using Object = UnityEngine.Object;
 

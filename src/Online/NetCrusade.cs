@@ -115,6 +115,30 @@ internal static partial class NetCrusade
         Plugin.Log.LogInfo($"[Crusade] sigil on this PC's screen: was {(SigilDifficultyTierType)(byte)oldT} +{oldLevel}, now {(SigilDifficultyTierType)(byte)tier} +{level} ('{path}').");
     }
 
+    /// <summary>Guest only: once the host's sigil is known, it goes into this PC's run data and
+    /// on its HUD. This PC's own sigil is kept the first time, for RestoreSigil to put back.</summary>
+    private static void GuestUseHostSigil()
+    {
+        if (_hostTier < 0 || !OnlineSession.IsGuest) return;
+        CrusadeData d = RunData();
+        if (d == null) return;
+        if (_ownTier < 0)
+        {
+            _ownTier = (byte)d.DifficultyTier;
+            _ownLevel = d.DynamicEndlessLevel;
+            _sigilData = d;
+        }
+        // Written only on a change, so calling this on every update costs nothing more.
+        if ((byte)d.DifficultyTier != _hostTier || d.DynamicEndlessLevel != _hostLevel)
+        {
+            d.DifficultyTier = (SigilDifficultyTierType)(byte)_hostTier;
+            d.DynamicEndlessLevel = _hostLevel;
+            SigilUsedAt = Time.unscaledTime;
+            Plugin.Log.LogInfo($"[Crusade] host's sigil {d.DifficultyTier} +{d.DynamicEndlessLevel} used here (mine, {(SigilDifficultyTierType)(byte)_ownTier} +{_ownLevel}, is kept).");
+        }
+        Hud(_hostTier, _hostLevel);
+    }
+
     /// <summary>Put this PC's own sigil back into the run data and on the HUD, and forget
     /// the host's.</summary>
     internal static void RestoreSigil()
@@ -284,6 +308,29 @@ internal static partial class NetCrusade
         _pairedCopy = copy;
         if (own.gameObject.activeSelf) own.gameObject.SetActive(false);
         Plugin.Log.LogInfo($"[Crusade] my own '{own.name}' switched off: the host's '{copy.name}' takes its place.");
+    }
+
+    /// <summary>Guest only: the host's boss copy died. The own boss it was paired with, kept
+    /// switched off, dies too, so this PC gets its own titan's end; its blood (BloodWhereHostsDied)
+    /// is moved to where the host's titan died, for the next 10 seconds.</summary>
+    internal static void KillOwnTitan(Entity copy)
+    {
+        if (!OnlineSession.IsGuest || copy == null) return;
+        var own = _own != null && !_own.WasCollected ? _own : null;
+        // Only the copy that took the own boss's place ends it.
+        if (own == null || _pairedCopy == null || _pairedCopy.Pointer != copy.Pointer) return;
+        _own = null;
+        _pairedCopy = null;
+        try {
+            if (own._health == null || own._health.HasBeenKilled) return;
+            _bloodPos = copy.transform.position;
+            _bloodUntil = Time.unscaledTime + 10f;
+            float max = Math.Max(1f, own._stats != null ? own._stats.GetMaxHealth() : 1f);
+            // With invulnerability off, a hit of 100 times max life is certain to kill in one go.
+            own._health.InvulnerabilityTime = 0f;
+            UnitUtil.ChangeEntityHealth(null, own, -max * 100f, true, out _, out _, out _);
+            Plugin.Log.LogInfo($"[Crusade] the host's '{copy.name}' died: my own '{own.name}' dies with it.");
+        } catch (Exception ex) { Plugin.Log.LogWarning($"[Crusade] my own titan's end: {ex.Message}"); }
     }
 
     [HarmonyPostfix]

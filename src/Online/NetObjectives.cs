@@ -1,6 +1,5 @@
 using System;
 using HarmonyLib;
-using Il2Cpp;
 using Il2CppInterop.Runtime;
 using UnityEngine;
 

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using HarmonyLib;
-using Il2Cpp;
 using UnityEngine;
 
 namespace SoulstoneCoop.Online

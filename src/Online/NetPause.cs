@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using HarmonyLib;
-using Il2Cpp;
 using UnityEngine;
 
 namespace SoulstoneCoop.Online

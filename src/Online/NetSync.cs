@@ -140,6 +140,9 @@ namespace SoulstoneCoop.Online
                 _targets[id] = new Target { Pos = pos, Vel = vel, Yaw = yaw, Time = now };
             }
             PlaceMeOnce();
+            // Sobald die eigene Eingabe beim Gastgeber ankommt (Placed), folgt die eigene Figur
+            // dem Platz, den er meldet.
+            if (Placed) CorrectMine();
         }
 
         // ob die eigene Figur schon neben den Gastgeber gesetzt ist (spätestens nach drei Sekunden)
@@ -187,7 +190,8 @@ namespace SoulstoneCoop.Online
                 _pull = Vector3.zero;
                 return;
             }
-            _pull = Vector3.zero;
+            // nah genug: GuestTick zieht sie den Rest langsam hin
+            _pull = want;
         }
 
         /// <summary>

@@ -361,7 +361,17 @@ internal static class NetTasks
                 GameObject prefab = r?.asset?.TryCast<GameObject>();
                 if (prefab == null)
                 {
-                    Plugin.Log.LogInfo($"[Tasks] host's task #{id}: '{address}' not found here.");
+                    // Not in Resources here: this map's own task loader makes it from the same
+                    // address, and AtHostPlace puts it at the host's place.
+                    var spawner = UnityEngine.Object.FindObjectOfType<GameManagerMapTaskSpawnerComponent>();
+                    if (spawner == null)
+                    {
+                        Plugin.Log.LogInfo($"[Tasks] host's task #{id}: '{address}' not found here.");
+                        continue;
+                    }
+                    _pending.Enqueue((id, pos, y));
+                    spawner.StartCoroutine(spawner.SpawnTask(address));
+                    Plugin.Log.LogInfo($"[Tasks] host's task #{id}: '{address}' not in Resources here: this map's task loader makes it.");
                     continue;
                 }
                 GameObject go = UnityEngine.Object.Instantiate(prefab);

@@ -24,6 +24,18 @@ internal static class NetXp
     [HarmonyPrefix, HarmonyPriority(Priority.First)]
     private static bool GuestOwnXp() => _applying || !OnlineSession.IsGuest || !CoopInput.InMatch();
 
+    // On the host with guests, in a match: what really went into P1's bar waits in _pending for
+    // HostTick. A gain another prefix skipped (one SharedXp hands on to P1) is not counted.
+    [HarmonyPatch(typeof(ExperienceComponent), nameof(ExperienceComponent.AddExperience))]
+    [HarmonyPostfix]
+    private static void HostXp(ExperienceComponent __instance, float experienceAmount, bool __runOriginal)
+    {
+        if (!__runOriginal || experienceAmount <= 0 || !OnlineSession.IsHost || OnlineSession.Members.Count < 2 || !CoopInput.InMatch()) return;
+        var mine = GameManagerUtil.PlayerEntity?._experience;
+        if (mine == null || __instance == null || mine.Pointer != __instance.Pointer) return;
+        _pending += experienceAmount;
+    }
+
     /// <summary>
     /// A negative _measureFrom means no window has started yet; the first measured amount opens
     /// one.

@@ -529,6 +529,81 @@ namespace SoulstoneCoop.Online
             OnlineLog.Write(msg);
         }
 
+        // The game's Esc pause menu gets an "Invite" button one row under its lowest button, made
+        // from its Options button the first time the menu opens: it opens a room if there is none
+        // and Steam's invite window (OnlineSession.HostAndInvite).
+        [HarmonyLib.HarmonyPostfix, HarmonyLib.HarmonyPatch(typeof(GameLoop), "Update")]
+        private static void Tick()
+        {
+            try
+            {
+                var panel = GameManagerUtil.GameplayUIManager?.PausePanel;
+                bool paused = panel != null && panel.IsPaused;
+                // Looked at when the menu opens or the panel is a new one (a new match scene).
+                if (paused && (!_wasPaused || _panel != panel.Pointer)) Make(panel);
+                _wasPaused = paused;
+                if (paused) Follow(panel);
+            }
+            catch (Exception e)
+            {
+                // Only the first failure is logged, since this runs every frame.
+                if (!_logged) { _logged = true; Info("invite button: " + e.Message); }
+            }
+        }
+
+        private static void Make(PausePanelManager panel)
+        {
+            // Made once per panel; remade only if the old button was destroyed.
+            if (_button != null && _panel == panel.Pointer) return;
+            _panel = panel.Pointer;
+            _button = null;
+            _optRt = _btnRt = null;
+            _optGroup = _btnGroup = null;
+            Button options = null;
+            // The Options button is the one whose click calls an ...Option... method of the menu.
+            foreach (var b in panel.GetComponentsInChildren<Button>(true))
+            {
+                var e = b.onClick;
+                for (int i = 0; e != null && i < e.GetPersistentEventCount() && options == null; i++)
+                {
+                    var m = e.GetPersistentMethodName(i);
+                    if (m != null && m.Contains("Option")) options = b;
+                }
+                if (options != null) break;
+            }
+            if (options == null) { Info("pause menu: no Options button found, so no Invite button."); return; }
+            var go = UnityEngine.Object.Instantiate(options.gameObject, options.transform.parent, false);
+            go.name = "CoopInviteButton";
+            go.SetActive(true);
+            // The copied "Localized" components would write the options' text back over ours.
+            foreach (var mb in go.GetComponentsInChildren<MonoBehaviour>(true))
+                if (mb.GetIl2CppType().Name.Contains("Localized")) mb.enabled = false;
+            foreach (var text in go.GetComponentsInChildren<TMPro.TextMeshProUGUI>(true))
+                text.text = Loc.T("Invite", "Convidar");
+            var btn = go.GetComponent<Button>();
+            // The copy carried over the options' listeners: replaced by the invite only.
+            btn.onClick = new Button.ButtonClickedEvent();
+            btn.onClick.AddListener((UnityEngine.Events.UnityAction)new Action(OnlineSession.HostAndInvite));
+            _button = go;
+            _optRt = options.GetComponent<RectTransform>();
+            _btnRt = go.GetComponent<RectTransform>();
+            _optGroup = options.GetComponent<CanvasGroup>();
+            _btnGroup = go.GetComponent<CanvasGroup>();
+            // One row is the smallest gap between the options button and another button of its
+            // column; without one, the last row height stays.
+            var holder = _optRt.parent;
+            float step = 0f;
+            for (int i = 0; i < holder.childCount; i++)
+            {
+                var c = holder.GetChild(i)?.GetComponent<RectTransform>();
+                if (c == null || c.Pointer == _btnRt.Pointer || c.Pointer == _optRt.Pointer || c.GetComponent<Button>() == null) continue;
+                float d = Mathf.Abs(c.anchoredPosition.y - _optRt.anchoredPosition.y);
+                if (d > 1f && (step == 0f || d < step)) step = d;
+            }
+            if (step > 0f) _step = step;
+            Info($"pause menu: Invite button added (rows {_step:0} apart).");
+        }
+
         private static void Follow(PausePanelManager panel)
         {
             if (_optRt == null || _btnRt == null) return;

@@ -4,13 +4,14 @@ using System.Diagnostics;
 using System.Runtime.InteropServices;
 using System.Text;
 using HarmonyLib;
+using SoulstoneCoop.Steam;
 using UnityEngine;
 using UnityEngine.InputSystem;
 
 namespace SoulstoneCoop.Online;
 
 // The online room: a friends-only Steam lobby plus SteamNetworkingMessages, all called
-// through the flat C API (SteamFlat).  Everything runs from a Harmony postfix on the
+// through the flat C API (SteamNative).  Everything runs from a Harmony postfix on the
 // game's frame.
 internal static partial class OnlineSession
 {
@@ -68,11 +69,11 @@ internal static partial class OnlineSession
     {
         if (_handlers) return;
         _handlers = true;
-        SteamDispatch.On(333, OnJoinRequested);      // GameLobbyJoinRequested_t
-        SteamDispatch.On(504, OnLobbyEnter);         // LobbyEnter_t
-        SteamDispatch.On(506, OnLobbyChatUpdate);    // LobbyChatUpdate_t
-        SteamDispatch.On(1251, p => { if (_ready) OnSessionRequest(p); });   // session request
-        SteamDispatch.On(1252, p => Info("P2P session with " + Name(SteamFlat.IdentitySteamId(p)) + " failed."));   // session failed
+        SteamCallbacks.On(333, (p, _) => OnJoinRequested(p));      // GameLobbyJoinRequested_t
+        SteamCallbacks.On(504, (p, _) => OnLobbyEnter(p));         // LobbyEnter_t
+        SteamCallbacks.On(506, (p, _) => OnLobbyChatUpdate(p));    // LobbyChatUpdate_t
+        SteamCallbacks.On(1251, (p, _) => { if (_ready) OnSessionRequest(p); });   // session request
+        SteamCallbacks.On(1252, (p, _) => Info("P2P session with " + Name(SteamNative.IdentitySteamId(p)) + " failed."));   // session failed
     }
 
     // A game started from an invite carries "+connect_lobby <id>" on its command line.
@@ -103,7 +104,40 @@ internal static partial class OnlineSession
         // known.
         if (_relayStarted || _netUtils == IntPtr.Zero) return;
         _relayStarted = true;
-        SteamFlat.SteamAPI_ISteamNetworkingUtils_InitRelayNetworkAccess(_netUtils);
+        SteamNative.SteamAPI_ISteamNetworkingUtils_InitRelayNetworkAccess(_netUtils);
+    }
+
+    // Steam's interfaces, this user's id and the identity buffer, taken once Steam is up.
+    // Until then every call waits (false); a failure to reach Steam at all is final.
+    static bool Ensure()
+    {
+        if (_ready) return true;
+        if (_failed || !SteamManager.Initialized) return false;
+        try
+        {
+            _mm = SteamNative.SteamAPI_SteamMatchmaking_v009();
+            _friends = SteamNative.SteamAPI_SteamFriends_v017();
+            _user = SteamNative.SteamAPI_SteamUser_v021();
+            _msgs = SteamNative.SteamAPI_SteamNetworkingMessages_SteamAPI_v002();
+            _netUtils = SteamNative.SteamAPI_SteamNetworkingUtils_SteamAPI_v004();
+            if (_mm == IntPtr.Zero || _friends == IntPtr.Zero || _user == IntPtr.Zero || _msgs == IntPtr.Zero)
+            {
+                _failed = true;
+                Info("Steam's online interfaces are missing: online play is off.");
+                return false;
+            }
+            MyId = SteamNative.SteamAPI_ISteamUser_GetSteamID(_user);
+            // One identity buffer for every send and close (see Send).
+            _identity = Marshal.AllocHGlobal(SteamNative.IdentitySize);
+            _ready = true;
+            Info($"Steam ready: I am {Name(MyId)} ({MyId}).");
+        }
+        catch (Exception e)
+        {
+            _failed = true;
+            Info("Steam's online functions can't be reached: " + e.Message);
+        }
+        return _ready;
     }
 
     // The room is left before Steam shuts down with the game.
@@ -111,10 +145,10 @@ internal static partial class OnlineSession
     [HarmonyPrefix]
     static void Quitting()
     {
-        // Exceptions are swallowed so that SteamDispatch.Stop always runs.
+        // Exceptions are swallowed so that SteamCallbacks.Stop always runs.
         try { if (InLobby) { Info("game closing: leaving the room first."); Leave(); } }
         catch { }
-        SteamDispatch.Stop();
+        SteamCallbacks.Stop();
     }
 
     // ------------------------------------------------------------------ lobby
@@ -123,9 +157,9 @@ internal static partial class OnlineSession
     {
         if (!Ensure() || InLobby) return;
         StartRelay();
-        ulong call = SteamFlat.SteamAPI_ISteamMatchmaking_CreateLobby(_mm, 1, 4);   // friends only, 4 members
+        ulong call = SteamNative.SteamAPI_ISteamMatchmaking_CreateLobby(_mm, 1, 4);   // friends only, 4 members
         Status = "creating";
-        SteamDispatch.Expect(call, 513, OnLobbyCreated);   // LobbyCreated_t
+        SteamCallbacks.Expect(call, 513, OnLobbyCreated);   // LobbyCreated_t
         Info("creating a friends-only lobby...");
     }
 
@@ -142,7 +176,7 @@ internal static partial class OnlineSession
         }
         // Lobby is not set here; it is set when LobbyEnter_t arrives for our own lobby, which also
         // opens the screen and the pending invite.
-        SteamFlat.SteamAPI_ISteamMatchmaking_SetLobbyData(_mm, lobby, KeyApp, ModVersion);
+        SteamNative.SteamAPI_ISteamMatchmaking_SetLobbyData(_mm, lobby, KeyApp, ModVersion);
         Info($"lobby {lobby} created.");
     }
 
@@ -155,7 +189,7 @@ internal static partial class OnlineSession
             Leave();                     // accepting another one changes room
         }
         StartRelay();
-        SteamFlat.SteamAPI_ISteamMatchmaking_JoinLobby(_mm, lobby);
+        SteamNative.SteamAPI_ISteamMatchmaking_JoinLobby(_mm, lobby);
         Status = "joining";
         Info($"joining lobby {lobby}...");
     }
@@ -174,7 +208,7 @@ internal static partial class OnlineSession
     internal static void Invite()
     {
         if (!Ensure() || !InLobby) return;
-        SteamFlat.SteamAPI_ISteamFriends_ActivateGameOverlayInviteDialog(_friends, Lobby);
+        SteamNative.SteamAPI_ISteamFriends_ActivateGameOverlayInviteDialog(_friends, Lobby);
         Info("Steam's invite window opened.");
     }
 
@@ -188,7 +222,7 @@ internal static partial class OnlineSession
         // left to close.
         foreach (var m in Members)
             if (m.Id != MyId) Close(m.Id);
-        SteamFlat.SteamAPI_ISteamMatchmaking_LeaveLobby(_mm, Lobby);
+        SteamNative.SteamAPI_ISteamMatchmaking_LeaveLobby(_mm, Lobby);
         Info($"left lobby {Lobby}.");
         Lobby = 0;
         _owner = 0;
@@ -326,12 +360,12 @@ internal static partial class OnlineSession
     // the member list once before the check.
     static void OnSessionRequest(nint p)
     {
-        ulong who = SteamFlat.IdentitySteamId(p);
+        ulong who = SteamNative.IdentitySteamId(p);
         // A member who just joined may not be in the list yet; without this refresh, their first
         // request would be ignored.
         if (who != 0 && !Members.Exists(m => m.Id == who)) Refresh();
         bool known = who != 0 && Members.Exists(m => m.Id == who);
-        if (known) SteamFlat.SteamAPI_ISteamNetworkingMessages_AcceptSessionWithUser(_msgs, p);
+        if (known) SteamNative.SteamAPI_ISteamNetworkingMessages_AcceptSessionWithUser(_msgs, p);
         Info($"P2P session request from {Name(who)}: {(known ? "accepted" : "ignored (not in our lobby)")}.");
     }
 
@@ -340,8 +374,8 @@ internal static partial class OnlineSession
     static void Refresh()
     {
         if (!InLobby) return;
-        _owner = SteamFlat.SteamAPI_ISteamMatchmaking_GetLobbyOwner(_mm, Lobby);
-        int count = SteamFlat.SteamAPI_ISteamMatchmaking_GetNumLobbyMembers(_mm, Lobby);
+        _owner = SteamNative.SteamAPI_ISteamMatchmaking_GetLobbyOwner(_mm, Lobby);
+        int count = SteamNative.SteamAPI_ISteamMatchmaking_GetNumLobbyMembers(_mm, Lobby);
         // Liveness survives the refresh: a member's timestamp is only ever raised
         // when something of theirs arrives, so rebuilding the list from scratch
         // every half second (and again on every event) would wipe it continuously.
@@ -350,7 +384,7 @@ internal static partial class OnlineSession
         Members.Clear();
         for (int i = 0; i < count; i++)
         {
-            ulong id = SteamFlat.SteamAPI_ISteamMatchmaking_GetLobbyMemberByIndex(_mm, Lobby, i);
+            ulong id = SteamNative.SteamAPI_ISteamMatchmaking_GetLobbyMemberByIndex(_mm, Lobby, i);
             if (id == 0) continue;   // empty index
             if (!old.TryGetValue(id, out var m)) m = new Member { Id = id };
             m.Name = Name(id);
@@ -372,7 +406,7 @@ internal static partial class OnlineSession
     internal static void SetLobby(string key, string value)
     {
         if (!IsHost) return;   // only the host controls the room settings
-        SteamFlat.SteamAPI_ISteamMatchmaking_SetLobbyData(_mm, Lobby, key, value);
+        SteamNative.SteamAPI_ISteamMatchmaking_SetLobbyData(_mm, Lobby, key, value);
     }
     internal static string GetLobby(string key) => !InLobby ? "" : LobbyData(key);
     internal static void SetReady(bool ready)
@@ -480,15 +514,16 @@ internal static partial class OnlineSession
     }
 
     static void SetMine(string key, string value) =>
-        SteamFlat.SteamAPI_ISteamMatchmaking_SetLobbyMemberData(_mm, Lobby, key, value);
+        SteamNative.SteamAPI_ISteamMatchmaking_SetLobbyMemberData(_mm, Lobby, key, value);
 
     // --------------------------------------------------------------- names
 
+    // A missing value reads as "", never null.
     static string MemberData(ulong id, string key) =>
-        SteamFlat.Utf8(SteamFlat.SteamAPI_ISteamMatchmaking_GetLobbyMemberData(_mm, Lobby, id, key));
+        SteamNative.FromUtf8(SteamNative.SteamAPI_ISteamMatchmaking_GetLobbyMemberData(_mm, Lobby, id, key)) ?? "";
 
     static string LobbyData(string key) =>
-        SteamFlat.Utf8(SteamFlat.SteamAPI_ISteamMatchmaking_GetLobbyData(_mm, Lobby, key));
+        SteamNative.FromUtf8(SteamNative.SteamAPI_ISteamMatchmaking_GetLobbyData(_mm, Lobby, key)) ?? "";
 
     internal static string Name(ulong id)
     {
@@ -504,8 +539,8 @@ internal static partial class OnlineSession
         try
         {
             return id == MyId
-                ? SteamFlat.Utf8(SteamFlat.SteamAPI_ISteamFriends_GetPersonaName(_friends))
-                : SteamFlat.Utf8(SteamFlat.SteamAPI_ISteamFriends_GetFriendPersonaName(_friends, id));
+                ? SteamNative.FromUtf8(SteamNative.SteamAPI_ISteamFriends_GetPersonaName(_friends)) ?? ""
+                : SteamNative.FromUtf8(SteamNative.SteamAPI_ISteamFriends_GetFriendPersonaName(_friends, id)) ?? "";
         }
         catch { return id.ToString(); }
     }
@@ -539,14 +574,14 @@ internal static partial class OnlineSession
     {
         // One shared identity buffer is reused for every send and close; it is rewritten before
         // each call.
-        SteamFlat.SteamAPI_SteamNetworkingIdentity_SetSteamID64(_identity, to);
+        SteamNative.SteamAPI_SteamNetworkingIdentity_SetSteamID64(_identity, to);
         // The array is pinned so the garbage collector cannot move it while Steam reads from its
         // address.
         var pin = GCHandle.Alloc(data, GCHandleType.Pinned);
         try
         {
             // 8 = reliable, 0 = unreliable; 32 = restart a broken session
-            int r = SteamFlat.SteamAPI_ISteamNetworkingMessages_SendMessageToUser(_msgs, _identity,
+            int r = SteamNative.SteamAPI_ISteamNetworkingMessages_SendMessageToUser(_msgs, _identity,
                 pin.AddrOfPinnedObject(), (uint)data.Length,
                 (reliable ? 8 : 0) | 32, 0);
             // Only the first failed send is logged, so a dead peer cannot flood the log every
@@ -559,8 +594,8 @@ internal static partial class OnlineSession
     static void Close(ulong who)
     {
         if (_identity == IntPtr.Zero || who == 0) return;
-        SteamFlat.SteamAPI_SteamNetworkingIdentity_SetSteamID64(_identity, who);
-        SteamFlat.SteamAPI_ISteamNetworkingMessages_CloseSessionWithUser(_msgs, _identity);
+        SteamNative.SteamAPI_SteamNetworkingIdentity_SetSteamID64(_identity, who);
+        SteamNative.SteamAPI_ISteamNetworkingMessages_CloseSessionWithUser(_msgs, _identity);
     }
 
     static void Handle(ulong from, byte[] b)
@@ -688,6 +723,40 @@ internal static partial class OnlineSession
 
     static readonly nint[] _inbox = new nint[32];
     static readonly Stopwatch _clock = Stopwatch.StartNew();
+
+    // Everything waiting on channel 0, in arrival order.  Each message is copied out and
+    // released before it is handled, so a handler that throws leaks nothing.
+    static unsafe void Receive()
+    {
+        int n;
+        do
+        {
+            fixed (nint* inbox = _inbox)
+                n = SteamNative.SteamAPI_ISteamNetworkingMessages_ReceiveMessagesOnChannel(_msgs, 0, inbox, _inbox.Length);
+            if (n <= 0) return;
+            var got = new (ulong from, byte[] data)[n];
+            for (int i = 0; i < n; i++)
+            {
+                nint msg = _inbox[i];
+                // SteamNetworkingMessage_t: data pointer, size and the sender's identity.
+                nint data = Marshal.ReadIntPtr(msg, SteamNative.MsgData);
+                int size = Marshal.ReadInt32(msg, SteamNative.MsgSize);
+                ulong from = SteamNative.IdentitySteamId(msg + SteamNative.MsgPeer);
+                byte[] b = null;
+                if (size > 0 && data != IntPtr.Zero)
+                {
+                    b = new byte[size];
+                    Marshal.Copy(data, b, 0, size);
+                }
+                SteamNative.SteamAPI_SteamNetworkingMessage_t_Release(msg);
+                got[i] = (from, b);
+            }
+            // Empty messages carry no type byte and are skipped.
+            foreach (var (from, b) in got)
+                if (b != null) Handle(from, b);
+        }
+        while (n == _inbox.Length);   // a full batch: there may be more
+    }
     [HarmonyPatch(typeof(GameLoop), "Update")]
     [HarmonyPostfix]
     static void Tick()

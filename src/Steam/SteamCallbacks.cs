@@ -27,12 +27,17 @@ internal static partial class SteamCallbacks
     private static bool _broken;
 
     /// <summary>
+    /// Set by <see cref="Stop"/> when the game quits; from then on the queue is left to the game.
+    /// </summary>
+    private static bool _stopped;
+
+    /// <summary>
     /// Set once <see cref="RunFrame"/> has pumped at least one frame.
     /// </summary>
     public static bool Active { get; private set; }
 
     /// <summary>Dispatch handlers by callback id, for the callbacks we handle ourselves.</summary>
-    private static readonly Dictionary<int, CallbackHandler> Handlers = new();
+    private static readonly Dictionary<int, List<CallbackHandler>> Handlers = new();
 
     /// <summary>Call-result dispatches we registered ourselves, keyed by the call they wait on.</summary>
     private static readonly Dictionary<ulong, (int CallbackId, CallResultHandler Handler)> CallResults = new();
@@ -49,9 +54,12 @@ internal static partial class SteamCallbacks
     /// </summary>
     public static void On(int callbackId, CallbackHandler handler)
     {
-        // A later registration for the same id replaces the earlier handler; only one handler per
-        // id is kept.
-        Handlers[callbackId] = handler;
+        // Both lines of the mod register here, often for the same id, so every handler of an id
+        // is kept; registering the same handler again replaces it instead of calling it twice.
+        if (!Handlers.TryGetValue(callbackId, out var handlers))
+            Handlers[callbackId] = handlers = new List<CallbackHandler>();
+        handlers.Remove(handler);
+        handlers.Add(handler);
     }
 
     /// <summary>
@@ -70,11 +78,22 @@ internal static partial class SteamCallbacks
     /// Drains the callback queue. Returns <c>true</c> when the queue was drained here, and
     /// <c>false</c> when Steam is not up or the pump is unavailable, so the game pumps it itself.
     /// </summary>
+    /// <summary>
+    /// Called when the game quits, before Steam shuts down: the pump stops for good and every
+    /// handler and awaited call result is dropped.
+    /// </summary>
+    public static void Stop()
+    {
+        _stopped = true;
+        Handlers.Clear();
+        CallResults.Clear();
+    }
+
     internal static unsafe bool RunFrame()
     {
-        // Once the pump has failed it is never retried, and the game's own RunCallbacks handles
-        // every later frame.
-        if (_broken) return false;
+        // Once the pump has failed or was stopped it is never retried, and the game's own
+        // RunCallbacks handles every later frame.
+        if (_broken || _stopped) return false;
         if (!SteamManager.Initialized) return false;
 
         int pipe;
@@ -114,11 +133,15 @@ internal static partial class SteamCallbacks
                 {
                     OnCallCompleted(pipe, message.Param);
                 }
-                else if (Handlers.TryGetValue(message.Callback, out var handler))
+                else if (Handlers.TryGetValue(message.Callback, out var handlers))
                 {
-                    // Our handler wins: the game's callbacks registered for the same id are not
-                    // invoked.
-                    handler(message.Param, message.ParamSize);
+                    // Our handlers win: the game's callbacks registered for the same id are not
+                    // invoked. A handler that throws is logged, and the next one still runs.
+                    foreach (var handler in handlers.ToArray())
+                    {
+                        try { handler(message.Param, message.ParamSize); }
+                        catch (System.Exception e) { Plugin.StaticLog.LogError($"[SoulstoneCoop][steam] Callback {message.Callback} failed: {e}"); }
+                    }
                 }
                 else
                 {
@@ -146,6 +169,52 @@ internal static partial class SteamCallbacks
 
     /// <summary>Sum of callbacks forwarded to the game's own dispatch, across the whole run.</summary>
     private static int _forwardedCallbacks;
+
+    /// <summary>
+    /// Resolves one completed API call: a call we wait on goes to its handler, any other to the
+    /// call results the game registered for it. Nobody waiting means the result is not fetched.
+    /// </summary>
+    private static unsafe void OnCallCompleted(int pipe, nint param)
+    {
+        // SteamAPICallCompleted_t: the call handle at offset 0, the result's callback id at 8 and
+        // the result's size in bytes at 12.
+        ulong call = *(ulong*)param;
+        int callbackId = *(int*)(param + 8);
+        int size = *(int*)(param + 12);
+
+        // Ours is removed before the handler runs, so a result is never delivered twice.
+        bool ours = CallResults.TryGetValue(call, out var expected);
+        if (ours)
+            CallResults.Remove(call);
+        else
+        {
+            var results = Steamworks.CallbackDispatcher.m_registeredCallResults;
+            if (results == null || !results.ContainsKey(call)) return;
+        }
+
+        // Zeroed, so a result that could not be fetched reads as zeros rather than old memory.
+        nint buffer = (nint)System.Runtime.InteropServices.NativeMemory.AllocZeroed((nuint)System.Math.Max(size, 1));
+        try
+        {
+            byte failed = 0;
+            bool got = SteamNative.SteamAPI_ManualDispatch_GetAPICallResult(
+                pipe, call, buffer, size, ours ? expected.CallbackId : callbackId, &failed) != 0;
+            if (ours)
+            {
+                // A result that could not be fetched, or came as another callback than the one
+                // awaited, reaches the handler as a failure.
+                if (!got)
+                    Plugin.StaticLog.LogWarning($"[SoulstoneCoop][steam] Call result {callbackId} for call {call} could not be fetched (awaited {expected.CallbackId}).");
+                expected.Handler(buffer, !got || failed != 0);
+            }
+            else if (got)
+                ForwardCallResult(call, buffer, failed != 0, callbackId);
+        }
+        finally
+        {
+            System.Runtime.InteropServices.NativeMemory.Free((void*)buffer);
+        }
+    }
 
     /// <summary>
     /// Hands a resolved call result to the call results the game registered for that call, then

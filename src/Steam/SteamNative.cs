@@ -116,6 +116,17 @@ internal static class SteamNative
     [DllImport(Dll, CallingConvention = Cc)] public static extern void SteamAPI_ISteamMatchmaking_LeaveLobby(nint self, ulong lobby);
     [DllImport(Dll, CallingConvention = Cc)] public static extern unsafe byte SteamAPI_ISteamMatchmaking_SetLobbyData(nint self, ulong lobby, byte* key, byte* value);
     [DllImport(Dll, CallingConvention = Cc)] public static extern unsafe nint SteamAPI_ISteamMatchmaking_GetLobbyData(nint self, ulong lobby, byte* key);
+    /// <summary>
+    /// String forms of the lobby calls: key and value go out as NUL-terminated UTF-8, and the
+    /// returned pointer is read with FromUtf8.
+    /// </summary>
+    [DllImport(Dll, CallingConvention = Cc)] public static extern byte SteamAPI_ISteamMatchmaking_SetLobbyData(nint self, ulong lobby, [MarshalAs(UnmanagedType.LPUTF8Str)] string key, [MarshalAs(UnmanagedType.LPUTF8Str)] string value);
+    [DllImport(Dll, CallingConvention = Cc)] public static extern nint SteamAPI_ISteamMatchmaking_GetLobbyData(nint self, ulong lobby, [MarshalAs(UnmanagedType.LPUTF8Str)] string key);
+    /// <summary>
+    /// Member data is always this user's own; any member reads it with GetLobbyMemberData.
+    /// </summary>
+    [DllImport(Dll, CallingConvention = Cc)] public static extern void SteamAPI_ISteamMatchmaking_SetLobbyMemberData(nint self, ulong lobby, [MarshalAs(UnmanagedType.LPUTF8Str)] string key, [MarshalAs(UnmanagedType.LPUTF8Str)] string value);
+    [DllImport(Dll, CallingConvention = Cc)] public static extern nint SteamAPI_ISteamMatchmaking_GetLobbyMemberData(nint self, ulong lobby, ulong user, [MarshalAs(UnmanagedType.LPUTF8Str)] string key);
     [DllImport(Dll, CallingConvention = Cc)] public static extern ulong SteamAPI_ISteamMatchmaking_GetLobbyOwner(nint self, ulong lobby);
     [DllImport(Dll, CallingConvention = Cc)] public static extern int SteamAPI_ISteamMatchmaking_GetNumLobbyMembers(nint self, ulong lobby);
     [DllImport(Dll, CallingConvention = Cc)] public static extern ulong SteamAPI_ISteamMatchmaking_GetLobbyMemberByIndex(nint self, ulong lobby, int index);
@@ -132,6 +143,10 @@ internal static class SteamNative
     // SteamNetworkingIdentity
     [DllImport(Dll, CallingConvention = Cc)] public static extern unsafe void SteamAPI_SteamNetworkingIdentity_Clear(byte* identity);
     [DllImport(Dll, CallingConvention = Cc)] public static extern unsafe void SteamAPI_SteamNetworkingIdentity_SetSteamID64(byte* identity, ulong steamId);
+    /// <summary>
+    /// The same, for an identity buffer held as a native pointer (IdentitySize bytes).
+    /// </summary>
+    [DllImport(Dll, CallingConvention = Cc)] public static extern void SteamAPI_SteamNetworkingIdentity_SetSteamID64(nint identity, ulong steamId);
 
     // ISteamNetworkingMessages
     [DllImport(Dll, CallingConvention = Cc)] public static extern unsafe int SteamAPI_ISteamNetworkingMessages_SendMessageToUser(nint self, byte* identity, byte* data, uint size, int flags, int channel);
@@ -142,6 +157,13 @@ internal static class SteamNative
     [DllImport(Dll, CallingConvention = Cc)] public static extern unsafe int SteamAPI_ISteamNetworkingMessages_ReceiveMessagesOnChannel(nint self, int channel, nint* messages, int max);
     [DllImport(Dll, CallingConvention = Cc)] public static extern unsafe byte SteamAPI_ISteamNetworkingMessages_AcceptSessionWithUser(nint self, byte* identity);
     [DllImport(Dll, CallingConvention = Cc)] public static extern unsafe byte SteamAPI_ISteamNetworkingMessages_CloseSessionWithUser(nint self, byte* identity);
+    /// <summary>
+    /// Pointer forms of the send and session calls, for an identity and data already in native or
+    /// pinned memory.
+    /// </summary>
+    [DllImport(Dll, CallingConvention = Cc)] public static extern int SteamAPI_ISteamNetworkingMessages_SendMessageToUser(nint self, nint identity, nint data, uint size, int flags, int channel);
+    [DllImport(Dll, CallingConvention = Cc)] public static extern byte SteamAPI_ISteamNetworkingMessages_AcceptSessionWithUser(nint self, nint identity);
+    [DllImport(Dll, CallingConvention = Cc)] public static extern byte SteamAPI_ISteamNetworkingMessages_CloseSessionWithUser(nint self, nint identity);
     [DllImport(Dll, CallingConvention = Cc)] public static extern unsafe int SteamAPI_ISteamNetworkingMessages_GetSessionConnectionInfo(nint self, byte* identity, nint info, nint quickStatus);
 
     // SteamNetworkingMessage_t
@@ -177,6 +199,11 @@ internal static class SteamNative
             return 0;
         return *(ulong*)(identity + 8);
     }
+
+    /// <summary>
+    /// The same, for an identity given as a native pointer, such as a callback's.
+    /// </summary>
+    public static unsafe ulong IdentitySteamId(nint identity) => IdentitySteamId((byte*)identity);
 
     /// <summary>
     /// Clear runs first so no bytes from an earlier identity in the same buffer survive. The buffer

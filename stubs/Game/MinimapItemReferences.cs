@@ -6,7 +6,13 @@ using UnityEngine;
 public class MinimapItemReferences : MonoBehaviour
 {
     public MinimapItemReferences() { }
-    public MinimapItemReferences(IntPtr pointer) : base(pointer) { }
+    // A wrapper made from the pointer of an existing icon reads that icon's fields, as an IL2CPP
+    // wrapper does.
+    public MinimapItemReferences(IntPtr pointer) : base(pointer)
+    {
+        if (FromPointer(pointer) is MinimapItemReferences same && !ReferenceEquals(same, this))
+            RectTransform = same.RectTransform;
+    }
 
     public RectTransform RectTransform;
 }

@@ -10,4 +10,7 @@ public class SkillBarItemReferencesSurvivors : MonoBehaviour
 
     public Skill SlotSkill;
     public int LastSkilLevel;
+    /// <summary>The slot's skill icon, and the cooldown drawn over it.</summary>
+    public UnityEngine.UI.Image SkillIcon;
+    public UnityEngine.UI.Image CooldownFill;
 }

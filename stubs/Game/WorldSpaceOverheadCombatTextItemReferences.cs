@@ -9,4 +9,6 @@ public class WorldSpaceOverheadCombatTextItemReferences : MonoBehaviour
     public WorldSpaceOverheadCombatTextItemReferences(IntPtr pointer) : base(pointer) { }
 
     public Vector3 TransformToFollowPosition;
+    // Seconds the number has left on screen.
+    public float TimeRemaining;
 }

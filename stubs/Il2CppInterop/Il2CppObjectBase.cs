@@ -20,7 +20,11 @@ namespace Il2CppInterop.Runtime.InteropTypes
         public Il2CppObjectBase(IntPtr pointer)
         {
             Pointer = pointer != IntPtr.Zero ? pointer : NewPointer();
-            lock (_live) _live[Pointer] = new WeakReference<Il2CppObjectBase>(this);
+            // A wrapper made for the pointer of an object that still lives leaves that object as
+            // the one FromPointer gives, as IL2CPP's wrappers do.
+            lock (_live)
+                if (!(_live.TryGetValue(Pointer, out var w) && w.TryGetTarget(out _)))
+                    _live[Pointer] = new WeakReference<Il2CppObjectBase>(this);
         }
 
         /// <summary>A fresh pointer, for a wrapper made before its object (ClassInjector, AddComponent).</summary>

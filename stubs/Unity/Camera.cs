@@ -24,6 +24,19 @@ namespace UnityEngine
         public bool orthographic { get; set; }
         public float orthographicSize { get; set; } = 5f;
         public int cullingMask { get; set; } = -1;
+        public float depth { get; set; }
+        /// <summary>Where the camera draws: a render texture, or the screen when null.</summary>
+        public RenderTexture targetTexture { get; set; }
+
+        /// <summary>Takes the other camera's settings and its transform's place, as Unity does.</summary>
+        public void CopyFrom(Camera other)
+        {
+            fieldOfView = other.fieldOfView; nearClipPlane = other.nearClipPlane; farClipPlane = other.farClipPlane;
+            orthographic = other.orthographic; orthographicSize = other.orthographicSize; cullingMask = other.cullingMask;
+            rect = other.rect; depth = other.depth; targetTexture = other.targetTexture;
+            transform.position = other.transform.position; transform.rotation = other.transform.rotation;
+            gameObject.layer = other.gameObject.layer;
+        }
 
         /// <summary>The part of the screen the camera draws to, in 0..1 of the screen.</summary>
         public Rect rect { get; set; } = new(0, 0, 1, 1);

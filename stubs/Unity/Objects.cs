@@ -25,8 +25,11 @@ namespace UnityEngine
         public Object() : this(IntPtr.Zero) { }
         public Object(IntPtr pointer) : base(pointer)
         {
-            _id = _nextId++;
-            Live.Add(this);
+            // A wrapper made for the pointer of a live object is that object, not one more: it
+            // keeps its id and isn't listed again.
+            var same = FromPointer(Pointer) as Object;
+            _id = same != null && !ReferenceEquals(same, this) ? same._id : _nextId++;
+            if (ReferenceEquals(same, this)) Live.Add(this);
         }
 
         public virtual string name { get => _name; set => _name = value ?? ""; }

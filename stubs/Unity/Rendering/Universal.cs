@@ -8,5 +8,8 @@ namespace UnityEngine.Rendering.Universal
     {
         public UniversalAdditionalCameraData() { }
         public UniversalAdditionalCameraData(IntPtr pointer) : base(pointer) { }
+
+        public bool renderShadows { get; set; } = true;
+        public bool renderPostProcessing { get; set; }
     }
 }

@@ -197,5 +197,7 @@ namespace TMPro
 
         public void Show() => IsExpanded = true;
         public void Hide() => IsExpanded = false;
+        /// <summary>Redraws the caption from the current option (drawing does nothing here).</summary>
+        public void RefreshShownValue() { }
     }
 }

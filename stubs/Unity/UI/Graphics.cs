@@ -66,6 +66,7 @@ namespace UnityEngine.UI
         public Sprite sprite { get; set; }
         public Type type { get; set; }
         public bool preserveAspect { get; set; }
+        public float fillAmount { get; set; } = 1f;
         public float pixelsPerUnitMultiplier { get; set; } = 1f;
         public float pixelsPerUnit => (sprite != null ? sprite.pixelsPerUnit : 100f) / 100f * pixelsPerUnitMultiplier;
     }
@@ -155,6 +156,22 @@ namespace UnityEngine.UI
     {
         public RectMask2D() { }
         public RectMask2D(IntPtr pointer) : base(pointer) { }
+    }
+
+    public class RawImage : MaskableGraphic
+    {
+        public RawImage() { }
+        public RawImage(IntPtr pointer) : base(pointer) { }
+
+        public Texture texture { get; set; }
+    }
+
+    public class Mask : UIBehaviour
+    {
+        public Mask() { }
+        public Mask(IntPtr pointer) : base(pointer) { }
+
+        public bool showMaskGraphic { get; set; } = true;
     }
 
     public abstract class BaseMeshEffect : UIBehaviour

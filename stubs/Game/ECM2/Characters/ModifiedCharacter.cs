@@ -20,9 +20,14 @@ namespace ECM2.Characters
         public Vector3 LastForce;
         public ForceMode LastForceMode;
         public bool _isDashing;
+        /// <summary>The dash charges ready now, and how many the character can hold.</summary>
+        public int CurrentDashCharges;
+        public int MaxDashCharges;
+        /// <summary>What SetRotationMode was last given to turn toward.</summary>
+        public Transform LookAtTarget;
 
         public void SetMovementMode(MovementMode newMovementMode) { _movementMode = newMovementMode; }
-        public void SetRotationMode(RotationMode rotationMode, Transform lookAtTarget) { _rotationMode = rotationMode; }
+        public void SetRotationMode(RotationMode rotationMode, Transform lookAtTarget) { _rotationMode = rotationMode; LookAtTarget = lookAtTarget; }
         public float GetMaxSpeed() => MaxSpeed;
         public bool IsDashing() => _isDashing;
         public void Teleport(Vector3 newPosition) { transform.position = newPosition; }

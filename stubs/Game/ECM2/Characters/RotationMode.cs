@@ -5,5 +5,6 @@ namespace ECM2.Characters
     public enum RotationMode
     {
         OrientToMovement,
+        OrientToTarget,
     }
 }
