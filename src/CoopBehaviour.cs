@@ -203,11 +203,11 @@ public class CoopBehaviour : BehaviourBase
             Perf.Lap("UpdateGhostLifecycle");
             try
             {
-                Loc.Tick();
+                Ui.Loc.Tick();
             }
             catch (Exception e)
             {
-                Plugin.StaticLog.LogError($"[SoulstoneCoop] Loc.Tick: {e}");
+                Plugin.StaticLog.LogError($"[SoulstoneCoop] Ui.Loc.Tick: {e}");
             }
             Perf.Lap("Loc");
             CoopUi.Tick();

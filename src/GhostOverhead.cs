@@ -133,7 +133,7 @@ namespace SoulstoneCoop
         public static void Tick(float unscaledDeltaTime)
         {
             EnsureHooked();
-            if (_locVersion != Loc.Version)
+            if (_locVersion != Ui.Loc.Version)
             {
                 ApplyLanguage();
             }
@@ -181,7 +181,7 @@ namespace SoulstoneCoop
         }
 
         /// <summary>
-        /// Starts at -1, so the first Tick applies the language unless Loc.Version is itself -1.
+        /// Starts at -1, so the first Tick applies the language unless Ui.Loc.Version is itself -1.
         /// </summary>
         private static int _locVersion = -1;
 
@@ -189,7 +189,7 @@ namespace SoulstoneCoop
         {
             // The version is recorded even without a root. A root built later picks its font in
             // EnsureRoot instead.
-            _locVersion = Loc.Version;
+            _locVersion = Ui.Loc.Version;
             if (_root == null)
             {
                 return;
@@ -217,7 +217,7 @@ namespace SoulstoneCoop
                 BuildPanel(v);
             }
             Plugin.StaticLog.LogInfo($"[SoulstoneCoop][hpbar] Name tags rebuilt with font {asset.name}.");
-            Loc.CheckGlyphs(asset, "name tag");
+            Ui.Loc.CheckGlyphs(asset, "name tag");
         }
 
         private static void SetVisible(View v, bool on)

@@ -117,7 +117,7 @@ namespace SoulstoneCoop.Enemies
             _lastSentLife = life;
             var w = new NetDataWriter();
             // Field order must match what the host reads for ClientState.
-            w.Put((byte)MsgType.ClientState);
+            w.Put((byte)PacketType.ClientState);
             w.Put(life);
             w.Put(health.CurrentHealth);
             w.Put(stats.GetMaxHealth());

@@ -415,7 +415,7 @@ namespace SoulstoneCoop.Enemies
         #region Tick + telemetry
         public static void Tick(float unscaledDeltaTime)
         {
-            if (NetworkManager.Role == NetRole.Invalid) return;
+            if (NetworkManager.Role == NetRole.None) return;
             GodCasts.Tick(unscaledDeltaTime);
             ProxyStatusForward.Tick(unscaledDeltaTime);
             // Match boundary: every key below names objects of the match that just ended, and stale net ids would throttle/attribute

@@ -36,7 +36,7 @@ public struct EnemySpawnMsg
     public void Write(NetDataWriter w) {
         // Read starts at NetId, so the message kind byte must already have been consumed by the
         // caller.
-        w.Put((byte)NetMsg.EnemySpawn);
+        w.Put((byte)PacketType.EnemySpawn);
         w.Put(NetId);
         w.Put(Key);
         w.Put(Tier);
@@ -115,7 +115,7 @@ public static class EnemySnapshotFormat
     const float XzScale = 32f, YScale = 64f;
 
     public static void WriteHeader(NetDataWriter w, ushort seq, uint hostMs, Vector3 basePos, byte count) {
-        w.Put((byte)NetMsg.EnemySnapshot);
+        w.Put((byte)PacketType.EnemySnapshot);
         w.Put(seq);
         w.Put(hostMs);
         w.Put(basePos.x); w.Put(basePos.y); w.Put(basePos.z);

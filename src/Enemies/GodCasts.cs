@@ -31,7 +31,7 @@ public static partial class GodCasts
         if (p == null) return;
 
         var w = new NetDataWriter();
-        w.Put((byte)NetMsg.GodCast);
+        w.Put((byte)PacketType.GodCast);
         w.Put(KeyOf(skill));                                // asset name = lookup key on the client
         byte flags = 0;
         bool src = ActivationParamsRaw.TryGetVector(p, 0, out Vector3 source);
@@ -113,12 +113,12 @@ public static partial class GodCasts
 
             msg.Key = "god:" + key;
             msg.SkillType = (int)local.SkillType;
-            msg.TargetKind = SkillTargets.None;  // replicate at the host's coordinates, wherever we are
+            msg.TargetKind = CastMessage.TargetNone;  // replicate at the host's coordinates, wherever we are
             var ge = RemoteCaster.CasterOf(SkillCasters.MeteorSlot);
             msg.Yaw = ge != null ? ge.transform.eulerAngles.y : 0f;
 
             var result = RemoteCaster.Play(SkillCasters.MeteorSlot, msg, local);
-            if (result == RemoteCaster.PlayResult.Started) _played++;
+            if (result == RemoteCaster.PlayResult.Played) _played++;
             else _failed++;
             if (!_loggedFirst) { _loggedFirst = true; Plugin.StaticLog.LogInfo($"[SoulstoneCoop][godcasts] Client: first meteor '{key}' (local '{KeyOf(local)}') -> {result}."); }
         }

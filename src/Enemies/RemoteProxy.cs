@@ -672,7 +672,7 @@ public static partial class RemoteProxy
             HostEnemySync.TryGetNetId(attacker, out attacker_id);
         }
         var w = new NetDataWriter();
-        w.Put((byte)PacketType.CLN_HIT);
+        w.Put((byte)PacketType.DamageToClient);
         // Sent as the negative change. The telemetry below accumulates it as positive damage.
         w.Put(healthChange); // the exact value the host applied
         w.Put(attacker_id);

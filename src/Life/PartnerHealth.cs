@@ -55,7 +55,7 @@ public static class PartnerHealth
                 || Mathf.Abs(max - _lastMax) >= 0.5F;
             // Unchanged values are still resent once a second, as a refresh.
             if (!changed && _sinceSend < RefreshInterval) return;
-            var w = new NetDataWriter(); w.Put((byte)PacketType.PlayerStatus);
+            var w = new NetDataWriter(); w.Put((byte)PacketType.PartnerHealth);
             w.Put(hp); w.Put(max); w.Put(flags);
             // Ordered delivery keeps an older status from overwriting a newer one on the receiver.
             NetworkManager.Send(w, DeliveryMethod.ReliableOrdered);

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using BepInEx.Logging;
 using LiteNetLib;
 using LiteNetLib.Utils;
-using SoulstoneCoop.Bridge;
 using SoulstoneCoop.Lobby;
 using SoulstoneCoop.Net;
 using UnityEngine;

@@ -67,8 +67,8 @@ public static class CoopSession
         if (names.Count == 0) return "";
         if (names.Count == 1) return names[0];
         if (names.Count <= show)
-            return Loc.T("list.and", ("a", string.Join(", ", names.Take(names.Count - 1))), ("b", names[^1]));
-        return Loc.T("list.more", ("a", string.Join(", ", names.Take(show))), ("n", names.Count - show));
+            return Ui.Loc.T("list.and", ("a", string.Join(", ", names.Take(names.Count - 1))), ("b", names[^1]));
+        return Ui.Loc.T("list.more", ("a", string.Join(", ", names.Take(show))), ("n", names.Count - show));
     }
     /// <summary>
     /// With no remotes, this returns a generic partner label rather than a name.
@@ -76,8 +76,8 @@ public static class CoopSession
     public static string OthersLabel => RemoteList.Count switch
     {
         1 => RemoteList[0].Name,
-        0 => Loc.Msg("name.partner"),
-        _ => Loc.Msg("name.group"),
+        0 => Ui.Loc.Msg("name.partner"),
+        _ => Ui.Loc.Msg("name.group"),
     };
 
     public static bool InMenuScene { get; private set; }
@@ -132,11 +132,11 @@ public static class CoopSession
             // nt.left_alone is used only if we are in a run, the leaver was past the menu, and no
             // one else is left.
             bool alone = Players.OtherCount == 0;
-            Notice(Loc.Msg(LocalInRun && gone.Place != LobbyPlace.Menu && alone
+            Notice(Ui.Loc.Msg(LocalInRun && gone.Place != LobbyPlace.Menu && alone
                 ? "nt.left_alone" : "nt.left", ("name", goneName)), 6f);
         }
-        else if (slot == 0) Notice(Loc.Msg("nt.left", ("name", goneName)), 6f);
-        else if (NetworkManager.HasPeer) Notice(Loc.Msg("nt.quit", ("name", goneName)), 5f);
+        else if (slot == 0) Notice(Ui.Loc.Msg("nt.left", ("name", goneName)), 6f);
+        else if (NetworkManager.HasPeer) Notice(Ui.Loc.Msg("nt.quit", ("name", goneName)), 5f);
     }
 
     // A newly connected client learns about every other player: her info and
@@ -167,7 +167,7 @@ public static class CoopSession
         _notice = text;
         // Unscaled time lets a notice expire even while the game's time scale is 0.
         _noticeUntil = Time.unscaledTime + seconds;
-        Plugin.StaticLog.LogInfo($"[SoulstoneCoop][session] Notice: {Loc.Plain(text)}");
+        Plugin.StaticLog.LogInfo($"[SoulstoneCoop][session] Notice: {Ui.Loc.Plain(text)}");
     }
 
     /// <summary>
@@ -175,7 +175,7 @@ public static class CoopSession
     /// expires.
     /// </summary>
     internal static string? ActiveNotice =>
-        _notice != null && Time.unscaledTime < _noticeUntil ? Loc.Show(_notice) : null;
+        _notice != null && Time.unscaledTime < _noticeUntil ? Ui.Loc.Show(_notice) : null;
 
     // We began loading a run's scene.
     internal static void BeginLoading()
@@ -390,7 +390,7 @@ public static class CoopSession
         if (!announce) return;
         // For example, "Ana (X)". Without a character name it is just the name.
         string who = info.CharacterName.Length > 0 ? rp.Name + " (" + info.CharacterName + ")" : rp.Name;
-        Notice(Loc.Msg(
+        Notice(Ui.Loc.Msg(
             NetworkManager.Role == NetRole.Client && !rp.IsHost
                 ? "nt.joined_group" : "nt.connected", ("name", who)), 5f);
     }

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Reflection;
 using BepInEx.Logging;
 using HarmonyLib;
-using SoulstoneCoop.Protocol;
 using Unity.Entities;
 using UnityEngine;
 using UnityEngine.SceneManagement;

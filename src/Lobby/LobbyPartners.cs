@@ -4,7 +4,6 @@ using System.Linq;
 using BepInEx.Configuration;
 using BepInEx.Logging;
 using SoulstoneCoop.Net;
-using SoulstoneCoop.Protocol;
 using SoulstoneCoop.Ui;
 using TMPro;
 using UnityEngine;

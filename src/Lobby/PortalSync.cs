@@ -130,7 +130,7 @@ namespace SoulstoneCoop.Lobby
                 if (string.IsNullOrEmpty(map))
                 {
                     Plugin.StaticLog.LogWarning($"[SoulstoneCoop][portal] Host took the {kind} portal but the next map is unknown - partner not told.");
-                    CoopSession.Notice(Loc.Msg("nt.portal_cant_take",
+                    CoopSession.Notice(Ui.Loc.Msg("nt.portal_cant_take",
                         new System.ValueTuple<string, object>("portal", Label(kind)),
                         new System.ValueTuple<string, object>("others", CoopSession.OthersLabel)), 6f);
                 }
@@ -141,7 +141,7 @@ namespace SoulstoneCoop.Lobby
                     w.Put((byte)kind);
                     w.Put(map);
                     NetworkManager.Send(w, DeliveryMethod.ReliableOrdered);
-                    CoopSession.Notice(Loc.Msg("nt.portal_going",
+                    CoopSession.Notice(Ui.Loc.Msg("nt.portal_going",
                         new System.ValueTuple<string, object>("portal", Label(kind)),
                         new System.ValueTuple<string, object>("others", CoopSession.OthersLabel),
                         new System.ValueTuple<string, object>("map", map)), 5f);
@@ -240,7 +240,7 @@ namespace SoulstoneCoop.Lobby
             }
         }
 
-        private static string Label(PortalKind kind) => Loc.Msg(kind switch
+        private static string Label(PortalKind kind) => Ui.Loc.Msg(kind switch
         {
             PortalKind.Quest => "portal.quest",
             PortalKind.BossRush => "portal.challenge",
@@ -263,7 +263,7 @@ namespace SoulstoneCoop.Lobby
             w.Put(MsgPortalRequest);
             w.Put((byte)kind);
             NetworkManager.Send(w, DeliveryMethod.ReliableOrdered);
-            CoopSession.Notice(Loc.Msg("nt.portal_calling", new System.ValueTuple<string, object>("portal", Label(kind))), 3f);
+            CoopSession.Notice(Ui.Loc.Msg("nt.portal_calling", new System.ValueTuple<string, object>("portal", Label(kind))), 3f);
             Plugin.StaticLog.LogInfo($"[SoulstoneCoop][portal] Client walked into the {kind} portal: asking the host.");
         }
 
@@ -307,8 +307,8 @@ namespace SoulstoneCoop.Lobby
             string missing = MissingMap(map, kind);
             if (missing != null)
             {
-                Plugin.StaticLog.LogWarning($"[SoulstoneCoop][portal] Client can't follow to {map}: {Loc.Plain(missing)}. Taking the Home portal.");
-                RunSync.Refuse(Loc.Msg("nt.cant_follow_home", new System.ValueTuple<string, object>("reason", missing)), missing);
+                Plugin.StaticLog.LogWarning($"[SoulstoneCoop][portal] Client can't follow to {map}: {Ui.Loc.Plain(missing)}. Taking the Home portal.");
+                RunSync.Refuse(Ui.Loc.Msg("nt.cant_follow_home", new System.ValueTuple<string, object>("reason", missing)), missing);
                 CoopSession.CancelStageTransition("can't follow");
                 try
                 {
@@ -347,7 +347,7 @@ namespace SoulstoneCoop.Lobby
             // Loads the host's map rather than a map drawn locally, so both players end up on the
             // same map.
             GameManagerUtil.LoadNextScene(map, NextStageDelay, false);
-            CoopSession.Notice(Loc.Msg("nt.portal_follow", new System.ValueTuple<string, object>("portal", Label(kind))), 5f);
+            CoopSession.Notice(Ui.Loc.Msg("nt.portal_follow", new System.ValueTuple<string, object>("portal", Label(kind))), 5f);
             Plugin.StaticLog.LogInfo($"[SoulstoneCoop][portal] Client followed the host's {kind} portal: LoadNextScene({map}).");
         }
 
@@ -355,16 +355,16 @@ namespace SoulstoneCoop.Lobby
         private static string MissingMap(string map, PortalKind kind)
         {
             if (string.IsNullOrEmpty(map))
-                return Loc.Msg("why.unknown_map");
+                return Ui.Loc.Msg("why.unknown_map");
 
             MapCollectionSO mc = Global.MapCollection;
             // Quest maps are not checked against the map collection; only the scene check applies
             // to them.
             if (kind != PortalKind.Quest && mc != null && mc.GetMapById(map) == null)
-                return Loc.Msg("why.no_map", new System.ValueTuple<string, object>("map", map));
+                return Ui.Loc.Msg("why.no_map", new System.ValueTuple<string, object>("map", map));
 
             if (!Application.CanStreamedLevelBeLoaded(map))
-                return Loc.Msg("why.no_scene", new System.ValueTuple<string, object>("map", map));
+                return Ui.Loc.Msg("why.no_scene", new System.ValueTuple<string, object>("map", map));
 
             return null;
         }
@@ -424,7 +424,7 @@ namespace SoulstoneCoop.Lobby
                 if (!isRequest)
                 {
                     CoopSession.CancelStageTransition("portal already taken here");
-                    RunSync.Refuse(Loc.Msg("nt.host_other_portal"), Loc.Msg("why.other_portal"));
+                    RunSync.Refuse(Ui.Loc.Msg("nt.host_other_portal"), Ui.Loc.Msg("why.other_portal"));
                 }
                 return;
             }
@@ -473,7 +473,7 @@ namespace SoulstoneCoop.Lobby
             if (!_pendingIsRequest)
             {
                 CoopSession.CancelStageTransition(why);
-                CoopSession.Notice(Loc.Msg("nt.portal_follow_failed"), 6f);
+                CoopSession.Notice(Ui.Loc.Msg("nt.portal_follow_failed"), 6f);
             }
             _pendingMap = null;
         }
@@ -502,7 +502,7 @@ namespace SoulstoneCoop.Lobby
             // No portal objective exists yet, so the portal code has nothing to complete.
             if (gd.EnterPortalObjective == null)
             {
-                CoopSession.Notice(Loc.Msg("nt.portal_debug"), 4f);
+                CoopSession.Notice(Ui.Loc.Msg("nt.portal_debug"), 4f);
                 return;
             }
             HostEnter(kind, "F5");

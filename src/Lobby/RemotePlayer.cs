@@ -46,7 +46,7 @@ public sealed class RemotePlayer
     /// Player numbers are one-based, so slot 2 is shown as player 3; slot 0 always gets the host
     /// label.
     /// </summary>
-    public static string FallbackName(byte slot) => slot == 0 ? Loc.T("name.host") : Loc.T("name.player", ("n", (int)slot + 1));
+    public static string FallbackName(byte slot) => slot == 0 ? Ui.Loc.T("name.host") : Ui.Loc.T("name.player", ("n", (int)slot + 1));
 
     /// <summary>
     /// The ghost's world position and facing. False while there is no ghost or no position

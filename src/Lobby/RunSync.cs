@@ -76,9 +76,9 @@ public static class RunSync
                 continue;
             }
 
-            // A partner whose Place is not None is somewhere other than the lobby spot a RunStart
+            // A partner whose Place is not Menu is somewhere other than the lobby spot a RunStart
             // starts from.
-            if (!remote.Info.Known || remote.Place != LobbyPlace.None)
+            if (!remote.Info.Known || remote.Place != LobbyPlace.Menu)
             {
                 continue; // hasn't talked yet, or is somewhere a RunStart can't reach him
             }
@@ -88,10 +88,10 @@ public static class RunSync
             // NoteInRun when he is already in.
             _rejoinSent.Add(remote.Slot);
             var w = new NetDataWriter();
-            w.Put((byte)MsgType.RunStart);
+            w.Put((byte)PacketType.RunStart);
             WriteParams(w, _hostRun);
             NetworkManager.SendTo(remote.Slot, w, DeliveryMethod.ReliableOrdered);
-            CoopSession.Notice(Loc.Msg("nt.arrived", ("name", remote.Name)), 6f);
+            CoopSession.Notice(Ui.Loc.Msg("nt.arrived", ("name", remote.Name)), 6f);
             Plugin.StaticLog.LogInfo(
                 $"[SoulstoneCoop][run] Host: slot {remote.Slot} connected mid-run - RunStart resent " +
                 $"(scene={_hostRun.Scene} mode={_hostRun.Mode}).");
@@ -145,12 +145,12 @@ public static class RunSync
         // Every partner must be back first: starting over a player who is still elsewhere would leave him out of the run.
         if (NetworkManager.Role == NetRole.Host && CoopSession.Connected)
         {
-            // A partner whose Place is not None has not come back, so the host's start waits for
+            // A partner whose Place is not Menu has not come back, so the host's start waits for
             // him.
-            string back = CoopSession.NamesWhere(r => r.Place != LobbyPlace.None);
+            string back = CoopSession.NamesWhere(r => r.Place != LobbyPlace.Menu);
             if (back.Length > 0)
             {
-                CoopSession.Notice(Loc.Msg("nt.not_back", ("names", back)));
+                CoopSession.Notice(Ui.Loc.Msg("nt.not_back", ("names", back)));
                 return false;
             }
         }
@@ -162,7 +162,7 @@ public static class RunSync
             return true;
         }
 
-        CoopSession.Notice(CoopSession.Connected ? Loc.Msg("st.wait_host") : Loc.Msg("nt.connecting_host"));
+        CoopSession.Notice(CoopSession.Connected ? Ui.Loc.Msg("st.wait_host") : Ui.Loc.Msg("nt.connecting_host"));
         return false;
     }
 
@@ -205,7 +205,7 @@ public static class RunSync
     private static void SendRunStart(RunParams p)
     {
         var w = new NetDataWriter();
-        w.Put((byte)MsgType.RunStart);
+        w.Put((byte)PacketType.RunStart);
         WriteParams(w, p);
         NetworkManager.Send(w, DeliveryMethod.ReliableOrdered);
     }
@@ -232,7 +232,7 @@ public static class RunSync
         catch (Exception ex)
         {
             Plugin.StaticLog.LogError($"[SoulstoneCoop][run] Client: following the host's restart: {ex}");
-            why = Loc.Msg("why.restart_error");
+            why = Ui.Loc.Msg("why.restart_error");
             // Clearing this keeps LogRunAffixes from comparing a later run against a start that
             // failed.
             _clientRun = null;
@@ -240,7 +240,7 @@ public static class RunSync
 
         if (why != null)
         {
-            Refuse(Loc.Msg("nt.cant_restart", ("reason", why)), why);
+            Refuse(Ui.Loc.Msg("nt.cant_restart", ("reason", why)), why);
         }
     }
 
@@ -250,7 +250,7 @@ public static class RunSync
         // load.
         if (CoopSession.StageTransition)
         {
-            return Loc.Msg("why.changing_scene");
+            return Ui.Loc.Msg("why.changing_scene");
         }
 
         string? missing = MissingScene(p);
@@ -282,7 +282,7 @@ public static class RunSync
 
         if (NetworkManager.Role != NetRole.Host)
         {
-            CoopSession.Notice(Loc.Msg("nt.restart_host_only"));
+            CoopSession.Notice(Ui.Loc.Msg("nt.restart_host_only"));
             return false;
         }
 
@@ -295,13 +295,13 @@ public static class RunSync
 
         if (Global.SelectedGameMode == GameModes.Crusade)
         {
-            CoopSession.Notice(Loc.Msg("nt.crusade_menu"));
+            CoopSession.Notice(Ui.Loc.Msg("nt.crusade_menu"));
             return false;
         }
 
         if (CoopSession.AnyRemoteChangingScene)
         {
-            CoopSession.Notice(Loc.Msg("nt.still_loading", ("names", CoopSession.NamesWhere(r => r.ChangingScene))));
+            CoopSession.Notice(Ui.Loc.Msg("nt.still_loading", ("names", CoopSession.NamesWhere(r => r.ChangingScene))));
             return false; // don't restart on top of a load in progress
         }
 
@@ -346,7 +346,7 @@ public static class RunSync
 
         // No partner elsewhere: announce it like a run started from the menu.
         if (!CoopSession.Connected ||
-            CoopSession.NamesWhere(r => r.Place != LobbyPlace.None).Length == 0)
+            CoopSession.NamesWhere(r => r.Place != LobbyPlace.Menu).Length == 0)
         {
             AfterHostFight(scene);
             if (CoopSession.Connected)
@@ -362,7 +362,7 @@ public static class RunSync
         _hostRun = p;
         _rejoinSent.Clear();
         NetDataWriter w = new NetDataWriter();
-        w.Put((byte)MsgType.Restart);
+        w.Put((byte)PacketType.PortalTransition);
         // OnHostRestart starts reading at the block WriteParams writes, so the reader handed to it
         // must already be past the kind byte, this byte and the scene written before that block.
         w.Put((byte)2);
@@ -488,7 +488,7 @@ public static class RunSync
         catch (Exception ex)
         {
             Plugin.StaticLog.LogError($"[SoulstoneCoop][run] Client: starting the host's run: {ex}");
-            why = Loc.Msg("why.start_error");
+            why = Ui.Loc.Msg("why.start_error");
             // Clearing this keeps LogRunAffixes from comparing a later run against a start that
             // failed.
             _clientRun = null;
@@ -496,7 +496,7 @@ public static class RunSync
 
         if (why != null)
         {
-            Refuse(Loc.Msg("nt.cant_join_run", ("reason", why)), why);
+            Refuse(Ui.Loc.Msg("nt.cant_join_run", ("reason", why)), why);
         }
     }
 
@@ -507,24 +507,24 @@ public static class RunSync
         // run, loading, no menu, then the wrong scene.
         if (CoopSession.LocalInRun)
         {
-            return Loc.Msg("why.in_run");
+            return Ui.Loc.Msg("why.in_run");
         }
 
         if (CoopSession.LocalLoading)
         {
-            return Loc.Msg("why.loading");
+            return Ui.Loc.Msg("why.loading");
         }
 
         MainUIManager? ui = MainUIManager.Instance;
         if (ui == null)
         {
-            return Loc.Msg("why.no_menu");
+            return Ui.Loc.Msg("why.no_menu");
         }
 
         string scene = SceneManager.GetActiveScene().name;
         if (scene != MenuScene)
         {
-            return Loc.Msg("why.not_in_menu", ("scene", scene));
+            return Ui.Loc.Msg("why.not_in_menu", ("scene", scene));
         }
 
 
@@ -555,13 +555,13 @@ public static class RunSync
         // is not loaded.
         if (maps != null && maps.GetMapById(p.Scene) == null && p.Mode == GameModes.Mastery)
         {
-            return Loc.Msg("why.no_map", ("map", p.Scene));
+            return Ui.Loc.Msg("why.no_map", ("map", p.Scene));
         }
 
         // Crusade scenes are not checked for loadability here.
         if (p.Mode != GameModes.Crusade && !Application.CanStreamedLevelBeLoaded(p.Scene))
         {
-            return Loc.Msg("why.no_scene", ("map", p.Scene));
+            return Ui.Loc.Msg("why.no_scene", ("map", p.Scene));
         }
 
         return null;
@@ -700,8 +700,8 @@ public static class RunSync
     {
         CoopSession.Notice(localNotice, 8f);
         var w = new NetDataWriter();
-        w.Put((byte)MsgType.RunRefused);
-        // The reason goes to the host as it is. The host passes it through Loc.Plain for its log
+        w.Put((byte)PacketType.RunStartRefused);
+        // The reason goes to the host as it is. The host passes it through Ui.Loc.Plain for its log
         // and shows it raw in its notice.
         w.Put(reasonForHost);
         NetworkManager.Send(w, DeliveryMethod.ReliableOrdered);
@@ -718,8 +718,8 @@ public static class RunSync
             return;
         }
 
-        Plugin.StaticLog.LogWarning($"[SoulstoneCoop][run] Host: slot {PacketRouter.From} refused the run: {Loc.Plain(raw)}");
-        CoopSession.Notice(Loc.Msg("nt.refused_run", ("name", CoopSession.NameOf(PacketRouter.From)), ("reason", raw)), 8f);
+        Plugin.StaticLog.LogWarning($"[SoulstoneCoop][run] Host: slot {PacketRouter.From} refused the run: {Ui.Loc.Plain(raw)}");
+        CoopSession.Notice(Ui.Loc.Msg("nt.refused_run", ("name", CoopSession.NameOf(PacketRouter.From)), ("reason", raw)), 8f);
     }
 
     // ---- run accounting ----

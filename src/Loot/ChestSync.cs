@@ -395,7 +395,7 @@ namespace SoulstoneCoop.Loot
             {
                 c.LastStage = stage;
                 var w = new NetDataWriter();
-                w.Put((byte)PacketType.ChestTaskStage);
+                w.Put((byte)PacketType.TaskStage);
                 w.Put(c.Id);
                 w.Put((byte)stage);
                 NetworkManager.Send(w, DeliveryMethod.ReliableOrdered);

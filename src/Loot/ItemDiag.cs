@@ -2,7 +2,6 @@ using BepInEx;
 using BepInEx.Unity.IL2CPP;
 using HarmonyLib;
 using SoulstoneCoop.Net;
-using SoulstoneCoop.Reflection;
 using System.Collections.Generic;
 using Il2CppSystem.Collections.Generic;
 using UnityEngine;

@@ -320,10 +320,10 @@ public static partial class QuestSync
             }
             // The notice shows only when the carried count changes and is above zero, so emptying
             // on delivery stays silent.
-            if (carried != _carried && carried > 0) CoopSession.Notice(Loc.Msg("nt.eggs_carried", ("n", carried), ("max", _maxCarry)), 4f);
+            if (carried != _carried && carried > 0) CoopSession.Notice(Ui.Loc.Msg("nt.eggs_carried", ("n", carried), ("max", _maxCarry)), 4f);
             // _delivered is -1 until the first egg state after a rebuild, so that first state sets
             // the count without a notice.
-            if (_delivered >= 0 && delivered != _delivered) CoopSession.Notice(Loc.Msg("nt.eggs_delivered", ("n", delivered), ("total", total)), 4f);
+            if (_delivered >= 0 && delivered != _delivered) CoopSession.Notice(Ui.Loc.Msg("nt.eggs_delivered", ("n", delivered), ("total", total)), 4f);
             _carried = carried; _delivered = delivered; _total = total;
             if (_receiverCopy != null)
                 try { _receiverCopy.GetComponent<CollectableSecretObjectReceiver>()?.SetVisualFeedback(Mathf.Clamp01((float)delivered / Mathf.Max(1, total))); } catch { }
@@ -355,7 +355,7 @@ public static partial class QuestSync
         // Only a rise in lit runes raises a notice. _runesOn is -1 right after setup, so the first
         // count is taken silently.
         if (runeCount > 0 && _runesOn >= 0 && lit > _runesOn)
-            CoopSession.Notice(Loc.Msg("nt.rune_on", ("n", lit), ("total", runeCount)), 4f);
+            CoopSession.Notice(Ui.Loc.Msg("nt.rune_on", ("n", lit), ("total", runeCount)), 4f);
         // A packet with no runes leaves the last count as it was.
         if (runeCount > 0) _runesOn = lit;
 

@@ -115,7 +115,7 @@ public static class LevelUpPolicy
             _overlay = overlay;
             _coop = coop;
             // Only logged while in a co-op session.
-            if (NetworkManager.Role != CoopRole.None)
+            if (NetworkManager.Role != NetRole.None)
                 Plugin.StaticLog.LogInfo(
                     $"[SoulstoneCoop][levelup] Popup opened: coop={coop} -> {Describe(skip, overlay)} " +
                     $"(queued={_queueAtOpen}, level={LocalLevel()}).");
@@ -147,7 +147,7 @@ public static class LevelUpPolicy
         // out counts entirely as no-pause.
         if (_skip) { _popupsNoPause++; _secondsNoPause += dur; }
         else _secondsPaused += dur;
-        if (NetworkManager.Role == CoopRole.None)
+        if (NetworkManager.Role == NetRole.None)
             return; // only logged while in a co-op session
         Plugin.StaticLog.LogInfo(
             $"[SoulstoneCoop][levelup] Popup closed after {dur:F1} s ({(_skip ? (_overlay ? "overlay" : "full panel") : (_coop ? "everyone paused" : "paused, solo"))}, " +
@@ -196,7 +196,7 @@ public static class LevelUpPolicy
         _prevF6 = pressed;
         // _prevF6 is updated before this check, so a press outside a co-op session does not fire
         // later when a session starts.
-        if (!newStroke || NetworkManager.Role == CoopRole.None)
+        if (!newStroke || NetworkManager.Role == NetRole.None)
             return;
 
         try

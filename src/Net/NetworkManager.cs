@@ -57,21 +57,21 @@ public static class NetworkManager
     /// something to compare. "old" stands in for a client that sent no version at all.
     /// </summary>
     internal static string VersionRefusal(string clientVersion) =>
-        Loc.Msg("net.version", ("host", Plugin.HandshakeVersion), ("you", VersionOrOld(clientVersion)));
+        Ui.Loc.Msg("net.version", ("host", Plugin.HandshakeVersion), ("you", VersionOrOld(clientVersion)));
 
     internal static string FullRefusal() =>
         MaxPlayers > 2
-            ? Loc.Msg("net.full", ("max", MaxPlayers))
-            : Loc.Msg("net.has_partner");
+            ? Ui.Loc.Msg("net.full", ("max", MaxPlayers))
+            : Ui.Loc.Msg("net.has_partner");
 
     /// <summary>LastError on the client when the host refuses it.</summary>
     internal static string RefusedClientError(string clientVersion) =>
-        Loc.Msg("net.refused_client", ("v", VersionOrOld(clientVersion)), ("mine", Plugin.HandshakeVersion));
+        Ui.Loc.Msg("net.refused_client", ("v", VersionOrOld(clientVersion)), ("mine", Plugin.HandshakeVersion));
 
     /// <summary>
     /// An empty version is shown as the old-client text.
     /// </summary>
-    private static string VersionOrOld(string version) => version.Length > 0 ? version : Loc.Msg("net.old");
+    private static string VersionOrOld(string version) => version.Length > 0 ? version : Ui.Loc.Msg("net.old");
     public static string TargetAddress { get; private set; }
 
     private static NetStatus _idleStatus = NetStatus.Idle;

@@ -295,7 +295,7 @@ public static class PauseSync
         if (mask == _overrideMask) return;
         _overrideMask = mask;
         Plugin.StaticLog.LogInfo($"[SoulstoneCoop][pause] Host lifted the others' pause ({why}): mask={mask:X2}.");
-        CoopSession.Notice(Loc.Msg("nt.you_unpaused"), 3f);
+        CoopSession.Notice(Ui.Loc.Msg("nt.you_unpaused"), 3f);
         SendOverride();
     }
 
@@ -328,7 +328,7 @@ public static class PauseSync
             Plugin.StaticLog.LogInfo($"[SoulstoneCoop][pause] Host lifted pauses: mask={mask:X2}.");
         // The notice appears only when this machine's own bit is newly set.
         if ((mask & ~_overrideMask & (1 << Players.MySlot)) != 0)
-            CoopSession.Notice(Loc.Msg("nt.host_unpaused"), 5f);
+            CoopSession.Notice(Ui.Loc.Msg("nt.host_unpaused"), 5f);
         _overrideMask = mask;
     }
 

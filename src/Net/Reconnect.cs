@@ -2,7 +2,6 @@ using System;
 using BepInEx.Logging;
 using SoulstoneCoop.Life;
 using SoulstoneCoop.Lobby;
-using SoulstoneCoop.Relay;
 using SoulstoneCoop.Steam;
 using SoulstoneCoop.Ui;
 using UnityEngine;
@@ -101,7 +100,7 @@ public static class Reconnect
             _lastSuccessAt = Time.unscaledTime;
             _elapsedAtSuccess = _elapsed;
             Plugin.StaticLog.LogInfo($"[SoulstoneCoop][reconnect] Back with the host after {_elapsed:0.0}s ({_attempts} attempt(s)).");
-            CoopSession.Notice(Loc.Msg("nt.reconnected"), 5f);
+            CoopSession.Notice(Ui.Loc.Msg("nt.reconnected"), 5f);
             return;
         }
 
@@ -116,14 +115,14 @@ public static class Reconnect
         {
             _noticeTimer = NoticeInterval;
             // Rounded up: at 0.3s elapsed the countdown still reads 120.
-            CoopSession.Notice(Loc.Msg("nt.reconnecting",
+            CoopSession.Notice(Ui.Loc.Msg("nt.reconnecting",
                 ("s", Mathf.CeilToInt((float)(GiveUpAfter - _elapsed)))), 1.5f);
         }
 
         _retryTimer -= dt;
         // Dial only while offline: a dial still pending leaves the timer expired, so the next
         // attempt fires as soon as that one fails rather than a full interval later.
-        if (_retryTimer > 0f || NetworkManager.Role != NetRole.Offline) return;
+        if (_retryTimer > 0f || NetworkManager.Role != NetRole.None) return;
         _retryTimer = RetryInterval;
 
         _attempts++;
@@ -144,7 +143,7 @@ public static class Reconnect
 
         // The normal lost-host path, unless the run had already ended on its own.
         if (!endRun) return;
-        CoopSession.Notice(Loc.Msg("nt.reconnect_failed"), 6f);
+        CoopSession.Notice(Ui.Loc.Msg("nt.reconnect_failed"), 6f);
         CoopLife.HostLostNow();
     }
 
@@ -158,7 +157,7 @@ public static class Reconnect
         Plugin.StaticLog.LogInfo($"[SoulstoneCoop][reconnect] Cancelled: {why}.");
     }
 
-    private static string Plain(string? s) => s is null ? "-" : Loc.Plain(s);
+    private static string Plain(string? s) => s is null ? "-" : Ui.Loc.Plain(s);
 
     internal static string TestInfo() =>
         $"active={Active} elapsed={_elapsed:0.0} attempts={_attempts} ok={Successes} failed={Failures} " +

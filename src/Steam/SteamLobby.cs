@@ -92,7 +92,7 @@ internal static partial class SteamLobby
     {
         if (!_ready)
         {
-            LastError = Loc.Msg("steam.unavailable");
+            LastError = Ui.Loc.Msg("steam.unavailable");
             return;
         }
         LastError = null;
@@ -116,7 +116,7 @@ internal static partial class SteamLobby
             _mm, LobbyTypeValue(), NetworkManager.MaxPlayers);
         if (handle == 0)
         {
-            LastError = Loc.Msg("steam.create_failed");
+            LastError = Ui.Loc.Msg("steam.create_failed");
             return;
         }
 
@@ -136,7 +136,7 @@ internal static partial class SteamLobby
         if (ioFailure || result != 1 || lobby == 0)
         {
             State = LobbyState.None;
-            LastError = Loc.Msg("steam.create_failed_code", ("code", result));
+            LastError = Ui.Loc.Msg("steam.create_failed_code", ("code", result));
             Plugin.StaticLog.LogWarning($"[SoulstoneCoop][steam] CreateLobby failed: result={result} ioFailure={ioFailure}.");
             return;
         }
@@ -185,7 +185,7 @@ internal static partial class SteamLobby
         // but the user gets an error explaining why nothing appeared.
         bool overlay = OverlayEnabled;
         SteamNative.SteamAPI_ISteamFriends_ActivateGameOverlayInviteDialog(_friends, LobbyId);
-        LastError = overlay ? null : Loc.Msg("steam.overlay");
+        LastError = overlay ? null : Ui.Loc.Msg("steam.overlay");
         Plugin.StaticLog.LogInfo($"[SoulstoneCoop][steam] Invite overlay requested (IsOverlayEnabled={overlay}).");
     }
 
@@ -203,7 +203,7 @@ internal static partial class SteamLobby
     {
         if (!_ready)
         {
-            LastError = Loc.Msg("steam.unavailable");
+            LastError = Ui.Loc.Msg("steam.unavailable");
             return;
         }
         if (lobby == 0)
@@ -218,7 +218,7 @@ internal static partial class SteamLobby
         {
             // Don't tear your own game down; join once you're back in the menu.
             _pendingJoin = lobby;
-            CoopSession.Notice(Loc.Msg("steam.invite_saved"), 6f);
+            CoopSession.Notice(Ui.Loc.Msg("steam.invite_saved"), 6f);
             return;
         }
 
@@ -229,7 +229,7 @@ internal static partial class SteamLobby
         ulong handle = SteamNative.SteamAPI_ISteamMatchmaking_JoinLobby(_mm, lobby);
         if (handle == 0)
         {
-            LastError = Loc.Msg("steam.join_denied");
+            LastError = Ui.Loc.Msg("steam.join_denied");
             return;
         }
 
@@ -239,7 +239,7 @@ internal static partial class SteamLobby
             (p, ioFailure) =>
             {
                 if (ioFailure)
-                    FailJoin(Loc.Msg("steam.join_noreply"));
+                    FailJoin(Ui.Loc.Msg("steam.join_noreply"));
                 else
                     OnLobbyEnter(p, fromCallResult: true);
             });
@@ -265,10 +265,10 @@ internal static partial class SteamLobby
         {
             string reason = response switch
             {
-                2 => Loc.Msg("steam.lobby_gone"),
-                3 => Loc.Msg("steam.no_permission"),
-                4 => Loc.Msg("steam.lobby_full"),
-                _ => Loc.Msg("steam.join_failed", ("code", response))
+                2 => Ui.Loc.Msg("steam.lobby_gone"),
+                3 => Ui.Loc.Msg("steam.no_permission"),
+                4 => Ui.Loc.Msg("steam.lobby_full"),
+                _ => Ui.Loc.Msg("steam.join_failed", ("code", response))
             };
             FailJoin(reason, lobby);
             return;
@@ -280,19 +280,19 @@ internal static partial class SteamLobby
         // version comparison.
         if (string.IsNullOrEmpty(ver))
         {
-            FailJoin(Loc.Msg("steam.not_coop"), lobby);
+            FailJoin(Ui.Loc.Msg("steam.not_coop"), lobby);
             return;
         }
         if (ver != Plugin.HandshakeVersion)
         {
-            FailJoin(Loc.Msg("net.version", ("host", ver), ("you", Plugin.HandshakeVersion)), lobby);
+            FailJoin(Ui.Loc.Msg("net.version", ("host", ver), ("you", Plugin.HandshakeVersion)), lobby);
             return;
         }
         // An owner of 0 means Steam reported no owner. Owning it ourselves means the code pointed
         // at our own lobby.
         if (owner == 0 || owner == SelfId)
         {
-            FailJoin(Loc.Msg("steam.own_lobby"), lobby);
+            FailJoin(Ui.Loc.Msg("steam.own_lobby"), lobby);
             return;
         }
 
@@ -307,7 +307,7 @@ internal static partial class SteamLobby
     private static void FailJoin(string error, ulong lobby = 0)
     {
         // error may carry markup; the log line gets the plain form
-        Plugin.StaticLog.LogWarning($"[SoulstoneCoop][steam] Join failed: {Loc.Plain(error)}");
+        Plugin.StaticLog.LogWarning($"[SoulstoneCoop][steam] Join failed: {Ui.Loc.Plain(error)}");
         // Failures before Steam reported an entry pass 0, as there is no membership to leave.
         if (lobby != 0)
             SteamNative.SteamAPI_ISteamMatchmaking_LeaveLobby(_mm, lobby);

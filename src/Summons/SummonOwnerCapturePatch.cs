@@ -1,6 +1,5 @@
 using HarmonyLib;
 using SoulstoneCoop.Net;
-using SoulstoneCoop.World;
 
 namespace SoulstoneCoop.Summons;
 
@@ -21,7 +20,7 @@ public static class SummonOwnerCapturePatch
         {
             // Nothing is recorded outside a co-op session, and a null summon has no owner to
             // record.
-            if (summonedEntity == null || NetworkManager.Role == CoopRole.None) return;
+            if (summonedEntity == null || NetworkManager.Role == NetRole.None) return;
 
             SummonSync.OnSummonSetup(casterEntity, summonedEntity, originalSummonPrefab);
         }

@@ -9,7 +9,6 @@ using SoulstoneCoop.Enemies;
 using SoulstoneCoop.Life;
 using SoulstoneCoop.Lobby;
 using SoulstoneCoop.Net;
-using SoulstoneCoop.Pets;
 using UnityEngine;
 using UnityEngine.AI;
 

@@ -444,7 +444,7 @@ public static partial class CoopUi
         var link = SoulstoneCoop.Steam.SteamLobby.State;
 
         string text;
-        if (role == NetRole.Idle)
+        if (role == NetRole.None)
         {
             // The network error wins over the Steam one when both are set; the Steam create and
             // join phases win over either.
@@ -523,7 +523,7 @@ public static partial class CoopUi
                    link == SoulstoneCoop.Steam.SteamLobby.LobbyState.Joining;
         // While a Steam lobby is being created or joined the player is not idle, though the role
         // is still Idle.
-        var idle = role == NetRole.Idle && !busy;
+        var idle = role == NetRole.None && !busy;
         // A Steam host, or a client whose Steam lobby has been joined.
         var member = (role == NetRole.Host && steam) ||
                      (role == NetRole.Client && steam && SoulstoneCoop.Steam.SteamLobby.State == SoulstoneCoop.Steam.SteamLobby.LobbyState.Joined);
