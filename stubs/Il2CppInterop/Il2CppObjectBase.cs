@@ -11,7 +11,7 @@ namespace Il2CppInterop.Runtime.InteropTypes
         private static long _nextPointer = 0x10000;
         private static readonly Dictionary<IntPtr, WeakReference<Il2CppObjectBase>> _live = new();
 
-        public IntPtr Pointer { get; }
+        public IntPtr Pointer { get; private set; }
         /// <summary>True once the native object is gone; a stand-in object lives as long as it is referenced.</summary>
         public bool WasCollected { get; protected set; }
 
@@ -25,6 +25,13 @@ namespace Il2CppInterop.Runtime.InteropTypes
             lock (_live)
                 if (!(_live.TryGetValue(Pointer, out var w) && w.TryGetTarget(out _)))
                     _live[Pointer] = new WeakReference<Il2CppObjectBase>(this);
+        }
+
+        /// <summary>A copy made member by member (Instantiate) becomes an object of its own.</summary>
+        protected void TakeNewPointer()
+        {
+            Pointer = NewPointer();
+            lock (_live) _live[Pointer] = new WeakReference<Il2CppObjectBase>(this);
         }
 
         /// <summary>A fresh pointer, for a wrapper made before its object (ClassInjector, AddComponent).</summary>

@@ -132,8 +132,7 @@ namespace UnityEngine
         // A memberwise copy shares the original's pointer and id; it gets its own here.
         internal virtual void Register()
         {
-            var f = typeof(Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase).GetField("<Pointer>k__BackingField", BindingFlags.Instance | BindingFlags.NonPublic);
-            f.SetValue(this, Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase.NewPointer());
+            TakeNewPointer();
             typeof(Object).GetField("_id", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(this, _nextId++);
             Destroyed = false;
             Live.Add(this);
@@ -347,7 +346,7 @@ namespace UnityEngine
         {
             base.OnDestroyed();
             EngineLoop.Removed(this);
-            if (gameObjectRef != null && !(this is Transform)) gameObjectRef.Components.Remove(this);
+            if (gameObjectRef != null && !(this is Transform)) gameObjectRef.Components.RemoveAll(c => ReferenceEquals(c, this));
         }
     }
 
