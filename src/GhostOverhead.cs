@@ -220,6 +220,61 @@ namespace SoulstoneCoop
             Ui.Loc.CheckGlyphs(asset, "name tag");
         }
 
+        /// <summary>Places the panel above the ghost's head and shows its name and health; hidden
+        /// while there is no ghost, no camera, or the head is behind the camera.</summary>
+        private static void UpdateOverhead(View v, GameObject ghost)
+        {
+            // Only the ghost the view was attached to is followed, since the height was measured
+            // on that body.
+            if (v.Panel == null || ghost == null || ghost.Pointer != v.GhostPtr)
+            {
+                SetVisible(v, false);
+                return;
+            }
+            var cam = FindCamera();
+            if (cam == null)
+            {
+                SetVisible(v, false);
+                return;
+            }
+            Vector3 sp = cam.WorldToScreenPoint(ghost.transform.position + Vector3.up * v.Height);
+            // A head behind the camera would project to a mirrored point.
+            if (sp.z <= 0f)
+            {
+                SetVisible(v, false);
+                return;
+            }
+            // Rounded to whole pixels so the text doesn't land between pixels.
+            v.Panel.position = new Vector3(Mathf.Round(sp.x), Mathf.Round(sp.y), 0f);
+
+            string name = CoopSession.NameOf(v.Slot);
+            // For example, a 30-character name becomes its first 21 characters plus "...".
+            if (name.Length > MaxChars)
+            {
+                name = name.Substring(0, MaxChars - 3) + "...";
+            }
+            // Assigned only on a change, so the text isn't rebuilt every frame.
+            if (v.ShownName != name)
+            {
+                v.Name.text = name;
+                v.ShownName = name;
+            }
+
+            // The bar waits for the partner's first health report.
+            var health = PartnerHealth.Of(v.Slot);
+            if (v.Bar.activeSelf != health.Known)
+            {
+                v.Bar.SetActive(health.Known);
+            }
+            if (health.Known)
+            {
+                // The fill keeps its left edge: 126 wide at full health, 0 at none.
+                v.Fill.sizeDelta = new Vector2((BarWidth - 4f) * health.Fraction, BarHeight - 4f);
+                v.FillImage.color = health.Down ? DownColor : _allySprite != null ? Color.white : ColorFor(v.Slot);
+            }
+            SetVisible(v, true);
+        }
+
         private static void SetVisible(View v, bool on)
         {
             v.Visible = on;
@@ -458,6 +513,36 @@ namespace SoulstoneCoop
             {
                 return null;
             }
+        }
+
+        /// <summary>Keeps one minimap marker on the ghost: added for a new ghost in the current
+        /// run, removed when the ghost is gone or replaced, then tinted.</summary>
+        private static void UpdateMinimapIcon(View v, GameObject ghost)
+        {
+            // After one failure the markers stay off for the session; the name tags go on.
+            if (_iconFailed)
+            {
+                return;
+            }
+            // A marker of a ghost that is gone, was rebuilt, or belongs to an earlier run goes
+            // first. RemoveIcon itself skips the manager when the run is over.
+            if (v.IconId >= 0 && (ghost == null || ghost.Pointer != v.IconGhostPtr
+                                  || !Mathf.Approximately(v.IconRunStart, CoopSession.LocalRunStartTime)))
+            {
+                RemoveIcon(v);
+            }
+            if (ghost == null || !GameManagerUtil.HasGameManager)
+            {
+                return;
+            }
+            if (v.IconId < 0)
+            {
+                v.IconId = MinimapManager.RequestIcon(MinimapIconType.Enemy, ghost.transform, ghost.transform.position);
+                v.IconGhostPtr = ghost.Pointer;
+                v.IconRunStart = CoopSession.LocalRunStartTime;
+                Plugin.StaticLog.LogInfo($"[SoulstoneCoop][hpbar] Minimap icon {v.IconId} added for slot {v.Slot}.");
+            }
+            TintIcon(v);
         }
 
         private static void RemoveIcon(View v)

@@ -447,6 +447,22 @@ namespace SoulstoneCoop
             catch (Exception ex) { Plugin.StaticLog.LogWarning("[SoulstoneCoop] VisualGhostFactory: ally tint skipped: " + ex.Message); }
         }
 
+        /// <summary>
+        /// The character model inside a ghost, or null when there is none: the object that carries
+        /// its <see cref="PlayerPrefabReferences"/>, or, once stripping has removed those, the
+        /// ghost's child that holds the animator this <see cref="Create"/> bound (the partner's
+        /// model, or the cloned body in the fallback).
+        /// </summary>
+        private static Transform ModelRoot(GameObject ghost)
+        {
+            var refs = ghost.GetComponentInChildren<PlayerPrefabReferences>(true);
+            if (refs != null) return refs.transform;
+            // An animator on the ghost's root itself walks past it to null: no model root then.
+            var t = ModelAnimator != null ? ModelAnimator.transform : null;
+            while (t != null && t.parent != ghost.transform) t = t.parent;
+            return t;
+        }
+
         /// <summary>The ghost's visible height for the overhead widget: the body's current world height.</summary>
         private static float EstimateHeight(GameObject root)
         {

@@ -948,6 +948,109 @@ public static partial class MasterySync
     private static int _proxyTriggers;
     private static int _clientTriggers;
 
+    /// <summary>Per frame. Host: announces the portal trigger (its own, or fired for a partner's
+    /// proxy standing in it), sends the state every second and at once on a new cycle, and the
+    /// finale's scene changes. Client: finishes the host's scene loads and follows it into the
+    /// arena. Out of a run both sides drop what they held for it.</summary>
+    public static void Tick(float dt)
+    {
+        if (!GameManagerUtil.HasGameManager)
+        {
+            // The finale baselines belong to the run; kept, the next run's scenes would be sent
+            // as new ones.
+            _scenesBefore = null; _sceneBefore = null; _phaseTargets.Clear();
+            if (_clientObjectives || _pillarCopies.Count > 0 || _scenesLoading.Count > 0)
+            {
+                ResetClient();
+                Plugin.StaticLog.LogInfo("[SoulstoneCoop][mastery] Run over - client copies and flags dropped.");
+            }
+        }
+        if (NetworkManager.Role == NetRole.Host)
+        {
+            if (!CoopSession.Connected || !GameManagerUtil.HasGameManager) return;
+            try { HostTick(dt); }
+            catch (Exception e) { Plugin.StaticLog.LogError($"[SoulstoneCoop][mastery] Host tick: {e}"); _stateTimer = 5f; }
+            return;
+        }
+        if (NetworkManager.Role != NetRole.Client) return;
+        // FollowIntoArena also runs out of a run: it ends the follow and drops the floor there.
+        try { FinishSceneLoad(); FollowIntoArena(); }
+        catch (Exception e) { Plugin.StaticLog.LogError($"[SoulstoneCoop][mastery] Client tick: {e}"); _sceneAwaited = null; _finaleUntil = 0f; }
+    }
+
+    private static void HostTick(float dt)
+    {
+        var gm = Manager();
+        if (gm == null) return;
+        var sp = Spawner();
+        if (sp != null)
+        {
+            if (sp._triggered)
+            {
+                // Sent once per firing, whoever fired it: the host's own player or a proxy below.
+                if (!_sentTrigger)
+                {
+                    _sentTrigger = true;
+                    Send(KindTrigger);
+                    _triggers++;
+                    Plugin.StaticLog.LogInfo("[SoulstoneCoop][mastery] Host: portal fired - clients fire theirs.");
+                }
+            }
+            else
+            {
+                // Re-armed while the portal waits, so a portal the game resets is announced again.
+                _sentTrigger = false;
+                // The game only lets the local player in; a partner's proxy has to stand in the
+                // portal as long as a player would (TimeToEnter) before the host fires it.
+                if (AnyProxyIn(sp)) _proxyTimer += dt; else _proxyTimer = 0f;
+                if (_proxyTimer > 0f && _proxyTimer >= sp.TimeToEnter)
+                {
+                    _proxyTimer = 0f;
+                    Fire(sp);
+                    _proxyTriggers++;
+                    Plugin.StaticLog.LogInfo("[SoulstoneCoop][mastery] Host: a partner stands in the portal - fired it.");
+                }
+            }
+        }
+        // A new cycle goes out at once; otherwise the state is sent every second.
+        if (gm.CurrentMasteryCycle != _lastHostCycle) { _lastHostCycle = gm.CurrentMasteryCycle; _stateTimer = 0f; }
+        _stateTimer -= dt;
+        if (_stateTimer <= 0f)
+        {
+            _stateTimer = 1f;
+            SendState();
+        }
+        SendSceneDiff(dt);
+    }
+
+    /// <summary>The mastery manager of this scene, or null. A miss is searched again at most
+    /// once a second, since every other mode misses each time.</summary>
+    private static MasteryGameManager? Manager()
+    {
+        if (_managerCache != null) return _managerCache;
+        if (Time.unscaledTime - _managerMissAt < 1f) return null;
+        _managerCache = UnityEngine.Object.FindObjectOfType<MasteryGameManager>();
+        if (_managerCache == null) _managerMissAt = Time.unscaledTime;
+        return _managerCache;
+    }
+
+    /// <summary>The boss portal of this scene, or null, searched like <see cref="Manager"/>. A
+    /// portal not seen before starts with no proxy time.</summary>
+    private static MasteryBossSpawner? Spawner()
+    {
+        if (_spawnerCache != null) return _spawnerCache;
+        if (Time.unscaledTime - _spawnerMissAt < 1f) return null;
+        _spawnerCache = UnityEngine.Object.FindObjectOfType<MasteryBossSpawner>();
+        if (_spawnerCache == null) { _spawnerMissAt = Time.unscaledTime; return null; }
+        if (_spawnerCache.Pointer != _spawnerPtr)
+        {
+            _spawnerPtr = _spawnerCache.Pointer;
+            _proxyTimer = 0f;
+            Plugin.StaticLog.LogInfo($"[SoulstoneCoop][mastery] Portal found at {_spawnerCache.transform.position} (triggered {_spawnerCache._triggered}).");
+        }
+        return _spawnerCache;
+    }
+
     internal static string TestInfo(string[] args)
         => $"finales={_finales} objectivesAdded={_objectivesAdded} triggers={_triggers} proxyTriggers={_proxyTriggers} clientTriggers={_clientTriggers} cyclesSent={_cyclesSent} cyclesApplied={_cyclesApplied}";
 

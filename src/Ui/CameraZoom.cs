@@ -1,5 +1,6 @@
 using BepInEx.Configuration;
 using HarmonyLib;
+using SoulstoneCoop.Lobby;
 using UnityEngine;
 using VolumetricFogAndMist2;
 
@@ -42,6 +43,46 @@ namespace SoulstoneCoop.Ui
         {
             if (_moved != null) _moved.localPosition = _movedFrom;
             _moved = null;
+        }
+
+        /// <summary>
+        /// After the game's camera update. In a co-op run the camera goes out to (100 + ZoomOut)%
+        /// of its offset from its rig, and the far clip and the fog move out by as much; anywhere
+        /// else the far clip and the fog are put back.
+        /// </summary>
+        internal static void Apply()
+        {
+            var cam = Camera.main;
+            bool on = ZoomOut.Value > 0f && cam != null && CoopSession.Connected && CoopSession.LocalInRun;
+            if (!on)
+            {
+                if (_clipCam != null) _clipCam.farClipPlane = _baseFar;
+                _clipCam = null;
+                ApplyFog(1f);
+                return;
+            }
+            // 25 gives 1.25: the offset, and so the distance to what the rig follows, grows by a
+            // quarter.
+            float scale = 1f + ZoomOut.Value / 100f;
+            // The game's own offset is kept; Restore puts it back before the game's next update.
+            _moved = cam.transform;
+            _movedFrom = _moved.localPosition;
+            _moved.localPosition = _movedFrom * scale;
+            // The far clip of a camera is taken as the base once, so it is scaled, not compounded.
+            if (_clipCam != cam)
+            {
+                if (_clipCam != null) _clipCam.farClipPlane = _baseFar;
+                _clipCam = cam;
+                _baseFar = cam.farClipPlane;
+            }
+            cam.farClipPlane = _baseFar * scale;
+            ApplyFog(scale);
+            if (!_logged)
+            {
+                _logged = true;
+                Plugin.StaticLog.LogInfo($"[SoulstoneCoop][ui] Camera zoomed out {ZoomOut.Value:0}% " +
+                    $"(offset {_movedFrom} -> {_moved.localPosition}, far clip {_baseFar:0} -> {cam.farClipPlane:0}).");
+            }
         }
 
         static void ApplyFog(float scale)

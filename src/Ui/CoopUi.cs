@@ -891,6 +891,40 @@ public static partial class CoopUi
         Loc.CheckGlyphs(_font, "co-op UI");
     }
 
+    // Puts every tracked text in the current language. When the language has
+    // changed since the font was picked, the menu's font is read again (a
+    // language with other letters brings its own) and given to every text of
+    // the co-op UI.
+    private static void ApplyLanguage()
+    {
+        _locVersion = Loc.Version;
+        if (_fontVersion != Loc.Version)
+        {
+            _fontVersion = Loc.Version;
+            var before = _font;
+            FindGameLook();
+            if (_font != null && (before == null || _font.Pointer != before.Pointer))
+            {
+                foreach (var t in _root.GetComponentsInChildren<TextMeshProUGUI>(true))
+                    t.font = _font;
+                if (_ipField != null)
+                    _ipField.fontAsset = _font;
+                if (_tabText != null)
+                    _tabText.font = _font;
+                // PartyHud builds its later rows with this one.
+                GameLook.Font = _font;
+                Plugin.StaticLog.LogInfo($"[SoulstoneCoop][ui] Font {_font.name} for language {Loc.Codes[(int)Loc.Current]}.");
+            }
+            Loc.CheckGlyphs(_font, "co-op UI");
+        }
+
+        foreach (var (text, key) in _labels)
+            if (text != null)
+                text.text = Loc.T(key);
+        RefreshOptions();
+        Plugin.StaticLog.LogInfo($"[SoulstoneCoop][ui] Labels set in {Loc.Codes[(int)Loc.Current]} ({_labels.Count} texts).");
+    }
+
     // ---- the banner ------------------------------------------------------------
     //
     // A box across the top of the screen whenever the mod has something to say

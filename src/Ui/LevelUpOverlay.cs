@@ -455,6 +455,14 @@ public static partial class LevelUpOverlay
         _bumped = null;
     }
 
+    // The gamepad's highlighted card a little larger; UnbumpCard puts it back at its own scale.
+    private static void BumpCard(Transform card)
+    {
+        _bumped = card;
+        _bumpedBase = card.localScale;
+        card.localScale = _bumpedBase * CardBump;
+    }
+
     private static void AddContent(List<RectTransform> list, Transform t, RectTransform under)
     {
         // Only active transforms under the given panel count. A card moved elsewhere or switched
@@ -1194,6 +1202,108 @@ public static partial class LevelUpOverlay
             _cgAlpha = _cg.alpha;
             _cgBlocks = _cg.blocksRaycasts;
             _cgInteractable = _cg.interactable;
+        }
+
+        /// <summary>
+        /// Places the panel for this frame, in canvas units: its content scaled by
+        /// <paramref name="scale"/>, shrunk further to fit the screen, above the HUD top and, at
+        /// the Top position, above the character; a panel with <paramref name="avoid"/> (the skill
+        /// swap) goes under that rectangle, or over it where the HUD leaves no room. Fades it to
+        /// <paramref name="alpha"/> and switches off its full-screen backdrops.
+        /// </summary>
+        public void Apply(RectTransform rt, List<RectTransform> content, List<RectTransform> cards,
+            RectTransform canvasRt, float scale, float alpha, bool minimized, bool settled, Rect? avoid,
+            float hudTop, bool first)
+        {
+            var began = first || _rt != rt;
+            if (began)
+            {
+                if (_rt != null) Restore();
+                Begin(rt);
+            }
+            // A scale or position that is not our last write came from the game (its own
+            // animation), so it becomes the base the panel is scaled from.
+            if (!_haveBase || rt.localScale != _lastScale || rt.localPosition != _lastPos)
+            {
+                _baseScale = rt.localScale;
+                _basePos = rt.localPosition;
+                _haveBase = true;
+            }
+            // Measured at the game's own size and place.
+            rt.localScale = _baseScale;
+            rt.localPosition = _basePos;
+            if (began) ScanBackdrops(rt, canvasRt);
+            // Once fully shown the panel is scanned again, for backdrops switched on late.
+            var justSettled = settled && !_scannedOpen;
+            if (justSettled)
+            {
+                _scannedOpen = true;
+                ScanBackdrops(rt, canvasRt);
+            }
+
+            if (!Bounds(content, canvasRt, out var b))
+            {
+                var self = new List<RectTransform> { rt };
+                if (!Bounds(self, canvasRt, out b)) return;
+            }
+            var screen = canvasRt.rect;
+            var mx = screen.width * MarginFraction;
+            var my = screen.height * MarginFraction;
+            var floor = Mathf.Max(hudTop, screen.yMin) + my;
+            var ceiling = screen.yMax - my;
+            // At the top the panel stays clear of the character in the middle of the screen.
+            if (!avoid.HasValue && Position.Value == LevelUpOverlayPosition.Top)
+                floor = Mathf.Max(floor, screen.center.y + screen.height * CharacterClearance);
+
+            // The widest the cards get is with one bumped, so that is what has to fit.
+            var width = b.width;
+            if (cards != null && Bounds(cards, canvasRt, out var cb)) width = Mathf.Max(width, cb.width * CardBump);
+            var k = scale;
+            if (width * k > screen.width - 2f * mx) k = (screen.width - 2f * mx) / width;
+            if (ceiling > floor && b.height * k > ceiling - floor) k = (ceiling - floor) / b.height;
+
+            var w = b.width * k;
+            var h = b.height * k;
+            float x;
+            if (avoid.HasValue) x = avoid.Value.center.x - w * 0.5f;
+            else if (Position.Value == LevelUpOverlayPosition.BottomLeft) x = screen.xMin + mx;
+            else if (Position.Value == LevelUpOverlayPosition.BottomRight) x = screen.xMax - mx - w;
+            else x = screen.center.x - w * 0.5f;
+            x = Mathf.Clamp(x, screen.xMin + mx, Mathf.Max(screen.xMin + mx, screen.xMax - mx - w));
+            var y = floor;
+            if (avoid.HasValue)
+            {
+                var a = avoid.Value;
+                // Under the popup, as the game hangs it; over it when that would reach the HUD.
+                y = a.yMin - my - h;
+                if (y < floor) y = a.yMax + my;
+            }
+            y = Mathf.Min(y, Mathf.Max(floor, ceiling - h));
+            var placed = new Rect(x, y, w, h);
+
+            // Scaling by k about the pivot takes the content from b to the scaled rectangle below;
+            // the pivot then moves by what is left to reach the placed one.
+            var pivot = canvasRt.InverseTransformPoint(rt.position);
+            var scaledMin = new Vector2(pivot.x + (b.xMin - pivot.x) * k, pivot.y + (b.yMin - pivot.y) * k);
+            var to = new Vector3(pivot.x + placed.xMin - scaledMin.x, pivot.y + placed.yMin - scaledMin.y, pivot.z);
+            rt.localScale = _baseScale * k;
+            rt.position = canvasRt.TransformPoint(to);
+            _lastScale = rt.localScale;
+            _lastPos = rt.localPosition;
+            _placed = placed;
+            _hasPlaced = true;
+
+            // Hidden (tabbed away) the panel takes no clicks.
+            _cg.alpha = alpha;
+            _cg.blocksRaycasts = !minimized;
+            _cg.interactable = !minimized;
+            foreach (var backdrop in _backdrops)
+                if (backdrop != null && backdrop.enabled) backdrop.enabled = false;
+
+            if (justSettled)
+                Plugin.StaticLog.LogInfo(
+                    $"[SoulstoneCoop][levelup] Overlay {_name} placed at {placed} (scale {k:0.00}, " +
+                    $"{(avoid.HasValue ? "clear of the popup" : Position.Value.ToString())}, HUD top {hudTop:F0}).");
         }
 
         // Images under the panel that cover most of the screen.
