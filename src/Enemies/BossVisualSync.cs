@@ -85,6 +85,66 @@ public static partial class BossVisualSync
 
     // ========================================================== Host side ==========================================================
 
+    /// <summary>
+    /// Every Interval while a peer is connected: watches each tracked live boss, sends a newly watched one in full and
+    /// afterwards only the parts, renderers, animator params and state that changed; bosses that are gone are dropped.
+    /// </summary>
+    private static void HostTick(float dt)
+    {
+        _timer -= dt;
+        if (_timer > 0f) return;
+        _timer = Interval;
+        if (!NetworkManager.HasPeer) return;
+
+        // Dropped first, so a net id handed to another entity is watched afresh below.
+        List<ushort> gone = null;
+        foreach (var kv in Hosted)
+        {
+            Entity live = HostEnemySync.EntityOf(kv.Key);
+            if (live == null || kv.Value.Entity == null || live.Pointer != kv.Value.Entity.Pointer) (gone ??= new List<ushort>()).Add(kv.Key);
+        }
+        if (gone != null) foreach (ushort id in gone) Hosted.Remove(id);
+
+        foreach (HostEnemySync.Tracked t in HostEnemySync.AllTracked)
+        {
+            if (!t.IsBoss || t.DiedSent || HostEnemySync.EntityOf(t.NetId) == null) continue;
+            if (!Hosted.TryGetValue(t.NetId, out HostBoss b))
+            {
+                Hosted[t.NetId] = b = Build(t.Entity);
+                // The client's puppet starts from the prefab's look, so a new boss goes out whole. Its StateHash is
+                // still 0, so its current state follows below.
+                SendAll(t.NetId, b, 255);
+            }
+
+            List<(string path, bool last)> changed = new();
+            for (int i = 0; i < b.Parts.Count; i++)
+            {
+                var p = b.Parts[i];
+                if (p.part == null) continue;
+                bool on = p.part.gameObject.activeSelf;
+                if (on == p.last) continue;
+                b.Parts[i] = (p.part, p.path, on);
+                changed.Add((p.path, on));
+            }
+            for (int i = 0; i < b.Renderers.Count; i++)
+            {
+                var r = b.Renderers[i];
+                if (r.renderer == null) continue;
+                bool on = r.renderer.enabled;
+                if (on == r.last) continue;
+                b.Renderers[i] = (r.renderer, r.path, on);
+                changed.Add((r.path, on));
+            }
+            if (changed.Count > 0) SendObjects(t.NetId, changed, 255);
+
+            var ps = ReadParams(b, true);
+            int state = StateOf(b);
+            if (state != 0 && state != b.StateHash) ps.Add((StateKey, true, state));
+            b.StateHash = state;
+            if (ps.Count > 0) SendAnim(t.NetId, ps, 255);
+        }
+    }
+
     private static HostBoss Build(Entity e)
     {
         HostBoss h = new() { Entity = e };

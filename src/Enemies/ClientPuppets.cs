@@ -538,6 +538,108 @@ public static partial class ClientPuppets
         }
     }
 
+    // Builds the local copy of a host enemy: the key is resolved to a local prefab, which is instanced and set up with
+    // the host's boss tiers and max health, its AI frozen and its health bar requested. False when nothing was built
+    // (unresolved key, or a summon put back in the queue until its owner's puppet exists).
+    private static bool TryCreatePuppet(EnemySpawnMsg msg)
+    {
+        // A summon resolves through its owner's puppet: while that is not built yet, the spawn waits for it, at most
+        // SummonResolveWindow, and then falls back to resolving by name.
+        if (msg.Key.StartsWith(EnemyPrefabKeys.SumPrefix, StringComparison.Ordinal) && !SummonOwnerBuilt(msg.Key))
+        {
+            float now = Time.unscaledTime;
+            if (!RetryUntil.TryGetValue(msg.NetId, out float until)) RetryUntil[msg.NetId] = until = now + SummonResolveWindow;
+            if (now < until) { Pending.Add(msg); return false; }
+        }
+        RetryUntil.Remove(msg.NetId);
+
+        EnemyPrefabKeys.Resolved resolved = null;
+        // A lookup that throws counts as unresolved, so one bad key cannot stop the queue.
+        try { resolved = EnemyPrefabKeys.ClientResolve(msg.Key, in msg); }
+        catch (Exception ex) { Plugin.StaticLog.LogWarning($"[SoulstoneCoop][puppets] Resolving '{msg.Key}': {ex.Message}"); }
+        if (resolved == null || resolved.Prefab == null)
+        {
+            Unresolved.TryGetValue(msg.Key, out int seen);
+            Unresolved[msg.Key] = seen + 1;
+            if (LoggedKeys.Add(msg.Key))
+                Plugin.StaticLog.LogWarning($"[SoulstoneCoop][puppets] #{msg.NetId}: no local prefab for '{msg.Key}' - not shown.");
+            return false;
+        }
+
+        Entity inst = null;
+        Puppet p = null;
+        try
+        {
+            ResourcesUtil.GetPrefabInstance(resolved.Prefab, msg.Position, Quaternion.Euler(0f, msg.Yaw, 0f), out inst);
+            if (inst == null) throw new Exception("GetPrefabInstance returned null");
+            inst.CacheReferences();
+            if (msg.HasBoss) SetupBossBeforeSetup(inst, msg);
+            MatchHostMaxHealth(inst, msg);
+            // The leak check on Entity.Setup lets this setup through: it is the host's spawn, not a local one.
+            ClientSpawnBlock.NetworkSpawnInProgress = true;
+            try { inst.Setup(); }
+            finally { ClientSpawnBlock.NetworkSpawnInProgress = false; }
+            // Read before the brain is frozen: an enemy with an AI walks its paths, anything else is placed.
+            bool walks = inst.GetComponent<BasicAIComponent>() != null;
+            DisableAI(inst);
+            RequestHealthBar(inst, msg.IsElite);
+
+            p = new Puppet
+            {
+                NetId = msg.NetId,
+                Entity = inst,
+                Key = msg.Key,
+                Ptr = inst.Pointer,
+                StatsPtr = inst._stats != null ? inst._stats.Pointer : IntPtr.Zero,
+                Character = inst._character,
+                UsePathFollowing = walks && inst._character != null,
+                HealthPercent = msg.HealthPercent,
+                HostMaxHealth = msg.MaxHealth,
+                Yaw = msg.Yaw,
+                IsBoss = msg.HasBoss
+            };
+            ByNetId[p.NetId] = p;
+            ByPtr[p.Ptr] = p;
+            if (p.StatsPtr != IntPtr.Zero) ByStatsPtr[p.StatsPtr] = p;
+            // Host flags that arrived before the puppet was built.
+            if (NoSearch.Contains(p.NetId)) inst.IgnoredByEntitySearchQueries = true;
+            if (p.IsBoss)
+            {
+                SetupBossAfterSetup(p, msg);
+                Plugin.StaticLog.LogInfo($"[SoulstoneCoop][puppets] Boss puppet #{p.NetId} '{p.Key}' built (bar={p.BossRegistered}).");
+            }
+            return true;
+        }
+        catch (Exception ex)
+        {
+            Plugin.StaticLog.LogError($"[SoulstoneCoop][puppets] Building #{msg.NetId} '{msg.Key}': {ex.Message}");
+            // A half-built instance goes back to the pool rather than standing in the world untracked.
+            if (p != null) RemoveTracking(p);
+            if (inst != null)
+                try { inst.Recycle(); } catch { }
+            return false;
+        }
+    }
+
+    // A "sum:<owner>:<name>" key: is the owner's puppet built already?
+    private static bool SummonOwnerBuilt(string key)
+    {
+        string rest = key.Substring(EnemyPrefabKeys.SumPrefix.Length);
+        int colon = rest.IndexOf(':');
+        return colon > 0 && ushort.TryParse(rest.Substring(0, colon), out ushort owner) && TryGetPuppetEntity(owner) != null;
+    }
+
+    // Drops a puppet from every index, and EnemyCasts' skill lookup for it. The entity itself is left as it is.
+    private static void RemoveTracking(Puppet p)
+    {
+        // Each map loses the entry only while it still points at this record: a pooled entity or a reused net id may
+        // already belong to a newer puppet.
+        if (ByNetId.TryGetValue(p.NetId, out var byId) && byId == p) ByNetId.Remove(p.NetId);
+        if (ByPtr.TryGetValue(p.Ptr, out var byPtr) && byPtr == p) ByPtr.Remove(p.Ptr);
+        if (ByStatsPtr.TryGetValue(p.StatsPtr, out var byStats) && byStats == p) ByStatsPtr.Remove(p.StatsPtr);
+        EnemyCasts.ForgetPuppet(p.Ptr);
+    }
+
     private static void MatchHostMaxHealth(Entity inst, EnemySpawnMsg msg)
     {
         try

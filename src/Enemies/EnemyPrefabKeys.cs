@@ -202,6 +202,44 @@ public static partial class EnemyPrefabKeys
         catch (System.Exception exc) { Plugin.StaticLog.LogWarning($"[SoulstoneCoop][enemies] Host: building the Resources key index: {exc.Message}"); }
     }
 
+    /// <summary>
+    /// Dirección de Resources para un nombre (<c>res:</c> + dirección): primero el índice de las
+    /// tablas (<see cref="BuildResIndex"/>), si no, se prueba cada carpeta de
+    /// <see cref="ProbeFolders"/>. null si no aparece.
+    /// </summary>
+    private static string FindResPath(string name, Entity prefab)
+    {
+        if (!_resIndexBuilt) BuildResIndex();
+        if (ResIndex.TryGetValue(name, out string indexed)) return ResPrefix + indexed;
+
+        // A probe result is cached by name, misses included (as null), so each name is loaded at
+        // most once per folder until Reset.
+        if (!ResProbeCache.TryGetValue(name, out string found))
+        {
+            found = null;
+            foreach (string folder in ProbeFolders)
+            {
+                Entity p = null;
+                // A failed load counts as not found in that folder.
+                try { p = ResourcesUtil.Load<Entity>(folder + name); } catch { }
+                if (p == null) continue;
+                found = folder + name;
+                break;
+            }
+            ResProbeCache[name] = found;
+        }
+        if (found == null) return null;
+        // With a prefab given, the address counts only when it loads that very prefab; another
+        // asset of the same name would build the wrong enemy on the client.
+        if (prefab != null)
+        {
+            Entity loaded = null;
+            try { loaded = ResourcesUtil.Load<Entity>(found); } catch { }
+            if (loaded == null || loaded.Pointer != prefab.Pointer) return null;
+        }
+        return ResPrefix + found;
+    }
+
     private static string FindAddressByLoadedPrefab(Entity prefab)
     {
         foreach (var list in SingleLists())

@@ -39,6 +39,7 @@ public static class EnemySyncStartMatchPatch
 }
 
 /// <summary>Captures the host-set context for the spawn about to happen (HOST only).</summary>
+[HarmonyPatch(typeof(EnemyPrefabsUtil), nameof(EnemyPrefabsUtil.SpawnEnemyEntity))]
 public static class HostSpawnEnemyEntityPatch
 {
     public static void Prefix(EntityByEnemyPrefabData prefabData, bool isElite)

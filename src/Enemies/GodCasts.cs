@@ -146,6 +146,53 @@ public static partial class GodCasts
         _sent = _bytes = _captureErrors = _recv = _played = _paused = _noMeteor = _failed = _errors = 0;
     }
 
+    /// <summary>The God-Entity's meteor skill instance, by pointer.</summary>
+    internal static bool IsMeteor(Skill skill) => _meteorPtr != 0 && skill.Pointer == _meteorPtr;
+
+    /// <summary>Whether the caster belongs to the God-Entity.</summary>
+    internal static bool IsGodCaster(SkillCasterComponent caster) =>
+        _godPtr != 0 && caster.Entity != null && caster.Entity.Pointer == _godPtr;
+
+    /// <summary>
+    /// Keeps the God-Entity and its meteor skill current: a new (or vanished) God-Entity resets the lookup, and the
+    /// meteor is searched among its skills at most MaxLookupsPerGod times per God-Entity; the miss is logged once.
+    /// </summary>
+    private static void Refresh()
+    {
+        Entity? god = GameManagerUtil.HasGameManager ? GameManagerUtil.GameData?.GodEntity : null;
+        nint godPtr = god != null ? god.Pointer : 0;
+        if (godPtr != _godPtr)
+        {
+            _godPtr = godPtr;
+            _meteor = null;
+            _meteorPtr = 0;
+            _lookups = 0;
+            _loggedMissing = false;
+        }
+        if (god == null) return;
+
+        // A destroyed skill compares equal to null, so it is looked up again.
+        if (_meteor != null) return;
+        _meteorPtr = 0;
+        if (_lookups >= MaxLookupsPerGod) return;
+        _lookups++;
+
+        foreach (Skill s in god.GetComponentsInChildren<Skill>(true))
+            if (s != null && KeyOf(s).StartsWith(MeteorSkillId, System.StringComparison.Ordinal))
+            {
+                _meteor = s;
+                _meteorPtr = s.Pointer;
+                Plugin.StaticLog.LogInfo($"[SoulstoneCoop][godcasts] {NetworkManager.Role}: God-Entity meteor found ('{KeyOf(s)}').");
+                return;
+            }
+
+        if (_lookups >= MaxLookupsPerGod && !_loggedMissing)
+        {
+            _loggedMissing = true;
+            Plugin.StaticLog.LogWarning($"[SoulstoneCoop][godcasts] {NetworkManager.Role}: no '{MeteorSkillId}' skill on the God-Entity after {MaxLookupsPerGod} lookups.");
+        }
+    }
+
     /// <summary>
     /// Finds the client's own copy of a God-Entity skill by its key (asset name); null when not found or when a
     /// lookup for the same key failed less than two seconds ago.

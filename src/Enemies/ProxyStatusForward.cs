@@ -154,6 +154,46 @@ namespace SoulstoneCoop.Enemies
             _captureErrors = _noApplier = _onlyDot = _throttled = _sentStun = _sentAbnormal = _errors = _ignored = _noPuppet = _stuns = _applied = _recv = 0;
         }
 
+        /// <summary>
+        /// Host: one watch entry per remote slot with a proxy body, mapping that body's status
+        /// and stun components back to the slot. A new body for a slot replaces the old pointers;
+        /// slots whose proxy is gone are dropped.
+        /// </summary>
+        private static void RefreshWatched()
+        {
+            foreach (byte slot in Players.Others)
+            {
+                Entity proxy = RemoteProxy.ProxyOf(slot);
+                if (proxy == null) continue;
+                if (!BySlot.TryGetValue(slot, out var w)) BySlot[slot] = w = new Watched();
+                if (w.ProxyPtr == proxy.Pointer) continue;
+                Unmap(w);
+                w.ProxyPtr = proxy.Pointer;
+                w.AbnormalPtr = proxy._abnormalStatus != null ? proxy._abnormalStatus.Pointer : 0;
+                w.StunnablePtr = proxy._stunnable != null ? proxy._stunnable.Pointer : 0;
+                if (w.AbnormalPtr != 0) SlotByAbnormal[w.AbnormalPtr] = slot;
+                if (w.StunnablePtr != 0) SlotByStunnable[w.StunnablePtr] = slot;
+                SoulstoneCoop.Plugin.StaticLog.LogInfo($"[SoulstoneCoop][status] Host: watching proxy {slot} (status={w.AbnormalPtr != 0}, stun={w.StunnablePtr != 0}).");
+            }
+
+            GoneSlots.Clear();
+            foreach (var kv in BySlot)
+                if (!Players.IsPresent(kv.Key) || RemoteProxy.ProxyOf(kv.Key) == null) GoneSlots.Add(kv.Key);
+            foreach (byte slot in GoneSlots)
+            {
+                Unmap(BySlot[slot]);
+                BySlot.Remove(slot);
+            }
+        }
+
+        // The pointer maps lose a watch entry's components.
+        private static void Unmap(Watched w)
+        {
+            if (w.AbnormalPtr != 0) SlotByAbnormal.Remove(w.AbnormalPtr);
+            if (w.StunnablePtr != 0) SlotByStunnable.Remove(w.StunnablePtr);
+            w.ProxyPtr = w.AbnormalPtr = w.StunnablePtr = 0;
+        }
+
         private static bool TryApplierNetId(Entity applier, out ushort netId)
         {
             netId = 0;

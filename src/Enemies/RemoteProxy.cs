@@ -364,6 +364,114 @@ public static partial class RemoteProxy
         _lootTeamSwapped = false;
     }
 
+    /// <summary>
+    /// Seconds between attempts to build a proxy, and the failed attempts after which a slot gets
+    /// none for the rest of the match.
+    /// </summary>
+    private const float CreateRetryDelay = 2f;
+    private const int MaxCreateFailures = 3;
+
+    // Host: a proxy body for every remote player in the run with us, kept at that player's
+    // position; removed when they leave the run or the match ends. Telemetry every 5 s.
+    public static void Tick(float unscaledDeltaTime)
+    {
+        if (!CoopRole.IsHostSide)
+        {
+            return;
+        }
+        try
+        {
+            // A body destroyed under us (its scene went away) leaves its pointer in ByPtr, which
+            // RemoveProxy only clears for a live body.
+            foreach (var p in Proxies.Values)
+            {
+                if (p.Entity == null && p.Ptr != IntPtr.Zero)
+                {
+                    ByPtr.Remove(p.Ptr);
+                    Forget(p);
+                }
+            }
+            // The match scene left: its proxies go with it.
+            if (!GameManagerUtil.HasGameManager)
+            {
+                if (_matchStarted)
+                {
+                    foreach (var slot in new System.Collections.Generic.List<byte>(Proxies.Keys))
+                    {
+                        RemoveProxy(slot, "match ended");
+                    }
+                }
+                _matchStarted = false;
+            }
+            bool inRun = _matchStarted && GameState.LocalPlayerEntity != null && CoopSession.LocalInRun;
+
+            foreach (var remote in CoopSession.Remotes)
+            {
+                byte slot = remote.Slot;
+                if (!inRun || !remote.InRun)
+                {
+                    if (Proxies.TryGetValue(slot, out var gone) && gone.Entity != null)
+                    {
+                        RemoveProxy(slot, "left the run");
+                    }
+                    continue;
+                }
+                if (!TryGetPosition(slot, out var pos, out var rot))
+                {
+                    continue;
+                }
+                var p = ProxyFor(slot);
+                if (p.Entity == null)
+                {
+                    if (p.CreateFailures >= MaxCreateFailures)
+                    {
+                        continue;
+                    }
+                    p.RetryTimer -= unscaledDeltaTime;
+                    if (p.RetryTimer > 0f)
+                    {
+                        continue;
+                    }
+                    CreateProxy(p, pos, rot);
+                    p.RetryTimer = p.Entity == null ? CreateRetryDelay : 0f;
+                }
+                else
+                {
+                    MoveProxy(p, pos, rot);
+                }
+            }
+        }
+        catch (Exception e)
+        {
+            Plugin.StaticLog.LogError($"[SoulstoneCoop][proxy] Tick: {e}");
+        }
+
+        _telemetryTimer += unscaledDeltaTime;
+        if (_telemetryTimer < TelemetryInterval)
+        {
+            return;
+        }
+        _telemetryTimer = 0f;
+        // Quiet windows log nothing; the counters cover one window either way.
+        if (ByPtr.Count > 0 || _hostHits > 0 || _spawnCalls > 0)
+        {
+            var parts = new System.Collections.Generic.List<string>();
+            foreach (var p in Proxies.Values)
+            {
+                parts.Add($"{p.Slot}:{(p.Entity != null ? (p.Targetable ? "alive" : "down") : "none")}/hits={p.Hits}/dmg={p.Damage:F0}");
+                p.Hits = 0;
+                p.Damage = 0;
+            }
+            Plugin.StaticLog.LogInfo(
+                $"[SoulstoneCoop][proxy] Host: proxies={ByPtr.Count} [{string.Join(" ", parts)}] hostHits={_hostHits} hostDamage={_hostDamage:F0} " +
+                $"maxHit={_maxHit:F0} (by {_maxHitBy}) spawnRedirects={_spawnRedirects}/{_spawnCalls} recyclerPasses={_recyclerProtected} seekerRetargets={_seekerRetargets}");
+        }
+        _hostHits = _spawnRedirects = _spawnCalls = _recyclerProtected = _seekerRetargets = 0;
+        _hostDamage = 0;
+        _maxHit = 0f;
+        _maxHitBy = "-";
+    }
+
     // A slot without a session entry, or no connected peer, has no position.
     internal static bool TryGetPosition(byte slot, out Vector3 pos, out Quaternion rot)
     {
@@ -838,6 +946,38 @@ public static partial class RemoteProxy
             }
         }
         RecyclerProtected.Clear();
+    }
+
+    // A proxy whose player went down stops being chased.
+    private static void DropAsTarget(Proxy p)
+    {
+        if (p.Entity != null)
+        {
+            ReleaseTargets(p.Entity);
+        }
+    }
+
+    // Every seeker following this body turns to the living player nearest to it, never the body
+    // itself. Seekers left with nobody else keep what they had. Also used by CoopLife when the
+    // host's own player goes down.
+    internal static void ReleaseTargets(Entity body)
+    {
+        foreach (var ai in UnityEngine.Object.FindObjectsOfType<PlayerSeekerAIComponent>())
+        {
+            var cur = ai != null ? ai._entityToFollow : null;
+            if (cur == null || cur.Pointer != body.Pointer)
+            {
+                continue;
+            }
+            var from = ai._transform != null ? ai._transform.position : body.transform.position;
+            var want = NearestLivingPlayer(from, body.Pointer);
+            if (want == null || want.Pointer == body.Pointer)
+            {
+                continue;
+            }
+            Follow(ai, want);
+            _seekerRetargets++;
+        }
     }
 
     // --- Seeker retargeting: follow the nearest living player.

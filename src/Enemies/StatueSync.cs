@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using LiteNetLib;
 using LiteNetLib.Utils;
+using SoulstoneCoop.Net;
 using UnityEngine;
 
 namespace SoulstoneCoop.Enemies;

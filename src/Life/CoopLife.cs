@@ -163,6 +163,30 @@ public static partial class CoopLife
         }
     }
 
+    /// <summary>
+    /// Arms one health change on the local player during a co-op match: the game's revive-on-death
+    /// is forced on with a delay as long as a down lasts, so a lethal hit leaves DelayToRevive
+    /// pending (which Disarm turns into the downed state) instead of killing. Only the outermost
+    /// call saves the player's own settings; nested calls deepen the arm.
+    /// </summary>
+    internal static bool TryArm(Entity target)
+    {
+        if (!Connected || !InMatch || RunEnding) return false;
+        var entity = GameState.LocalPlayerEntity;
+        if (entity == null || target.Pointer != entity.Pointer) return false;
+        var hc = entity._health;
+        if (hc == null) return false;
+
+        if (_armDepth++ == 0)
+        {
+            _origReviveOnDeath = hc.ReviveOnDeath;
+            _origReviveDelay = hc.ReviveDelay;
+            hc.ReviveOnDeath = true;
+            hc.ReviveDelay = DownedInvulnerability;
+        }
+        return true;
+    }
+
     internal static void Disarm()
     {
         // An unmatched call clamps the depth at zero and changes nothing. With nested calls, only
@@ -439,6 +463,54 @@ public static partial class CoopLife
 
         _spectated = slot;
         return best?.Ghost;
+    }
+
+    /// <summary>
+    /// While downed, the camera follows an anchor of ours that is kept on the spectated ally's
+    /// ghost, or on the downed player while no ghost is there. A ghost destroyed mid-spectate so
+    /// never leaves the camera on a dead transform. The game's own target is saved once per down,
+    /// for RestoreCamera.
+    /// </summary>
+    private static void UpdateSpectator()
+    {
+        var camera = GameManagerUtil.PlayerCamera;
+        var mine = GameState.LocalPlayerEntity;
+        if (camera == null || mine == null) return;
+
+        // Created where the player went down, so the first pick of a ghost starts from there.
+        if (_anchor == null)
+        {
+            _anchor = new GameObject("SoulstoneCoop_SpectatorAnchor");
+            _anchor.transform.position = mine.transform.position;
+        }
+        var ghost = SpectatedGhost();
+        _anchor.transform.position = ghost != null ? ghost.transform.position : mine.transform.position;
+
+        if (!_cameraSwapped)
+        {
+            _savedTarget = camera.Target;
+            _cameraSwapped = true;
+        }
+        var anchor = _anchor.transform;
+        // Counted each time the camera had to be pointed at the anchor again (the game may set its
+        // own target meanwhile).
+        if (camera.Target != anchor)
+        {
+            camera.Target = anchor;
+            _camRetargets++;
+        }
+    }
+
+    /// <summary>
+    /// Host: the enemies chasing the downed host's player turn to the nearest living ally.
+    /// </summary>
+    private static void DropEnemiesTargeting(Entity entity)
+    {
+        try
+        {
+            RemoteProxy.ReleaseTargets(entity);
+        }
+        catch (Exception e) { Plugin.StaticLog.LogWarning($"[SoulstoneCoop][life] Releasing the downed player's chasers: {e.Message}"); }
     }
 
     private static void RestoreCamera()

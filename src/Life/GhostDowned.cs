@@ -11,8 +11,38 @@ public static partial class GhostDowned
 {
     private static readonly Dictionary<byte, State> _down = new Dictionary<byte, State>();
     private static int _laid, _raised;
+    // The down state each slot had at the last Tick, so OnDowned runs on changes only.
+    private static readonly bool[] _seenDown = new bool[8];
 
     // ================================================================= API
+
+    /// <summary>
+    /// Follows CoopLife's down state of every partner in the run: a change lays the ghost down or
+    /// stands it up. Out of the run (or the session), everyone still lying gets up.
+    /// </summary>
+    public static void Tick()
+    {
+        if (!CoopSession.Connected || !CoopSession.LocalInRun)
+        {
+            if (_down.Count > 0) OnRunEnded();
+            System.Array.Clear(_seenDown);
+            return;
+        }
+        foreach (var r in CoopSession.Remotes)
+        {
+            if (r.Slot >= _seenDown.Length) continue;
+            bool down = r.InRun && CoopLife.IsRemoteDown(r.Slot);
+            if (down != _seenDown[r.Slot])
+            {
+                _seenDown[r.Slot] = down;
+                OnDowned(r.Slot, down);
+            }
+            // Still down with no model lying for the slot: the ghost was not there yet, or was
+            // rebuilt standing. LayDown tries again until it has a model.
+            else if (down && (!_down.TryGetValue(r.Slot, out var st) || st.Model == null))
+                OnDowned(r.Slot, true);
+        }
+    }
 
     internal static void OnDowned(byte slot, bool downed)
     {
@@ -60,6 +90,21 @@ public static partial class GhostDowned
         _down[r.Slot] = st;
         _laid++;
         Plugin.StaticLog.LogInfo($"[SoulstoneCoop][life] Ghost of slot {r.Slot} ({r.Name}) lies down.");
+    }
+
+    // The model inside the ghost, the part that is tipped over (the ghost's root follows the
+    // partner's position): the object carrying PlayerPrefabReferences, or else the ghost's child
+    // that holds the slot's model animator. Null without a ghost or model.
+    private static Transform ModelRoot(RemotePlayer r)
+    {
+        var ghost = r?.Ghost;
+        if (ghost == null) return null;
+        var refs = ghost.GetComponentInChildren<PlayerPrefabReferences>(true);
+        if (refs != null) return refs.transform;
+        // An animator on the ghost's root itself walks past it to null: nothing to tip over then.
+        var t = r.ModelAnimator != null ? r.ModelAnimator.transform : null;
+        while (t != null && t.parent != ghost.transform) t = t.parent;
+        return t;
     }
 
     // Restores the saved rotation, position and animator speed (SPEC §8.3).

@@ -436,6 +436,43 @@ namespace SoulstoneCoop.Loot
             return $"xpMult team={TeamMultiplier():F3} ({string.Join(",", parts)})";
         }
 
+        /// <summary>
+        /// The local player's own XP gain, before AddExperience runs. With a peer connected the
+        /// component's pending XP is noted, so the postfix can measure what the game made of the
+        /// raw amount. Shared XP being applied, other components and solo play pass untouched.
+        /// The original always runs.
+        /// </summary>
+        internal static bool OnLocalAddExperience(ExperienceComponent c, float amount)
+        {
+            _pickupComp = null;
+            if (ApplyingSharedXp || !NetworkManager.HasPeer || c == null || amount <= 0f) return true;
+            Entity player = GameState.LocalPlayerEntity;
+            ExperienceComponent own = player != null ? player._experience : null;
+            if (own == null || own.Pointer != c.Pointer) return true;
+            _pickupComp = c;
+            _pickupBefore = c._experienceToAdd;
+            return true;
+        }
+
+        /// <summary>
+        /// After the local player's AddExperience: the gain it added becomes the player's own
+        /// multiplier (gain / raw) and is taken back off, and the raw amount goes into the shared
+        /// pool, from which every player gets it scaled by the team's multiplier. A gain made
+        /// while downed is counted; the pool holds the player's share until they are up.
+        /// </summary>
+        internal static void AfterLocalAddExperience(ExperienceComponent c, float amount)
+        {
+            ExperienceComponent comp = _pickupComp;
+            _pickupComp = null;
+            if (comp == null || c == null || comp.Pointer != c.Pointer) return;
+            float gained = c._experienceToAdd - _pickupBefore;
+            // A gain of zero (or one the game turned down) says nothing about the multiplier.
+            if (gained > 0f) _ownMultiplier = gained / amount;
+            c._experienceToAdd = _pickupBefore;
+            _shareOut += amount;
+            if (CoopLife.LocalDowned) _ownHeldWhileDown += amount;
+        }
+
         // Held while there is no living local player; discarded outside a game.
         private static void ApplyShareIn()
         {

@@ -137,6 +137,48 @@ public static partial class QuestSync
     private static float _stateTimer;
     private static QuestManager _manager;
 
+    /// <summary>
+    /// Every StateInterval while a peer is connected, each guest gets the active questline's state in the
+    /// order OnQuestState reads it: path, position, yaw, eggs (with its own carried count), runes and whether the
+    /// quest portal is open. A questline whose path cannot be found is not sent.
+    /// </summary>
+    private static void TickHost(float dt)
+    {
+        _stateTimer -= dt;
+        if (_stateTimer > 0f) return;
+        _stateTimer = StateInterval;
+        if (!NetworkManager.HasPeer) return;
+        Questline ql = ActiveQuestline();
+        if (ql == null) return;
+        if (ql != _hostQuestline)
+        {
+            _hostQuestline = ql;
+            _hostPath = EnemyPrefabKeys.QuestlinePath(EnemyPrefabKeys.StripClone(ql.name));
+            if (_hostPath != null) Plugin.StaticLog.LogInfo($"[SoulstoneCoop][quest] Host: questline {_hostPath} is on, sharing it with the guests.");
+            else Plugin.StaticLog.LogWarning($"[SoulstoneCoop][quest] Host: no path for questline '{ql.name}', guests won't see it.");
+        }
+        if (_hostPath == null) return;
+
+        var cd = Action<CollectAndDeliverCollectablesOverProgressionQuestAction>(ql);
+        var br = Action<ActivateBossRunesQuestAction>(ql);
+        GameObject po = Reward<UnlockPortalQuestlineReward>(ql)?.PortalObject;
+        bool portalOn = po != null && po.activeInHierarchy;
+        Vector3 pos = ql.transform.position;
+        float yaw = ql.transform.eulerAngles.y;
+        foreach (byte slot in Players.Others)
+        {
+            var w = new NetDataWriter();
+            w.Put((byte)PacketType.QuestState);
+            w.Put(_hostPath);
+            w.Put(pos.x); w.Put(pos.y); w.Put(pos.z);
+            w.Put(yaw);
+            WriteEggs(w, cd, slot);
+            WriteRunes(w, br);
+            w.Put(portalOn);
+            NetworkManager.SendTo(slot, w, DeliveryMethod.ReliableOrdered);
+        }
+    }
+
     private static void WriteEggs(NetDataWriter w, CollectAndDeliverCollectablesOverProgressionQuestAction cd, byte slot)
     {
         // When the action is not running, only a false goes out and the reader skips the whole egg

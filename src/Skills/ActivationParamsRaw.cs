@@ -43,6 +43,16 @@ internal static class ActivationParamsRaw
         return true;
     }
 
+    /// <summary>
+    /// The delegate fields (80, 88, 96) hold an object reference rather than a flag and a value:
+    /// a non-zero pointer in that slot means the delegate is set.
+    /// </summary>
+    public static unsafe bool HasReference(SkillActivationParameters p, int offset)
+    {
+        var d = Data(p);
+        return d != null && *(IntPtr*)(d + offset) != IntPtr.Zero;
+    }
+
     public static unsafe void SetVector(SkillActivationParameters p, int offset, Vector3 v)
     {
         var d = Data(p);

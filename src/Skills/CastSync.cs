@@ -23,6 +23,11 @@ public static partial class CastSync
     private const float TelemetryInterval = 5f;
     private const float AimInterval = 0.1f;
 
+    /// <summary>
+    /// Whether the caster is the local player's own, by the pointer the last Tick cached.
+    /// </summary>
+    internal static bool IsLocalCaster(SkillCasterComponent caster) => caster.Pointer == _localCasterPtr;
+
     internal static void CountBlockedEffects() => _blockedEffects++;
     internal static void CountBlockedDamage() => _blockedDamage++;
 

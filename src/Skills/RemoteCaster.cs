@@ -236,6 +236,49 @@ public static partial class RemoteCaster
         }
     }
 
+    /// <summary>A quarter second after a cast: what the copy shows, for the log.</summary>
+    static void ProbeVisuals(Probe p)
+    {
+        var c = p.Copy;
+        var skill = c.Skill;
+        if (skill == null)
+        {
+            Plugin.StaticLog.LogInfo($"[SoulstoneCoop][casts] Visual probe '{c.Key}': the copy is gone.");
+            return;
+        }
+        int renderers = 0, shown = 0, particles = 0, playing = 0;
+        foreach (var r in skill.GetComponentsInChildren<Renderer>(true))
+        {
+            if (r == null)
+            {
+                continue;
+            }
+            renderers++;
+            if (r.enabled && r.gameObject.activeInHierarchy)
+            {
+                shown++;
+            }
+        }
+        foreach (var ps in skill.GetComponentsInChildren<ParticleSystem>(true))
+        {
+            if (ps == null)
+            {
+                continue;
+            }
+            particles++;
+            if (ps.isPlaying)
+            {
+                playing++;
+            }
+        }
+        var caster = p.Caster != null && p.Caster.Entity != null ? p.Caster.Entity.transform.position : Vector3.zero;
+        // The source is shown only when the cast carried one, with its distance from the stand-in.
+        var source = p.HasSource ? $", source {p.Source} ({Vector3.Distance(caster, p.Source):0.#} u from the caster)" : "";
+        Plugin.StaticLog.LogInfo(
+            $"[SoulstoneCoop][casts] Visual probe '{c.Key}' ({c.Kind}) on caster {p.Caster?.Slot.ToString() ?? "-"}: active={skill.gameObject.activeInHierarchy} "
+            + $"renderers={shown}/{renderers} particles={playing}/{particles} caster at {caster}{source}.");
+    }
+
     static void ProbeAnim(Probe p)
     {
         var anim = p.Anim;
@@ -289,6 +332,291 @@ public static partial class RemoteCaster
         catch (Exception e)
         {
             Plugin.StaticLog.LogWarning($"[SoulstoneCoop][casts] Preloading slot {c.Slot} weapon skills: {e.Message}");
+        }
+    }
+
+    /// <summary>
+    /// Seconds between attempts to build a caster, and the failed attempts after which a slot gets
+    /// none for the rest of the match.
+    /// </summary>
+    const float CreateRetryDelay = 2f;
+    const int MaxCreateFailures = 3;
+
+    /// <summary>
+    /// Keeps a stand-in for every peer in the run with us (and, on a client, one for the
+    /// God-Entity's meteors), following that peer's position, and runs the due probes.
+    /// </summary>
+    public static void Tick(float unscaledDeltaTime)
+    {
+        try
+        {
+            // The match scene left: its casters went with it.
+            if (!GameManagerUtil.HasGameManager)
+            {
+                if (_matchStarted)
+                {
+                    ForgetAll();
+                }
+                _matchStarted = false;
+                return;
+            }
+            var local = GameState.LocalPlayerEntity;
+            var inRun = _matchStarted && local != null && Lobby.CoopSession.Connected && Lobby.CoopSession.LocalInRun;
+
+            foreach (var remote in Lobby.CoopSession.Remotes)
+            {
+                if (!inRun || !remote.InRun)
+                {
+                    if (Casters.TryGetValue(remote.Slot, out var gone) && gone.Entity != null)
+                    {
+                        RemoveCaster(remote.Slot, "left the run");
+                    }
+                    continue;
+                }
+                // No position yet, no stand-in: it is built where the peer is.
+                if (!Enemies.RemoteProxy.TryGetPosition(remote.Slot, out var pos, out var rot))
+                {
+                    continue;
+                }
+                var caster = CasterFor(remote.Slot);
+                if (caster.Entity == null)
+                {
+                    TryCreate(caster, pos, rot, unscaledDeltaTime);
+                }
+                else
+                {
+                    MoveCaster(caster, pos, rot);
+                }
+            }
+
+            // The host's meteors are replayed on clients only, at the host's coordinates, so this
+            // stand-in stays where it was built: at the God-Entity, or else at the local player.
+            var wantMeteor = _matchStarted && local != null && CoopRole.IsClientSide && Net.NetworkManager.HasPeer;
+            if (wantMeteor)
+            {
+                var meteor = CasterFor(SkillCasters.MeteorSlot);
+                if (meteor.Entity == null)
+                {
+                    var god = GameManagerUtil.GameData?.GodEntity;
+                    var at = god != null ? god.transform : local.transform;
+                    TryCreate(meteor, at.position, at.rotation, unscaledDeltaTime);
+                }
+            }
+            else if (Casters.TryGetValue(SkillCasters.MeteorSlot, out var meteorGone) && meteorGone.Entity != null)
+            {
+                RemoveCaster(SkillCasters.MeteorSlot, "no meteors to replay");
+            }
+
+            RunProbes();
+        }
+        catch (Exception e)
+        {
+            Plugin.StaticLog.LogError($"[SoulstoneCoop][casts] RemoteCaster.Tick: {e}");
+        }
+    }
+
+    static void TryCreate(Caster c, Vector3 pos, Quaternion rot, float dt)
+    {
+        // A body destroyed under us (its scene went away) leaves its pointers behind.
+        if (c.Ptr != IntPtr.Zero)
+        {
+            ForgetCaster(c);
+        }
+        if (c.CreateFailures >= MaxCreateFailures)
+        {
+            return;
+        }
+        c.RetryTimer -= dt;
+        if (c.RetryTimer > 0f)
+        {
+            return;
+        }
+        CreateCaster(c, pos, rot);
+        // After a failure the next attempt waits; a success leaves the timer at zero for the next
+        // time this slot needs a caster.
+        c.RetryTimer = c.Entity == null ? CreateRetryDelay : 0f;
+    }
+
+    /// <summary>
+    /// GetPrefabInstance spawns the dummy; it is moved to the player team, pinned, kept out of the
+    /// unit limit and entity searches, stripped of spawn sound, setup VFX, health bar, minimap
+    /// tracking and AI, and its renderers and collider are switched off. RemoveCaster hands it back
+    /// to the pool.
+    /// </summary>
+    static void CreateCaster(Caster c, Vector3 pos, Quaternion rot)
+    {
+        Entity e = null;
+        try
+        {
+            var dummy = ResourcesUtil.Load<Entity>(CasterPrefabPath);
+            if (dummy == null)
+            {
+                throw new Exception($"ResourcesUtil.Load<Entity>(\"{CasterPrefabPath}\") returned null");
+            }
+            ResourcesUtil.GetPrefabInstance(dummy, pos, rot, out e);
+            if (e == null)
+            {
+                throw new Exception("GetPrefabInstance returned null");
+            }
+
+            var team = e._team ?? e.GetComponent<TeamComponent>();
+            if (team == null)
+            {
+                throw new Exception("Dummy has no TeamComponent");
+            }
+            // Shared by every caster; RestoreForPool puts it back on any body it returns.
+            _originalTeam = team.Team;
+            team.Team = Team.Team1;
+
+            e.CacheReferences();
+            e.CanBeRecycledByDistance = false;
+            e.IgnoredByUnitLimit = true;
+            e.IgnoredByEntitySearchQueries = true;
+            e.HasSpawnSound = false;
+            _originalVfxOnSetup = e.VfxOnSetup;
+            e.VfxOnSetup = null;
+
+            var health = e._health;
+            if (health != null)
+            {
+                health.AvoidCreatingHealthBar = true;
+                health.IgnoreMinimapTracking = true;
+            }
+
+            e.Setup();
+
+            var ai = e.GetComponent<BasicAIComponent>();
+            if (ai != null)
+            {
+                ai.StopRefreshingTarget();
+                ai.enabled = false;
+            }
+            var staticAi = e.GetComponent<StaticAIComponent>();
+            if (staticAi != null)
+            {
+                staticAi.enabled = false;
+            }
+            foreach (var r in e.GetComponentsInChildren<Renderer>(true))
+            {
+                r.enabled = false;
+            }
+            var collider = e._physical != null ? e._physical.Collider : null;
+            if (collider != null)
+            {
+                collider.enabled = false;
+            }
+
+            c.Entity = e;
+            c.Ptr = e.Pointer;
+            c.StatsPtr = e._stats != null ? e._stats.Pointer : IntPtr.Zero;
+            c.Character = e._character;
+            // Only a fully set-up body is indexed: IsCaster and the blocking patches key off these.
+            CasterPtrs.Add(c.Ptr);
+            if (c.StatsPtr != IntPtr.Zero)
+            {
+                StatsPtrs.Add(c.StatsPtr);
+            }
+
+            Plugin.StaticLog.LogInfo(
+                $"[SoulstoneCoop][casts] Remote caster {c.Slot} created at {pos}: '{e.gameObject.name}' team {_originalTeam}->{team.Team} " +
+                $"skillCaster={(e._skillCaster != null)} character={(c.Character != null)}.");
+            if (c.Slot != SkillCasters.MeteorSlot)
+            {
+                PreloadWeaponSkills(c);
+            }
+        }
+        catch (Exception ex)
+        {
+            c.CreateFailures++;
+            Plugin.StaticLog.LogError($"[SoulstoneCoop][casts] Creating remote caster {c.Slot} failed (#{c.CreateFailures}): {ex}");
+            // Only a body spawned but never registered is handed back.
+            if (e != null && c.Entity == null)
+            {
+                try
+                {
+                    RestoreForPool(e);
+                    e.Recycle();
+                }
+                catch
+                {
+                }
+            }
+        }
+    }
+
+    static void MoveCaster(Caster c, Vector3 pos, Quaternion rot)
+    {
+        var t = c.Entity.transform;
+        if (c.Character != null)
+        {
+            c.Character.SetPosition(pos);
+        }
+        t.position = pos;
+        t.rotation = rot;
+    }
+
+    /// <summary>
+    /// Drops the caster's body, copies and channels from every index; the body itself is left
+    /// to the caller.
+    /// </summary>
+    static void ForgetCaster(Caster c)
+    {
+        CasterPtrs.Remove(c.Ptr);
+        StatsPtrs.Remove(c.StatsPtr);
+        c.Entity = null;
+        c.Ptr = IntPtr.Zero;
+        c.StatsPtr = IntPtr.Zero;
+        c.Character = null;
+        c.Copies.Clear();
+        c.Channeling.Clear();
+        // A key that failed on this body is tried again on the next one.
+        c.FailedKeys.Clear();
+        c.AnimGhostPtr = IntPtr.Zero;
+        c.GhostAnimators = null;
+    }
+
+    /// <summary>
+    /// Plays the cast on the peer's ghost: the first of its animators that has a state named after
+    /// the skill cross-fades into it, and a probe checks a moment later that it got there. A ghost
+    /// without such a state is counted, and logged once per slot and state.
+    /// </summary>
+    static void PlayGhostAnimation(Caster caster, Skill skill)
+    {
+        var ghost = Lobby.CoopSession.Get(caster.Slot)?.Ghost;
+        if (ghost == null)
+        {
+            return;
+        }
+        // The animators are gathered once per ghost; a rebuilt ghost has a new pointer.
+        if (caster.GhostAnimators == null || caster.AnimGhostPtr != ghost.Pointer)
+        {
+            caster.GhostAnimators = ghost.GetComponentsInChildren<Animator>(true).ToArray();
+            caster.AnimGhostPtr = ghost.Pointer;
+        }
+        var state = !string.IsNullOrEmpty(skill.SkillName) ? skill.SkillName : skill.gameObject.name.Replace("(Clone)", "").Trim();
+        var hash = Animator.StringToHash(state);
+        foreach (var anim in caster.GhostAnimators)
+        {
+            if (anim == null || !anim.isActiveAndEnabled || anim.runtimeAnimatorController == null)
+            {
+                continue;
+            }
+            for (var layer = 0; layer < anim.layerCount; layer++)
+            {
+                if (!anim.HasState(layer, hash))
+                {
+                    continue;
+                }
+                anim.CrossFade(hash, 0.1f, layer);
+                GhostAnimPlayed++;
+                QueueAnimProbe(anim, state, hash, layer);
+                return;
+            }
+        }
+        GhostAnimMissing++;
+        if (MissingStateLogged.Add(caster.Slot + ":" + state))
+        {
+            Plugin.StaticLog.LogInfo($"[SoulstoneCoop][casts] Slot {caster.Slot}'s ghost has no animator state '{state}': its cast plays without it.");
         }
     }
 

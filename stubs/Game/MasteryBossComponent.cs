@@ -10,8 +10,14 @@ public class MasteryBossComponent : BasicAIComponent
 
     public PhaseTransition InitialPhase;
     public PhaseTransition FinalPhase;
-    public int CurrentState;
+    public Phases CurrentState;
     public bool BossRegistered;
 
     public void SetupWithTier(Entity entity, int currentTier, int skillsTier, int lootTier) { }
+}
+
+// The mastery boss's phase, as MasteryBossComponent.CurrentState holds it; a boss starts in 0.
+public enum Phases
+{
+    FullyDead = 1,
 }
