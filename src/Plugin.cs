@@ -27,7 +27,7 @@ namespace SoulstoneCoop
     }
 
     [BepInPlugin(PluginInfo.PLUGIN_GUID, PluginInfo.PLUGIN_NAME, PluginInfo.PLUGIN_VERSION)]
-    public class Plugin : BasePlugin
+    public partial class Plugin : BasePlugin
     {
         /// <summary>
         /// Null until Load runs; anything that logs earlier than Load would fail.
@@ -242,6 +242,51 @@ namespace SoulstoneCoop
         // unlocked heroes (CoopRelock); the entry empties after doing it.
         internal static BepInEx.Configuration.ConfigEntry<string> RelockHero;
 
+        // ---- Line B: the one-player-per-PC sessions (CoopBehaviour, Net/, Lobby/, Steam lobby) ----
+
+        /// <summary>
+        /// The mod version both ends of a line-B session must share: the IP and Steam handshakes and
+        /// the Steam lobby refuse any other, and the co-op panel shows it.
+        /// </summary>
+        internal const string HandshakeVersion = PluginInfo.PLUGIN_VERSION;
+        // Launch options, read in Load from the command line; null (false) when not given.
+        // "--test NAME": runs the test bridge and the test saves under that name.
+        internal static string TestArg;
+        // "--name NAME": the name partners see, instead of the Steam name.
+        internal static string NameArg;
+        // "--host": host over IP as soon as the co-op behaviour starts.
+        internal static bool HostArg;
+        // "--connect ADDRESS": join that address as soon as the co-op behaviour starts.
+        internal static string ConnectAddressArg;
+
+        /// <summary>
+        /// Who may find the hosted Steam lobby. Public and Private map to Steam's types of those
+        /// names; the rest are friends-only lobbies (see SteamLobby.LobbyTypeValue).
+        /// </summary>
+        internal enum SteamLobbyType { Public, FriendsOnly, InviteOnly, Private }
+
+        // Host over IP at the main menu without pressing anything.
+        internal static BepInEx.Configuration.ConfigEntry<bool> AutoHost;
+        // Partners' positions and enemy snapshots timed by the sender's clock, not by arrival.
+        internal static BepInEx.Configuration.ConfigEntry<bool> SenderClock;
+        // Players in a hosted session, the host included; NetworkManager clamps it to 2-8 as well.
+        internal static BepInEx.Configuration.ConfigEntry<int> MaxPlayers;
+        internal static BepInEx.Configuration.ConfigEntry<SteamLobbyType> LobbyType;
+        // Host: a partner who connects during the run is sent into it (RunSync).
+        internal static BepInEx.Configuration.ConfigEntry<bool> AllowRejoin;
+        // Forwarded hits miss while this player dashes or has just dashed (ClientIncomingDamage).
+        internal static BepInEx.Configuration.ConfigEntry<bool> DashDodge;
+        // A client that lost the host for good ends its run by itself (CoopLife).
+        internal static BepInEx.Configuration.ConfigEntry<bool> EndRunWhenHostLeaves;
+        // Host: extra enemy health in percent per partner in the run (EnemyHealthBonus).
+        internal static BepInEx.Configuration.ConfigEntry<float> EnemyHealthBonus;
+        // Host: alive-enemy numbers grow by this per player beyond the first (EnemyScaling, 0-2).
+        internal static BepInEx.Configuration.ConfigEntry<float> EnemyScalePerPlayer;
+        // Partners' casts are replayed only within this many meters; 0 = any distance (RemoteCaster).
+        internal static BepInEx.Configuration.ConfigEntry<float> ReplicaCastRadius;
+        // The co-op panel's Join box remembers the last address typed.
+        internal static BepInEx.Configuration.ConfigEntry<string> LastAddress;
+
         public override void Load()
         {
             // This comes first because the config migration below and every Patch call log through
@@ -388,6 +433,30 @@ namespace SoulstoneCoop
             // players.
             ArenaGrowthPerExtraPlayer = Config.Bind("Coop", "ArenaGrowthPerExtraPlayer", 0.25f, "Titan Hunt 'survive the Void presence' event: the arena's radius grows by this much per player beyond the first (0.25 = 1.25x with 2 players, 1.5x with 3, 1.75x with 4; 0 = off). Its ghosts also come once per player in the arena and chase all of them.");
 
+            // Line B's entries. The ones the co-op panel's options change are in Coop, next to the
+            // panel's own (PauseOnLevelUp, CameraZoomOut, LobbyPartners, PartyHud).
+            AutoHost = Config.Bind("Network", "AutoHost", false, "Start hosting over IP (port 7777) as soon as the game reaches the main menu.");
+            SenderClock = Config.Bind("Network", "SenderClock", true, "Partners' positions and the host's enemy snapshots are timed by the sender's clock (mapped onto ours), so uneven delivery doesn't make them stutter. false = by their arrival time.");
+            LastAddress = Config.Bind("Network", "LastAddress", "", "The last address typed into the co-op panel's Join box; it is filled in again next time.");
+            MaxPlayers = Config.Bind("Coop", "MaxPlayers", 8, new ConfigDescription("Most players in a session you host, you included (2-8).", new AcceptableValueRange<int>(2, 8)));
+            LobbyType = Config.Bind("Coop", "LobbyType", SteamLobbyType.FriendsOnly, "Who can find the Steam lobby you host: Public, FriendsOnly, InviteOnly or Private.");
+            AllowRejoin = Config.Bind("Coop", "AllowRejoin", true, "Host: a partner who connects while your run is going is sent into it. Off = they wait for the next run, and your Steam lobby takes no one new during a run.");
+            DashDodge = Config.Bind("Coop", "DashDodge", true, "As a client: the hits the host sends you miss while you dash and for a moment after it (about your ping).");
+            EndRunWhenHostLeaves = Config.Bind("Coop", "EndRunWhenHostLeaves", true, "If the host is lost mid-run and can't be reconnected, your run ends by itself a few seconds later. Off = you play on and end it when you want (surrender).");
+            EnemyHealthBonus = Config.Bind("Coop", "EnemyHealthBonus", 0f, "Host: extra enemy health in percent for each partner in the run (25 = enemies take 1/1.25 of the damage with one partner, 1/1.5 with two). 0 = off.");
+            EnemyScalePerPlayer = Config.Bind("Coop", "EnemyScalePerPlayer", 0f, new ConfigDescription("Host: more enemies alive at once, this much more for each player in the run beyond the first (0.5 = 1.5x with 2 players, 2x with 3). 0 = the game's own numbers.", new AcceptableValueRange<float>(0f, 2f)));
+            ReplicaCastRadius = Config.Bind("Coop", "ReplicaCastRadius", 0f, "A partner's skills are replayed on your screen only while the partner is within this distance (m) of you. 0 = at any distance.");
+
+            // Line B's launch options: "--test NAME", "--name NAME", "--host", "--connect ADDRESS".
+            string[] args = Environment.GetCommandLineArgs();
+            TestArg = ArgAfter(args, "--test");
+            NameArg = ArgAfter(args, "--name");
+            HostArg = Array.IndexOf(args, "--host") >= 0;
+            ConnectAddressArg = ArgAfter(args, "--connect");
+            // The config of line B's own classes (LevelUpPolicy with LevelUpOverlay, LobbyPartners,
+            // CameraZoom, PartyHud); empty while line B is out of the build.
+            BindLineB(Config);
+
             // Each class is patched under its own Harmony id, and Patch catches its own
             // exceptions, so a class that fails to patch is logged and the rest still load. When
             // two classes patch the same method with equal priority, Harmony runs them in the
@@ -532,6 +601,18 @@ namespace SoulstoneCoop
             catch (Exception ex) { Log.LogWarning($"[Startup] precompile: {ex.Message}"); }
             // Reached even after the outer catch, so a partial count is still logged.
             Log.LogInfo($"[Startup] {done} methods precompiled at startup in {sw.ElapsedMilliseconds} ms ({skipped} skipped).");
+        }
+
+        // Written in Net/Plugin.LineB.cs, which is built with the rest of line B; until then
+        // the call in Load compiles to nothing.
+        partial void BindLineB(BepInEx.Configuration.ConfigFile config);
+
+        // The value after a launch flag ("--name Ana"), or null when the flag or its value is
+        // missing. With the flag twice, the first one counts.
+        private static string ArgAfter(string[] args, string flag)
+        {
+            int i = Array.IndexOf(args, flag);
+            return i >= 0 && i + 1 < args.Length ? args[i + 1] : null;
         }
 
         // Trace logging for guessing the game's internals: off in the shipped build;

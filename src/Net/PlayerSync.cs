@@ -376,6 +376,75 @@ public static partial class PlayerSync
         t.eulerAngles = new Vector3(0f, yaw, 0f);
         if (snap) m.HasLastGhostPos = false;
     }
+
+    /// <summary>
+    /// Below this smoothed speed (units/s) the ghost stands: the interpolation's small jitter does
+    /// not make it walk on the spot.
+    /// </summary>
+    const float MoveThreshold = 0.2f;
+
+    /// <summary>
+    /// Animates the ghost from its displayed motion: the walk blend from the frame-to-frame
+    /// movement relative to its facing, OnGround, Dash from the partner's delayed dash events, and
+    /// the dash afterimages. Animators and trail are taken again when the ghost was rebuilt.
+    /// </summary>
+    static void Animate(RemotePlayer r, Motion m, float dt)
+    {
+        var ghost = r.Ghost;
+        if (ghost == null || dt <= 0f) return;
+
+        if (m.Animators == null || m.AnimGhostPtr != ghost.Pointer)
+        {
+            m.AnimGhostPtr = ghost.Pointer;
+            m.Animators = ghost.GetComponentsInChildren<Animator>(true);
+            m.HasLastGhostPos = false;
+            // A rebuilt ghost may be another character, whose accent colour the trail carries.
+            m.Trail?.Dispose();
+            m.Trail = new GhostDashTrail(r.Slot, r.Info.CharacterId);
+        }
+
+        var t = ghost.transform;
+        Vector3 pos = t.position;
+        // Zero on the first frame after a snap or a rebuild, so a jump reads as no movement.
+        Vector3 v = m.HasLastGhostPos ? (pos - m.LastGhostPos) / dt : Vector3.zero;
+        m.LastGhostPos = pos;
+        m.HasLastGhostPos = true;
+        v.y = 0f;
+        m.SpeedEstimate = v.magnitude;
+        // About a tenth of a second to follow a change, whatever the frame rate.
+        m.SmoothSpeed = Mathf.Lerp(m.SmoothSpeed, m.SpeedEstimate, 1f - Mathf.Exp(-dt * 10f));
+
+        // Full input while moving, in the ghost's own frame: forward along its facing, sideways
+        // across it; the animator's own damping smooths the turns.
+        Vector3 local = m.SmoothSpeed > MoveThreshold && m.SpeedEstimate > 0.001f
+            ? t.InverseTransformDirection(v / m.SpeedEstimate)
+            : Vector3.zero;
+        bool dashing = UpdateGhostDash(m);
+
+        foreach (var a in m.Animators)
+        {
+            try
+            {
+                if (a == null || !a.isActiveAndEnabled) continue;
+                a.SetFloat(ForwardMovement, Mathf.Clamp(local.z, -1f, 1f), 0.1f, dt);
+                a.SetFloat(SidewaysMovement, Mathf.Clamp(local.x, -1f, 1f), 0.1f, dt);
+                a.SetBool(OnGround, true);
+                a.SetBool(Dash, dashing);
+            }
+            catch (Exception e)
+            {
+                // Logged once per ghost; the other animators still run.
+                if (!m.AnimErrorLogged)
+                {
+                    m.AnimErrorLogged = true;
+                    Plugin.StaticLog.LogWarning($"[SoulstoneCoop][sync] Ghost {r.Slot} animator: {e.Message}");
+                }
+            }
+        }
+
+        var model = r.ModelAnimator != null ? r.ModelAnimator.transform : t;
+        m.Trail.Update(t, model, dashing, m.SmoothSpeed);
+    }
     
     internal static string TestSpeeds()
         => string.Join(" ", System.Linq.Enumerable.Select(Motions, kv => $"slot{kv.Key}:{kv.Value.SpeedEstimate:0.00}"));

@@ -82,6 +82,7 @@ public sealed partial class SteamTransport : ITransport
         // Held messages are pumped and both channels drained before the timers run, so anything
         // received this frame refreshes LastHeard before the silence check.
         _sim?.Pump(_sendNow);
+        SelfTestTick();
         Receive(ChannelMain);
         Receive(ChannelSequenced);
 
@@ -143,6 +144,48 @@ public sealed partial class SteamTransport : ITransport
     private string? LastGoneReason;
 
     // --- Entrada ---
+
+    /// <summary>
+    /// Everything waiting on one channel, in arrival order, batch after batch until a batch comes
+    /// back short. The whole batch goes back to Steam after it was handled, also when a handler
+    /// threw; the handlers work on copies, so nothing keeps pointing into a released message.
+    /// </summary>
+    private unsafe void Receive(int channel)
+    {
+        int n;
+        do
+        {
+            fixed (nint* batch = _batchStore)
+                n = SteamNative.SteamAPI_ISteamNetworkingMessages_ReceiveMessagesOnChannel(_msgs, channel, batch, _batchStore.Length);
+            if (n <= 0) return;
+            try
+            {
+                for (int i = 0; i < n; i++)
+                {
+                    // SteamNetworkingMessage_t: data pointer, size, and the sender's identity.
+                    byte* msg = (byte*)_batchStore[i];
+                    byte* data = *(byte**)(msg + SteamNative.MsgData);
+                    int size = *(int*)(msg + SteamNative.MsgSize);
+                    ulong from = SteamNative.IdentitySteamId(msg + SteamNative.MsgPeer);
+                    // An empty message has no type byte to route by.
+                    if (size > 0 && data != null) OnMessage(from, channel, data, size);
+                }
+            }
+            finally
+            {
+                for (int i = 0; i < n; i++) SteamNative.SteamAPI_SteamNetworkingMessage_t_Release(_batchStore[i]);
+            }
+        }
+        while (n == _batchStore.Length);   // a full batch: there may be more
+    }
+
+    /// <summary>The native bytes as a managed array, which outlives the message it came from.</summary>
+    private static unsafe byte[] Copy(byte* data, int size)
+    {
+        var bytes = new byte[size];
+        Marshal.Copy((IntPtr)data, bytes, 0, size);
+        return bytes;
+    }
 
     private unsafe void OnMessage(ulong from, int channel, byte* data, int size)
     {
@@ -525,6 +568,78 @@ public sealed partial class SteamTransport : ITransport
         data[size - 1] = 171;
         fixed (byte* p = data)
             SteamNative.SteamAPI_ISteamNetworkingSockets_SendMessageToConnection(_sockets, _stA, p, (uint)size, flags, &messageNumber);
+    }
+
+    /// <summary>What the self-test sends: size, send flags (1 unreliable, 8 reliable) and the fill tag.</summary>
+    private static readonly (int Size, int Flags, int Tag)[] SelfTestMessages = { (12, 1, 3), (300, 8, 7), (1100, 1, 5), (20000, 8, 11) };
+    private const int SelfTestMaxFrames = 120;
+
+    /// <summary>
+    /// Runs once per process, from the first Steam transport's Poll: two connected local sockets
+    /// pass a few messages of different sizes and delivery, and the receiving end reads them back
+    /// through the same message layout Receive uses (data at MsgData, size at MsgSize). The verdict
+    /// only goes to the log. State 0 = not started, 1 = waiting for the messages, 2 = done.
+    /// </summary>
+    private static unsafe void SelfTestTick()
+    {
+        if (_selfTestState == 2) return;
+        // A diagnostic must never cost the transport its Poll: any failure ends it for good.
+        try
+        {
+            if (_selfTestState == 0)
+            {
+                _selfTestState = 2;
+                _sockets = SteamNative.SteamAPI_SteamNetworkingSockets_SteamAPI_v012();
+                uint a, b;
+                if (_sockets == IntPtr.Zero || SteamNative.SteamAPI_ISteamNetworkingSockets_CreateSocketPair(_sockets, &a, &b, 0, null, null) == 0)
+                {
+                    Plugin.StaticLog.LogWarning("[SoulstoneCoop][steam] Self-test: no local socket pair, skipped.");
+                    return;
+                }
+                _stA = a; _stB = b;
+                foreach (var (size, flags, tag) in SelfTestMessages) SelfTestSend(size, flags, tag);
+                _stFrames = 0; _stGot = 0;
+                _selfTestState = 1;
+                return;
+            }
+
+            _stFrames++;
+            nint* got = stackalloc nint[16];
+            int n = SteamNative.SteamAPI_ISteamNetworkingSockets_ReceiveMessagesOnConnection(_sockets, _stB, got, 16);
+            for (int i = 0; i < n; i++)
+            {
+                byte* msg = (byte*)got[i];
+                if (SelfTestIntact(*(byte**)(msg + SteamNative.MsgData), *(int*)(msg + SteamNative.MsgSize))) _stGot++;
+                SteamNative.SteamAPI_SteamNetworkingMessage_t_Release(got[i]);
+            }
+            if (_stGot < SelfTestMessages.Length && _stFrames < SelfTestMaxFrames) return;
+
+            if (_stGot == SelfTestMessages.Length)
+                Plugin.StaticLog.LogInfo($"[SoulstoneCoop][steam] Self-test: {_stGot}/{SelfTestMessages.Length} messages came back intact in {_stFrames} frame(s).");
+            else
+                Plugin.StaticLog.LogWarning($"[SoulstoneCoop][steam] Self-test FAILED: {_stGot}/{SelfTestMessages.Length} messages came back intact after {_stFrames} frames (message layout or Steam networking broken).");
+            SteamNative.SteamAPI_ISteamNetworkingSockets_CloseConnection(_sockets, _stA, 0, null, 0);
+            SteamNative.SteamAPI_ISteamNetworkingSockets_CloseConnection(_sockets, _stB, 0, null, 0);
+            _selfTestState = 2;
+        }
+        catch (Exception e)
+        {
+            _selfTestState = 2;
+            Plugin.StaticLog.LogWarning($"[SoulstoneCoop][steam] Self-test: {e.Message}");
+        }
+    }
+
+    /// <summary>
+    /// The pattern SelfTestSend writes: the size modulo 251 first, i * tag in between (so the tag
+    /// is the second byte), 171 last.
+    /// </summary>
+    private static unsafe bool SelfTestIntact(byte* data, int size)
+    {
+        if (data == null || size < 3 || data[0] != (byte)(size % 251) || data[size - 1] != 171) return false;
+        byte tag = data[1];
+        for (int i = 1; i < size - 1; i++)
+            if (data[i] != (byte)(i * tag)) return false;
+        return true;
     }
 
     private static readonly HashSet<ulong> RunPlayers = new();

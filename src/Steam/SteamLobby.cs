@@ -53,6 +53,101 @@ internal static partial class SteamLobby
     const string KeyProto = "scoop_proto";   // transport protocol
     internal const string Proto = "2";
 
+    // ---------------- init / per frame ----------------
+
+    /// <summary>
+    /// Takes Steam's interfaces and this user's id, starts relay access and registers the lobby,
+    /// invite and session callbacks. Waits (returns) until the game's Steam is up, then tries once:
+    /// a Steam that can't be reached leaves the lobby unavailable, and IP play works as before.
+    /// </summary>
+    public static void EnsureInit()
+    {
+        if (_initTried || !SteamManager.Initialized)
+            return;
+        _initTried = true;
+        try
+        {
+            _mm = SteamNative.SteamAPI_SteamMatchmaking_v009();
+            _friends = SteamNative.SteamAPI_SteamFriends_v017();
+            _utils = SteamNative.SteamAPI_SteamUtils_v010();
+            _netUtils = SteamNative.SteamAPI_SteamNetworkingUtils_SteamAPI_v004();
+            nint user = SteamNative.SteamAPI_SteamUser_v021();
+            if (_mm == 0 || _friends == 0 || _utils == 0 || _netUtils == 0 || user == 0)
+            {
+                Plugin.StaticLog.LogWarning("[SoulstoneCoop][steam] Steam's interfaces are missing: the Steam lobby is off.");
+                return;
+            }
+            SelfId = SteamNative.SteamAPI_ISteamUser_GetSteamID(user);
+            // Relay access takes a few seconds to come up; Tick logs when it does.
+            SteamNative.SteamAPI_ISteamNetworkingUtils_InitRelayNetworkAccess(_netUtils);
+
+            SteamCallbacks.On(SteamNative.GameLobbyJoinRequested, OnGameLobbyJoinRequested);
+            SteamCallbacks.On(SteamNative.GameRichPresenceJoinRequested, OnRichPresenceJoinRequested);
+            // The LobbyEnter callback and the JoinLobby call result both end in OnLobbyEnter; the
+            // one that comes second is ignored there.
+            SteamCallbacks.On(SteamNative.LobbyEnter, (p, size) => OnLobbyEnter(p, fromCallResult: false));
+            SteamCallbacks.On(SteamNative.LobbyChatUpdate, OnLobbyChatUpdate);
+            SteamCallbacks.On(SteamNative.LobbyKicked, OnLobbyKicked);
+            SteamCallbacks.On(SteamNative.SessionRequest, SteamTransport.OnSessionRequest);
+            SteamCallbacks.On(SteamNative.SessionFailed, SteamTransport.OnSessionFailed);
+
+            ReadLaunchArgs();
+            _ready = true;
+            Plugin.StaticLog.LogInfo($"[SoulstoneCoop][steam] Steam ready: {FriendName(SelfId)} ({SelfId}).");
+        }
+        catch (Exception e)
+        {
+            Plugin.StaticLog.LogWarning($"[SoulstoneCoop][steam] Steam can't be reached, the Steam lobby is off: {e.Message}");
+        }
+    }
+
+    /// <summary>
+    /// Once a second logs a change of the relay network's state; joins a lobby parked by an invite
+    /// or the launch line once this player is back in the menu; and while hosting a run with
+    /// rejoining off, keeps the lobby closed to new joins.
+    /// </summary>
+    public static void Tick(float dt)
+    {
+        // Steam may come up after the behaviour was created, so init is retried until it is tried.
+        if (!_ready)
+        {
+            EnsureInit();
+            if (!_ready)
+                return;
+        }
+
+        _relayTimer += dt;
+        if (_relayTimer >= 1f)
+        {
+            _relayTimer = 0f;
+            int status = SteamNative.SteamAPI_ISteamNetworkingUtils_GetRelayNetworkStatus(_netUtils, 0);
+            if (status != _lastRelayStatus)
+            {
+                _lastRelayStatus = status;
+                Plugin.StaticLog.LogInfo($"[SoulstoneCoop][steam] Relay network: {RelayName(status)} ({status}).");
+            }
+        }
+
+        // Join waits in the menu scene, out of any run or load; it parks the lobby again if not.
+        if (_pendingJoin != 0 && CoopSession.InMenuScene && !CoopSession.LocalInRun && !CoopSession.LocalLoading)
+        {
+            ulong lobby = _pendingJoin;
+            _pendingJoin = 0;
+            Plugin.StaticLog.LogInfo($"[SoulstoneCoop][steam] Back in the menu: joining lobby {lobby}.");
+            Join(lobby);
+        }
+
+        bool close = State == LobbyState.Hosting && CoopSession.LocalInRun && !Plugin.AllowRejoin.Value;
+        if (close != _closedForRun)
+        {
+            _closedForRun = close;
+            SetJoinable(!close);
+            // Leaving the lobby also ends the closure, with nothing left to reopen.
+            if (State == LobbyState.Hosting)
+                Plugin.StaticLog.LogInfo($"[SoulstoneCoop][steam] Lobby {LobbyId} {(close ? "closed to new players for the run (rejoin off)" : "open again")}.");
+        }
+    }
+
     // ---------------- launch / rich presence ----------------
 
     private static void ReadLaunchArgs()
@@ -432,6 +527,20 @@ internal static partial class SteamLobby
     {
         fixed (byte* k = SteamNative.Utf8(key))
             return SteamNative.FromUtf8(SteamNative.SteamAPI_ISteamMatchmaking_GetLobbyData(_mm, lobby, k));
+    }
+
+    /// <summary>A key of our lobby's data; only the owner's writes stick.</summary>
+    private static unsafe void SetData(string key, string value)
+    {
+        fixed (byte* k = SteamNative.Utf8(key), v = SteamNative.Utf8(value))
+            SteamNative.SteamAPI_ISteamMatchmaking_SetLobbyData(_mm, LobbyId, k, v);
+    }
+
+    /// <summary>This user's rich presence, seen by friends ("connect" makes their Join Game work).</summary>
+    private static unsafe void SetRichPresence(string key, string value)
+    {
+        fixed (byte* k = SteamNative.Utf8(key), v = SteamNative.Utf8(value))
+            SteamNative.SteamAPI_ISteamFriends_SetRichPresence(_friends, k, v);
     }
 
     /// <summary>Accepts a numeric lobby id (decimal).</summary>

@@ -27,6 +27,8 @@ namespace TMPro
         public TMP_FontAsset() { }
         public TMP_FontAsset(IntPtr pointer) : base(pointer) { }
         public Material material { get; set; }
+        /// <summary>Drawing does nothing here, so every character counts as present.</summary>
+        public bool HasCharacter(char character, bool searchFallbacks = false, bool tryAddCharacter = false) => true;
     }
 
     public class TMP_Settings : ScriptableObject
