@@ -144,6 +144,8 @@ namespace SoulstoneCoop
             root.offsetMax = Vector2.zero;
             root.SetAsLastSibling();
             mark.Root = root.gameObject;
+            // Built hidden: Show turns it on and logs it.
+            mark.Root.SetActive(false);
 
             // A 60% black veil dims the portrait; like every mark part it ignores raycasts so the
             // button below still gets clicks.

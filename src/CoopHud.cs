@@ -77,10 +77,10 @@ internal static partial class CoopHud
     {
         // After any exception the HUD stays off for the rest of the session, because _failed is
         // never reset.
-        if (!Plugin.ShowCoopHud.Value || _failed) return;
+        if (_failed) return;
         try
         {
-            if (!CoopInput.InMatch() || GameManagerUtil.PlayerEntities.Count < 2)
+            if (!Plugin.ShowCoopHud.Value || !CoopInput.InMatch() || GameManagerUtil.PlayerEntities.Count < 2)
             {
                 // The rows are cleared together with the root, so the next match rebuilds them
                 // from scratch and never indexes rows that were destroyed.

@@ -7,7 +7,7 @@ namespace SoulstoneCoop;
 /// <summary>
 /// "Ingrain your mastery": when the game resets the player it holds, every other hero is reset the
 /// same way. Local standing heroes are then healed to full. The level-up picks the reset added are
-/// queued once per local hero, and the Cathedral picks that were queued before are kept once.
+/// queued once per local hero, and the picks that were queued before are kept once.
 /// </summary>
 internal static class CoopMasteryRitual
 {
@@ -28,13 +28,9 @@ internal static class CoopMasteryRitual
     static void Before()
     {
         if (_inner) return;
-        // Counted before the reset adds its own picks. After relies on this count.
+        // Counted before the reset adds its own picks, which go after them. After relies on this count.
         _oldCathedral = 0;
-        try
-        {
-            var q = Queue();
-            for (int i = 0; q != null && i < q.Count; i++) if (q[i].SpecialSource == PowerUpSpecialSource.Cathedral) _oldCathedral++;
-        }
+        try { _oldCathedral = Queue()?.Count ?? 0; }
         catch { }
     }
 
@@ -85,17 +81,17 @@ internal static class CoopMasteryRitual
             }
             finally { _inner = false; __instance.PlayerEntity = original; }
 
-            // Each new pick once per local hero, then the older Cathedral picks once.
+            // Each new pick once per local hero, then the older picks once.
             if (queue != null && copies >= 1)
             {
-                // Example: 2 new picks, 3 local heroes and 1 older Cathedral pick give 2×3 + 1 = 7
+                // Example: 2 new picks, 3 local heroes and 1 older pick give 2×3 + 1 = 7
                 // entries, new picks first. With no local slot the queue is left as the game made
                 // it.
                 queue.Clear();
                 foreach (var p in newPicks) for (int i = 0; i < copies; i++) queue.Add(p);
                 foreach (var p in kept) queue.Add(p);
             }
-            Info($"also reset: {string.Join(", ", did)}; {newPicks.Count} new pick(s) x {copies} local hero(es), {kept.Count} older Cathedral pick(s) kept.");
+            Info($"also reset: {string.Join(", ", did)}; {newPicks.Count} new pick(s) x {copies} local hero(es), {kept.Count} older pick(s) kept.");
         }
         catch (System.Exception ex) { Info("ritual for everyone: " + ex.Message); }
     }

@@ -734,7 +734,7 @@ internal static class CoopScreen
             else if (kb.escapeKey.wasPressedThisFrame)
             {
                 if (joined && !(inRoom && CoopPlayers.DeviceOf(0) == KeyboardDevice)) Say(CoopPlayers.Leave(KeyboardDevice));
-                else { Close(); return true; }
+                else if (inRoom || CoopPlayers.Count == 0) { Close(); return true; }
             }
         }
         return false;

@@ -17,7 +17,15 @@ public class BossSpawnProcessor : Il2CppSystem.Object
     public bool _hasPendingBosses;
     public SpecialBossInfo SpecialBossInfo;
 
-    public void SpawnBosses(int additionalBossQuantity) { }
+    // Where the spawn routine put each boss it spawned.
+    public System.Collections.Generic.List<Vector3> SpawnPoints = new System.Collections.Generic.List<Vector3>();
+
+    // A lord spawn queues the game's lord and the additional ones.
+    public void SpawnBosses(int additionalBossQuantity)
+    {
+        _pendingBosses += 1 + additionalBossQuantity;
+        _hasPendingBosses = _pendingBosses > 0;
+    }
 
     public void MasterySpawnBosses() { }
 
@@ -31,7 +39,8 @@ public class BossSpawnProcessor : Il2CppSystem.Object
 
     public Il2CppSystem.Collections.IEnumerator SpawnBossRoutine() => new _SpawnBossRoutine_d__39(0) { __4__this = this };
 
-    // The compiler-generated coroutine of SpawnBossRoutine: it ends on its first step.
+    // The compiler-generated coroutine of SpawnBossRoutine: each step spawns one pending boss at a
+    // spawn point out of P1's view; it ends when none is pending.
     public sealed class _SpawnBossRoutine_d__39 : Il2CppSystem.Object, Il2CppSystem.Collections.IEnumerator
     {
         public int __1__state;
@@ -43,6 +52,15 @@ public class BossSpawnProcessor : Il2CppSystem.Object
 
         public bool MoveNext()
         {
+            var p = __4__this;
+            var player = GameManagerUtil.PlayerEntity;
+            if (p != null && p._pendingBosses > 0 && player != null)
+            {
+                p._pendingBosses--;
+                p._hasPendingBosses = p._pendingBosses > 0;
+                p.SpawnPoints.Add(GameManagerUtil.GetRandomSpawnPointOutsideOfView(player.transform.position, 1f));
+                return true;
+            }
             __1__state = -1;
             return false;
         }

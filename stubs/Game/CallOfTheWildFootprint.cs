@@ -7,5 +7,7 @@ public class CallOfTheWildFootprint : MonoBehaviour
     public CallOfTheWildFootprint() { }
     public CallOfTheWildFootprint(IntPtr pointer) : base(pointer) { }
 
-    public void OnTriggerEnter(Collider other) { }
+    /// <summary>The collider that last stepped on the footprint.</summary>
+    public Collider Entered;
+    public void OnTriggerEnter(Collider other) { Entered = other; }
 }

@@ -10,6 +10,7 @@ public class CollectableHealth : CollectableObject
 
     public Entity _collectingEntity;
 
-    // Healing is the game's; the stand-in heals nothing.
-    public void DoOnReachedTarget() { }
+    // Healing is the game's; the stand-in heals nothing and keeps whom each call reached.
+    public readonly System.Collections.Generic.List<Entity> ReachedBy = new();
+    public void DoOnReachedTarget() { ReachedBy.Add(_collectingEntity); }
 }

@@ -12,7 +12,9 @@ public class CollectableSecretObject : CollectableObject
     public float InitialCooldown;
 
     public void Setup() { }
-    public void OnTriggerEnter(Collider other) { }
+    /// <summary>The collider that last came into the pickup's trigger.</summary>
+    public Collider Entered;
+    public void OnTriggerEnter(Collider other) { Entered = other; }
     public void OnTriggerStay(Collider other) { }
     public void OnTriggerExit(Collider other) { }
 }

@@ -37,7 +37,12 @@ public class CrusadeGameManager : MonoBehaviour
     public CrusadeMapPortal TargetPortal;
     public VoidKingRuneManager VoidKingRuneManager;
 
-    public void UpdateAll() { }
+    // Once the boss room's door is open, the objective to enter the boss room is set up.
+    public void UpdateAll()
+    {
+        if (OpenBossRoomObjective != null && OpenBossRoomObjective.Completed && EnterBossRoomObjective == null)
+            EnterBossRoomObjective = new SimpleObjective("EnterBossRoom");
+    }
     public void OnPlayerEnterPortal() { }
     public void OnPlayerEnterHomePortal() { }
     public void OnPlayerGoblinCavePortal() { }

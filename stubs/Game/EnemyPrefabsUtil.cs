@@ -29,10 +29,12 @@ public static class EnemyPrefabsUtil
 
     public static void Setup(string mapId, bool isEndless) { }
 
-    // Spawning is making a copy of the prefab at the position.
+    // Spawning is making a copy of the prefab at the position, set up.
     public static Entity SpawnEnemyEntity(EntityByEnemyPrefabData prefabData, float delay, bool isElite, Vector3 position)
     {
         var prefab = prefabData?.Prefab;
-        return prefab == null ? null : UnityEngine.Object.Instantiate(prefab, position, Quaternion.identity);
+        var enemy = prefab == null ? null : UnityEngine.Object.Instantiate(prefab, position, Quaternion.identity);
+        enemy?.Setup();
+        return enemy;
     }
 }

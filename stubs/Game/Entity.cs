@@ -109,9 +109,10 @@ public class Entity : MonoBehaviour
         gameObject.SetActive(false);
     }
 
-    // The hero's unique skill (ascension).
-    public void StartAscension() { }
-    public void PauseAscension() { }
+    // The hero's unique skill (ascension): started or paused, as last asked.
+    public bool AscensionStarted;
+    public void StartAscension() { AscensionStarted = true; }
+    public void PauseAscension() { AscensionStarted = false; }
     public void ResetAscensions() { }
     public void SetAscensionWithSpawnPoints() { }
 }

@@ -42,6 +42,13 @@ public static class EntityRegistry
 
     public static int GetCurrentActiveEntitiesCount() => AllEntities.Count - EntitiesThatDoNotCountTowardsLimit;
 
-    /// <summary>Recycles the entities far from the players; nothing is far here.</summary>
-    public static void DefaultContinuousRecycler() { }
+    /// <summary>The entities the host puts here are the ones the game finds far from the players.</summary>
+    public static List<Entity> FarFromPlayers = new();
+
+    /// <summary>Recycles the entities far from the players.</summary>
+    public static void DefaultContinuousRecycler()
+    {
+        foreach (var e in FarFromPlayers.ToArray()) if (e != null) e.Recycle();
+        FarFromPlayers.Clear();
+    }
 }

@@ -52,7 +52,10 @@ public static class GameManagerUtil
 
     public static void LoadNextStageAfterDelay() { }
 
-    public static bool ProcessOnPlayerEnterPortal() => false;
+    // Whether the game takes P1's entry into the portal: what the host set.
+    public static bool PortalEntryAccepted { get; set; }
+
+    public static bool ProcessOnPlayerEnterPortal() => PortalEntryAccepted;
 
     public static Il2CppSystem.Collections.IEnumerator OpenPortalAndObjective(float delay) => new Routine();
 

@@ -22,7 +22,16 @@ public class GameplayPanelManager : MonoBehaviour
     public Texture2D CursorTextureInUse;
     public float CursorColorInUse;
 
-    public void SetupUniqueSkillsUI(Entity entity) { }
+    // The holder of the unique-skill (ascension) panels.
+    public RectTransform AscensionUIContainer;
+
+    // Builds the entity's unique-skill panel: one container under the holder.
+    public void SetupUniqueSkillsUI(Entity entity)
+    {
+        if (AscensionUIContainer == null || entity == null) return;
+        var panel = new GameObject("UniqueSkills_" + entity.name);
+        panel.AddComponent<RectTransform>().SetParent(AscensionUIContainer, false);
+    }
 
     public void OnUpdate() { }
 }

@@ -10,6 +10,11 @@ public class InteractableGuardedRewardObject : InteractableRewardObject
 
     public void Setup(int tier) { }
 
-    // Spawning is the game's; the stand-in spawns nothing.
-    public void TrySpawnGuardians() { }
+    // The guardians are spawned through the game's enemy spawn, as elites at the chest: the stand-in
+    // spawns the ones the host gave it.
+    public Il2CppSystem.Collections.Generic.List<EntityByEnemyPrefabData> Guardians = new();
+    public void TrySpawnGuardians()
+    {
+        foreach (var g in Guardians.ToArray()) EnemyPrefabsUtil.SpawnEnemyEntity(g, 0f, true, transform.position);
+    }
 }

@@ -2,6 +2,8 @@
 // members the plug-in uses.
 using System;
 
+// Serialized with the inventory component: a copy of a hero has data of its own.
+[Serializable]
 public class InventoryData : Il2CppSystem.Object
 {
     public InventoryData() { }

@@ -40,7 +40,10 @@ public class LevelUpPanelManager : MonoBehaviour
     public TextMeshProUGUI PowerUpSkillPointsLabel;
     public TextMeshProUGUI SkillPointsLabel;
 
-    public void OpenPopup() { }
+    /// <summary>How many times the panel opened.</summary>
+    public int OpenCount;
+
+    public void OpenPopup() { OpenCount++; }
 
     public void SetupPopup(bool ignoreSkills, bool reroll, bool keepSelection) { }
 

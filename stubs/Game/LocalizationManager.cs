@@ -1,5 +1,5 @@
 // Stand-in for the game's LocalizationManager (Assembly-CSharp): the current language and its strings
-// by key hash; only the members the plug-in uses. No fonts are loaded here.
+// by key hash, and the fonts the host gives it; only the members the plug-in uses.
 using Il2CppSystem.Collections.Generic;
 using TMPro;
 using UnityEngine;
@@ -9,11 +9,17 @@ public static class LocalizationManager
     public static string CurrentLanguageCode = "";
     public static Dictionary<int, string> _strings = new Dictionary<int, string>();
 
+    // The current language's font and material for each font type; the host fills it (none by default).
+    public static System.Collections.Generic.Dictionary<FontType, (TMP_FontAsset Font, Material Material)> Fonts = new();
+
     public static bool TryGetFontByType(FontType type, out TMP_FontAsset font, out Material material)
     {
         font = null;
         material = null;
-        return false;
+        if (!Fonts.TryGetValue(type, out var f)) return false;
+        font = f.Font;
+        material = f.Material;
+        return true;
     }
 
     public static bool TryGetLocalizedString(string key, out string value)

@@ -6,10 +6,17 @@ using UnityEngine;
 
 public static class LootUtil
 {
-    // Rolling and spawning loot is the game's; the stand-in does nothing.
+    // Rolling and spawning loot is the game's; the stand-in only keeps what the last call was given.
     public static void ProcessLoot(int experience, float prestige, PlayerProfileCurrencies currencies,
         List<ItemDropRuntimeData> possibleItems, List<PowerUpRequest> powerUps, Vector3 sourcePosition,
-        bool instant, int experienceInterval) { }
+        bool instant, int experienceInterval)
+    {
+        LastExperience = experience;
+        LastCurrencies = currencies;
+    }
+
+    public static int LastExperience;
+    public static PlayerProfileCurrencies LastCurrencies;
 
     public static void AddItemToEntity(Entity entity, ItemId itemId, int amount) { }
 }

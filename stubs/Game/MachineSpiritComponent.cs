@@ -22,8 +22,11 @@ public class MachineSpiritComponent : MonoBehaviour
 
     public void OnCollectMineral() { _mineralsPendingProcessing++; }
     public void SpawnMiningCrystal() { }
-    public void AddSkillModifiers() { }
-    public void RemoveSkillModifiers() { }
+    /// <summary>How many times the skill modifiers were added or removed.</summary>
+    public int ModifierCalls;
+
+    public void AddSkillModifiers() { ModifierCalls++; }
+    public void RemoveSkillModifiers() { ModifierCalls++; }
     public void UpdateAll() { }
     public void FinishOrClearAscension() { IsAscensionActive = false; }
 }

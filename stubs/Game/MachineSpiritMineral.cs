@@ -13,7 +13,10 @@ public class MachineSpiritMineral : MonoBehaviour
     public Il2CppReferenceArray<GameObject> MineralModelPerMiningCycle;
     public int _totalMineralSpawned;
 
-    public void OnTriggerEnter(Collider other) { }
-    public void OnTriggerStay(Collider other) { }
-    public void OnTriggerExit(Collider other) { }
+    /// <summary>How many trigger messages (enter, stay, exit) reached the mineral.</summary>
+    public int TriggerCalls;
+
+    public void OnTriggerEnter(Collider other) { TriggerCalls++; }
+    public void OnTriggerStay(Collider other) { TriggerCalls++; }
+    public void OnTriggerExit(Collider other) { TriggerCalls++; }
 }

@@ -15,6 +15,7 @@ public class MapSurviveForSecondsAgainstEnemiesTask : MapSurviveForSecondsTask
     public override void DoOnCompleteTask() { }
     public override void DoOnTaskCancelled() { }
 
-    // Spawning is the game's; the stand-in spawns nothing.
-    public void SpawnSpecialEntities(Il2CppStringArray addresses) { }
+    // Spawning is the game's; the stand-in spawns nothing and counts the packs asked for.
+    public int SpecialSpawns;
+    public void SpawnSpecialEntities(Il2CppStringArray addresses) { SpecialSpawns++; }
 }

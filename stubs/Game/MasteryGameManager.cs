@@ -31,7 +31,10 @@ public class MasteryGameManager : MonoBehaviour
     public void AdvanceCycle() => CurrentMasteryCycle++;
     public void GoToNextCycleRoutine() { }
     public void CastMasterySkillAndResetPlayer() { }
-    public void ResetPlayer() { }
+    /// <summary>The heroes ResetPlayer was run for, in order.</summary>
+    public System.Collections.Generic.List<Entity> ResetEntities = new();
+
+    public void ResetPlayer() { ResetEntities.Add(PlayerEntity); }
     public void OnPlayerEnterPortal() { }
     public void SpawnBoss() { }
     public void SpawnMainBoss() { }

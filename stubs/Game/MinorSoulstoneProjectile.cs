@@ -7,6 +7,7 @@ public class MinorSoulstoneProjectile : MonoBehaviour
     public MinorSoulstoneProjectile() { }
     public MinorSoulstoneProjectile(IntPtr pointer) : base(pointer) { }
 
-    // Spawning the projectile is the game's; the stand-in spawns none.
-    public static void FireProjectile(Vector3 originPosition, Entity targetEntity, float currencyAmount) { }
+    // Spawning the projectile is the game's; the stand-in spawns none and only counts the calls.
+    public static int Fired;
+    public static void FireProjectile(Vector3 originPosition, Entity targetEntity, float currencyAmount) { Fired++; }
 }

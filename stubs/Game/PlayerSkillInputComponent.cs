@@ -9,7 +9,10 @@ public class PlayerSkillInputComponent : MonoBehaviour
     public PlayerSkillInputComponent() { }
     public PlayerSkillInputComponent(IntPtr pointer) : base(pointer) { }
 
-    public void OnMainSkillStarted(InputAction.CallbackContext context) { }
+    /// <summary>How many main-skill presses reached the component.</summary>
+    public int MainSkillStarts;
+
+    public void OnMainSkillStarted(InputAction.CallbackContext context) { MainSkillStarts++; }
     public void OnOffSkillStarted(InputAction.CallbackContext context) { }
     public void OnSelectSkill1(InputAction.CallbackContext context) { }
     public void OnSelectSkill2(InputAction.CallbackContext context) { }

@@ -18,6 +18,8 @@ public class Skill : MonoBehaviour
     public SkillModifiersTrait Modifiers;
     public SkillChargingTimeTrait ChargingTrait;
     public Entity CasterEntity;
+    /// <summary>What the skill does to its caster when cast: the host's part (the game's skill effects).</summary>
+    public Action<Entity> OnCast;
     public int PoolSize;
 
     public void Setup(Entity casterEntity, SkillType skillType, TeamComponentReference team, StatsComponentReference stats,

@@ -21,6 +21,7 @@ public class SkillCasterComponent : MonoBehaviour
         if (skill == null) return false;
         LastCastSkill = skill;
         LastCastParameters = parameters;
+        skill.OnCast?.Invoke(Entity);
         return true;
     }
 

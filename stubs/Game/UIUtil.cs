@@ -21,4 +21,7 @@ public static class UIUtil
     {
         if (tooltip != null) _shown.Remove(tooltip);
     }
+
+    /// <summary>The text the owner's tooltip shows, or null when none is shown.</summary>
+    public static string ShownText(TooltipReferences tooltip) => tooltip != null && _shown.TryGetValue(tooltip, out var text) ? text : null;
 }

@@ -18,6 +18,9 @@ public static class UnitUtil
         health.CurrentHealth = Mathf.Clamp(before + healthChange, 0f, Mathf.Max(before, max));
         effectiveHealthChange = health.CurrentHealth - before;
         if (health.CurrentHealth <= 0f) health.HasBeenKilled = true;
+        // A hero that lost health rumbles the pad, with the fraction of its maximum lost.
+        if (effectiveHealthChange < 0f && targetEntity.IsPlayer())
+            HapticsManager.DoGameplayDamageRumble(-effectiveHealthChange / max);
     }
 
     public static float CalculatePushbackForceMultiplier(StatsComponent casterStats, StatsComponent targetStats) => 1f;

@@ -2,5 +2,9 @@
 // members the plug-in uses.
 public static class VoiceOverManager
 {
-    public static void PlayLevelUpEnd(CharactersType characterId, Entity entity) { }
+    /// <summary>The hero voice and the entity of the line played last.</summary>
+    public static CharactersType LastCharacterId;
+    public static Entity LastEntity;
+
+    public static void PlayLevelUpEnd(CharactersType characterId, Entity entity) { LastCharacterId = characterId; LastEntity = entity; }
 }

@@ -8,10 +8,25 @@ public static class XpDropper
     // One entry per crystal on the ground.
     public static Il2CppSystem.Collections.Generic.List<XpCpuState> _xpCpuState = new Il2CppSystem.Collections.Generic.List<XpCpuState>();
 
-    // Spawning crystals is the game's; the stand-in spawns none.
-    public static void Drop(Vector3 sourcePosition, int experienceAmount, int experienceInterval) { }
+    // What the last Drop was given (the game would spawn its crystals from these; -1 = none yet).
+    public static int LastDropAmount = -1;
+    public static int LastDropInterval = -1;
 
-    public static void OnUpdate() { }
+    // Spawning crystals is the game's; the stand-in spawns none and keeps what it was given.
+    public static void Drop(Vector3 sourcePosition, int experienceAmount, int experienceInterval)
+    {
+        LastDropAmount = experienceAmount;
+        LastDropInterval = experienceInterval;
+    }
+
+    // The player the last pickup pass collected for: the game's pass checks PlayerEntities[0].
+    public static Entity LastPickupPlayer;
+
+    public static void OnUpdate()
+    {
+        var players = GameManagerUtil.PlayerEntities;
+        LastPickupPlayer = players != null && players.Count > 0 ? players[0] : null;
+    }
 
     public class XpCpuState : Il2CppSystem.Object
     {

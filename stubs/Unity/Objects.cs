@@ -207,6 +207,8 @@ namespace UnityEngine
                 Components[0] = rt;
                 return rt;
             }
+            // A UI graphic lives on a RectTransform: Unity's RequireComponent on Graphic adds one.
+            if (typeof(UI.Graphic).IsAssignableFrom(type) && transform is not RectTransform) AddComponent(typeof(RectTransform));
             var c = (Component)EngineLoop.Create(type);
             c.gameObjectRef = this;
             c.name = name;
@@ -313,6 +315,17 @@ namespace UnityEngine
                 foreach (var f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
                     if (typeof(Object).IsAssignableFrom(f.FieldType) && f.GetValue(c) is Object o && map.TryGetValue(o, out var n))
                         f.SetValue(c, n);
+                    else if (f.FieldType.IsDefined(typeof(SerializableAttribute), false) && f.GetValue(c) is Il2CppSystem.Object data && data is not Object)
+                        f.SetValue(c, CopyData(data));
+        }
+
+        // A serialized field of a plain class is copied with the object: the copy's data is its own.
+        private static object CopyData(Il2CppSystem.Object data)
+        {
+            var copy = typeof(object).GetMethod("MemberwiseClone", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(data, null);
+            typeof(Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase)
+                .GetMethod("TakeNewPointer", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(copy, null);
+            return copy;
         }
 
         private sealed class ComponentArray<T> : Il2CppArrayBase<T> { public ComponentArray(T[] items) : base(items) { } }

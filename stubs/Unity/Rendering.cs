@@ -133,6 +133,7 @@ namespace UnityEngine
         public void SetVector(int nameID, Vector4 value) => Props.Set(Shader.NameOf(nameID), value);
         public void SetTexture(int nameID, Texture value) => Props.Set(Shader.NameOf(nameID), value);
         public void SetTexture(string name, Texture value) => Props.Set(name, value);
+        public Texture GetTexture(int nameID) => Props.Get<Texture>(Shader.NameOf(nameID));
     }
 
     public enum TextureFormat { RGBA32 = 4, ARGB32 = 5 }

@@ -52,7 +52,7 @@ namespace UnityEngine
         public void SetParent(Transform p) => SetParent(p, true);
         public void SetParent(Transform p, bool worldPositionStays)
         {
-            if (p == this) return;
+            if ((object)p == this) return;
             Vector3 pos = position; Quaternion rot = rotation; Vector3 scale = lossyScale;
             bool wasActive = gameObject != null && gameObject.activeInHierarchy;
             parentRef?.Children.Remove(this);
@@ -250,6 +250,14 @@ namespace UnityEngine
         {
             GetLocalCorners(fourCornersArray);
             for (int i = 0; i < 4; i++) fourCornersArray[i] = TransformPoint(fourCornersArray[i]);
+        }
+
+        /// <summary>The same, into the array as IL2CPP interop hands it over (filled in place).</summary>
+        public void GetWorldCorners(Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppStructArray<Vector3> fourCornersArray)
+        {
+            var corners = new Vector3[4];
+            GetWorldCorners(corners);
+            for (int i = 0; i < 4; i++) fourCornersArray[i] = corners[i];
         }
 
         public void ForceUpdateRectTransforms() { }

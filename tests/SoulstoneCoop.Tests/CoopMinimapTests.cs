@@ -1,0 +1,131 @@
+// CoopMinimap: every player of a co-op match gets a minimap icon of his own in his colour (the game's
+// icon of P1 kept off), the big map is placed as for the middle of the map, and a match that would start
+// on the big map starts with the map in its corner.
+using System.Linq;
+using Example;
+using UnityEngine;
+using UnityEngine.UI;
+using Xunit;
+
+namespace SoulstoneCoop.Tests
+{
+    public class CoopMinimapTests
+    {
+        [Fact]
+        public void EachPlayerGetsAnIconInHisColourAndTheGamesIconOfP1StaysOff()
+        {
+            var gameIcon = MatchOnAFreshMap(2, withGameIcon: true);
+            Host.Seconds(1.1f);
+            DrawIcons();
+            Host.Seconds(1.1f);
+
+            for (int i = 0; i < 2; i++)
+            {
+                var hero = Host.Player(i + 1);
+                var icon = Items().Single(it => it.TransformToFollow == hero.transform && it != gameIcon);
+                var picture = icon.References.RectTransform.GetComponent<Image>();
+                Assert.Equal(new Color(CoopPlayers.ColorOf(i).r, CoopPlayers.ColorOf(i).g, CoopPlayers.ColorOf(i).b, 0.8f), picture.color);
+                Assert.True(Host.Logged($"[Minimap] icon {icon.ItemId} tinted: 1 picture(s)"));
+            }
+            var gamePicture = gameIcon.References.RectTransform.GetComponent<Image>();
+            Assert.False(gamePicture.enabled);
+            gamePicture.enabled = true;                           // the game draws it again
+            Host.Frames(1);
+            Assert.False(gamePicture.enabled);
+        }
+
+        [Fact]
+        public void WithMinimapIconsOffNoIconIsAdded()
+        {
+            bool was = Plugin.MinimapIcons.Value;
+            Plugin.MinimapIcons.Value = false;
+            try
+            {
+                MatchOnAFreshMap(2, withGameIcon: false);
+                Host.Seconds(1.1f);
+                Assert.Empty(Items());
+            }
+            finally { Plugin.MinimapIcons.Value = was; }
+        }
+
+        [Fact]
+        public void TheBigMapIsPlacedAsForTheMiddleOfTheMap()
+        {
+            var p1 = Host.Match(2);
+            var map = CoopMapOpacityTests.Minimap(1f);
+            try
+            {
+                MinimapManager._minWorldPosition = Vector3.zero;
+                MinimapManager._maxWorldPosition = new Vector3(100f, 0f, 100f);
+                p1.transform.position = new Vector3(25f, 0f, 25f);
+                CoopMapOpacityTests.Expand(map, true);
+                // The game centres the big map on P1: 400 per unit of scale for the rest of the way.
+                map.CenterHolder.anchoredPosition = new Vector2(300f, 300f);
+
+                MinimapManager.OnUpdate();
+                Assert.Equal(new Vector2(200f, 200f), map.CenterHolder.anchoredPosition);
+
+                // Collapsed: the map's place is the game's.
+                CoopMapOpacityTests.Expand(map, false);
+                map.CenterHolder.anchoredPosition = new Vector2(300f, 300f);
+                MinimapManager.OnUpdate();
+                Assert.Equal(new Vector2(300f, 300f), map.CenterHolder.anchoredPosition);
+            }
+            finally { MinimapManager._activeMinimap = null; }
+        }
+
+        [Fact]
+        public void ACoopMatchStartsWithTheMapInItsCornerButASoloOneAsSet()
+        {
+            Host.Load();
+            var prefs = Global.GamePreferences;
+            bool applied = Plugin.GameDefaultsApplied.Value;
+            Plugin.GameDefaultsApplied.Value = true;              // the player's own options
+            Global.GamePreferences = new GamePreferences { MinimapScreenPosition = MinimapScreenPosition.BigScreen };
+            try
+            {
+                Host.Match(1);
+                Assert.Equal(MinimapScreenPosition.BigScreen, Global.GamePreferences.MinimapScreenPosition);
+
+                Host.Match(2);
+                Assert.Equal(MinimapScreenPosition.Corner, Global.GamePreferences.MinimapScreenPosition);
+                Assert.True(Host.Logged("[Minimap] match starts with the minimap in its corner (it was on the big map)."));
+            }
+            finally { Global.GamePreferences = prefs; Plugin.GameDefaultsApplied.Value = applied; }
+        }
+
+        // ---- The game's minimap ----------------------------------------------------------------
+
+        private static MinimapItem[] Items() =>
+            MinimapManager._items._elements.Take(MinimapManager._items.Count).Where(i => i != null).ToArray();
+
+        /// <summary>A match on a map whose minimap starts empty; with the game's own icon of P1 (drawn) when asked.</summary>
+        private static MinimapItem MatchOnAFreshMap(int players, bool withGameIcon)
+        {
+            Host.MainMenu();
+            MinimapManager._items = new MinimapItemList();
+            Host.JoinPlayers(players);
+            var p1 = StandInGame.StartMatch();
+            Assert.True(StandInGame.WaitForPlayers(players));
+            if (!withGameIcon) return null;
+            int id = MinimapManager.RequestIcon(MinimapIconType.Enemy, p1.transform, p1.transform.position);
+            var icon = Items().Single(i => i.ItemId == id);
+            DrawIcons();
+            return icon;
+        }
+
+        /// <summary>The game draws each icon without a picture yet: an icon view with its image.</summary>
+        private static void DrawIcons()
+        {
+            foreach (var item in Items())
+            {
+                if (item.References != null) continue;
+                var go = new GameObject("MinimapIcon" + item.ItemId);
+                var refs = go.AddComponent<MinimapItemReferences>();
+                refs.RectTransform = go.AddComponent<RectTransform>();
+                go.AddComponent<Image>().color = new Color(1f, 1f, 1f, 0.8f);
+                item.References = refs;
+            }
+        }
+    }
+}

@@ -1,0 +1,194 @@
+// CoopSharing: a health crystal heals every standing player, a buff from a cast skill of the bar goes to
+// the other players, and a skill-modifier card is re-aimed at the entity's own slot.
+using Example;
+using UnityEngine;
+using Xunit;
+
+namespace SoulstoneCoop.Tests
+{
+    public class CoopSharingTests
+    {
+        // ---- Health crystals ----------------------------------------------------------------------
+
+        [Fact]
+        public void AHealthCrystalReachesEveryStandingPlayer()
+        {
+            var p1 = Host.Match(3);
+            var p2 = Host.Player(2);
+            var p3 = Host.Player(3);
+            var crystal = Crystal(p2);
+
+            crystal.DoOnReachedTarget();
+
+            Assert.Equal(new[] { p2, p1, p3 }, crystal.ReachedBy);
+            Assert.Same(p2, crystal._collectingEntity);
+        }
+
+        [Fact]
+        public void ADownedPlayerGetsNothingAndTheOptionOffHealsOnlyTheGatherer()
+        {
+            var p1 = Host.Match(3);
+            var p3 = Host.Player(3);
+            var enemy = StandInGame.SpawnEnemy(new Vector3(0f, 0f, 10f));
+            StandInGame.Hit(enemy, p3, 1000f);
+            Host.Frames(2);
+            Assert.True(CoopDeath.IsDowned(p3));
+            var crystal = Crystal(p1);
+            crystal.DoOnReachedTarget();
+            Assert.Equal(new[] { p1, Host.Player(2) }, crystal.ReachedBy);
+
+            var alone = Crystal(p1);
+            bool was = Plugin.SharedHealing.Value;
+            Plugin.SharedHealing.Value = false;
+            try { alone.DoOnReachedTarget(); }
+            finally { Plugin.SharedHealing.Value = was; }
+            Assert.Equal(new[] { p1 }, alone.ReachedBy);
+        }
+
+        // ---- Buffs ---------------------------------------------------------------------------------
+
+        [Fact]
+        public void ABuffFromASkillOfTheBarGoesToTheOtherPlayers()
+        {
+            var p1 = Host.Match(2);
+            var p2 = Host.Player(2);
+            var caster = Caster(p1);
+            var others = Buffs(p2);
+            var skill = BarSkill(p1, "WarCry");
+
+            caster.CastSkillAtTarget(skill, null);
+
+            Assert.Equal(1, others.Applied);
+            Assert.Equal(BuffSkillType, others.LastType);
+            Assert.Equal(5f, others.LastDuration);
+        }
+
+        [Fact]
+        public void ABuffFromOutsideTheBarOrWithTheOptionOffStaysWithItsCaster()
+        {
+            var p1 = Host.Match(2);
+            var p2 = Host.Player(2);
+            var caster = Caster(p1);
+            var others = Buffs(p2);
+
+            var unique = BuffSkill("Ascension");
+            caster.CastSkillAtTarget(unique, null);
+            Assert.Equal(0, others.Applied);
+
+            var skill = BarSkill(p1, "WarCry");
+            bool was = Plugin.SharedBuffs.Value;
+            Plugin.SharedBuffs.Value = false;
+            try { caster.CastSkillAtTarget(skill, null); }
+            finally { Plugin.SharedBuffs.Value = was; }
+            Assert.Equal(0, others.Applied);
+            Assert.Equal(2, p1.BuffStatus.Reference.Applied);
+        }
+
+        [Fact]
+        public void WhileTheScreenIsSplitABuffStaysWithItsCaster()
+        {
+            var p1 = Host.Match(2);
+            var p2 = Host.Player(2);
+            p2.transform.position = new Vector3(60f, 0f, 0f);
+            new GameObject("GameUpdates").AddComponent<CameraUpdate>();
+            Host.Seconds(0.5f);
+            Assert.True(CoopSplitScreen.Split);
+            var caster = Caster(p1);
+            var others = Buffs(p2);
+
+            caster.CastSkillAtTarget(BarSkill(p1, "WarCry"), null);
+
+            Assert.Equal(0, others.Applied);
+        }
+
+        // The game's camera update each frame, and once more when the match is over (the split ends).
+        private sealed class CameraUpdate : MonoBehaviour
+        {
+            private PlayerCameraController _camera;
+            private void Awake() => _camera = GameManagerUtil.PlayerCamera;
+            private void LateUpdate() => _camera.UpdateAll();
+            private void OnDestroy() => _camera.UpdateAll();
+        }
+
+        // ---- Skill-modifier cards ------------------------------------------------------------------
+
+        [Fact]
+        public void ASkillModifierCardIsAimedAtTheEntitysOwnSlotOfThatSkill()
+        {
+            Host.Match(2);
+            var p2 = Host.Player(2);
+            BarSkill(p2, "Frost");
+            BarSkill(p2, "Fireball");
+            var card = Card("Fireball", 0);
+
+            card.Apply(p2);
+
+            Assert.True(card.TargetPlayerSkillSlotIndex.HasValue);
+            Assert.Equal(1, card.TargetPlayerSkillSlotIndex.Value);
+        }
+
+        [Fact]
+        public void ACardForASkillNotInTheBarAimsAtNoSlot()
+        {
+            Host.Match(2);
+            var p2 = Host.Player(2);
+            BarSkill(p2, "Frost");
+            var card = Card("Fireball", 0);
+
+            card.Apply(p2);
+
+            Assert.False(card.TargetPlayerSkillSlotIndex.HasValue);
+        }
+
+        private const BuffStatusType BuffSkillType = (BuffStatusType)1;
+
+        private static CollectableHealth Crystal(Entity gatherer)
+        {
+            var c = new GameObject("HealthCrystal").AddComponent<CollectableHealth>();
+            c._collectingEntity = gatherer;
+            return c;
+        }
+
+        private static BuffStatusComponent Buffs(Entity hero)
+        {
+            var b = hero.gameObject.AddComponent<BuffStatusComponent>();
+            hero.BuffStatus = new BuffStatusComponentReference(b);
+            return b;
+        }
+
+        // The hero's skill caster, with its own buffs.
+        private static SkillCasterComponent Caster(Entity hero)
+        {
+            Buffs(hero);
+            var c = hero.gameObject.AddComponent<SkillCasterComponent>();
+            c.Entity = hero;
+            hero._skillCaster = c;
+            return c;
+        }
+
+        // A skill whose cast gives its caster a 5 s buff.
+        private static Skill BuffSkill(string name)
+        {
+            var s = new GameObject(name).AddComponent<Skill>();
+            s.SkillName = name;
+            s.OnCast = caster => caster.BuffStatus.Reference.ApplyBuff(BuffSkillType, 5f);
+            return s;
+        }
+
+        // A skill put in the hero's skill bar.
+        private static Skill BarSkill(Entity hero, string name)
+        {
+            var slots = hero.GetComponent<PlayerSkillSlotsComponent>() ?? hero.gameObject.AddComponent<PlayerSkillSlotsComponent>();
+            hero._playerSkillSlots = slots;
+            var s = BuffSkill(name);
+            slots.Slots.Add(s);
+            return s;
+        }
+
+        private static SkillModifierPowerUpData Card(string skillId, int slot) => new SkillModifierPowerUpData
+        {
+            SkillToModify = new SkillModifierPowerUpData.SkillReference { Data = new SkillModifierPowerUpData.SkillData { Id = skillId } },
+            TargetPlayerSkillSlotIndex = new Il2CppSystem.Nullable<int>(slot),
+        };
+    }
+}
