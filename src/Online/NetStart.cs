@@ -132,6 +132,8 @@ internal static class NetStart
         _holding = false;
         Started = true;
         NetLoading.Hide();
+        // The hold kept the clock stopped: the game's time scale comes back.
+        try { TimeUtil.SetTime(); } catch { }
         Info($"match runs ({why}, held {Time.unscaledTime - _holdSince:0.0} s).");
 
         if (OnlineSession.IsGuest)

@@ -73,9 +73,13 @@ public static class GameManagerUtil
         return data;
     }
 
-    public static void SaveSurvivorsMapProgressToPlayerProfile(float mapProgress) { }
+    // Saving is the game's; the stand-in keeps what the last saves were given.
+    public static void SaveSurvivorsMapProgressToPlayerProfile(float mapProgress) => SavedMapProgress = mapProgress;
 
-    public static void SaveFinalGameStats(GameStats finalGameStats) { }
+    public static void SaveFinalGameStats(GameStats finalGameStats) => SavedBossesKilled = finalGameStats?.BossesKilled;
+
+    public static float? SavedMapProgress { get; set; }
+    public static int? SavedBossesKilled { get; set; }
 
     public static void SaveGameModeProgressData() { }
 

@@ -1,5 +1,6 @@
 // Stand-in for the game's SteamManager (Assembly-CSharp): the behaviour that starts and stops Steam,
-// only the members the plug-in uses.
+// only the members the plug-in uses. Initialized is what the host sets (the game's Awake sets it from
+// SteamAPI.Init); while it is set, each frame pumps Steam's callbacks as the game's Update does.
 using System;
 using UnityEngine;
 
@@ -9,6 +10,11 @@ public class SteamManager : MonoBehaviour
     public SteamManager(IntPtr pointer) : base(pointer) { }
 
     public static bool Initialized { get; set; }
+
+    private void Update()
+    {
+        if (Initialized) Steamworks.SteamAPI.RunCallbacks();
+    }
 
     public void OnApplicationQuit() => Initialized = false;
 }
