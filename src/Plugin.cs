@@ -27,7 +27,7 @@ namespace SoulstoneCoop
     }
 
     [BepInPlugin(PluginInfo.PLUGIN_GUID, PluginInfo.PLUGIN_NAME, PluginInfo.PLUGIN_VERSION)]
-    public partial class Plugin : BasePlugin
+    public class Plugin : BasePlugin
     {
         /// <summary>
         /// Null until Load runs; anything that logs earlier than Load would fail.
@@ -453,9 +453,11 @@ namespace SoulstoneCoop
             NameArg = ArgAfter(args, "--name");
             HostArg = Array.IndexOf(args, "--host") >= 0;
             ConnectAddressArg = ArgAfter(args, "--connect");
-            // The config of line B's own classes (LevelUpPolicy with LevelUpOverlay, LobbyPartners,
-            // CameraZoom, PartyHud); empty while line B is out of the build.
-            BindLineB(Config);
+            // The config of line B's own classes; LevelUpPolicy also binds LevelUpOverlay's entries.
+            Net.LevelUpPolicy.Bind(Config);
+            Lobby.LobbyPartners.Bind(Config);
+            Ui.CameraZoom.Bind(Config);
+            Ui.PartyHud.Bind(Config);
 
             // Each class is patched under its own Harmony id, and Patch catches its own
             // exceptions, so a class that fails to patch is logged and the rest still load. When
@@ -555,6 +557,121 @@ namespace SoulstoneCoop
             // Any prefix on the probe counts, whatever Harmony id it was applied under, so
             // P1SkillCallbacks is skipped whenever OnMainSkillStarted already has one.
             PatchIfMissing(typeof(CoopInput.P1SkillCallbacks), "input.skills", AccessTools.Method(typeof(PlayerSkillInputComponent), "OnMainSkillStarted"));
+            // Line B: one player per PC, joined over IP (LiteNetLib) or a Steam lobby (CoopBehaviour,
+            // Net/, Lobby/, ...). Its classes act only in a session (NetworkManager.Role) or with the
+            // test bridge's launch option; EntryPatch makes CoopBehaviour, which ticks them.
+            // Line B, the entry patches that make CoopBehaviour at the main menu, the guest's spawn
+            // block and the test saves.
+            Patch(typeof(ClientStartMatchPatch), "b.clientstartmatch");
+            Patch(typeof(ClientResumeSpawningPatch), "b.clientresumespawning");
+            Patch(typeof(ClientSpawnBossesPatch), "b.clientspawnbosses");
+            Patch(typeof(ClientBossRoomSpawnPatch), "b.clientbossroomspawn");
+            Patch(typeof(ClientMasterySpawnBossesPatch), "b.clientmasteryspawnbosses");
+            Patch(typeof(ClientSpawnSpecificBossPatch), "b.clientspawnspecificboss");
+            Patch(typeof(ClientSpawnEtherealPatch), "b.clientspawnethereal");
+            Patch(typeof(ClientQuestManagerPatch), "b.clientquestmanager");
+            Patch(typeof(ClientEntitySetupLeakPatch), "b.cliententitysetupleak");
+            Patch(typeof(ClientMasterySpawnBossPatch), "b.clientmasteryspawnboss");
+            Patch(typeof(CharacterAnimatorUpdateGuardPatch), "b.characteranimatorupdateguard");
+            Patch(typeof(GameplayUIManagerSetupPatch), "b.gameplayuimanagersetup");
+            Patch(typeof(MenuManagerAwakePatch), "b.menumanagerawake");
+            Patch(typeof(TestSave), "b.testsave");
+            // Line B, enemies: the host's enemies mirrored on the clients (Enemies/).
+            Patch(typeof(Enemies.HostEnemyCastCapturePatch), "b.enemies.hostenemycastcapture");
+            Patch(typeof(Enemies.ClientPuppetEffectDamageBlockPatch), "b.enemies.clientpuppeteffectdamageblock");
+            Patch(typeof(Enemies.ClientPuppetStatusBlockPatch), "b.enemies.clientpuppetstatusblock");
+            Patch(typeof(Enemies.ClientPuppetPushbackBlockPatch), "b.enemies.clientpuppetpushbackblock");
+            Patch(typeof(Enemies.ClientPuppetProxyGodSkillBlockPatch), "b.enemies.clientpuppetproxygodskillblock");
+            Patch(typeof(Enemies.EnemyHealthBonusPatch), "b.enemies.enemyhealthbonus");
+            Patch(typeof(Enemies.EnemySyncEntityRecyclePatch), "b.enemies.enemysyncentityrecycle");
+            Patch(typeof(Enemies.ClientPuppetHealthClampPatch), "b.enemies.clientpuppethealthclamp");
+            Patch(typeof(Enemies.EnemySyncStartMatchPatch), "b.enemies.enemysyncstartmatch");
+            Patch(typeof(Enemies.HostSpawnEnemyEntityPatch), "b.enemies.hostspawnenemyentity");
+            Patch(typeof(Enemies.HostSummonCapturePatch), "b.enemies.hostsummoncapture");
+            Patch(typeof(Enemies.HostPlaguebringerTierPatch), "b.enemies.hostplaguebringertier");
+            Patch(typeof(Enemies.HostMasteryBossTierPatch), "b.enemies.hostmasterybosstier");
+            Patch(typeof(Enemies.HostCurseBossTierPatch), "b.enemies.hostcursebosstier");
+            Patch(typeof(Enemies.HostGodCastCapturePatch), "b.enemies.hostgodcastcapture");
+            Patch(typeof(Enemies.GuestStatusCapturePatch), "b.enemies.gueststatuscapture");
+            Patch(typeof(Enemies.GuestStunCapturePatch), "b.enemies.gueststuncapture");
+            Patch(typeof(Enemies.GuestForceCapturePatch), "b.enemies.guestforcecapture");
+            Patch(typeof(Enemies.HostEntitySetupPatch), "b.enemies.hostentitysetup");
+            Patch(typeof(Enemies.HostLootProxyTeamPatch), "b.enemies.hostlootproxyteam");
+            Patch(typeof(Enemies.HostPlayerSeekerPatch), "b.enemies.hostplayerseeker");
+            Patch(typeof(Enemies.HostProxyDamagePatch), "b.enemies.hostproxydamage");
+            Patch(typeof(Enemies.HostProxyStatusCapturePatch), "b.enemies.hostproxystatuscapture");
+            Patch(typeof(Enemies.HostProxyStunCapturePatch), "b.enemies.hostproxystuncapture");
+            Patch(typeof(Enemies.HostRecyclerPatch), "b.enemies.hostrecycler");
+            Patch(typeof(Enemies.HostSpawnPointPatch), "b.enemies.hostspawnpoint");
+            Patch(typeof(Enemies.TeamQueryGuardPatch), "b.enemies.teamqueryguard");
+            // Line B, downed and revive rules of the session (Life/).
+            Patch(typeof(Life.CoopLifeDownPatch), "b.life.cooplifedown");
+            Patch(typeof(Life.CoopLifeInputBlockPatch), "b.life.cooplifeinputblock");
+            Patch(typeof(Life.CoopLifeVictoryPatch), "b.life.cooplifevictory");
+            Patch(typeof(Life.CoopLifeHomePortalPatch), "b.life.cooplifehomeportal");
+            Patch(typeof(Life.CoopLifeCrusadeHomePortalPatch), "b.life.cooplifecrusadehomeportal");
+            Patch(typeof(Life.CoopLifeBossRoomHomePortalPatch), "b.life.cooplifebossroomhomeportal");
+            Patch(typeof(Life.CoopLifeSurrenderPatch), "b.life.cooplifesurrender");
+            Patch(typeof(Life.HealOrbsFireToAllPatch), "b.life.healorbsfiretoall");
+            // Line B, runs, portals, Mastery and Crusade followed together (Lobby/).
+            Patch(typeof(Lobby.CrusadeLoadNextScenePatch), "b.lobby.crusadeloadnextscene");
+            Patch(typeof(Lobby.CrusadePanelOpenPatch), "b.lobby.crusadepanelopen");
+            Patch(typeof(Lobby.CrusadeUnstablePortalPatch), "b.lobby.crusadeunstableportal");
+            Patch(typeof(Lobby.CrusadeMapPortalPatch), "b.lobby.crusademapportal");
+            Patch(typeof(Lobby.CrusadeBloodPatch), "b.lobby.crusadeblood");
+            Patch(typeof(Lobby.CrusadeClientSpawnBossesPatch), "b.lobby.crusadeclientspawnbosses");
+            Patch(typeof(Lobby.CrusadeClientSpawnBossPatch), "b.lobby.crusadeclientspawnboss");
+            Patch(typeof(Lobby.CrusadePrimordialPortalPatch), "b.lobby.crusadeprimordialportal");
+            Patch(typeof(Lobby.CrusadePanelOptionsPatch), "b.lobby.crusadepaneloptions");
+            Patch(typeof(Lobby.CrusadePanelClosePatch), "b.lobby.crusadepanelclose");
+            Patch(typeof(Lobby.CrusadeItemPressPatch), "b.lobby.crusadeitempress");
+            Patch(typeof(Lobby.CrusadeRerollPatch), "b.lobby.crusadereroll");
+            Patch(typeof(Lobby.CrusadeGoblinPortalPatch), "b.lobby.crusadegoblinportal");
+            Patch(typeof(Lobby.CrusadeTracePatch), "b.lobby.crusadetrace");
+            Patch(typeof(Lobby.MasteryFinalePatch), "b.lobby.masteryfinale");
+            Patch(typeof(Lobby.MasteryUpdateGuardPatch), "b.lobby.masteryupdateguard");
+            Patch(typeof(Lobby.MasteryAdvanceCyclePatch), "b.lobby.masteryadvancecycle");
+            Patch(typeof(Lobby.MasteryTracePatch), "b.lobby.masterytrace");
+            Patch(typeof(Lobby.PortalEndlessPatch), "b.lobby.portalendless");
+            Patch(typeof(Lobby.PortalBossRushPatch), "b.lobby.portalbossrush");
+            Patch(typeof(Lobby.PortalBossRoomEndlessPatch), "b.lobby.portalbossroomendless");
+            Patch(typeof(Lobby.PortalBossRoomBossRushPatch), "b.lobby.portalbossroombossrush");
+            Patch(typeof(Lobby.PortalQuestPatch), "b.lobby.portalquest");
+            Patch(typeof(Lobby.PortalMapDrawPatch), "b.lobby.portalmapdraw");
+            Patch(typeof(Lobby.PortalSceneGonePatch), "b.lobby.portalscenegone");
+            Patch(typeof(Lobby.SurvivorsFightPatch), "b.lobby.survivorsfight");
+            Patch(typeof(Lobby.MasteryFightPatch), "b.lobby.masteryfight");
+            Patch(typeof(Lobby.CrusadeFightPatch), "b.lobby.crusadefight");
+            Patch(typeof(Lobby.CoopRestartPatch), "b.lobby.cooprestart");
+            // Line B, loot, XP and quests shared (Loot/).
+            Patch(typeof(Loot.ItemDiagFireAtPatch), "b.loot.itemdiagfireat");
+            Patch(typeof(Loot.ItemDiagFirePatch), "b.loot.itemdiagfire");
+            Patch(typeof(Loot.ItemDiagReachedPatch), "b.loot.itemdiagreached");
+            Patch(typeof(Loot.ItemDiagAddPatch), "b.loot.itemdiagadd");
+            Patch(typeof(Loot.LootSyncProcessLootPatch), "b.loot.lootsyncprocessloot");
+            Patch(typeof(Loot.LootSyncSoulstoneCollectPatch), "b.loot.lootsyncsoulstonecollect");
+            Patch(typeof(Loot.LootSyncBossDropperPatch), "b.loot.lootsyncbossdropper");
+            Patch(typeof(Loot.LootSyncBossPortalPatch), "b.loot.lootsyncbossportal");
+            Patch(typeof(Loot.LootSyncAddExperiencePatch), "b.loot.lootsyncaddexperience");
+            Patch(typeof(Loot.QuestEggCollectedPatch), "b.loot.questeggcollected");
+            Patch(typeof(Loot.QuestSoulstoneCollectedPatch), "b.loot.questsoulstonecollected");
+            Patch(typeof(Loot.QuestlineGrantRewardsPatch), "b.loot.questlinegrantrewards");
+            // Line B, pause sync (Net/).
+            Patch(typeof(Net.GameplayUIFocusPausePatch), "b.net.gameplayuifocuspause");
+            Patch(typeof(Net.TimeUtilSetTimePatch), "b.net.timeutilsettime");
+            // Line B, partners' casts replayed (Skills/).
+            Patch(typeof(Skills.LocalCastCapturePatch), "b.skills.localcastcapture");
+            Patch(typeof(Skills.RemoteCasterDamageBlockPatch), "b.skills.remotecasterdamageblock");
+            Patch(typeof(Skills.RemoteCasterStatusBlockPatch), "b.skills.remotecasterstatusblock");
+            Patch(typeof(Skills.RemoteCasterPushbackBlockPatch), "b.skills.remotecasterpushbackblock");
+            Patch(typeof(Skills.ReplicaCombatTextPatch), "b.skills.replicacombattext");
+            // Line B, summons (Summons/).
+            Patch(typeof(Summons.SummonOwnerCapturePatch), "b.summons.summonownercapture");
+            // Line B, the co-op panel's camera zoom and level-up overlay (Ui/).
+            Patch(typeof(Ui.CameraZoomPatch), "b.ui.camerazoom");
+            Patch(typeof(Ui.GameLoopKeepSelectionPatch), "b.ui.gameloopkeepselection");
+            Patch(typeof(Ui.LevelUpPanelOverlayPatch), "b.ui.leveluppaneloverlay");
+            Patch(typeof(Ui.GameplayOverlayPanelPatch), "b.ui.gameplayoverlaypanel");
             Log.LogInfo($"{PluginInfo.PLUGIN_NAME} {PluginInfo.PLUGIN_VERSION} loaded.");
             // This runs after all patching, so its time adds to plugin load and not to the first
             // match.
@@ -602,10 +719,6 @@ namespace SoulstoneCoop
             // Reached even after the outer catch, so a partial count is still logged.
             Log.LogInfo($"[Startup] {done} methods precompiled at startup in {sw.ElapsedMilliseconds} ms ({skipped} skipped).");
         }
-
-        // Written in Net/Plugin.LineB.cs, which is built with the rest of line B; until then
-        // the call in Load compiles to nothing.
-        partial void BindLineB(BepInEx.Configuration.ConfigFile config);
 
         // The value after a launch flag ("--name Ana"), or null when the flag or its value is
         // missing. With the flag twice, the first one counts.
