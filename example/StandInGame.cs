@@ -1,7 +1,9 @@
 // The host's part on the stand-ins, shared by the example and the tests: what BepInEx's loader does
-// (make the Plugin, call Load) and what the game itself would do (its boot, the title screen, the
-// match with P1, its per-frame rules, an enemy spawn, XP, hits). Everything the plug-in does is left
-// to the plug-in: it is only reached through the game methods it patches and the input it reads.
+// (make the Plugin, call Load) and what the game itself would do (its boot, the title screen and its
+// pages, the match with P1, its interface, its per-frame rules, an enemy or lord spawn, XP, hits,
+// level-up picks; Steam, the map's data and frames at the wall clock's pace for two processes).
+// Everything the plug-in does is left to the plug-in: it is only reached through the game methods it
+// patches and the input it reads.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -19,6 +21,8 @@ namespace Example
     public static class StandInGame
     {
         public const string MenuScene = "MainMenu";
+        /// <summary>The menu scene under the game's own name (MenuManager.SurvivorsSceneName), which line B waits for.</summary>
+        public const string SurvivorsMenuScene = "Menu-Survivors";
         public const string MapId = "StandInMap";
         public const float Frame = 1f / 60f;
 
@@ -164,13 +168,14 @@ namespace Example
         // ---- The main menu ---------------------------------------------------------------------
 
         /// <summary>
-        /// Loads the menu scene as the game builds it: an event system and the title screen (Start
-        /// game, Options, Credits, Quit in a column, with their cursor targets), then opens the title.
+        /// Loads the menu scene (of that name) as the game builds it: an event system and the title
+        /// screen (Start game, Options, Credits, Quit in a column, with their cursor targets), then
+        /// opens the title.
         /// </summary>
-        public static SplashScreenPanel MainMenu()
+        public static SplashScreenPanel MainMenu(string scene = MenuScene)
         {
             EndMatch();
-            SceneManager.LoadScene(MenuScene);
+            SceneManager.LoadScene(scene);
 
             var es = new GameObject("EventSystem");
             es.AddComponent<EventSystem>();
@@ -356,6 +361,504 @@ namespace Example
         {
             UnitUtil.ChangeEntityHealth(attacker, target, -damage, true, out float effective, out _, out _);
             return effective;
+        }
+
+        /// <summary>The plug-in's config entry of that section and key, as a config manager finds it.</summary>
+        public static BepInEx.Configuration.ConfigEntry<T> Setting<T>(string section, string key) =>
+            Plugin.Config.Bind(section, key, default(T), "");
+
+        // ---- The match's interface ------------------------------------------------------------
+
+        /// <summary>
+        /// The game's match interface, filled into the match's GameplayUIManager: an overlay canvas
+        /// (1920x1080) with the gameplay panel (P1's bottom bar: health, six skill slots and the rune
+        /// slot, dash, Death Guard, the unique-skill holder and the level row; the dash charge panel;
+        /// the screen crosshair), the power-up panel's side pieces, the pending level-ups indicator,
+        /// the world-space panels of overhead health bars and combat numbers, the level-up panel's
+        /// option cards and skill replace items, and the object the camera turns around. Each frame
+        /// the interface gives a new overhead bar its picture, draws new minimap icons and updates
+        /// its panels.
+        /// </summary>
+        public static void MatchInterface()
+        {
+            var ui = GameManagerUtil.GameplayUIManager;
+            var canvas = new GameObject("GameplayCanvas");
+            canvas.AddComponent<RectTransform>().sizeDelta = new Vector2(1920f, 1080f);
+            canvas.AddComponent<Canvas>().renderMode = RenderMode.ScreenSpaceOverlay;
+            var gpm = Rect("GameplayPanel", canvas.transform, Vector2.zero, new Vector2(1920f, 1080f)).gameObject.AddComponent<GameplayPanelManager>();
+            ui.GameplayPanel = gpm;
+
+            var bottom = Rect("Bottom-Holder", gpm.transform, Vector2.zero, new Vector2(1920f, 200f));
+            bottom.anchorMin = bottom.anchorMax = new Vector2(0.5f, 0f);
+            var holder = Rect("Health-Bar-Holder", bottom, new Vector2(0f, 60f), new Vector2(600f, 60f));
+            var frame = Rect("Health-Bar-Frame", holder, Vector2.zero, new Vector2(530f, 40f));
+            frame.gameObject.AddComponent<Image>();
+            Rect("Health-Bar", frame, Vector2.zero, new Vector2(530f, 30f)).gameObject.AddComponent<Image>();
+            Rect("Health-Bar-Green", frame, Vector2.zero, new Vector2(530f, 30f)).gameObject.AddComponent<Image>();
+            Rect("Health-Bar-Value", frame, Vector2.zero, new Vector2(100f, 30f)).gameObject.AddComponent<TextMeshProUGUI>();
+            Rect("Auto-Aim-Toggle", holder, new Vector2(320f, 0f), new Vector2(40f, 40f));
+            var skills = Rect("Skill-Bar-Holder", bottom, new Vector2(0f, 20f), new Vector2(522f, 80f));
+            for (int i = 0; i < 7; i++)
+            {
+                var slot = Rect(i < 6 ? "Skill-Frame-" + (i + 1) : "Skill-Frame-Survivors-Rune", skills, new Vector2(i * 86.09f, 0f), new Vector2(80f, 80f));
+                slot.gameObject.AddComponent<Image>();
+                var item = slot.gameObject.AddComponent<SkillBarItemReferencesSurvivors>();
+                item.SkillIcon = Rect("Icon", slot, Vector2.zero, new Vector2(70f, 70f)).gameObject.AddComponent<Image>();
+                item.CooldownFill = Rect("Cooldown", slot, Vector2.zero, new Vector2(70f, 70f)).gameObject.AddComponent<Image>();
+            }
+            Rect("Skill-Frame-Dash", bottom, new Vector2(400f, 20f), new Vector2(80f, 80f));
+            Rect("Skill-Frame-Death-Guard", bottom, new Vector2(-400f, 20f), new Vector2(80f, 80f));
+            gpm.AscensionUIContainer = Rect("AscensionUIContainer", bottom, new Vector2(0f, 150f), new Vector2(400f, 100f));
+            gpm.SetupUniqueSkillsUI(P1);
+            Rect("Level-Frame", bottom, new Vector2(-300f, 110f), new Vector2(60f, 40f));
+            Rect("Xp-Bar-Background", bottom, new Vector2(0f, 110f), new Vector2(600f, 20f));
+
+            var dash = Rect("DashChargePanel", gpm.transform, new Vector2(0f, 200f), new Vector2(100f, 20f)).gameObject;
+            gpm.DashChargePanel = dash.AddComponent<DashChargePanelReferences>();
+            gpm.DashChargePanel.CanvasGroup = dash.AddComponent<CanvasGroup>();
+            gpm.DashChargePanel.CanvasGroup.alpha = 1f;
+            Rect("DashChargeItem", dash.transform, Vector2.zero, new Vector2(20f, 20f)).gameObject.AddComponent<DashChargeItem>();
+
+            gpm.CrosshairPanel = gpm.gameObject.AddComponent<CrosshairPanelReferences>();
+            var crosshair = Rect("Crosshair", canvas.transform, Vector2.zero, new Vector2(64f, 64f));
+            crosshair.gameObject.AddComponent<Image>();
+            gpm.CrosshairPanel.CrosshairSprite = crosshair;
+
+            var powerUps = Rect("PowerUpPanel", canvas.transform, Vector2.zero, new Vector2(1920f, 1080f));
+            ui.PowerUpPanel = powerUps;
+            Rect("Rune-Slots", powerUps, new Vector2(800f, 500f), new Vector2(100f, 100f));
+            var side = Rect("Collected-Resources-Holder", powerUps, new Vector2(860f, 40f), new Vector2(100f, 100f));
+            Rect("Button-Materials-Inventory", side, Vector2.zero, new Vector2(80f, 40f));
+            Rect("Button-PowerUps-Inventory", side, new Vector2(0f, 40f), new Vector2(80f, 40f));
+            var pending = Rect("Pending-Level-Ups", canvas.transform, new Vector2(960f, 700f), new Vector2(60f, 60f));
+            pending.gameObject.AddComponent<Image>();
+            Rect("VFX_Glow", pending, Vector2.zero, new Vector2(90f, 90f)).gameObject.AddComponent<Image>();
+            ui.LevelUpPanel.SkillPointsLabel = Rect("Count", pending, Vector2.zero, new Vector2(60f, 60f)).gameObject.AddComponent<TextMeshProUGUI>();
+
+            // The level-up panel's four option cards and its row of two skill replace items.
+            var panel = ui.LevelUpPanel;
+            for (int i = 0; i < 4; i++)
+                panel.Items.Add(Rect("Card" + i, canvas.transform, new Vector2(i * 300f, 0f), new Vector2(280f, 400f)).gameObject.AddComponent<LevelUpPanelItem>());
+            var row = Rect("ReplaceRow", canvas.transform, Vector2.zero, new Vector2(600f, 100f));
+            for (int i = 0; i < 2; i++)
+                panel.ReplaceableSkillItems.Add(Rect("ReplaceItem", row, new Vector2(i * 120f, 0f), new Vector2(100f, 100f)).gameObject.AddComponent<LevelUpPanelReplaceableSkillItem>());
+
+            var bars = new GameObject("WorldSpaceHealthBars");
+            bars.transform.SetParent(ui.transform, false);
+            ui.WorldSpaceHealthBarPanel = bars.AddComponent<WorldSpaceOverheadHealthBarPanelManager>();
+            ui.WorldSpaceOverheadCombatTextPanel = new GameObject("CombatTextPanel").AddComponent<WorldSpaceOverheadCombatTextPanelManager>();
+
+            var pivot = new GameObject("CameraPivot");
+            pivot.AddComponent<SpriteRenderer>();
+            GameManagerUtil.PlayerCamera.RotationTarget = pivot.transform;
+
+            ui.gameObject.AddComponent<InterfaceRules>();
+        }
+
+        private static RectTransform Rect(string name, Transform parent, Vector2 position, Vector2 size)
+        {
+            var rt = new GameObject(name).AddComponent<RectTransform>();
+            rt.SetParent(parent, false);
+            rt.anchoredPosition = position;
+            rt.sizeDelta = size;
+            return rt;
+        }
+
+        /// <summary>The game's per-frame update of the heroes' movement controllers (ECM2).</summary>
+        public static void CharacterUpdates() => new GameObject("CharacterUpdates").AddComponent<CharacterRules>();
+
+        /// <summary>The game's clock, computed each frame of the match from its pause factors (TimeUtil.SetTime).</summary>
+        public static void ClockUpdates() => new GameObject("ClockUpdates").AddComponent<ClockRules>();
+
+        /// <summary>The hero's skill bar holds these skills (a skill's cast gives its caster a 5 s buff).</summary>
+        public static Skill[] GiveSkills(Entity hero, params string[] names)
+        {
+            var slots = hero._playerSkillSlots ?? hero.GetComponent<PlayerSkillSlotsComponent>() ?? hero.gameObject.AddComponent<PlayerSkillSlotsComponent>();
+            hero._playerSkillSlots = slots;
+            if (!hero.BuffStatus.HasReference)
+                hero.BuffStatus = new BuffStatusComponentReference(hero.gameObject.AddComponent<BuffStatusComponent>());
+            if (hero._skillCaster == null)
+            {
+                hero._skillCaster = hero.gameObject.AddComponent<SkillCasterComponent>();
+                hero._skillCaster.Entity = hero;
+            }
+            var given = names.Select(n =>
+            {
+                var skill = new GameObject(n).AddComponent<Skill>();
+                skill.SkillName = n;
+                skill.OnCast = caster => caster.BuffStatus.Reference.ApplyBuff((BuffStatusType)1, 5f);
+                slots.Slots.Add(skill);
+                return skill;
+            }).ToArray();
+            hero.CacheReferences();
+            return given;
+        }
+
+        /// <summary>
+        /// A hit with its damage number: the game's health change, the number it asks its panel for,
+        /// and the item the panel shows it with (at the target, in the game's number material and
+        /// colour). Returns the number's text.
+        /// </summary>
+        public static TMP_Text HitWithNumber(Entity attacker, Entity target, float damage, bool critical)
+        {
+            var panel = GameManagerUtil.GameplayUIManager.WorldSpaceOverheadCombatTextPanel;
+            Hit(attacker, target, damage);
+            panel.RequestCombatText(CombatTextType.Default, target.transform, critical);
+            var item = new GameObject("CombatText").AddComponent<WorldSpaceOverheadCombatTextItemReferences>();
+            item.TransformToFollowPosition = target.transform.position + Vector3.up * 2f;
+            item.TimeRemaining = 1f;
+            var text = new GameObject("Text").AddComponent<TextMeshProUGUI>();
+            text.transform.SetParent(item.transform, false);
+            var material = new Material((Shader)null) { name = "NumberFont" };
+            material.SetColor("_FaceColor", Color.white);
+            text.fontSharedMaterial = material;
+            text.color = new Color(1f, 0.9f, 0.2f, 0.8f);
+            text.text = damage.ToString("0");
+            panel.ActiveItems.Add(item);
+            return text;
+        }
+
+        /// <summary>
+        /// A lord spawn of the map's boss spawner (the survivors manager's), with the map's lord
+        /// kinds: the game's SpawnBosses, then its spawn routine. Returns the spawner.
+        /// </summary>
+        public static BossSpawnProcessor SpawnLords(params string[] kinds)
+        {
+            var survivors = GameManagerUtil.GameData.SurvivorsGameManager;
+            if (survivors == null)
+            {
+                survivors = new GameObject("SurvivorsGameManager").AddComponent<SurvivorsGameManager>();
+                GameManagerUtil.GameData.SurvivorsGameManager = survivors;
+            }
+            var spawner = survivors.BossSpawnDetails;
+            if (spawner == null)
+            {
+                spawner = new BossSpawnProcessor { SurvivorsGameManager = survivors };
+                foreach (var kind in kinds) spawner.BossList.Add(new BossPrefabs { BossNameId = kind });
+                survivors.BossSpawnDetails = spawner;
+            }
+            spawner.SpawnBosses(0);
+            survivors.StartCoroutine(spawner.SpawnBossRoutine());
+            Frames(10);
+            return spawner;
+        }
+
+        /// <summary>An interaction circle of the map (a 3 s hold, its area a trigger box), updated by the game each frame.</summary>
+        public static InteractableOneTimeTrigger Circle(Vector3 at)
+        {
+            var go = new GameObject("Circle");
+            go.transform.position = at;
+            var t = go.AddComponent<InteractableOneTimeTrigger>();
+            t.InteractionTime = 3f;
+            var area = new GameObject("Colliders");
+            area.transform.SetParent(go.transform, false);
+            var box = area.AddComponent<BoxCollider>();
+            box.isTrigger = true;
+            box.size = new Vector3(4f, 2f, 4f);
+            t.ColliderHolder = area;
+            go.AddComponent<CircleRules>();
+            return t;
+        }
+
+        /// <summary>The open level-up panel sets up its offers for whoever's pick it is.</summary>
+        public static void SetUpLevelUp()
+        {
+            var panel = GameManagerUtil.GameplayUIManager.LevelUpPanel;
+            panel.SetupPopup(panel.IgnoreActiveSkills, false, false);
+            // The game cuts the offer to P1's card count (three here): the last card goes.
+            panel.AdjustPowerUpSelectableOptions();
+            if (panel.Items.Count > 3)
+            {
+                panel.Items[3].gameObject.SetActive(false);
+                panel.Items.RemoveAt(3);
+            }
+        }
+
+        /// <summary>A card picked: the game takes the front request and sets up the next pick, or closes.</summary>
+        public static void PickCard(string id)
+        {
+            var panel = GameManagerUtil.GameplayUIManager.LevelUpPanel;
+            var card = ScriptableObject.CreateInstance<PowerUpData>();
+            card.Id = id;
+            panel.OnOptionSelected(card);
+            panel.PowerUpRequests.RemoveAt(0);
+            if (panel.PowerUpRequests.Count > 0) panel.SetupPopup(panel.IgnoreActiveSkills, false, false);
+            else panel.OnUpdate(false, false);
+        }
+
+        // ---- Online rooms: Steam, the map's data, frames at the wall clock's pace ----------------
+
+        [System.Runtime.InteropServices.DllImport("libc", EntryPoint = "setenv")]
+        private static extern int SetEnv(string name, string value, int overwrite);
+
+        [System.Runtime.InteropServices.DllImport("libc", EntryPoint = "getenv")]
+        private static extern IntPtr GetEnv(string name);
+
+        /// <summary>
+        /// The Steam stand-in's registry folder (STEAMSTUB_DIR) of this process: the one it was given,
+        /// else a folder of its own (the prefix and the process id, under the temp folder), set in the
+        /// native environment before anything calls the stand-in and removed when the process ends.
+        /// </summary>
+        public static string UseOwnSteamDir(string prefix)
+        {
+            IntPtr given = GetEnv("STEAMSTUB_DIR");
+            if (given != IntPtr.Zero && System.Runtime.InteropServices.Marshal.PtrToStringUTF8(given) is { Length: > 0 } dir)
+                return dir;
+            dir = Path.Combine(Path.GetTempPath(), prefix + Environment.ProcessId);
+            SetEnv("STEAMSTUB_DIR", dir, 1);
+            AppDomain.CurrentDomain.ProcessExit += (_, _) => { try { Directory.Delete(dir, true); } catch { } };
+            return dir;
+        }
+
+        private static GameObject _steam;
+
+        /// <summary>The game's SteamManager: Steam is up, and each frame pumps its callbacks.</summary>
+        public static void StartSteam()
+        {
+            if (_steam != null) return;
+            _steam = new GameObject("SteamManager");
+            UnityEngine.Object.DontDestroyOnLoad(_steam);
+            _steam.AddComponent<SteamManager>();
+            SteamManager.Initialized = true;
+        }
+
+        /// <summary>
+        /// The game's Resources folder content the plug-in loads by path: the training dummy creep
+        /// ("Creeps/Dummy", a unit of the enemy team) and the regular enemy ("Creeps/Skeleton").
+        /// </summary>
+        public static void AddCreeps()
+        {
+            if (Resources.Load<Entity>("Creeps/Dummy") != null) return;
+            Resources.Add("Creeps/Dummy", MakeUnit("Dummy", Team.Enemy, 100f, player: false).gameObject);
+            Resources.Add("Creeps/Skeleton", EnemyPrefab.gameObject);
+        }
+
+        /// <summary>The address of the map's regular enemy in its enemy lists.</summary>
+        public const string EnemyAddress = "Enemies/Skeleton";
+
+        /// <summary>
+        /// The map's data as the game loads it with the match: the enemy tier list with the regular
+        /// enemy by its address, which both PCs read.
+        /// </summary>
+        public static void MapData()
+        {
+            EnemyPrefabsUtil._prefabDatas.Clear();
+            EnemyPrefabsUtil._prefabDatas.Add(new EnemyPrefabData());
+            EnemyPrefabsUtil.Tier1.Clear();
+            EnemyPrefabsUtil.Tier1.Add(new EnemyPrefabByPowerWithData { PrefabAddress = EnemyAddress, PrefabDataIndex = 0, Prefab = EnemyPrefab });
+        }
+
+        private static readonly System.Diagnostics.Stopwatch _clock = System.Diagnostics.Stopwatch.StartNew();
+        private static double _frameAt;
+
+        /// <summary>One frame, at the wall clock's pace (60 a second): two PCs' clocks agree.</summary>
+        public static void PacedFrame()
+        {
+            double now = _clock.Elapsed.TotalSeconds;
+            if (_frameAt < now - 0.1) _frameAt = now;   // a long stop is not made up
+            _frameAt += Frame;
+            int wait = (int)((_frameAt - now) * 1000);
+            if (wait > 0) System.Threading.Thread.Sleep(wait);
+            Frames(1);
+        }
+
+        /// <summary>Frames at the wall clock's pace until the condition holds, at most the seconds given.</summary>
+        public static bool RunUntil(Func<bool> done, float seconds)
+        {
+            var limit = System.Diagnostics.Stopwatch.StartNew();
+            while (!done())
+            {
+                if (limit.Elapsed.TotalSeconds > seconds) return false;
+                PacedFrame();
+            }
+            return true;
+        }
+
+        /// <summary>Frames at the wall clock's pace for the seconds given.</summary>
+        public static void RunFor(float seconds) => RunUntil(() => false, seconds);
+
+        // ---- The title screen's pages ----------------------------------------------------------
+
+        /// <summary>The title's hero page (with its Fight button) and map page, once <see cref="MenuPages"/> made them.</summary>
+        public static FightScreenPanel Fight { get; private set; }
+        public static MapSelectionScreenPanel Map { get; private set; }
+        public static MainMenuPanel MenuBar { get; private set; }
+
+        /// <summary>
+        /// The title screen's pages past the splash: the main-menu bar, the hero page with its Fight
+        /// button and the map page, each updated by the game every frame.
+        /// </summary>
+        public static void MenuPages()
+        {
+            var bar = new GameObject("MainMenuPanel");
+            MenuBar = bar.AddComponent<MainMenuPanel>();
+            Fight = new GameObject("FightScreen").AddComponent<FightScreenPanel>();
+            var fightButton = new GameObject("FightButton");
+            fightButton.transform.SetParent(Fight.transform, false);
+            Fight.FightButtonSelectable = fightButton.AddComponent<Button>();
+            Map = new GameObject("MapSelectionScreen").AddComponent<MapSelectionScreenPanel>();
+            bar.AddComponent<MenuRules>();
+        }
+
+        /// <summary>
+        /// The menu scene's manager with the main-menu bar's tabs (Fight and History, buttons with their
+        /// labels in the game's font, on an overlay canvas), as the game's menu scene has them; the
+        /// menu pages are made first when missing.
+        /// </summary>
+        public static MenuManager MenuManager()
+        {
+            if (MenuBar == null) MenuPages();
+            var font = ScriptableObject.CreateInstance<TMP_FontAsset>();
+            font.name = "GameFont";
+            font.material = new Material((Shader)null) { name = "GameFont Material" };
+            var canvas = new GameObject("MenuCanvas");
+            canvas.AddComponent<RectTransform>().sizeDelta = new Vector2(1920f, 1080f);
+            canvas.AddComponent<Canvas>().renderMode = RenderMode.ScreenSpaceOverlay;
+            var tabs = Rect("Tabs", canvas.transform, new Vector2(0f, 480f), new Vector2(1200f, 80f));
+            Button Tab(string name, string label, float x)
+            {
+                var rt = Rect(name, tabs, new Vector2(x, 0f), new Vector2(200f, 70f));
+                rt.gameObject.AddComponent<Image>();
+                rt.gameObject.AddComponent<CanvasGroup>().alpha = 1f;
+                var button = rt.gameObject.AddComponent<Button>();
+                var text = Rect("Text", rt, Vector2.zero, new Vector2(200f, 70f)).gameObject.AddComponent<TextMeshProUGUI>();
+                text.font = font;
+                text.text = label;
+                return button;
+            }
+            MenuBar.FightButton = Tab("Fight", "Fight", -220f);
+            MenuBar.HistoryButton = Tab("History", "History", 0f);
+            var go = new GameObject("MenuManager");
+            go.SetActive(false);
+            var manager = go.AddComponent<MenuManager>();
+            manager.MainMenuPanel = MenuBar;
+            go.SetActive(true);
+            return manager;
+        }
+
+        /// <summary>The hero page's list of heroes, open: one list item (button and icon) per hero.</summary>
+        public static CharacterScreenPanel HeroList(params CharactersType[] heroes)
+        {
+            var panel = new GameObject("CharacterScreen").AddComponent<CharacterScreenPanel>();
+            foreach (var hero in heroes)
+            {
+                var go = new GameObject(hero + "Item");
+                go.AddComponent<RectTransform>().SetParent(panel.transform, false);
+                var item = go.AddComponent<CharacterScreenListItem>();
+                item.CharacterId = hero;
+                var button = new GameObject("Button");
+                button.AddComponent<RectTransform>().SetParent(go.transform, false);
+                item.CharacterButton = button.AddComponent<Button>();
+                var icon = new GameObject("Icon");
+                icon.AddComponent<RectTransform>().SetParent(button.transform, false);
+                item.CharacterIcon = icon.AddComponent<Image>();
+                item.CharacterIcon.color = new Color(0.9f, 0.8f, 0.7f, 1f);
+            }
+            return panel;
+        }
+
+        /// <summary>
+        /// The save's choice of hero; the hero's weapon and skin are in the save and its default skin in
+        /// the game's collection (added when missing).
+        /// </summary>
+        public static void ChooseHero(CharactersType hero)
+        {
+            var profile = Global.PlayerProfile;
+            profile.SelectedCharacter.CharacterId = hero.ToString();
+            profile.SelectedCharacter.CharacterIdAsEnum = hero;
+            AddHeroData(hero);
+        }
+
+        /// <summary>The hero's weapon and skin in the save, and its default skin in the game's collection, when missing.</summary>
+        public static void AddHeroData(CharactersType hero)
+        {
+            var profile = Global.PlayerProfile;
+            string weapon = hero == CharactersType.Minotaur ? "Axe" : "Staff";
+            string skinId = hero + "Default";
+            if (profile.SelectedWeaponPerCharacter.GetWeaponIdByCharacterId(hero) == null)
+                profile.SelectedWeaponPerCharacter.WeaponPerCharacter.Add(new PlayerProfileSelectedWeaponPerCharacter.WeaponByCharacter { CharacterId = hero, WeaponId = weapon });
+            if (profile.SelectedSkinPerCharacter.GetCharacterSkinIdByCharacterId(hero) == null)
+                profile.SelectedSkinPerCharacter.SkinsPerCharacter.Add(new PlayerProfileSelectedSkinPerCharacter.SkinsByCharacter { CharacterId = hero, CharacterSkinId = skinId });
+            var skins = Global.CharacterSkinCollection.SkinsByCharacter;
+            if (!skins.ContainsKey(hero))
+            {
+                var skin = ScriptableObject.CreateInstance<CharacterSkinData>();
+                skin.CharacterSkinID = skinId;
+                skins[hero] = new Il2CppSystem.Collections.Generic.List<CharacterSkinData>();
+                skins[hero].Add(skin);
+            }
+        }
+    }
+
+    /// <summary>The game's per-frame update of the title's pages.</summary>
+    public class MenuRules : MonoBehaviour
+    {
+        private void Update()
+        {
+            if (StandInGame.Fight != null) StandInGame.Fight.OnUpdate();
+            if (StandInGame.Map != null) StandInGame.Map.OnUpdate();
+        }
+    }
+
+    /// <summary>The game's per-frame update of the heroes' movement controllers, in a match.</summary>
+    public class CharacterRules : MonoBehaviour
+    {
+        private void Update()
+        {
+            if (GameManagerUtil.HasGameManager) ECM2.Characters.PlayerCharacter.UpdateAll();
+        }
+    }
+
+    /// <summary>The game's per-frame computation of its clock, in a match.</summary>
+    public class ClockRules : MonoBehaviour
+    {
+        private void Update()
+        {
+            if (GameManagerUtil.HasGameManager) TimeUtil.SetTime();
+        }
+    }
+
+    /// <summary>The game's per-frame update of an interaction circle.</summary>
+    public class CircleRules : MonoBehaviour
+    {
+        private void Update() => GetComponent<InteractableOneTimeTrigger>()?.OnUpdate();
+    }
+
+    /// <summary>
+    /// The match interface's part each frame: a new overhead bar gets the bar's picture (its hull
+    /// sprite, drawn by the bar shader with its texture), each minimap icon without a picture gets
+    /// its icon view, and the combat numbers panel updates.
+    /// </summary>
+    public class InterfaceRules : MonoBehaviour
+    {
+        private void Update()
+        {
+            var ui = GameManagerUtil.GameplayUIManager;
+            if (ui == null) return;
+            foreach (var bar in ui.WorldSpaceHealthBarPanel.ActiveItems.ToArray())
+            {
+                if (bar == null || bar.SpriteRenderer != null) continue;
+                bar.SpriteRenderer = bar.gameObject.AddComponent<SpriteRenderer>();
+                bar.SpriteRenderer.sprite = Sprite.Create(new Texture2D(200, 20), new Rect(0f, 0f, 200f, 20f), new Vector2(0.5f, 0.5f));
+                var shader = new Shader { name = "Game/HealthBar" };
+                shader.AddProperty("_BarTexture", UnityEngine.Rendering.ShaderPropertyType.Texture);
+                var tex = new Texture2D(4, 1) { name = "HealthBarTex" };
+                tex.SetPixels(new[] { Color.white, Color.white, Color.white, Color.white });
+                bar.SpriteRenderer.sharedMaterial = new Material(shader);
+                bar.SpriteRenderer.sharedMaterial.SetTexture("_BarTexture", tex);
+            }
+            var icons = MinimapManager._items;
+            for (int i = 0; icons != null && i < icons.Count; i++)
+            {
+                var item = icons._elements[i];
+                if (item == null || item.References != null) continue;
+                var go = new GameObject("MinimapIcon" + item.ItemId);
+                var refs = go.AddComponent<MinimapItemReferences>();
+                refs.RectTransform = go.AddComponent<RectTransform>();
+                go.AddComponent<Image>().color = new Color(1f, 1f, 1f, 0.8f);
+                item.References = refs;
+            }
+            ui.WorldSpaceOverheadCombatTextPanel?.OnUpdate();
         }
     }
 

@@ -54,8 +54,9 @@ public static class EnemyHealthBonus
         // Zero and positive changes, healing included, are never scaled. Only damage is.
         if (_bonus <= 0f || healthChange >= 0f || target == null) return;
         TeamComponent team = target._team;
-        // Players are excluded even when their team flags match.
-        if (team == null || (team.Team & (Team.AllyTeam1 | Team.EnemyTeam1)) == 0 ||
+        // Only the enemy team counts: the players' team (their summons and a partner's stand-in
+        // too) takes its damage whole. Players are excluded whatever their team flags.
+        if (team == null || (team.Team & Team.EnemyTeam1) == 0 ||
             target.IsPlayer()) return;
         healthChange = healthChange / (1f + _bonus);
         _hits++;

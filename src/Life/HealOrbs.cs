@@ -44,6 +44,7 @@ public static class HealOrbs
         _telemetryTimer = 0f;
         if (_sent + _recv + _localCalls + _errors > 0)
             Plugin.StaticLog.LogInfo($"[SoulstoneCoop][healorbs] sent={_sent} recv={_recv} played={_played} localCalls={_localCalls} errors={_errors}");
+        _sent = _recv = _played = _localCalls = _errors = 0;
     }
 
     // ===============================================================

@@ -122,11 +122,11 @@ public static class LevelUpPolicy
         }
         else if (skip != _skip || overlay != _overlay || coop != _coop)
         {
-            Plugin.StaticLog.LogInfo(
-                $"[SoulstoneCoop][levelup] Policy changed with the popup open: coop={coop} -> {Describe(skip, overlay)}.");
             _skip = skip;
             _overlay = overlay;
             _coop = coop;
+            Plugin.StaticLog.LogInfo(
+                $"[SoulstoneCoop][levelup] Policy changed with the popup open: coop={coop} -> {Describe(skip, overlay)}.");
         }
         return skip;
     }

@@ -301,6 +301,15 @@ internal static partial class OnlineSession
     {
         ulong lobby = (ulong)Marshal.ReadInt64(p, 0);
         int response = Marshal.ReadInt32(p, 16);
+        // Line B's Steam lobby enters through this callback too: a lobby this session neither
+        // creates nor joins, or a joined one without this mode's app key, is left to line B.
+        if (Status != "creating" && Status != "joining") return;
+        if (Status == "joining" && response == 1 && string.IsNullOrEmpty(SteamNative.FromUtf8(SteamNative.SteamAPI_ISteamMatchmaking_GetLobbyData(_mm, lobby, KeyApp))))
+        {
+            Status = "";
+            Info($"lobby {lobby} is not a room of this mode: left to the mod's other lobby.");
+            return;
+        }
         // 1 is the success response; anything else leaves Lobby at 0.
         if (response != 1)   // chat room enter success
         {

@@ -1066,7 +1066,8 @@ public static partial class CoopUi
         var statusBox = statusRt.gameObject.AddComponent<Image>();
         if (!Dress(statusBox, _frameSprite, 0f))
             statusBox.color = new Color(0f, 0f, 0f, 0.4f);
-        statusBox.color = new Color(1f, 1f, 1f, 0.55f);
+        else
+            statusBox.color = new Color(1f, 1f, 1f, 0.55f);
         statusBox.raycastTarget = false;
 
         var statusLayout = statusRt.gameObject.AddComponent<VerticalLayoutGroup>();

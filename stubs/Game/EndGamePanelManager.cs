@@ -13,5 +13,6 @@ public class EndGamePanelManager : MonoBehaviour
     public bool EndingScreenTriggered;
     public bool RequestedGoToMenu;
 
-    public void OnRestartPressed() { }
+    // Restart asks for the run's scene to load again.
+    public void OnRestartPressed() => RequestedGoToMenu = true;
 }

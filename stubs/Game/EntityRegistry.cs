@@ -45,10 +45,10 @@ public static class EntityRegistry
     /// <summary>The entities the host puts here are the ones the game finds far from the players.</summary>
     public static List<Entity> FarFromPlayers = new();
 
-    /// <summary>Recycles the entities far from the players.</summary>
+    /// <summary>Recycles the entities far from the players, except those not recyclable by distance.</summary>
     public static void DefaultContinuousRecycler()
     {
-        foreach (var e in FarFromPlayers.ToArray()) if (e != null) e.Recycle();
+        foreach (var e in FarFromPlayers.ToArray()) if (e != null && e.CanBeRecycledByDistance) e.Recycle();
         FarFromPlayers.Clear();
     }
 }

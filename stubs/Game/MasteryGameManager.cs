@@ -40,7 +40,9 @@ public class MasteryGameManager : MonoBehaviour
     public void SpawnMainBoss() { }
     public void CreateLordsObjectivesAfterTrigger() { }
     public void SpawnMasteryPillar() { }
-    public void ActivateSpecialBossRoutine() { }
+    /// <summary>How many times the finale's special boss routine ran.</summary>
+    public int SpecialBossRoutines;
+    public void ActivateSpecialBossRoutine() => SpecialBossRoutines++;
     public void ResumeSpawningRoutine() { }
     public void SaveCycleData() { }
 }

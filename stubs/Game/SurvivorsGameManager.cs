@@ -14,9 +14,21 @@ public class SurvivorsGameManager : MonoBehaviour
     public List<EliminateEnemiesNonCumulativeObjective> ProgressObjectives = new List<EliminateEnemiesNonCumulativeObjective>();
     public List<EliminateSpecificEntitiesObjective> EliminationObjectives = new List<EliminateSpecificEntitiesObjective>();
 
-    public void OnPlayerEnterPortal() { }
-    public void OnPlayerEnterEndlessPortal() { }
-    public void OnPlayerEnterBossRushPortal() { }
+    // Taking a portal completes the match's portal objective; the endless portal draws the next map
+    // from the game's maps, leaving out the one being played.
+    public void OnPlayerEnterPortal() => TakePortal();
+    public void OnPlayerEnterEndlessPortal()
+    {
+        TakePortal();
+        Global.MapCollection?.GetRandomMapExcluding(UnityEngine.SceneManagement.SceneManager.GetActiveScene().name);
+    }
+    public void OnPlayerEnterBossRushPortal() => TakePortal();
+
+    private static void TakePortal()
+    {
+        var objective = GameManagerUtil.GameData?.EnterPortalObjective;
+        if (objective != null) objective.Completed = true;
+    }
     public void OnPowerUpCollected() { }
 
     public void CreateNextProgressionObjective(int completedProgression) { }

@@ -4,7 +4,7 @@ using UnityEngine;
 public static class UnitUtil
 {
     /// <summary>Adds healthChange to the target's health, kept between 0 and its maximum; at 0 the
-    /// target is killed.</summary>
+    /// target is killed (or, with a revive on death, waits for it).</summary>
     public static void ChangeEntityHealth(Entity attackerEntity, Entity targetEntity, float healthChange, bool isDirect,
         out float effectiveHealthChange, out float absorbedDamage, out bool isImmune)
     {
@@ -17,7 +17,13 @@ public static class UnitUtil
         float before = health.CurrentHealth;
         health.CurrentHealth = Mathf.Clamp(before + healthChange, 0f, Mathf.Max(before, max));
         effectiveHealthChange = health.CurrentHealth - before;
-        if (health.CurrentHealth <= 0f) health.HasBeenKilled = true;
+        // At 0 the target is killed, unless a revive is pending on its death: then the revive waits
+        // out its delay.
+        if (health.CurrentHealth <= 0f)
+        {
+            if (health.ReviveOnDeath) { health.DelayToRevive = health.ReviveDelay; health.TriggeredRevive = true; }
+            else health.HasBeenKilled = true;
+        }
         // A hero that lost health rumbles the pad, with the fraction of its maximum lost.
         if (effectiveHealthChange < 0f && targetEntity.IsPlayer())
             HapticsManager.DoGameplayDamageRumble(-effectiveHealthChange / max);

@@ -37,6 +37,14 @@ namespace UnityEngine
 
         public static T Load<T>(string path) where T : Object => _assets.TryGetValue(path, out var o) ? Pick<T>(o) : null;
 
+        /// <summary>Whether the object is (part of) an asset put here: an asset belongs to no scene.</summary>
+        internal static bool IsAsset(GameObject go)
+        {
+            for (var t = go.transform; t != null; t = t.parent)
+                if (_assets.Values.Any(o => ReferenceEquals(o, t.gameObject) || o is Component c && ReferenceEquals(c.gameObject, t.gameObject))) return true;
+            return false;
+        }
+
         /// <summary>Every asset directly or deeper under the folder that is (or has) a T.</summary>
         public static Il2CppArrayBase<T> LoadAll<T>(string path) where T : Object =>
             new Il2CppReferenceArray<T>(_assets.Where(kv => kv.Key == path || kv.Key.StartsWith(path.TrimEnd('/') + "/"))

@@ -209,6 +209,8 @@ namespace UnityEngine
             }
             // A UI graphic lives on a RectTransform: Unity's RequireComponent on Graphic adds one.
             if (typeof(UI.Graphic).IsAssignableFrom(type) && transform is not RectTransform) AddComponent(typeof(RectTransform));
+            // So does a Canvas (RequireComponent(typeof(RectTransform)) on Canvas).
+            if (type == typeof(Canvas) && transform is not RectTransform) AddComponent(typeof(RectTransform));
             var c = (Component)EngineLoop.Create(type);
             c.gameObjectRef = this;
             c.name = name;

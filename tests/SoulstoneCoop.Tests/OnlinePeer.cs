@@ -38,21 +38,11 @@ namespace SoulstoneCoop.Tests
     /// </summary>
     internal static class OnlineGame
     {
-        public const string EnemyAddress = "Enemies/Skeleton";
+        public const string EnemyAddress = StandInGame.EnemyAddress;
         public const CharactersType GuestHero = CharactersType.Elementalist;
 
-        private static GameObject _steam;
-        private static readonly Stopwatch _clock = Stopwatch.StartNew();
-        private static double _frameAt;
-
-        public static FightScreenPanel Fight { get; private set; }
-        public static MapSelectionScreenPanel Map { get; private set; }
-
-        [DllImport("libc", EntryPoint = "setenv")]
-        private static extern int SetEnv(string name, string value, int overwrite);
-
-        [DllImport("libc", EntryPoint = "getenv")]
-        private static extern IntPtr GetEnv(string name);
+        public static FightScreenPanel Fight => StandInGame.Fight;
+        public static MapSelectionScreenPanel Map => StandInGame.Map;
 
         /// <summary>The stand-in's registry folder of this test run (STEAMSTUB_DIR).</summary>
         public static string SteamDir { get; private set; }
@@ -60,18 +50,7 @@ namespace SoulstoneCoop.Tests
         // Each test run has its own registry folder: set in the native environment before anything
         // calls the stand-in, unless the process was given one (the peer is).
         [ModuleInitializer]
-        internal static void UseOwnSteamDir()
-        {
-            IntPtr given = GetEnv("STEAMSTUB_DIR");
-            if (given != IntPtr.Zero && Marshal.PtrToStringUTF8(given) is { Length: > 0 } dir)
-            {
-                SteamDir = dir;
-                return;
-            }
-            SteamDir = Path.Combine(Path.GetTempPath(), "soulstonecoop-steam-" + Environment.ProcessId);
-            SetEnv("STEAMSTUB_DIR", SteamDir, 1);
-            AppDomain.CurrentDomain.ProcessExit += (_, _) => { try { Directory.Delete(SteamDir, true); } catch { } };
-        }
+        internal static void UseOwnSteamDir() => SteamDir = StandInGame.UseOwnSteamDir("soulstonecoop-steam-");
 
         /// <summary>
         /// Takes note of the game data the online tests set up in this process (the map's lists,
@@ -100,14 +79,7 @@ namespace SoulstoneCoop.Tests
         }
 
         /// <summary>The game's SteamManager: Steam is up, and each frame pumps its callbacks.</summary>
-        public static void StartSteam()
-        {
-            if (_steam != null) return;
-            _steam = new GameObject("SteamManager");
-            UnityEngine.Object.DontDestroyOnLoad(_steam);
-            _steam.AddComponent<SteamManager>();
-            SteamManager.Initialized = true;
-        }
+        public static void StartSteam() => StandInGame.StartSteam();
 
         /// <summary>
         /// The save's choice of hero, with its weapon and skin, and every hero's default skin in the
@@ -116,10 +88,9 @@ namespace SoulstoneCoop.Tests
         public static void ChooseHero(CharactersType hero)
         {
             var profile = Global.PlayerProfile;
-            profile.SelectedCharacter.CharacterId = hero.ToString();
-            profile.SelectedCharacter.CharacterIdAsEnum = hero;
-            AddHeroData(CharactersType.Minotaur);
-            AddHeroData(GuestHero);
+            StandInGame.ChooseHero(hero);
+            StandInGame.AddHeroData(CharactersType.Minotaur);
+            StandInGame.AddHeroData(GuestHero);
             profile.SkillTree ??= new PlayerProfileSkillTree();
             profile.RunesPresets ??= new PlayerProfileRunesPresets();
         }
@@ -133,25 +104,6 @@ namespace SoulstoneCoop.Tests
             profile.RunesPresets.GetOrCreateActivePresetByCharacterId(hero).RuneIds.Add("Ember");
         }
 
-        private static void AddHeroData(CharactersType hero)
-        {
-            var profile = Global.PlayerProfile;
-            string weapon = hero == CharactersType.Minotaur ? "Axe" : "Staff";
-            string skinId = hero + "Default";
-            if (profile.SelectedWeaponPerCharacter.GetWeaponIdByCharacterId(hero) == null)
-                profile.SelectedWeaponPerCharacter.WeaponPerCharacter.Add(new PlayerProfileSelectedWeaponPerCharacter.WeaponByCharacter { CharacterId = hero, WeaponId = weapon });
-            if (profile.SelectedSkinPerCharacter.GetCharacterSkinIdByCharacterId(hero) == null)
-                profile.SelectedSkinPerCharacter.SkinsPerCharacter.Add(new PlayerProfileSelectedSkinPerCharacter.SkinsByCharacter { CharacterId = hero, CharacterSkinId = skinId });
-            var skins = Global.CharacterSkinCollection.SkinsByCharacter;
-            if (!skins.ContainsKey(hero))
-            {
-                var skin = ScriptableObject.CreateInstance<CharacterSkinData>();
-                skin.CharacterSkinID = skinId;
-                skins[hero] = new Il2CppSystem.Collections.Generic.List<CharacterSkinData>();
-                skins[hero].Add(skin);
-            }
-        }
-
         /// <summary>
         /// The title screen as the game has it in a room: the main-menu bar (what the plug-in waits
         /// for before following an invite), the hero page and the map page with their Fight buttons.
@@ -159,33 +111,16 @@ namespace SoulstoneCoop.Tests
         public static void Menu()
         {
             StandInGame.MainMenu();
-            var bar = new GameObject("MainMenuPanel");
-            bar.AddComponent<MainMenuPanel>();
-            Fight = new GameObject("FightScreen").AddComponent<FightScreenPanel>();
-            Map = new GameObject("MapSelectionScreen").AddComponent<MapSelectionScreenPanel>();
-            bar.AddComponent<MenuRules>();
-        }
-
-        /// <summary>The game's per-frame update of the menu pages.</summary>
-        private sealed class MenuRules : MonoBehaviour
-        {
-            private void Update()
-            {
-                if (Fight != null) Fight.OnUpdate();
-                if (Map != null) Map.OnUpdate();
-            }
+            StandInGame.MenuPages();
         }
 
         /// <summary>
         /// The map's data as the game loads it with the match: the enemy tier list (the regular enemy
-        /// by its address) that both PCs read.
+        /// and the boss by their addresses) that both PCs read.
         /// </summary>
         public static void MapData()
         {
-            EnemyPrefabsUtil._prefabDatas.Clear();
-            EnemyPrefabsUtil._prefabDatas.Add(new EnemyPrefabData());
-            EnemyPrefabsUtil.Tier1.Clear();
-            EnemyPrefabsUtil.Tier1.Add(new EnemyPrefabByPowerWithData { PrefabAddress = EnemyAddress, PrefabDataIndex = 0, Prefab = StandInGame.EnemyPrefab });
+            StandInGame.MapData();
             EnemyPrefabsUtil.Tier1.Add(new EnemyPrefabByPowerWithData { PrefabAddress = BossAddress, PrefabDataIndex = 0, Prefab = BossPrefab });
         }
 
@@ -247,7 +182,7 @@ namespace SoulstoneCoop.Tests
             gm.ProgressObjectives.Add(new EliminateEnemiesNonCumulativeObjective("Kill500", 0, 500));
             gm.MainObjective = new SimpleObjectiveWithProgression("Survive", 0, 10);
             GameManagerUtil.GameData.SurvivorsGameManager = gm;
-            new GameObject("CharacterRules").AddComponent<CharacterRules>();
+            StandInGame.CharacterUpdates();
             // The affixes of the run: one tier of four, none selected; the save's progress on the map.
             var tier = new AffixTierData { Tier = (AffixTier)0 };
             foreach (var affix in new[] { "Haste", "Frenzy", "Plague", "Gloom" }) tier.Affixes.Add(affix);
@@ -258,40 +193,14 @@ namespace SoulstoneCoop.Tests
             Global.PlayerProfile.MapProgression.MapProgression.Add(new PlayerProfileMapProgressionData { MapId = StandInGame.MapId });
         }
 
-        /// <summary>The game's per-frame update of the heroes' movement controllers.</summary>
-        private sealed class CharacterRules : MonoBehaviour
-        {
-            private void Update()
-            {
-                if (GameManagerUtil.HasGameManager) ECM2.Characters.PlayerCharacter.UpdateAll();
-            }
-        }
-
         /// <summary>One frame, at the wall clock's pace (60 a second).</summary>
-        public static void Frame()
-        {
-            double now = _clock.Elapsed.TotalSeconds;
-            if (_frameAt < now - 0.1) _frameAt = now;   // a long stop is not made up
-            _frameAt += StandInGame.Frame;
-            int wait = (int)((_frameAt - now) * 1000);
-            if (wait > 0) Thread.Sleep(wait);
-            StandInGame.Frames(1);
-        }
+        public static void Frame() => StandInGame.PacedFrame();
 
         /// <summary>Frames at the wall clock's pace until the condition holds, at most the seconds given.</summary>
-        public static bool Until(Func<bool> done, float seconds)
-        {
-            var limit = Stopwatch.StartNew();
-            while (!done())
-            {
-                if (limit.Elapsed.TotalSeconds > seconds) return false;
-                Frame();
-            }
-            return true;
-        }
+        public static bool Until(Func<bool> done, float seconds) => StandInGame.RunUntil(done, seconds);
 
         /// <summary>Frames at the wall clock's pace for the seconds given.</summary>
-        public static void Run(float seconds) => Until(() => false, seconds);
+        public static void Run(float seconds) => StandInGame.RunFor(seconds);
 
         public static bool InMatch => GameManagerUtil.HasGameManager && GameManagerUtil.PlayerEntities.Count > 0;
 
@@ -368,7 +277,8 @@ namespace SoulstoneCoop.Tests
         /// the hero given; with a lobby it follows that invite (+connect_lobby, as Steam starts a
         /// game from an invite).
         /// </summary>
-        public OnlinePeer(ulong lobby, CharactersType hero = OnlineGame.GuestHero, OnlinePeer sameUserAs = null)
+        public OnlinePeer(ulong lobby, CharactersType hero = OnlineGame.GuestHero, OnlinePeer sameUserAs = null,
+            IEnumerable<string> args = null, IReadOnlyDictionary<string, string> env = null)
         {
             int n = Interlocked.Increment(ref _started);
             Id = sameUserAs?.Id ?? 76561198000000000ul + (ulong)Environment.ProcessId * 100ul + (ulong)n;
@@ -391,11 +301,14 @@ namespace SoulstoneCoop.Tests
                 info.ArgumentList.Add("+connect_lobby");
                 info.ArgumentList.Add(lobby.ToString());
             }
+            // Launch options of the other PC's game (line B's "--host", "--connect ADDRESS", ...).
+            foreach (var arg in args ?? Array.Empty<string>()) info.ArgumentList.Add(arg);
             info.Environment["DOTNET_STARTUP_HOOKS"] = dll;
             info.Environment[RoleVariable] = "1";
             info.Environment["SOULSTONECOOP_PEER_HERO"] = hero.ToString();
             info.Environment["STEAMSTUB_DIR"] = OnlineGame.SteamDir;
             info.Environment["SOULSTONECOOP_PEER_ROOT"] = Path.Combine(OnlineGame.SteamDir, "peer" + n, "BepInEx");
+            foreach (var (key, value) in env ?? new Dictionary<string, string>()) info.Environment[key] = value;
             _process = Process.Start(info);
             _process.OutputDataReceived += (_, e) => { if (e.Data != null) lock (_lines) _lines.Add(e.Data); };
             _process.ErrorDataReceived += (_, e) => { if (e.Data != null) lock (_lines) _lines.Add("[stderr] " + e.Data); };
@@ -639,6 +552,8 @@ namespace SoulstoneCoop.Tests
                     foreach (var enemy in StandInGame.Enemies()) StandInGame.Hit(me, enemy, Arg(0));
                     break;
                 default:
+                    // Line B's commands ("b.menu", "b.state", ...: LineBSession.cs).
+                    if (LineBChild.Run(parts) is string said) { Say($"{n} {said}"); return true; }
                     Say($"{n} unknown command '{verb}'");
                     return true;
             }

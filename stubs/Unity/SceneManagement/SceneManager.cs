@@ -32,7 +32,7 @@ namespace UnityEngine.SceneManagement
         public static void Register(params string[] names) { foreach (var n in names) if (!_names.Contains(n)) _names.Add(n); }
         internal static bool Exists(string name) => _names.Contains(name);
         internal static bool IsLoaded(int handle) => _loaded.Any(s => s.Handle == handle);
-        internal static Scene SceneOf(GameObject go) => go.transform.root.gameObject.Persistent ? new Scene { Handle = -1, name = "DontDestroyOnLoad", buildIndex = -1, path = "" } : _active;
+        internal static Scene SceneOf(GameObject go) => Resources.IsAsset(go) ? default : go.transform.root.gameObject.Persistent ? new Scene { Handle = -1, name = "DontDestroyOnLoad", buildIndex = -1, path = "" } : _active;
 
         public static event Action<Scene, LoadSceneMode> sceneLoaded;
         public static Scene GetActiveScene() => _active;

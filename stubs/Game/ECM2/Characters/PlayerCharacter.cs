@@ -22,6 +22,8 @@ namespace ECM2.Characters
         public void OnDash(InputAction.CallbackContext context) => Dash(false);
         public void OnMouseDash(InputAction.CallbackContext context) => Dash(true);
 
-        public static void UpdateAll() { }
+        // The game's per-frame update of every hero's character; counts its runs.
+        public static int UpdateAllRuns;
+        public static void UpdateAll() { UpdateAllRuns++; }
     }
 }
