@@ -9,7 +9,7 @@ namespace SoulstoneCoop.Tests
 {
     public class CoopSetupTests
     {
-        private const CharactersType OtherHero = (CharactersType)1;
+        private const CharactersType OtherHero = CharactersType.Elementalist;
 
         [Fact]
         public void ThePlayersPickInTurnsAndP1sFightHandsOutTheHeroes()

@@ -8,7 +8,7 @@ namespace SoulstoneCoop.Tests
 {
     public class CoopVoicesTests
     {
-        private const CharactersType OtherHero = (CharactersType)1;
+        private const CharactersType OtherHero = CharactersType.Elementalist;
 
         [Fact]
         public void EachPlayerSpeaksOnceARoundWithTheirOwnHerosVoice()

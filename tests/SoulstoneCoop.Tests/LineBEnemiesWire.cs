@@ -86,7 +86,7 @@ namespace SoulstoneCoop.Tests
         /// <summary>A Hello with this PC's player info (CoopSession.OnHello reads it).</summary>
         public void Hello(string name = "Wire")
         {
-            var info = new PlayerInfo { Known = true, Name = name, CharacterId = 1, CharacterName = "Wire", ModVersion = Plugin.HandshakeVersion };
+            var info = new PlayerInfo { Known = true, Name = name, CharacterId = (byte)CharactersType.Elementalist, CharacterName = "Wire", ModVersion = Plugin.HandshakeVersion };
             Send(DeliveryMethod.ReliableOrdered, x => { x.Put((byte)PacketType.Hello); info.Write(x); });
         }
 

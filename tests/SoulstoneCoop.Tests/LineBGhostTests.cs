@@ -100,7 +100,7 @@ namespace SoulstoneCoop.Tests
             HeroModels.Give(CharactersType.Elementalist, "ElementalistRed");
             Assert.True(Wire.Until(() => first == null && Ghost() != null), "no rebuild");
             Assert.True(Host.Logged("rebuilding the ghost (#1)"));
-            Assert.Equal("1|ElementalistRed|", CoopSession.Get(1).GhostKey);
+            Assert.Equal("2|ElementalistRed|", CoopSession.Get(1).GhostKey);
         }
 
         // ---- Name tag, health bar, minimap icon -----------------------------------------------

@@ -237,7 +237,7 @@ namespace SoulstoneCoop.Tests
                 Assert.True(tag.gameObject.activeSelf);
                 Assert.Equal("Mira", tag.GetComponent<TMPro.TextMeshProUGUI>().text);
                 Assert.True(Host.Logged("[lobby] Mira's character stands in the menu: Elementalist skin 'ElementalistGhost'"));
-                Assert.True(Host.Logged("[lobby] Menu partners: 1=1||."));
+                Assert.True(Host.Logged("[lobby] Menu partners: 1=2||."));
             }
             finally { heroes(); }
         }

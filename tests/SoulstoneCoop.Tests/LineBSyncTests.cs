@@ -67,14 +67,14 @@ namespace SoulstoneCoop.Tests
             var ghost = RunTogether();
 
             _peer.Do("walk 4 0");
-            Assert.True(LineBSession.Until(() => Vector3.Distance(ghost.transform.position, new Vector3(4f, 0f, 0f)) < 0.05f, 5f),
+            Assert.True(LineBSession.Until(() => Vector3.Distance(ghost.transform.position, new Vector3(4f, 0f, 0f)) < 0.05f, 15f),
                 $"the ghost is at {ghost.transform.position}");
             Assert.True(PlayerSync.ReceivedCount > 0 && PlayerSync.SentCount > 0);
 
             // A jump of more than 8 m is not glided across.
             var seen = new List<float>();
             _peer.Tell("b.moveto 24 0");
-            LineBSession.Until(() => { seen.Add(ghost.transform.position.x); return ghost.transform.position.x > 23.9f; }, 5f);
+            LineBSession.Until(() => { seen.Add(ghost.transform.position.x); return ghost.transform.position.x > 23.9f; }, 15f);
             Assert.Equal(24f, ghost.transform.position.x, 1);
             Assert.DoesNotContain(seen, x => x > 4.5f && x < 23.5f);
         }

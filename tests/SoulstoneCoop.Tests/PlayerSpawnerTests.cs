@@ -178,7 +178,7 @@ namespace SoulstoneCoop.Tests
         // ---- helpers -------------------------------------------------------------------------
 
         /// <summary>A second hero.</summary>
-        private const CharactersType OtherHero = (CharactersType)1;
+        private const CharactersType OtherHero = CharactersType.Elementalist;
 
         /// <summary>The game's UpdateAll failing on an extra player whose runes aren't set up.</summary>
         private static void RunesFail() => throw new NullReferenceException("runes not set up");
