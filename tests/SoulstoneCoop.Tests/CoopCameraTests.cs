@@ -17,7 +17,7 @@ namespace SoulstoneCoop.Tests
             {
                 Host.Match(2);
                 Host.Player(2).transform.position = new Vector3(40f, 0f, 0f);
-                var cam = GameUpdates();
+                var cam = Host.GameUpdates();
 
                 Host.Seconds(3f);
 
@@ -35,7 +35,7 @@ namespace SoulstoneCoop.Tests
             {
                 Host.Match(2);
                 Host.Player(2).transform.position = new Vector3(150f, 0f, 0f);
-                GameUpdates();
+                Host.GameUpdates();
 
                 Host.Seconds(4f);
 
@@ -50,7 +50,7 @@ namespace SoulstoneCoop.Tests
             {
                 Host.Match(2);
                 Host.Player(2).transform.position = new Vector3(40f, 0f, 0f);
-                var cam = GameUpdates();
+                var cam = Host.GameUpdates();
                 Host.Seconds(0.5f);
                 bool was = Plugin.SharedCamera.Value;
                 Plugin.SharedCamera.Value = false;
@@ -71,7 +71,7 @@ namespace SoulstoneCoop.Tests
                 Host.Match(2);
                 var p2 = Host.Player(2);
                 p2.transform.position = new Vector3(60f, 0f, 0f);
-                GameUpdates();
+                Host.GameUpdates();
                 var pc = p2.GetComponent<PlayerCharacter>();
                 var stick = Host.Pads[1].leftStick;
                 try
@@ -97,7 +97,7 @@ namespace SoulstoneCoop.Tests
             Host.Match(2);
             var p2 = Host.Player(2);
             p2.transform.position = new Vector3(60f, 0f, 0f);
-            GameUpdates();
+            Host.GameUpdates();
             var stick = Host.Pads[1].leftStick;
             try
             {
@@ -116,30 +116,6 @@ namespace SoulstoneCoop.Tests
             Plugin.SplitScreen.Value = false;
             try { test(); }
             finally { Plugin.SplitScreen.Value = was; }
-        }
-
-        // The game's per-frame camera and character updates in this match; returns the match camera.
-        private static Camera GameUpdates()
-        {
-            new GameObject("GameUpdates").AddComponent<GameUpdatesBehaviour>();
-            return GameManagerUtil.PlayerCamera.Camera;
-        }
-
-        // The game's camera update also runs once the match is over, which takes the shared camera and any
-        // split down before the next test.
-        private sealed class GameUpdatesBehaviour : MonoBehaviour
-        {
-            private PlayerCameraController _camera;
-
-            private void Awake() => _camera = GameManagerUtil.PlayerCamera;
-
-            private void LateUpdate()
-            {
-                _camera.UpdateAll();
-                PlayerCharacter.UpdateAll();
-            }
-
-            private void OnDestroy() => _camera.UpdateAll();
         }
     }
 }

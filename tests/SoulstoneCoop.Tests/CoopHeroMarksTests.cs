@@ -1,6 +1,7 @@
 // CoopHeroMarks: during the setup turns, the heroes the other players already took are marked on the
 // hero screen (a veil, edges and a P-tag in the taker's colour), and unmarked once no longer taken.
 using System.Linq;
+using Example;
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
@@ -75,23 +76,8 @@ namespace SoulstoneCoop.Tests
         /// <summary>The hero screen, open, with the Minotaur's and the Elementalist's list items.</summary>
         private static (CharacterScreenListItem, CharacterScreenListItem) HeroScreen()
         {
-            var panel = new GameObject("CharacterScreen").AddComponent<CharacterScreenPanel>();
-            CharacterScreenListItem Item(CharactersType hero)
-            {
-                var go = new GameObject(hero + "Item");
-                go.AddComponent<RectTransform>().SetParent(panel.transform, false);
-                var item = go.AddComponent<CharacterScreenListItem>();
-                item.CharacterId = hero;
-                var button = new GameObject("Button");
-                button.AddComponent<RectTransform>().SetParent(go.transform, false);
-                item.CharacterButton = button.AddComponent<Button>();
-                var icon = new GameObject("Icon");
-                icon.AddComponent<RectTransform>().SetParent(button.transform, false);
-                item.CharacterIcon = icon.AddComponent<Image>();
-                item.CharacterIcon.color = new Color(0.9f, 0.8f, 0.7f, 1f);
-                return item;
-            }
-            return (Item(CharactersType.Minotaur), Item(CharactersType.Elementalist));
+            var items = StandInGame.HeroList(CharactersType.Minotaur, CharactersType.Elementalist).GetComponentsInChildren<CharacterScreenListItem>();
+            return (items[0], items[1]);
         }
     }
 }

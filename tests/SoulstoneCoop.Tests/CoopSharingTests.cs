@@ -90,7 +90,7 @@ namespace SoulstoneCoop.Tests
             var p1 = Host.Match(2);
             var p2 = Host.Player(2);
             p2.transform.position = new Vector3(60f, 0f, 0f);
-            new GameObject("GameUpdates").AddComponent<CameraUpdate>();
+            Host.GameUpdates();
             Host.Seconds(0.5f);
             Assert.True(CoopSplitScreen.Split);
             var caster = Caster(p1);
@@ -99,15 +99,6 @@ namespace SoulstoneCoop.Tests
             caster.CastSkillAtTarget(BarSkill(p1, "WarCry"), null);
 
             Assert.Equal(0, others.Applied);
-        }
-
-        // The game's camera update each frame, and once more when the match is over (the split ends).
-        private sealed class CameraUpdate : MonoBehaviour
-        {
-            private PlayerCameraController _camera;
-            private void Awake() => _camera = GameManagerUtil.PlayerCamera;
-            private void LateUpdate() => _camera.UpdateAll();
-            private void OnDestroy() => _camera.UpdateAll();
         }
 
         // ---- Skill-modifier cards ------------------------------------------------------------------

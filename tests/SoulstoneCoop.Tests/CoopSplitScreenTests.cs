@@ -18,7 +18,7 @@ namespace SoulstoneCoop.Tests
             {
                 Host.Match(2);
                 Host.Player(2).transform.position = new Vector3(60f, 0f, 0f);
-                var main = GameUpdates();
+                var main = Host.GameUpdates();
 
                 Host.Seconds(0.5f);
 
@@ -37,7 +37,7 @@ namespace SoulstoneCoop.Tests
                 var p1 = Host.Match(2);
                 var p2 = Host.Player(2);
                 p2.transform.position = new Vector3(60f, 0f, 0f);
-                var main = GameUpdates();
+                var main = Host.GameUpdates();
                 Host.Seconds(0.5f);
 
                 // Each player in the middle of their own half.
@@ -61,7 +61,7 @@ namespace SoulstoneCoop.Tests
                 Host.Match(2);
                 var p2 = Host.Player(2);
                 p2.transform.position = new Vector3(60f, 0f, 0f);
-                var main = GameUpdates();
+                var main = Host.GameUpdates();
                 Host.Seconds(0.5f);
                 Assert.True(CoopSplitScreen.Split);
 
@@ -82,7 +82,7 @@ namespace SoulstoneCoop.Tests
             var p1 = Host.Match(2);
             var p2 = Host.Player(2);
             p2.transform.position = new Vector3(60f, 0f, 0f);
-            var main = GameUpdates();
+            var main = Host.GameUpdates();
 
             Host.Seconds(0.5f);
 
@@ -107,7 +107,7 @@ namespace SoulstoneCoop.Tests
                     Host.Match(3);
                     Host.Player(2).transform.position = new Vector3(60f, 0f, 0f);
                     Host.Player(3).transform.position = new Vector3(0f, 0f, 60f);
-                    var main = GameUpdates();
+                    var main = Host.GameUpdates();
                     Host.Seconds(0.5f);
 
                     Assert.Equal(new Rect(0f, 0f, 0.5f, 1f), main.rect);
@@ -118,7 +118,7 @@ namespace SoulstoneCoop.Tests
 
                     Host.Match(2);
                     Host.Player(2).transform.position = new Vector3(60f, 0f, 0f);
-                    main = GameUpdates();
+                    main = Host.GameUpdates();
                     Host.Seconds(0.5f);
                     Assert.True(CoopSplitScreen.Split);
                     Assert.True(main.GetComponent<UniversalAdditionalCameraData>().renderShadows);
@@ -137,7 +137,7 @@ namespace SoulstoneCoop.Tests
                 var p2 = Host.Player(2);
                 p2.transform.position = new Vector3(5f, 0f, 0f);
                 Host.Player(3).transform.position = new Vector3(80f, 0f, 0f);
-                var main = GameUpdates();
+                var main = Host.GameUpdates();
 
                 Host.Seconds(0.5f);
 
@@ -161,7 +161,7 @@ namespace SoulstoneCoop.Tests
                     Host.Match(2);
                     var p2 = Host.Player(2);
                     p2.transform.position = new Vector3(60f, 0f, 0f);
-                    var main = GameUpdates();
+                    var main = Host.GameUpdates();
 
                     Host.Frames(10);
                     Assert.True(CoopSplitScreen.Split);
@@ -185,7 +185,7 @@ namespace SoulstoneCoop.Tests
                 var corner = Minimap();
                 try
                 {
-                    GameUpdates();
+                    Host.GameUpdates();
                     Host.Seconds(0.5f);
                     Assert.Equal(0f, corner.alpha);
                     Assert.True(GameObject.Find("Minimap_1").activeSelf);
@@ -237,30 +237,6 @@ namespace SoulstoneCoop.Tests
             MinimapManager._maxWorldPosition = new Vector3(100f, 0f, 100f);
             MinimapManager._activeMinimap = panel;
             return corner.gameObject.AddComponent<CanvasGroup>();
-        }
-
-        // The game's per-frame camera and character updates in this match; returns the match camera.
-        private static Camera GameUpdates()
-        {
-            new GameObject("GameUpdates").AddComponent<GameUpdatesBehaviour>();
-            return GameManagerUtil.PlayerCamera.Camera;
-        }
-
-        // The game's camera update also runs once the match is over, which takes the shared camera and any
-        // split down before the next test.
-        private sealed class GameUpdatesBehaviour : MonoBehaviour
-        {
-            private PlayerCameraController _camera;
-
-            private void Awake() => _camera = GameManagerUtil.PlayerCamera;
-
-            private void LateUpdate()
-            {
-                _camera.UpdateAll();
-                PlayerCharacter.UpdateAll();
-            }
-
-            private void OnDestroy() => _camera.UpdateAll();
         }
     }
 }

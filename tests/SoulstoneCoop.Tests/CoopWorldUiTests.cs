@@ -18,7 +18,7 @@ namespace SoulstoneCoop.Tests
                 var p2 = Host.Player(2);
                 p2.transform.position = new Vector3(60f, 0f, 0f);
                 var (panel, ui) = BarPanel();
-                var main = GameUpdates();
+                var main = Host.GameUpdates();
                 Host.Seconds(0.5f);
                 Assert.True(Host.Logged("[Split] screen split: 2 players, Fixed."));
                 var bar = Bar(panel, p2, main, ui);
@@ -50,7 +50,7 @@ namespace SoulstoneCoop.Tests
                 var p2 = Host.Player(2);
                 p2.transform.position = new Vector3(60f, 0f, 0f);
                 var (panel, ui) = BarPanel();
-                var main = GameUpdates();
+                var main = Host.GameUpdates();
                 Host.Seconds(0.5f);
                 var bar = Bar(panel, p2, main, ui);
                 var icon = Icon(bar);
@@ -77,7 +77,7 @@ namespace SoulstoneCoop.Tests
                 var (_, ui) = BarPanel();
                 var numbers = new GameObject("CombatTexts").AddComponent<WorldSpaceOverheadCombatTextPanelManager>();
                 numbers.WorldUICamera = ui;
-                var main = GameUpdates();
+                var main = Host.GameUpdates();
                 Host.Seconds(0.5f);
                 var number = new GameObject("Number").AddComponent<WorldSpaceOverheadCombatTextItemReferences>();
                 number.transform.SetParent(numbers.transform, false);
@@ -153,30 +153,6 @@ namespace SoulstoneCoop.Tests
             Plugin.SplitStyle.Value = "Fixed";
             try { test(); }
             finally { Plugin.SplitStyle.Value = was; }
-        }
-
-        // The game's per-frame camera and character updates in this match; returns the match camera.
-        private static Camera GameUpdates()
-        {
-            new GameObject("GameUpdates").AddComponent<GameUpdatesBehaviour>();
-            return GameManagerUtil.PlayerCamera.Camera;
-        }
-
-        // The game's camera update also runs once the match is over, which takes the shared camera and any
-        // split down before the next test.
-        private sealed class GameUpdatesBehaviour : MonoBehaviour
-        {
-            private PlayerCameraController _camera;
-
-            private void Awake() => _camera = GameManagerUtil.PlayerCamera;
-
-            private void LateUpdate()
-            {
-                _camera.UpdateAll();
-                PlayerCharacter.UpdateAll();
-            }
-
-            private void OnDestroy() => _camera.UpdateAll();
         }
     }
 }

@@ -78,7 +78,7 @@ namespace SoulstoneCoop.Tests
             Host.Seconds(4.2f);                     // two builds
 
             var panels = hud.Find("AscensionUIContainer");
-            Assert.Equal(new[] { "P1's", "UniqueSkills_Player2", "UniqueSkills_Player3" },
+            Assert.Equal(new[] { "UniqueSkills_Player1", "UniqueSkills_Player2", "UniqueSkills_Player3" },
                 Enumerable.Range(0, panels.childCount).Select(i => panels.GetChild(i).name));
             Assert.True(Host.Logged("[Bars] unique-skill panel for P2: 1 new panel(s)."));
             Assert.True(Host.Logged("[Bars] unique-skill panel for P3: 1 new panel(s)."));
@@ -156,67 +156,11 @@ namespace SoulstoneCoop.Tests
 
         // ---- helpers ----
 
-        // The game's gameplay panel at the bottom of a 1920x1080 overlay canvas: P1's health bar, skill
-        // bar (six slots and the rune slot), dash, Death Guard, unique-skill holder with P1's panel and
-        // level row; the power-up panel's rune pieces and side buttons; the pending level-ups
-        // indicator with its glow. Returns the Bottom-Holder.
+        // The game's match interface; returns its Bottom-Holder.
         private static Transform BottomHud()
         {
-            var canvas = new GameObject("GameplayCanvas");
-            canvas.AddComponent<RectTransform>().sizeDelta = new Vector2(1920f, 1080f);
-            canvas.AddComponent<Canvas>().renderMode = RenderMode.ScreenSpaceOverlay;
-            var gpm = Rect("GameplayPanel", canvas.transform, Vector2.zero, new Vector2(1920f, 1080f)).gameObject.AddComponent<GameplayPanelManager>();
-            var bottom = Rect("Bottom-Holder", gpm.transform, Vector2.zero, new Vector2(1920f, 200f));
-            bottom.anchorMin = bottom.anchorMax = new Vector2(0.5f, 0f);
-
-            var holder = Rect("Health-Bar-Holder", bottom, new Vector2(0f, 60f), new Vector2(600f, 60f));
-            var frame = Rect("Health-Bar-Frame", holder, Vector2.zero, new Vector2(530f, 40f));
-            frame.gameObject.AddComponent<Image>();
-            Rect("Health-Bar", frame, Vector2.zero, new Vector2(530f, 30f)).gameObject.AddComponent<Image>();
-            Rect("Health-Bar-Green", frame, Vector2.zero, new Vector2(530f, 30f)).gameObject.AddComponent<Image>();
-            Rect("Health-Bar-Value", frame, Vector2.zero, new Vector2(100f, 30f)).gameObject.AddComponent<TextMeshProUGUI>();
-            Rect("Auto-Aim-Toggle", holder, new Vector2(320f, 0f), new Vector2(40f, 40f));
-
-            var skills = Rect("Skill-Bar-Holder", bottom, new Vector2(0f, 20f), new Vector2(522f, 80f));
-            for (int i = 0; i < 7; i++)
-            {
-                var slot = Rect(i < 6 ? "Skill-Frame-" + (i + 1) : "Skill-Frame-Survivors-Rune", skills, new Vector2(i * 86.09f, 0f), new Vector2(80f, 80f));
-                slot.gameObject.AddComponent<Image>();
-                var item = slot.gameObject.AddComponent<SkillBarItemReferencesSurvivors>();
-                item.SkillIcon = Rect("Icon", slot, Vector2.zero, new Vector2(70f, 70f)).gameObject.AddComponent<Image>();
-                item.CooldownFill = Rect("Cooldown", slot, Vector2.zero, new Vector2(70f, 70f)).gameObject.AddComponent<Image>();
-            }
-            Rect("Skill-Frame-Dash", bottom, new Vector2(400f, 20f), new Vector2(80f, 80f));
-            Rect("Skill-Frame-Death-Guard", bottom, new Vector2(-400f, 20f), new Vector2(80f, 80f));
-            gpm.AscensionUIContainer = Rect("AscensionUIContainer", bottom, new Vector2(0f, 150f), new Vector2(400f, 100f));
-            Rect("P1's", gpm.AscensionUIContainer, Vector2.zero, new Vector2(400f, 100f));
-            Rect("Level-Frame", bottom, new Vector2(-300f, 110f), new Vector2(60f, 40f));
-            Rect("Xp-Bar-Background", bottom, new Vector2(0f, 110f), new Vector2(600f, 20f));
-            Rect("Xp-Bar-Divisors_Spike", bottom, new Vector2(0f, 110f), new Vector2(600f, 20f));
-
-            var ui = GameManagerUtil.GameplayUIManager;
-            ui.GameplayPanel = gpm;
-            var powerUps = Rect("PowerUpPanel", canvas.transform, Vector2.zero, new Vector2(1920f, 1080f));
-            ui.PowerUpPanel = powerUps;
-            Rect("Rune-Slots", powerUps, new Vector2(800f, 500f), new Vector2(100f, 100f));
-            var side = Rect("Collected-Resources-Holder", powerUps, new Vector2(860f, 40f), new Vector2(100f, 100f));
-            Rect("Button-Materials-Inventory", side, Vector2.zero, new Vector2(80f, 40f));
-            Rect("Button-PowerUps-Inventory", side, new Vector2(0f, 40f), new Vector2(80f, 40f));
-
-            var pending = Rect("Pending-Level-Ups", canvas.transform, new Vector2(960f, 700f), new Vector2(60f, 60f));
-            pending.gameObject.AddComponent<Image>();
-            Rect("VFX_Glow", pending, Vector2.zero, new Vector2(90f, 90f)).gameObject.AddComponent<Image>();
-            ui.LevelUpPanel.SkillPointsLabel = Rect("Count", pending, Vector2.zero, new Vector2(60f, 60f)).gameObject.AddComponent<TextMeshProUGUI>();
-            return bottom;
-        }
-
-        private static RectTransform Rect(string name, Transform parent, Vector2 position, Vector2 size)
-        {
-            var rt = new GameObject(name).AddComponent<RectTransform>();
-            rt.SetParent(parent, false);
-            rt.anchoredPosition = position;
-            rt.sizeDelta = size;
-            return rt;
+            StandInGame.MatchInterface();
+            return GameManagerUtil.GameplayUIManager.GameplayPanel.transform.Find("Bottom-Holder");
         }
 
         // The hero's skill slots hold these skills.
