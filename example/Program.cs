@@ -97,7 +97,7 @@ Console.WriteLine($"[example] buffs on P2: {p2.BuffStatus.Reference.Applied}");
 
 Console.WriteLine("[example] P2 picks up 40 XP; P2 has a third skill slot and one more option card");
 StandInGame.GiveSkills(p2, "Frost");
-p2._inventory.InventoryData = new InventoryData { PowerUpSlotChange = 1 };
+p2._inventory.InventoryData.PowerUpSlotChange = 1;
 StandInGame.PickUpXp(p2, 40f);
 StandInGame.Seconds(0.5f);
 Console.WriteLine($"[example] P1 level {p1._experience.Level}, P2 level {p2._experience.Level}, " +

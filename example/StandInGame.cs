@@ -77,10 +77,20 @@ namespace Example
             input.UIMap.AddAction("Cancel", InputActionType.Button, "<Gamepad>/buttonEast");
             input.UIMap.Enable();
             input.GameplayMap = new InputActionMap("Gameplay");
+            input.PlayerInput = ui.AddComponent<PlayerInput>();
             ui.AddComponent<MainUIManager>().InputManager = input;
 
-            // The save: the selected hero with its weapon and skin.
+            // The player's options and the save utility with its provider (where the saves live).
+            Global.GamePreferences = new GamePreferences();
+            var provider = new StandalonePlayerDataProvider();
+            provider.Init();
+            PlayerDataUtil.Default = new PlayerDataUtil { Provider = provider };
+
+            // The save: the selected hero, unlocked, with its weapon and skin.
             var hero = CharactersType.Minotaur;
+            var unlocked = new PlayerProfileUnlockedCharacters();
+            unlocked.UnlockedCharacterIds.Add(CharactersTypeNames.GetStringId(hero));
+            unlocked.UnlockedCharacterIdsEnums.Add(hero);
             var weapons = new PlayerProfileSelectedWeaponPerCharacter();
             weapons.WeaponPerCharacter.Add(new PlayerProfileSelectedWeaponPerCharacter.WeaponByCharacter { CharacterId = hero, WeaponId = "Axe" });
             var skins = new PlayerProfileSelectedSkinPerCharacter();
@@ -88,6 +98,7 @@ namespace Example
             Global.PlayerProfile = new PlayerProfile
             {
                 SelectedCharacter = new PlayerProfileSelectedCharacter { CharacterId = hero.ToString(), CharacterIdAsEnum = hero },
+                UnlockedCharacters = unlocked,
                 SelectedWeaponPerCharacter = weapons,
                 SelectedSkinPerCharacter = skins,
             };
@@ -294,6 +305,7 @@ namespace Example
             P1 = p1;
 
             new GameObject("MatchRules").AddComponent<StandInRules>();
+            camGo.AddComponent<CameraRules>();
 
             GameManagerUtil.StartMatch(mapId);
             Seconds(0.5f);
@@ -827,7 +839,7 @@ namespace Example
     /// <summary>
     /// The match interface's part each frame: a new overhead bar gets the bar's picture (its hull
     /// sprite, drawn by the bar shader with its texture), each minimap icon without a picture gets
-    /// its icon view, and the combat numbers panel updates.
+    /// its icon view, and the overhead panels and the minimap update.
     /// </summary>
     public class InterfaceRules : MonoBehaviour
     {
@@ -858,8 +870,16 @@ namespace Example
                 go.AddComponent<Image>().color = new Color(1f, 1f, 1f, 0.8f);
                 item.References = refs;
             }
+            ui.WorldSpaceHealthBarPanel?.OnUpdate();
             ui.WorldSpaceOverheadCombatTextPanel?.OnUpdate();
+            MinimapManager.OnUpdate();
         }
+    }
+
+    /// <summary>The game's per-frame camera update, after the heroes have moved.</summary>
+    public class CameraRules : MonoBehaviour
+    {
+        private void LateUpdate() => GetComponent<PlayerCameraController>().UpdateAll();
     }
 
     /// <summary>

@@ -317,16 +317,32 @@ namespace UnityEngine
                 foreach (var f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
                     if (typeof(Object).IsAssignableFrom(f.FieldType) && f.GetValue(c) is Object o && map.TryGetValue(o, out var n))
                         f.SetValue(c, n);
-                    else if (f.FieldType.IsDefined(typeof(SerializableAttribute), false) && f.GetValue(c) is Il2CppSystem.Object data && data is not Object)
-                        f.SetValue(c, CopyData(data));
+                    else if (IsData(f.GetValue(c)))
+                        f.SetValue(c, CopyData(f.GetValue(c)));
         }
 
-        // A serialized field of a plain class is copied with the object: the copy's data is its own.
-        private static object CopyData(Il2CppSystem.Object data)
+        // Serialized data: a plain class marked serializable, or a list; Unity copies it with the object.
+        private static bool IsData(object v) =>
+            v is Il2CppSystem.Object and not Object && (v.GetType().IsDefined(typeof(SerializableAttribute), false) ||
+                v.GetType().IsGenericType && v.GetType().GetGenericTypeDefinition() == typeof(Il2CppSystem.Collections.Generic.List<>));
+
+        // The copy's data is its own, down to its lists and the data in them.
+        private static object CopyData(object data)
         {
+            var type = data.GetType();
+            if (type.IsGenericType && type.GetGenericTypeDefinition() == typeof(Il2CppSystem.Collections.Generic.List<>))
+            {
+                var list = Activator.CreateInstance(type);
+                var add = type.GetMethod("Add");
+                foreach (var item in (System.Collections.IEnumerable)data) add.Invoke(list, new[] { IsData(item) ? CopyData(item) : item });
+                return list;
+            }
             var copy = typeof(object).GetMethod("MemberwiseClone", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(data, null);
             typeof(Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase)
                 .GetMethod("TakeNewPointer", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(copy, null);
+            for (var t = type; t != null && t != typeof(Il2CppSystem.Object); t = t.BaseType)
+                foreach (var f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
+                    if (IsData(f.GetValue(copy))) f.SetValue(copy, CopyData(f.GetValue(copy)));
             return copy;
         }
 

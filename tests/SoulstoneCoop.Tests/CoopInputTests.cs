@@ -294,20 +294,12 @@ namespace SoulstoneCoop.Tests
 
         private static InputManager InputManagerOf() => MainUIManager.Instance.InputManager;
 
-        /// <summary>The game's input manager with its PlayerInput, as the game sets it up; taken away again after.</summary>
+        /// <summary>The game's input manager's PlayerInput; the main menu again after.</summary>
         private static void WithPlayerInput(Action<PlayerInput> test)
         {
             Host.Load();
-            var im = InputManagerOf();
-            var pi = im.gameObject.AddComponent<PlayerInput>();
-            im.PlayerInput = pi;
-            try { test(pi); }
-            finally
-            {
-                Host.MainMenu();
-                im.PlayerInput = null;
-                UnityEngine.Object.Destroy(pi);
-            }
+            try { test(InputManagerOf().PlayerInput); }
+            finally { Host.MainMenu(); }
         }
 
         /// <summary>The game's dash action (B on a pad, Space on the keyboard).</summary>

@@ -117,28 +117,11 @@ namespace SoulstoneCoop.Tests
 
         public static List<Entity> Players() => StandInGame.Players();
 
-        // The game's per-frame camera and character updates in this match; returns the match camera.
+        // The game's per-frame character updates in this match; returns the match camera.
         public static UnityEngine.Camera GameUpdates()
         {
-            new UnityEngine.GameObject("GameUpdates").AddComponent<GameUpdatesBehaviour>();
+            StandInGame.CharacterUpdates();
             return GameManagerUtil.PlayerCamera.Camera;
-        }
-
-        // The game's camera update also runs once the match is over, which takes the shared camera and any
-        // split down before the next test.
-        private sealed class GameUpdatesBehaviour : UnityEngine.MonoBehaviour
-        {
-            private PlayerCameraController _camera;
-
-            private void Awake() => _camera = GameManagerUtil.PlayerCamera;
-
-            private void LateUpdate()
-            {
-                _camera.UpdateAll();
-                ECM2.Characters.PlayerCharacter.UpdateAll();
-            }
-
-            private void OnDestroy() => _camera.UpdateAll();
         }
     }
 }

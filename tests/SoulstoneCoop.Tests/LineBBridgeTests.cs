@@ -130,7 +130,7 @@ namespace SoulstoneCoop.Tests
             _peer = new LineBPeer(new System.Collections.Generic.Dictionary<string, string> { ["HOME"] = home }, "--test", "sv");
 
             string folder = Path.Combine(home, "soulstone-uitest", "saves", "sv");
-            Assert.Equal(folder, _peer.Do("b.saveinit"));
+            Assert.Equal(folder, _peer.Do("b.savepath"));
             Assert.True(_peer.Saw($"[test] Test save {folder} seeded from {template}."));
             Assert.True(_peer.Saw($"[test] Save folder - -> {folder}"));
             Assert.True(File.Exists(Path.Combine(folder, "playerProfile-0-currencies.savgs")));
@@ -171,9 +171,7 @@ namespace SoulstoneCoop.Tests
         {
             LineBSession.Menu();
             _peer = new LineBPeer("--test", "sc");
-            Assert.Equal("no PlayerDataUtil", Ask(_peer, "sc", "cmd slotcheck 0"));
             Assert.Equal("not run", Ask(_peer, "sc", "cmd slotcheck"));
-            _peer.Do("b.saveinit");
 
             Assert.Equal("started", Ask(_peer, "sc", "cmd slotcheck 0"));
 

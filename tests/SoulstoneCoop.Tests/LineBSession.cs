@@ -319,12 +319,9 @@ namespace SoulstoneCoop.Tests
                     var fight = UnityEngine.Object.FindObjectOfType<FightScreenPanel>() ?? new GameObject("FightScreen").AddComponent<FightScreenPanel>();
                     var map = UnityEngine.Object.FindObjectOfType<MapSelectionScreenPanel>() ?? new GameObject("MapSelectionScreen").AddComponent<MapSelectionScreenPanel>();
                     return $"fight={fight.FightPressed} map={map.FightPressed} mode={map.CurrentSelectedGameMode}";
-                case "b.saveinit":
-                    // The game's boot: its save provider (where the saves live) and the save utility.
-                    var provider = new StandalonePlayerDataProvider();
-                    provider.Init();
-                    PlayerDataUtil.Default = new PlayerDataUtil { Provider = provider };
-                    return provider.PersistentDataPath;
+                case "b.savepath":
+                    // Where the game's save provider, made at its boot, keeps the saves.
+                    return ((StandalonePlayerDataProvider)PlayerDataUtil.Default.Provider).PersistentDataPath;
                 case "b.save":
                     // b.save DIR SLOT currencies MINOR | tree ID:LEVEL,ID:LEVEL [COPY VERSION]: the
                     // game writes a save file of that slot (COPY 1-9: one of its backup copies).
