@@ -89,6 +89,13 @@ p2.transform.position = new Vector3(30f, 0f, 5f);
 StandInGame.Frames(2);
 Console.WriteLine($"[example] the circle is held by {(circle.InteractingEntity != null ? circle.InteractingEntity.name : "nobody")}");
 
+Console.WriteLine("[example] P1 opens the big map, then closes it");
+StandInGame.ExpandMap(true);
+StandInGame.Frames(2);
+Console.WriteLine($"[example] the big map's opacity: {MinimapManager._activeMinimap.CanvasGroup.alpha:0.##}");
+StandInGame.ExpandMap(false);
+StandInGame.Frames(2);
+
 Console.WriteLine("[example] P2 walks back; P1 casts Fireball (a 5 s buff)");
 p2.transform.position = new Vector3(3f, 0f, 0f);
 StandInGame.Frames(1);

@@ -81,7 +81,7 @@ namespace Example
             ui.AddComponent<MainUIManager>().InputManager = input;
 
             // The player's options and the save utility with its provider (where the saves live).
-            Global.GamePreferences = new GamePreferences();
+            Global.GamePreferences = new GamePreferences { MinimapOpacity = 1f };
             var provider = new StandalonePlayerDataProvider();
             provider.Init();
             PlayerDataUtil.Default = new PlayerDataUtil { Provider = provider };
@@ -261,7 +261,7 @@ namespace Example
         /// <summary>
         /// The game's part of a match start: loads the map, spawns P1 from the player prefab and
         /// registers it, sets up the match state (game manager, game data, the player list with P1, the
-        /// gameplay interface with its level-up panel, the camera), then calls the game's
+        /// gameplay interface with its level-up panel, the camera and what it turns around), then calls the game's
         /// GameManagerUtil.StartMatch and runs a few frames.
         /// </summary>
         public static Entity StartMatch(string mapId = MapId)
@@ -276,6 +276,9 @@ namespace Example
             camGo.transform.position = new Vector3(0f, 15f, -12f);
             var cameraController = camGo.AddComponent<PlayerCameraController>();
             cameraController.Camera = cam;
+            var pivot = new GameObject("CameraPivot");
+            pivot.AddComponent<SpriteRenderer>();
+            cameraController.RotationTarget = pivot.transform;
 
             var uiGo = new GameObject("GameplayUI");
             var ui = uiGo.AddComponent<GameplayUIManager>();
@@ -387,7 +390,7 @@ namespace Example
         /// slot, dash, Death Guard, the unique-skill holder and the level row; the dash charge panel;
         /// the screen crosshair), the power-up panel's side pieces, the pending level-ups indicator,
         /// the world-space panels of overhead health bars and combat numbers, the level-up panel's
-        /// option cards and skill replace items, and the object the camera turns around. Each frame
+        /// option cards and skill replace items, and the minimap. Each frame
         /// the interface gives a new overhead bar its picture, draws new minimap icons and updates
         /// its panels.
         /// </summary>
@@ -447,10 +450,18 @@ namespace Example
             Rect("VFX_Glow", pending, Vector2.zero, new Vector2(90f, 90f)).gameObject.AddComponent<Image>();
             ui.LevelUpPanel.SkillPointsLabel = Rect("Count", pending, Vector2.zero, new Vector2(60f, 60f)).gameObject.AddComponent<TextMeshProUGUI>();
 
-            // The level-up panel's four option cards and its row of two skill replace items.
+            // The level-up panel's four option cards (a button on the card's face) and its row of two
+            // skill replace items.
             var panel = ui.LevelUpPanel;
             for (int i = 0; i < 4; i++)
-                panel.Items.Add(Rect("Card" + i, canvas.transform, new Vector2(i * 300f, 0f), new Vector2(280f, 400f)).gameObject.AddComponent<LevelUpPanelItem>());
+            {
+                var card = Rect("Card" + i, canvas.transform, new Vector2(i * 300f, 0f), new Vector2(280f, 400f)).gameObject.AddComponent<LevelUpPanelItem>();
+                var face = card.gameObject.AddComponent<Image>();
+                face.color = new Color(0.2f, 0.2f, 0.2f, 0.9f);
+                card.Button = card.gameObject.AddComponent<Button>();
+                card.Button.targetGraphic = face;
+                panel.Items.Add(card);
+            }
             var row = Rect("ReplaceRow", canvas.transform, Vector2.zero, new Vector2(600f, 100f));
             for (int i = 0; i < 2; i++)
                 panel.ReplaceableSkillItems.Add(Rect("ReplaceItem", row, new Vector2(i * 120f, 0f), new Vector2(100f, 100f)).gameObject.AddComponent<LevelUpPanelReplaceableSkillItem>());
@@ -460,11 +471,29 @@ namespace Example
             ui.WorldSpaceHealthBarPanel = bars.AddComponent<WorldSpaceOverheadHealthBarPanelManager>();
             ui.WorldSpaceOverheadCombatTextPanel = new GameObject("CombatTextPanel").AddComponent<WorldSpaceOverheadCombatTextPanelManager>();
 
-            var pivot = new GameObject("CameraPivot");
-            pivot.AddComponent<SpriteRenderer>();
-            GameManagerUtil.PlayerCamera.RotationTarget = pivot.transform;
+            // The minimap panel over a 200-unit map (-100..100 of the world), at the options' opacity:
+            // the map image in the corner holder; the centre holder takes it while the map is expanded.
+            var minimap = Rect("Minimap", canvas.transform, new Vector2(-800f, 380f), new Vector2(220f, 220f));
+            var map = minimap.gameObject.AddComponent<MinimapPanelReferences>();
+            map.CanvasGroup = minimap.gameObject.AddComponent<CanvasGroup>();
+            map.CanvasGroup.alpha = Global.GamePreferences.MinimapOpacity;
+            map.CornerHolder = Rect("Corner", minimap, Vector2.zero, new Vector2(200f, 200f));
+            map.CenterHolder = Rect("Center", minimap, Vector2.zero, new Vector2(800f, 800f));
+            map.CenterHolder.gameObject.SetActive(false);
+            map.MinimapImage = Rect("Map", map.CornerHolder, Vector2.zero, new Vector2(200f, 200f)).gameObject.AddComponent<Image>();
+            MinimapManager._minWorldPosition = new Vector3(-100f, 0f, -100f);
+            MinimapManager._maxWorldPosition = new Vector3(100f, 0f, 100f);
+            MinimapManager._activeMinimap = map;
 
             ui.gameObject.AddComponent<InterfaceRules>();
+        }
+
+        /// <summary>The player expands the map (or collapses it): the game moves the map image to the centre holder and back.</summary>
+        public static void ExpandMap(bool expanded)
+        {
+            var map = MinimapManager._activeMinimap;
+            map.CenterHolder.gameObject.SetActive(expanded);
+            map.MinimapImage.rectTransform.SetParent(expanded ? map.CenterHolder : map.CornerHolder, false);
         }
 
         private static RectTransform Rect(string name, Transform parent, Vector2 position, Vector2 size)
@@ -507,15 +536,15 @@ namespace Example
         }
 
         /// <summary>
-        /// A hit with its damage number: the game's health change, the number it asks its panel for,
+        /// A hit with its damage number (of that kind): the game's health change, the number it asks its panel for,
         /// and the item the panel shows it with (at the target, in the game's number material and
         /// colour). Returns the number's text.
         /// </summary>
-        public static TMP_Text HitWithNumber(Entity attacker, Entity target, float damage, bool critical)
+        public static TMP_Text HitWithNumber(Entity attacker, Entity target, float damage, bool critical, CombatTextType kind = CombatTextType.Default)
         {
             var panel = GameManagerUtil.GameplayUIManager.WorldSpaceOverheadCombatTextPanel;
             Hit(attacker, target, damage);
-            panel.RequestCombatText(CombatTextType.Default, target.transform, critical);
+            panel.RequestCombatText(kind, target.transform, critical);
             var item = new GameObject("CombatText").AddComponent<WorldSpaceOverheadCombatTextItemReferences>();
             item.TransformToFollowPosition = target.transform.position + Vector3.up * 2f;
             item.TimeRemaining = 1f;
@@ -531,28 +560,33 @@ namespace Example
         }
 
         /// <summary>
-        /// A lord spawn of the map's boss spawner (the survivors manager's), with the map's lord
-        /// kinds: the game's SpawnBosses, then its spawn routine. Returns the spawner.
+        /// A lord spawn of the map's boss spawner (the survivors manager's, made with the map's lord
+        /// kinds when missing): the game's SpawnBosses, then its spawn routine. Returns the spawner.
         /// </summary>
         public static BossSpawnProcessor SpawnLords(params string[] kinds)
         {
-            var survivors = GameManagerUtil.GameData.SurvivorsGameManager;
-            if (survivors == null)
-            {
-                survivors = new GameObject("SurvivorsGameManager").AddComponent<SurvivorsGameManager>();
-                GameManagerUtil.GameData.SurvivorsGameManager = survivors;
-            }
-            var spawner = survivors.BossSpawnDetails;
-            if (spawner == null)
-            {
-                spawner = new BossSpawnProcessor { SurvivorsGameManager = survivors };
-                foreach (var kind in kinds) spawner.BossList.Add(new BossPrefabs { BossNameId = kind });
-                survivors.BossSpawnDetails = spawner;
-            }
+            var spawner = GameManagerUtil.GameData.SurvivorsGameManager?.BossSpawnDetails ?? LordSpawner(kinds);
             spawner.SpawnBosses(0);
-            survivors.StartCoroutine(spawner.SpawnBossRoutine());
-            Frames(10);
+            RunLordSpawn(spawner);
             return spawner;
+        }
+
+        /// <summary>A map's survivors manager with its boss spawner and the map's lord kinds, for the match.</summary>
+        public static BossSpawnProcessor LordSpawner(params string[] kinds)
+        {
+            var survivors = new GameObject("SurvivorsGameManager").AddComponent<SurvivorsGameManager>();
+            GameManagerUtil.GameData.SurvivorsGameManager = survivors;
+            var spawner = new BossSpawnProcessor { SurvivorsGameManager = survivors };
+            foreach (var kind in kinds) spawner.BossList.Add(new BossPrefabs { BossNameId = kind });
+            survivors.BossSpawnDetails = spawner;
+            return spawner;
+        }
+
+        /// <summary>The game spawns the queued lords through its spawn routine.</summary>
+        public static void RunLordSpawn(BossSpawnProcessor spawner)
+        {
+            spawner.SurvivorsGameManager.StartCoroutine(spawner.SpawnBossRoutine());
+            Frames(10);
         }
 
         /// <summary>An interaction circle of the map (a 3 s hold, its area a trigger box), updated by the game each frame.</summary>
@@ -698,7 +732,7 @@ namespace Example
 
         /// <summary>
         /// The title screen's pages past the splash: the main-menu bar, the hero page with its Fight
-        /// button and the map page, each updated by the game every frame.
+        /// button (and its label) and the map page, each updated by the game every frame.
         /// </summary>
         public static void MenuPages()
         {
@@ -706,8 +740,11 @@ namespace Example
             MenuBar = bar.AddComponent<MainMenuPanel>();
             Fight = new GameObject("FightScreen").AddComponent<FightScreenPanel>();
             var fightButton = new GameObject("FightButton");
-            fightButton.transform.SetParent(Fight.transform, false);
+            fightButton.AddComponent<RectTransform>().SetParent(Fight.transform, false);
             Fight.FightButtonSelectable = fightButton.AddComponent<Button>();
+            var label = new GameObject("Text");
+            label.AddComponent<RectTransform>().SetParent(fightButton.transform, false);
+            label.AddComponent<TextMeshProUGUI>().text = "Fight";
             Map = new GameObject("MapSelectionScreen").AddComponent<MapSelectionScreenPanel>();
             bar.AddComponent<MenuRules>();
         }

@@ -1,7 +1,7 @@
 // CoopCardColors: once the game has set the level-up cards up, they are tinted toward the picking
 // player's colour and carry his P-diamond; with the option off (or alone) they keep the game's look.
+using Example;
 using UnityEngine;
-using UnityEngine.UI;
 using Xunit;
 
 namespace SoulstoneCoop.Tests
@@ -32,7 +32,7 @@ namespace SoulstoneCoop.Tests
             Assert.Equal(Tinted(1), card.Button.targetGraphic.color);
             Assert.NotNull(card.transform.Find("CoopCardBadge_P2"));
             Assert.Null(card.transform.Find("CoopCardBadge_P1"));
-            Assert.True(Host.Logged("[Cards] level-up cards in P2's color (1 card(s))."));
+            Assert.True(Host.Logged("[Cards] level-up cards in P2's color (4 card(s))."));
         }
 
         [Fact]
@@ -66,18 +66,12 @@ namespace SoulstoneCoop.Tests
         private static void Queue(LevelUpPanelManager panel, int level) =>
             panel.PowerUpRequests.Add(new PowerUpRequest(level, PowerUpSpecialSource.Levelup, true, true));
 
-        /// <summary>One option card of the panel, its face in the game's colour.</summary>
+        /// <summary>The match interface; returns the level-up panel's first option card, its face in the game's colour.</summary>
         private static LevelUpPanelItem Card(LevelUpPanelManager panel)
         {
-            var go = new GameObject("Card");
-            go.AddComponent<RectTransform>();
-            var card = go.AddComponent<LevelUpPanelItem>();
-            var face = go.AddComponent<Image>();
-            face.color = GameFace;
-            card.Button = go.AddComponent<Button>();
-            card.Button.targetGraphic = face;
-            panel.Items.Add(card);
-            return card;
+            StandInGame.MatchInterface();
+            Assert.Equal(GameFace, panel.Items[0].Button.targetGraphic.color);
+            return panel.Items[0];
         }
     }
 }

@@ -65,12 +65,8 @@ namespace SoulstoneCoop.Tests
         /// <summary>The title's Fight screen with its Fight button.</summary>
         private static FightScreenPanel FightScreen()
         {
-            var go = new GameObject("FightScreen");
-            var button = new GameObject("FightButton");
-            button.transform.SetParent(go.transform, false);
-            var fight = go.AddComponent<FightScreenPanel>();
-            fight.FightButtonSelectable = button.AddComponent<Button>();
-            return fight;
+            StandInGame.MenuPages();
+            return StandInGame.Fight;
         }
 
         /// <summary>The hero screen, open, with the Minotaur's and the Elementalist's list items.</summary>

@@ -81,12 +81,12 @@ namespace SoulstoneCoop.Tests
             Assert.True(turn.gameObject.activeSelf);
             Assert.Equal("Player 1's pick", turn.text);
 
-            Pick(panel);
+            StandInGame.PickCard("Fire");
             Host.Frames(1);
             Assert.Equal("Player 2's pick", turn.text);
             Assert.Equal(CoopPlayers.ColorOf(1), turn.color);
 
-            Pick(panel);
+            StandInGame.PickCard("Fire");
             Host.Frames(1);
             Assert.False(turn.gameObject.activeSelf);
         }
@@ -102,7 +102,7 @@ namespace SoulstoneCoop.Tests
             Assert.NotNull(BarOf(bars, Host.Player(1)));
             Assert.True(Host.Logged("[HUD] Player2 had no bar over the hero: requested."));
 
-            var renderer = GameBar(p2Bar, Color.white);
+            var renderer = p2Bar.SpriteRenderer;
             p2Bar.Alpha = 0.2f;
             Host.Frames(1);
 
@@ -119,7 +119,7 @@ namespace SoulstoneCoop.Tests
             var bars = BarPanel();
             Host.Seconds(1f);
             var p2Bar = BarOf(bars, Host.Player(2));
-            var renderer = GameBar(p2Bar, Color.white);
+            var renderer = p2Bar.SpriteRenderer;
             var gameTexture = renderer.sharedMaterial.GetTexture("_BarTexture");
             Host.Frames(1);
             Assert.NotSame(gameTexture, BarTexture(renderer));
@@ -137,7 +137,6 @@ namespace SoulstoneCoop.Tests
             var bars = BarPanel();
             Host.Seconds(1f);
             var p2Bar = BarOf(bars, Host.Player(2));
-            GameBar(p2Bar, Color.white);
             var ally = BuffIcon(p2Bar, "icon_ally_aura");
             var haste = BuffIcon(p2Bar, "icon_haste");
 
@@ -151,23 +150,11 @@ namespace SoulstoneCoop.Tests
 
         private static string Text(GameObject root, string path) => root.transform.Find(path).GetComponent<TextMeshProUGUI>().text;
 
-        /// <summary>A card picked: the game takes the front request and sets up the next pick, or closes.</summary>
-        private static void Pick(LevelUpPanelManager panel)
-        {
-            panel.OnOptionSelected(ScriptableObject.CreateInstance<PowerUpData>());
-            panel.PowerUpRequests.RemoveAt(0);
-            if (panel.PowerUpRequests.Count > 0) panel.SetupPopup(panel.IgnoreActiveSkills, false, false);
-            else panel.OnUpdate(false, false);
-        }
-
-        /// <summary>The match interface's panel of overhead health bars.</summary>
+        /// <summary>The match interface; returns its panel of overhead health bars, each bar drawn with the game's picture.</summary>
         private static WorldSpaceOverheadHealthBarPanelManager BarPanel()
         {
-            var ui = GameManagerUtil.GameplayUIManager;
-            var go = new GameObject("WorldSpaceHealthBars");
-            go.transform.SetParent(ui.transform, false);
-            ui.WorldSpaceHealthBarPanel = go.AddComponent<WorldSpaceOverheadHealthBarPanelManager>();
-            return ui.WorldSpaceHealthBarPanel;
+            StandInGame.MatchInterface();
+            return GameManagerUtil.GameplayUIManager.WorldSpaceHealthBarPanel;
         }
 
         private static WorldSpaceOverheadHealthBarItemReferences BarOf(WorldSpaceOverheadHealthBarPanelManager panel, Entity hero)
@@ -175,20 +162,6 @@ namespace SoulstoneCoop.Tests
             foreach (var item in panel.ActiveItems)
                 if (item.TransformToFollow == hero.transform) return item;
             return null;
-        }
-
-        /// <summary>The bar's picture as the game draws it: a sprite renderer with the bar shader's texture, in one colour.</summary>
-        private static SpriteRenderer GameBar(WorldSpaceOverheadHealthBarItemReferences bar, Color color)
-        {
-            var shader = new Shader { name = "Game/HealthBar" };
-            shader.AddProperty("_BarTexture", UnityEngine.Rendering.ShaderPropertyType.Texture);
-            var tex = new Texture2D(4, 1) { name = "HealthBarTex" };
-            tex.SetPixels(new[] { color, color, color, color });
-            var renderer = bar.gameObject.AddComponent<SpriteRenderer>();
-            renderer.sharedMaterial = new Material(shader);
-            renderer.sharedMaterial.SetTexture("_BarTexture", tex);
-            bar.SpriteRenderer = renderer;
-            return renderer;
         }
 
         private static Texture BarTexture(Renderer renderer)

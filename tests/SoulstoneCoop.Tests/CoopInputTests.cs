@@ -159,7 +159,6 @@ namespace SoulstoneCoop.Tests
             Host.Match(2);
             var p2 = Host.Player(2);
             var p2Char = p2.GetComponent<PlayerCharacter>();
-            CameraPivot();
             try
             {
                 Host.Pads[1].rightStick.Set(new Vector2(0f, 1f));
@@ -181,7 +180,6 @@ namespace SoulstoneCoop.Tests
             Host.Match(2);
             var p2 = Host.Player(2);
             var p2Char = p2.GetComponent<PlayerCharacter>();
-            CameraPivot();
             try
             {
                 Host.Pads[1].rightStick.Set(new Vector2(0f, 1f));
@@ -217,7 +215,6 @@ namespace SoulstoneCoop.Tests
             MatchWithKeyboardP2();
             var p2 = Host.Player(2);
             var p2Char = p2.GetComponent<PlayerCharacter>();
-            CameraPivot();
             var keyboard = Keyboard.current;
             var mouse = Mouse.current;
             try
@@ -315,14 +312,6 @@ namespace SoulstoneCoop.Tests
         }
 
         private static InputAction.CallbackContext Press(InputAction action, Gamepad pad) => new(action, pad.buttonEast);
-
-        /// <summary>The object the game's camera turns around, drawn as the game's reticle.</summary>
-        private static void CameraPivot()
-        {
-            var pivot = new GameObject("CameraPivot");
-            pivot.AddComponent<SpriteRenderer>();
-            GameManagerUtil.PlayerCamera.RotationTarget = pivot.transform;
-        }
 
         /// <summary>Every stick and button of the pads let go.</summary>
         private static void Release()

@@ -27,7 +27,7 @@ namespace SoulstoneCoop.Tests
             Assert.Same(p1, panel.PlayerEntity);
             Assert.Same(p1Deck, GameManagerUtil.GameData.PowerUpData);
 
-            Pick(panel, "Fire");
+            StandInGame.PickCard("Fire");
             Assert.Same(p2, panel.PlayerEntity);
             Assert.NotNull(GameManagerUtil.GameData.PowerUpData);
             Assert.NotSame(p1Deck, GameManagerUtil.GameData.PowerUpData);
@@ -36,7 +36,7 @@ namespace SoulstoneCoop.Tests
             Assert.True(Host.Logged("[LevelUp] P1 picked Fire."));
             Assert.True(Host.Logged("[LevelUp] P2 turn: "));
 
-            Pick(panel, "Ice");
+            StandInGame.PickCard("Ice");
             Assert.Same(p1, panel.PlayerEntity);
             Assert.Same(p1Deck, GameManagerUtil.GameData.PowerUpData);
             Assert.True(Host.Pads[0].enabled);
@@ -58,7 +58,7 @@ namespace SoulstoneCoop.Tests
             Queue(panel, 3);
             Assert.True(Open(panel));
             Assert.True(Host.Logged("[LevelUp] picks in sequence: P1 x1."));
-            Pick(panel, "Fire");
+            StandInGame.PickCard("Fire");
             Assert.Empty(panel.PowerUpRequests);
 
             Assert.True(RunUntilOpened(panel, 21f));            // P2 gets up and spends it
@@ -82,9 +82,9 @@ namespace SoulstoneCoop.Tests
             Assert.Equal(2, panel.PowerUpRequests.Count);
             Assert.All(panel.PowerUpRequests, r => Assert.Equal(TitanSoul, r.SpecialSource));
 
-            Pick(panel, "TitanHeart");
+            StandInGame.PickCard("TitanHeart");
             Assert.Same(Host.Player(2), panel.PlayerEntity);
-            Pick(panel, "TitanHeart");
+            StandInGame.PickCard("TitanHeart");
             Host.Seconds(0.6f);
             Assert.True(Host.Logged("[LevelUp] 1 set-aside request(s) back in the queue."));
             Assert.Equal(PowerUpSpecialSource.Levelup, Assert.Single(panel.PowerUpRequests).SpecialSource);
@@ -116,17 +116,17 @@ namespace SoulstoneCoop.Tests
             Queue(panel, 2);
             Queue(panel, 3);
             Open(panel);
-            Pick(panel, "Fire");
+            StandInGame.PickCard("Fire");
             panel.OnToggleIgnoreActiveSkills();                 // P2 switches to stat power-ups only
             Assert.True(Host.Logged("[LevelUp] P2 only stat power-ups: True."));
-            Pick(panel, "Ice");
+            StandInGame.PickCard("Ice");
             Assert.False(panel.IgnoreActiveSkills);             // P1's choice back
 
             Queue(panel, 4);
             Queue(panel, 5);
             Open(panel);
             Assert.False(panel.IgnoreActiveSkills);
-            Pick(panel, "Fire");
+            StandInGame.PickCard("Fire");
             Assert.True(panel.IgnoreActiveSkills);
         }
 
@@ -147,7 +147,7 @@ namespace SoulstoneCoop.Tests
             Queue(panel, 3);
             Open(panel);
             Assert.Equal(2, panel.ReplaceableSkillItems.Count);
-            Pick(panel, "Fire");
+            StandInGame.PickCard("Fire");
 
             Assert.Equal(3, panel.ReplaceableSkillItems.Count);
             var copy = panel.ReplaceableSkillItems[2];
@@ -155,7 +155,7 @@ namespace SoulstoneCoop.Tests
             Assert.Equal(new Vector2(240f, 0f), copy.GetComponent<RectTransform>().anchoredPosition);
             Assert.True(Host.Logged("[LevelUp] replace items: added item 3 for a player with more skill slots than P1"));
 
-            Pick(panel, "Ice");
+            StandInGame.PickCard("Ice");
             Assert.Equal(2, panel.ReplaceableSkillItems.Count);
             Assert.False(copy.gameObject.activeSelf);
         }
@@ -182,7 +182,7 @@ namespace SoulstoneCoop.Tests
             panel.Items.RemoveAt(3);
             cards[3].gameObject.SetActive(false);
 
-            Pick(panel, "Fire");
+            StandInGame.PickCard("Fire");
             Assert.Equal(4, panel.Items.Count);
             Assert.True(cards[3].gameObject.activeSelf);
             Assert.True(Host.Logged("[LevelUp] option cards: 4 of 4 (card change 1)."));
@@ -218,17 +218,6 @@ namespace SoulstoneCoop.Tests
                 return true;
             }
             return false;
-        }
-
-        /// <summary>A card picked: the game takes the front request and sets up the next pick, or closes on its next update.</summary>
-        private static void Pick(LevelUpPanelManager panel, string id)
-        {
-            var card = ScriptableObject.CreateInstance<PowerUpData>();
-            card.Id = id;
-            panel.OnOptionSelected(card);
-            panel.PowerUpRequests.RemoveAt(0);
-            if (panel.PowerUpRequests.Count > 0) panel.SetupPopup(panel.IgnoreActiveSkills, false, false);
-            else panel.OnUpdate(false, false);
         }
 
         private static void SkillSlots(Entity hero, int count)

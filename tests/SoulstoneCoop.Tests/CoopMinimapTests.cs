@@ -15,9 +15,7 @@ namespace SoulstoneCoop.Tests
         public void EachPlayerGetsAnIconInHisColourAndTheGamesIconOfP1StaysOff()
         {
             var gameIcon = MatchOnAFreshMap(2, withGameIcon: true);
-            Host.Seconds(1.1f);
-            DrawIcons();
-            Host.Seconds(1.1f);
+            Host.Seconds(2.2f);
 
             for (int i = 0; i < 2; i++)
             {
@@ -51,27 +49,21 @@ namespace SoulstoneCoop.Tests
         [Fact]
         public void TheBigMapIsPlacedAsForTheMiddleOfTheMap()
         {
-            var p1 = Host.Match(2);
             var map = CoopMapOpacityTests.Minimap(1f);
-            try
-            {
-                MinimapManager._minWorldPosition = Vector3.zero;
-                MinimapManager._maxWorldPosition = new Vector3(100f, 0f, 100f);
-                p1.transform.position = new Vector3(25f, 0f, 25f);
-                CoopMapOpacityTests.Expand(map, true);
-                // The game centres the big map on P1: 400 per unit of scale for the rest of the way.
-                map.CenterHolder.anchoredPosition = new Vector2(300f, 300f);
+            var p1 = Host.Player(1);
+            p1.transform.position = new Vector3(-50f, 0f, -50f);   // a quarter of the way across the map
+            StandInGame.ExpandMap(true);
+            // The game centres the big map on P1: 400 per unit of scale for the rest of the way.
+            map.CenterHolder.anchoredPosition = new Vector2(300f, 300f);
 
-                MinimapManager.OnUpdate();
-                Assert.Equal(new Vector2(200f, 200f), map.CenterHolder.anchoredPosition);
+            MinimapManager.OnUpdate();
+            Assert.Equal(new Vector2(200f, 200f), map.CenterHolder.anchoredPosition);
 
-                // Collapsed: the map's place is the game's.
-                CoopMapOpacityTests.Expand(map, false);
-                map.CenterHolder.anchoredPosition = new Vector2(300f, 300f);
-                MinimapManager.OnUpdate();
-                Assert.Equal(new Vector2(300f, 300f), map.CenterHolder.anchoredPosition);
-            }
-            finally { MinimapManager._activeMinimap = null; }
+            // Collapsed: the map's place is the game's.
+            StandInGame.ExpandMap(false);
+            map.CenterHolder.anchoredPosition = new Vector2(300f, 300f);
+            MinimapManager.OnUpdate();
+            Assert.Equal(new Vector2(300f, 300f), map.CenterHolder.anchoredPosition);
         }
 
         [Fact]
@@ -99,7 +91,7 @@ namespace SoulstoneCoop.Tests
         private static MinimapItem[] Items() =>
             MinimapManager._items._elements.Take(MinimapManager._items.Count).Where(i => i != null).ToArray();
 
-        /// <summary>A match on a map whose minimap starts empty; with the game's own icon of P1 (drawn) when asked.</summary>
+        /// <summary>A match with the game's interface on a map whose minimap starts empty; with the game's own icon of P1 when asked.</summary>
         private static MinimapItem MatchOnAFreshMap(int players, bool withGameIcon)
         {
             Host.MainMenu();
@@ -107,25 +99,11 @@ namespace SoulstoneCoop.Tests
             Host.JoinPlayers(players);
             var p1 = StandInGame.StartMatch();
             Assert.True(StandInGame.WaitForPlayers(players));
+            StandInGame.MatchInterface();
             if (!withGameIcon) return null;
             int id = MinimapManager.RequestIcon(MinimapIconType.Enemy, p1.transform, p1.transform.position);
-            var icon = Items().Single(i => i.ItemId == id);
-            DrawIcons();
-            return icon;
-        }
-
-        /// <summary>The game draws each icon without a picture yet: an icon view with its image.</summary>
-        private static void DrawIcons()
-        {
-            foreach (var item in Items())
-            {
-                if (item.References != null) continue;
-                var go = new GameObject("MinimapIcon" + item.ItemId);
-                var refs = go.AddComponent<MinimapItemReferences>();
-                refs.RectTransform = go.AddComponent<RectTransform>();
-                go.AddComponent<Image>().color = new Color(1f, 1f, 1f, 0.8f);
-                item.References = refs;
-            }
+            Host.Frames(1);
+            return Items().Single(i => i.ItemId == id);
         }
     }
 }

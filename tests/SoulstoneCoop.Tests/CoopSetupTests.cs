@@ -1,8 +1,7 @@
 // CoopSetup: before the match the players set up their heroes in turns on the Fight screen, from the last
 // player down to P1, each with only their own device; heroes can't repeat; P1's Fight hands out the picks.
+using Example;
 using TMPro;
-using UnityEngine;
-using UnityEngine.UI;
 using Xunit;
 
 namespace SoulstoneCoop.Tests
@@ -87,14 +86,8 @@ namespace SoulstoneCoop.Tests
             Host.MainMenu();
             Host.JoinPlayers(players);
             Pick(CharactersType.Minotaur);
-            new GameObject("MainMenu").AddComponent<MainMenuPanel>();
-            var fight = new GameObject("FightScreen").AddComponent<FightScreenPanel>();
-            var button = new GameObject("FightButton");
-            button.AddComponent<RectTransform>().SetParent(fight.transform, false);
-            fight.FightButtonSelectable = button.AddComponent<Button>();
-            var text = new GameObject("Text");
-            text.AddComponent<RectTransform>().SetParent(button.transform, false);
-            text.AddComponent<TextMeshProUGUI>().text = "Fight";
+            StandInGame.MenuPages();
+            var fight = StandInGame.Fight;
             fight.Open();
             Host.Frames(1);
             return fight;

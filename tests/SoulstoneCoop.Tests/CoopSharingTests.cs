@@ -52,11 +52,10 @@ namespace SoulstoneCoop.Tests
         {
             var p1 = Host.Match(2);
             var p2 = Host.Player(2);
-            var caster = Caster(p1);
+            var skill = StandInGame.GiveSkills(p1, "WarCry")[0];
             var others = Buffs(p2);
-            var skill = BarSkill(p1, "WarCry");
 
-            caster.CastSkillAtTarget(skill, null);
+            p1._skillCaster.CastSkillAtTarget(skill, null);
 
             Assert.Equal(1, others.Applied);
             Assert.Equal(BuffSkillType, others.LastType);
@@ -68,14 +67,15 @@ namespace SoulstoneCoop.Tests
         {
             var p1 = Host.Match(2);
             var p2 = Host.Player(2);
-            var caster = Caster(p1);
+            var skill = StandInGame.GiveSkills(p1, "WarCry")[0];
+            var caster = p1._skillCaster;
             var others = Buffs(p2);
 
-            var unique = BuffSkill("Ascension");
+            var unique = new GameObject("Ascension").AddComponent<Skill>();   // not in the bar
+            unique.OnCast = skill.OnCast;
             caster.CastSkillAtTarget(unique, null);
             Assert.Equal(0, others.Applied);
 
-            var skill = BarSkill(p1, "WarCry");
             bool was = Plugin.SharedBuffs.Value;
             Plugin.SharedBuffs.Value = false;
             try { caster.CastSkillAtTarget(skill, null); }
@@ -93,10 +93,10 @@ namespace SoulstoneCoop.Tests
             Host.GameUpdates();
             Host.Seconds(0.5f);
             Assert.True(CoopSplitScreen.Split);
-            var caster = Caster(p1);
+            var skill = StandInGame.GiveSkills(p1, "WarCry")[0];
             var others = Buffs(p2);
 
-            caster.CastSkillAtTarget(BarSkill(p1, "WarCry"), null);
+            p1._skillCaster.CastSkillAtTarget(skill, null);
 
             Assert.Equal(0, others.Applied);
         }
@@ -108,8 +108,7 @@ namespace SoulstoneCoop.Tests
         {
             Host.Match(2);
             var p2 = Host.Player(2);
-            BarSkill(p2, "Frost");
-            BarSkill(p2, "Fireball");
+            StandInGame.GiveSkills(p2, "Frost", "Fireball");
             var card = Card("Fireball", 0);
 
             card.Apply(p2);
@@ -123,7 +122,7 @@ namespace SoulstoneCoop.Tests
         {
             Host.Match(2);
             var p2 = Host.Player(2);
-            BarSkill(p2, "Frost");
+            StandInGame.GiveSkills(p2, "Frost");
             var card = Card("Fireball", 0);
 
             card.Apply(p2);
@@ -131,7 +130,7 @@ namespace SoulstoneCoop.Tests
             Assert.False(card.TargetPlayerSkillSlotIndex.HasValue);
         }
 
-        private const BuffStatusType BuffSkillType = (BuffStatusType)1;
+        private const BuffStatusType BuffSkillType = (BuffStatusType)1;   // what a cast of StandInGame's skills gives
 
         private static CollectableHealth Crystal(Entity gatherer)
         {
@@ -140,40 +139,11 @@ namespace SoulstoneCoop.Tests
             return c;
         }
 
+        // The hero's buffs, as the game's buff status shows them.
         private static BuffStatusComponent Buffs(Entity hero)
         {
-            var b = hero.gameObject.AddComponent<BuffStatusComponent>();
-            hero.BuffStatus = new BuffStatusComponentReference(b);
-            return b;
-        }
-
-        // The hero's skill caster, with its own buffs.
-        private static SkillCasterComponent Caster(Entity hero)
-        {
-            Buffs(hero);
-            var c = hero.gameObject.AddComponent<SkillCasterComponent>();
-            c.Entity = hero;
-            hero._skillCaster = c;
-            return c;
-        }
-
-        // A skill whose cast gives its caster a 5 s buff.
-        private static Skill BuffSkill(string name)
-        {
-            var s = new GameObject(name).AddComponent<Skill>();
-            s.SkillName = name;
-            s.OnCast = caster => caster.BuffStatus.Reference.ApplyBuff(BuffSkillType, 5f);
-            return s;
-        }
-
-        // A skill put in the hero's skill bar.
-        private static Skill BarSkill(Entity hero, string name)
-        {
-            var slots = hero.GetComponent<PlayerSkillSlotsComponent>() ?? hero.gameObject.AddComponent<PlayerSkillSlotsComponent>();
-            hero._playerSkillSlots = slots;
-            var s = BuffSkill(name);
-            slots.Slots.Add(s);
-            return s;
+            StandInGame.GiveSkills(hero);
+            return hero.BuffStatus.Reference;
         }
 
         private static SkillModifierPowerUpData Card(string skillId, int slot) => new SkillModifierPowerUpData

@@ -2,6 +2,7 @@
 // fits the shared camera, joins again when they come back, projects through each player's own view, and
 // shows one small minimap per view; driven by the game's camera update.
 using ECM2.Characters;
+using Example;
 using UnityEngine;
 using UnityEngine.Rendering.Universal;
 using UnityEngine.UI;
@@ -182,22 +183,18 @@ namespace SoulstoneCoop.Tests
                 Host.Match(2);
                 var p2 = Host.Player(2);
                 p2.transform.position = new Vector3(60f, 0f, 0f);
-                var corner = Minimap();
-                try
-                {
-                    Host.GameUpdates();
-                    Host.Seconds(0.5f);
-                    Assert.Equal(0f, corner.alpha);
-                    Assert.True(GameObject.Find("Minimap_1").activeSelf);
-                    Assert.True(GameObject.Find("Minimap_2").activeSelf);
-                    Assert.True(Host.Logged("[Minimap] split minimaps: map 200x200 units"));
+                StandInGame.MatchInterface();
+                var corner = MinimapManager._activeMinimap.CornerHolder;
+                Host.Seconds(0.5f);
+                Assert.Equal(0f, corner.GetComponent<CanvasGroup>().alpha);
+                Assert.True(GameObject.Find("Minimap_1").activeSelf);
+                Assert.True(GameObject.Find("Minimap_2").activeSelf);
+                Assert.True(Host.Logged("[Minimap] split minimaps: map 200x200 units"));
 
-                    p2.transform.position = new Vector3(3f, 0f, 0f);
-                    Host.Seconds(0.5f);
-                    Assert.Equal(1f, corner.alpha);
-                    Assert.Null(GameObject.Find("Minimap_1"));
-                }
-                finally { MinimapManager._activeMinimap = null; }
+                p2.transform.position = new Vector3(3f, 0f, 0f);
+                Host.Seconds(0.5f);
+                Assert.Equal(1f, corner.GetComponent<CanvasGroup>().alpha);
+                Assert.Null(GameObject.Find("Minimap_1"));
             });
         }
 
@@ -218,25 +215,5 @@ namespace SoulstoneCoop.Tests
 
         private static Camera View(int k) => GameObject.Find("CoopView" + k).GetComponent<Camera>();
 
-        // The game's corner minimap of this match (a 200-unit map over 0..100 of the world); returns its fade.
-        private static CanvasGroup Minimap()
-        {
-            var canvas = new GameObject("MinimapCanvas");
-            canvas.AddComponent<RectTransform>();
-            canvas.AddComponent<Canvas>();
-            var panel = canvas.AddComponent<MinimapPanelReferences>();
-            var corner = new GameObject("Corner").AddComponent<RectTransform>();
-            corner.SetParent(canvas.transform, false);
-            var map = new GameObject("Map").AddComponent<RectTransform>();
-            map.SetParent(corner, false);
-            map.sizeDelta = new Vector2(200f, 200f);
-            var image = map.gameObject.AddComponent<Image>();
-            panel.CornerHolder = corner;
-            panel.MinimapImage = image;
-            MinimapManager._minWorldPosition = Vector3.zero;
-            MinimapManager._maxWorldPosition = new Vector3(100f, 0f, 100f);
-            MinimapManager._activeMinimap = panel;
-            return corner.gameObject.AddComponent<CanvasGroup>();
-        }
     }
 }

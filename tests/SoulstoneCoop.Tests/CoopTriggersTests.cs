@@ -12,7 +12,7 @@ namespace SoulstoneCoop.Tests
         {
             Host.Match(2);
             var p2 = Host.Player(2);
-            var circle = Circle(new Vector3(20f, 0f, 0f));
+            var circle = StandInGame.Circle(new Vector3(20f, 0f, 0f));
             p2.transform.position = new Vector3(21f, 0f, 1f);
 
             circle.OnUpdate();
@@ -28,7 +28,7 @@ namespace SoulstoneCoop.Tests
         {
             Host.Match(2);
             var p2 = Host.Player(2);
-            var circle = Circle(new Vector3(20f, 0f, 0f));
+            var circle = StandInGame.Circle(new Vector3(20f, 0f, 0f));
             p2.transform.position = new Vector3(20f, 0f, 0f);
             circle.OnUpdate();
             circle.State = InteractableTriggerState.Working;
@@ -57,35 +57,19 @@ namespace SoulstoneCoop.Tests
             var p2 = Host.Player(2);
             p2.transform.position = new Vector3(20f, 0f, 0f);
 
-            var held = Circle(new Vector3(20f, 0f, 0f));
+            var held = StandInGame.Circle(new Vector3(20f, 0f, 0f));
             held.InteractingEntity = p1;
             held.State = InteractableTriggerState.Working;
             held.OnUpdate();
             Assert.Same(p1, held.InteractingEntity);
 
-            var free = Circle(new Vector3(20f, 0f, 0f));
+            var free = StandInGame.Circle(new Vector3(20f, 0f, 0f));
             bool was = Plugin.AnyPlayerTriggers.Value;
             Plugin.AnyPlayerTriggers.Value = false;
             try { free.OnUpdate(); }
             finally { Plugin.AnyPlayerTriggers.Value = was; }
             Assert.Null(free.InteractingEntity);
             Assert.Equal(InteractableTriggerState.IDLE, free.State);
-        }
-
-        // An interaction circle of the map: a 3 s hold, its area a collider under its holder.
-        private static InteractableOneTimeTrigger Circle(Vector3 at)
-        {
-            var go = new GameObject("Circle");
-            go.transform.position = at;
-            var t = go.AddComponent<InteractableOneTimeTrigger>();
-            t.InteractionTime = 3f;
-            var holder = new GameObject("Colliders");
-            holder.transform.SetParent(go.transform, false);
-            var box = holder.AddComponent<BoxCollider>();
-            box.isTrigger = true;
-            box.size = new Vector3(4f, 2f, 4f);
-            t.ColliderHolder = holder;
-            return t;
         }
     }
 }

@@ -14,7 +14,7 @@ namespace SoulstoneCoop.Tests
         public void ASceneStepOfACastHoldsTheExtrasDashUntilTwoSecondsAfterIt()
         {
             Host.Match(2);
-            H1Scene.CharacterUpdates();
+            StandInGame.CharacterUpdates();
             var p2 = Host.Player(2).GetComponent<ECM2.Characters.PlayerCharacter>();
             var input = Object.FindObjectOfType<InputManager>();
             input.DashInputAction = new InputAction("Dash", InputActionType.Button, "<Gamepad>/rightShoulder");

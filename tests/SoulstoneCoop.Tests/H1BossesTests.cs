@@ -3,6 +3,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using Example;
 using UnityEngine;
 using Xunit;
 
@@ -15,13 +16,14 @@ namespace SoulstoneCoop.Tests
         {
             var p1 = Host.Match(2);
             var p2 = Host.Player(2);
-            var spawner = Spawner("BossNameGolem");
+            var spawner = StandInGame.LordSpawner("BossNameGolem");
 
             spawner.SpawnBosses(0);
             Assert.True(Host.Logged("[Lords] game wanted 1, co-op adds 1 -> 2"));
             Assert.Equal(2, spawner._pendingBosses);
 
-            RunSpawnRoutine(spawner);
+            StandInGame.RunLordSpawn(spawner);
+            Assert.Equal(0, spawner._pendingBosses);
             Assert.Equal(new[] { p1.transform.position, p2.transform.position }.OrderBy(v => v.x),
                 spawner.SpawnPoints.OrderBy(v => v.x));
             Assert.True(Host.Logged("[Lords] lord spawn point moved to Player2"));
@@ -31,17 +33,17 @@ namespace SoulstoneCoop.Tests
         public void ExtraLordsAreCappedAndNoneComeInMasteryOrAlone()
         {
             Host.Match(4);
-            var spawner = Spawner("BossNameGolem");
+            var spawner = StandInGame.LordSpawner("BossNameGolem");
             spawner.SpawnBosses(0);
             Assert.Equal(3, spawner._pendingBosses);          // 1 + min(MaxExtraLords 2, 1 × 3)
 
-            var mastery = Spawner("BossNameGolem");
+            var mastery = StandInGame.LordSpawner("BossNameGolem");
             mastery.MasteryGameManager = new GameObject("MasteryGameManager").AddComponent<MasteryGameManager>();
             mastery.SpawnBosses(0);
             Assert.Equal(1, mastery._pendingBosses);
 
             Host.Match(1);
-            var alone = Spawner("BossNameGolem");
+            var alone = StandInGame.LordSpawner("BossNameGolem");
             alone.SpawnBosses(0);
             Assert.Equal(1, alone._pendingBosses);
         }
@@ -51,7 +53,7 @@ namespace SoulstoneCoop.Tests
         {
             Host.Match(3);
             string[] kinds = { "BossNameGolem", "BossNameHydra", "BossNameWraith" };
-            var spawner = Spawner(kinds);
+            var spawner = StandInGame.LordSpawner(kinds);
 
             spawner.SpawnBosses(0);
             Assert.Equal(kinds, Lords(spawner, 3).OrderBy(n => n));
@@ -59,7 +61,7 @@ namespace SoulstoneCoop.Tests
             Assert.Equal(kinds, Lords(spawner, 3).OrderBy(n => n));
             Assert.True(Host.Logged("[Lords] lord list: 3 kind(s)"));
 
-            var shortList = Spawner("BossNameGolem", "BossNameHydra");    // another map's processor
+            var shortList = StandInGame.LordSpawner("BossNameGolem", "BossNameHydra");    // another map's processor
             shortList.SpawnBosses(0);
             Assert.Equal(3, shortList.BossList.Count);
             Assert.Equal(new[] { "BossNameGolem", "BossNameHydra" }, Lords(shortList, 3).Distinct().OrderBy(n => n));
@@ -69,7 +71,7 @@ namespace SoulstoneCoop.Tests
         public void MedusaAndPlaguebringerNeverComeInTheSameSpawn()
         {
             Host.Match(3);
-            var spawner = Spawner("BossNameMedusa", "BossNamePlaguebringer", "BossNameGolem");
+            var spawner = StandInGame.LordSpawner("BossNameMedusa", "BossNamePlaguebringer", "BossNameGolem");
 
             spawner.SpawnBosses(0);
             var lords = Lords(spawner, 3);
@@ -81,7 +83,7 @@ namespace SoulstoneCoop.Tests
         public void LordKillObjectivesGrowWithTheSpawnFromTheGamesOwnTotal()
         {
             Host.Match(2);
-            var spawner = Spawner("BossNameGolem");
+            var spawner = StandInGame.LordSpawner("BossNameGolem");
             var kills = new EliminateSpecificEntitiesObjective("KillLords", 3);
             var none = new EliminateSpecificEntitiesObjective("KillNone", 0);
             spawner.SurvivorsGameManager.EliminationObjectives.Add(kills);
@@ -99,7 +101,7 @@ namespace SoulstoneCoop.Tests
         public void SummonObjectivesGrowWithTheEnemyMultiplierInHundreds()
         {
             Host.Match(2);
-            var survivors = Spawner("BossNameGolem").SurvivorsGameManager;
+            var survivors = StandInGame.LordSpawner("BossNameGolem").SurvivorsGameManager;
             var summon = new EliminateEnemiesNonCumulativeObjective("Summon", 0, 250);
             var small = new EliminateEnemiesNonCumulativeObjective("SmallSummon", 0, 30);
             survivors.ProgressObjectives.Add(summon);
@@ -130,25 +132,6 @@ namespace SoulstoneCoop.Tests
         }
 
         // ---- helpers ----
-
-        // The match's survivors manager with its boss spawner and the map's lord list.
-        private static BossSpawnProcessor Spawner(params string[] kinds)
-        {
-            var survivors = new GameObject("SurvivorsGameManager").AddComponent<SurvivorsGameManager>();
-            GameManagerUtil.GameData.SurvivorsGameManager = survivors;
-            var spawner = new BossSpawnProcessor { SurvivorsGameManager = survivors };
-            survivors.BossSpawnDetails = spawner;
-            foreach (var kind in kinds) spawner.BossList.Add(new BossPrefabs { BossNameId = kind });
-            return spawner;
-        }
-
-        // The game spawns the queued lords through its spawn routine.
-        private static void RunSpawnRoutine(BossSpawnProcessor spawner)
-        {
-            spawner.SurvivorsGameManager.StartCoroutine(spawner.SpawnBossRoutine());
-            Host.Frames(10);
-            Assert.Equal(0, spawner._pendingBosses);
-        }
 
         private static List<string> Lords(BossSpawnProcessor spawner, int count)
         {

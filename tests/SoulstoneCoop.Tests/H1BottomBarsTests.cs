@@ -34,8 +34,8 @@ namespace SoulstoneCoop.Tests
             var p1 = Host.Match(2);
             var p2 = Host.Player(2);
             var hud = BottomHud();
-            var p1Skill = GiveSkills(p1, "Fireball")[0];
-            var p2Skills = GiveSkills(p2, "Arrow", "Shield");
+            var p1Skill = StandInGame.GiveSkills(p1, "Fireball")[0];
+            var p2Skills = StandInGame.GiveSkills(p2, "Arrow", "Shield");
             p2Skills[1].Cooldown = 4f;
             p2Skills[1].RemainingCooldown = 1f;
             Host.Seconds(2.1f);
@@ -161,21 +161,6 @@ namespace SoulstoneCoop.Tests
         {
             StandInGame.MatchInterface();
             return GameManagerUtil.GameplayUIManager.GameplayPanel.transform.Find("Bottom-Holder");
-        }
-
-        // The hero's skill slots hold these skills.
-        private static Skill[] GiveSkills(Entity hero, params string[] names)
-        {
-            var slots = hero._playerSkillSlots ?? hero.gameObject.AddComponent<PlayerSkillSlotsComponent>();
-            var skills = names.Select(n =>
-            {
-                var skill = new GameObject(n).AddComponent<Skill>();
-                skill.SkillName = n;
-                slots.Slots.Add(skill);
-                return skill;
-            }).ToArray();
-            hero.CacheReferences();
-            return skills;
         }
 
         private static SkillBarItemReferencesSurvivors[] Slots(Transform hud, string card) =>

@@ -14,7 +14,7 @@ namespace SoulstoneCoop.Tests
         public void P2sCrosshairFollowsTheirAimInTheirColour()
         {
             Host.Match(2);
-            H1Scene.CharacterUpdates();
+            StandInGame.CharacterUpdates();
             var canvas = GameCrosshair();
             var stick = Host.Pads[1].rightStick;
             try
@@ -38,7 +38,7 @@ namespace SoulstoneCoop.Tests
         public void NoCrosshairWithTheOptionOffNorForADownedPlayer()
         {
             Host.Match(2);
-            H1Scene.CharacterUpdates();
+            StandInGame.CharacterUpdates();
             var canvas = GameCrosshair();
             var stick = Host.Pads[1].rightStick;
             try
@@ -61,10 +61,7 @@ namespace SoulstoneCoop.Tests
         public void WithoutTheGamesScreenCrosshairP2GetsATintedCopyOfTheCamerasTarget()
         {
             Host.Match(2);
-            H1Scene.CharacterUpdates();
-            var target = new GameObject("RotationTarget");
-            target.AddComponent<SpriteRenderer>().color = Color.white;
-            GameManagerUtil.PlayerCamera.RotationTarget = target.transform;
+            StandInGame.CharacterUpdates();
             var stick = Host.Pads[1].rightStick;
             try
             {
@@ -110,21 +107,11 @@ namespace SoulstoneCoop.Tests
             Assert.Equal(-1f, panel.CursorColorInUse);
         }
 
-        // The game's screen crosshair under P1's gameplay canvas. Returns the canvas.
+        // The game's interface with its screen crosshair, under P1's gameplay canvas. Returns the canvas.
         private static Transform GameCrosshair()
         {
-            var canvas = new GameObject("GameplayCanvas");
-            canvas.AddComponent<RectTransform>().sizeDelta = new Vector2(1920f, 1080f);
-            canvas.AddComponent<Canvas>().renderMode = RenderMode.ScreenSpaceOverlay;
-            var panel = canvas.AddComponent<GameplayPanelManager>();
-            panel.CrosshairPanel = canvas.AddComponent<CrosshairPanelReferences>();
-            var sprite = new GameObject("Crosshair").AddComponent<RectTransform>();
-            sprite.SetParent(canvas.transform, false);
-            sprite.sizeDelta = new Vector2(64f, 64f);
-            sprite.gameObject.AddComponent<Image>();
-            panel.CrosshairPanel.CrosshairSprite = sprite;
-            GameManagerUtil.GameplayUIManager.GameplayPanel = panel;
-            return canvas.transform;
+            StandInGame.MatchInterface();
+            return GameObject.Find("GameplayCanvas").transform;
         }
     }
 }

@@ -35,7 +35,7 @@ namespace SoulstoneCoop.Tests
             var panel = NumbersPanel();
             var enemy = EnemyAt(new Vector3(0f, 0f, 8f));
 
-            var number = HitWithNumber(panel, Host.Player(2), enemy, crit: false);
+            var number = StandInGame.HitWithNumber(Host.Player(2), enemy, 1f, false);
             panel.OnUpdate();
 
             Assert.Equal(P2Normal, number.fontSharedMaterial.GetColor("_FaceColor"));
@@ -51,14 +51,14 @@ namespace SoulstoneCoop.Tests
             var enemy = EnemyAt(new Vector3(0f, 0f, 8f));
             var other = EnemyAt(new Vector3(6f, 0f, 8f));
 
-            var crit = HitWithNumber(panel, p2, enemy, crit: true);
-            var byP1 = HitWithNumber(panel, p1, other, crit: false);
+            var crit = StandInGame.HitWithNumber(p2, enemy, 1f, true);
+            var byP1 = StandInGame.HitWithNumber(p1, other, 1f, false);
             panel.OnUpdate();
             Assert.Equal(P2Critical, crit.fontSharedMaterial.GetColor("_FaceColor"));
             Assert.Equal(P1Normal, byP1.fontSharedMaterial.GetColor("_FaceColor"));
 
             Host.Frames(1);
-            var onP2 = HitWithNumber(panel, enemy, p2, crit: false);
+            var onP2 = StandInGame.HitWithNumber(enemy, p2, 1f, false);
             var game = onP2.fontSharedMaterial;
             panel.OnUpdate();
             Assert.Same(game, onP2.fontSharedMaterial);
@@ -71,7 +71,7 @@ namespace SoulstoneCoop.Tests
             var p2 = Host.Player(2);
             var panel = NumbersPanel();
             var enemy = EnemyAt(new Vector3(0f, 0f, 8f));
-            var number = HitWithNumber(panel, p2, enemy, crit: false);
+            var number = StandInGame.HitWithNumber(p2, enemy, 1f, false);
             var game = number.fontSharedMaterial;
             panel.OnUpdate();
             Assert.NotSame(game, number.fontSharedMaterial);
@@ -96,11 +96,11 @@ namespace SoulstoneCoop.Tests
             Host.Match(2);
             var panel = NumbersPanel();
             var enemy = EnemyAt(new Vector3(0f, 0f, 8f));
-            HitWithNumber(panel, Host.Player(2), enemy, crit: false);
+            StandInGame.HitWithNumber(Host.Player(2), enemy, 1f, false);
             panel.OnUpdate();
 
             Host.Frames(1);
-            var burn = HitWithNumber(panel, null, enemy, crit: false, CombatTextType.DamageOverTime);
+            var burn = StandInGame.HitWithNumber(null, enemy, 1f, false, CombatTextType.DamageOverTime);
             panel.OnUpdate();
             Assert.Equal("NumberFont (DamageOverTime, striped)", burn.fontSharedMaterial.name);
         }
@@ -115,33 +115,11 @@ namespace SoulstoneCoop.Tests
             return enemy;
         }
 
-        // The match's panel of world-space combat numbers.
+        // The match's interface; returns its panel of world-space combat numbers.
         private static WorldSpaceOverheadCombatTextPanelManager NumbersPanel()
         {
-            var panel = new GameObject("CombatTextPanel").AddComponent<WorldSpaceOverheadCombatTextPanelManager>();
-            GameManagerUtil.GameplayUIManager.WorldSpaceOverheadCombatTextPanel = panel;
-            return panel;
-        }
-
-        // A hit through the game's health change, the number the game asks for it, and the item its
-        // panel shows it with (at the target, in the game's own number material and colour).
-        private static TMP_Text HitWithNumber(WorldSpaceOverheadCombatTextPanelManager panel, Entity attacker, Entity target, bool crit,
-            CombatTextType kind = CombatTextType.Default)
-        {
-            StandInGame.Hit(attacker, target, 1f);
-            panel.RequestCombatText(kind, target.transform, crit);
-
-            var item = new GameObject("CombatText").AddComponent<WorldSpaceOverheadCombatTextItemReferences>();
-            item.TransformToFollowPosition = target.transform.position + Vector3.up * 2f;
-            item.TimeRemaining = 1f;
-            var text = new GameObject("Text").AddComponent<TextMeshProUGUI>();
-            text.transform.SetParent(item.transform, false);
-            var material = new Material((Shader)null) { name = "NumberFont" };
-            material.SetColor("_FaceColor", Color.white);
-            text.fontSharedMaterial = material;
-            text.color = new Color(1f, 0.9f, 0.2f, 0.8f);
-            panel.ActiveItems.Add(item);
-            return text;
+            StandInGame.MatchInterface();
+            return GameManagerUtil.GameplayUIManager.WorldSpaceOverheadCombatTextPanel;
         }
     }
 }

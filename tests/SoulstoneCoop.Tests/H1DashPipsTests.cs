@@ -1,6 +1,7 @@
 // CoopDashPips: each player's dash charges as pips beside their overhead health bar, and the game's
 // own dash panel hidden.
 using System.Linq;
+using Example;
 using UnityEngine;
 using Xunit;
 
@@ -16,7 +17,6 @@ namespace SoulstoneCoop.Tests
             var dashPanel = Hud();
             Charges(p1, max: 2, ready: 2);
             Charges(p2, max: 2, ready: 1);
-            GiveBarsTheirHull();
             Host.Seconds(1f);
 
             var p2Pips = Pips(p2, "CoopDashRow_P2");
@@ -33,7 +33,6 @@ namespace SoulstoneCoop.Tests
             var p2 = Host.Player(2);
             Hud();
             Charges(p2, max: 2, ready: 2);
-            GiveBarsTheirHull();
             Host.Seconds(1f);
 
             Charges(p2, max: 3, ready: 0);
@@ -47,42 +46,17 @@ namespace SoulstoneCoop.Tests
 
         // ---- helpers ----
 
-        // The match interface's overhead health bar panel and the gameplay panel with the game's dash
-        // panel (one pip). Returns the dash panel.
+        // The match interface; returns the game's dash panel (one pip).
         private static DashChargePanelReferences Hud()
         {
-            var ui = GameManagerUtil.GameplayUIManager;
-            ui.WorldSpaceHealthBarPanel = new GameObject("WorldSpaceHealthBars").AddComponent<WorldSpaceOverheadHealthBarPanelManager>();
-            ui.GameplayPanel = new GameObject("GameplayPanel").AddComponent<GameplayPanelManager>();
-            var dash = new GameObject("DashChargePanel");
-            dash.transform.SetParent(ui.GameplayPanel.transform, false);
-            var panel = dash.AddComponent<DashChargePanelReferences>();
-            panel.CanvasGroup = dash.AddComponent<CanvasGroup>();
-            panel.CanvasGroup.alpha = 1f;
-            var pip = new GameObject("DashChargeItem");
-            pip.AddComponent<RectTransform>().SetParent(dash.transform, false);
-            pip.AddComponent<DashChargeItem>();
-            ui.GameplayPanel.DashChargePanel = panel;
-            return panel;
+            StandInGame.MatchInterface();
+            return GameManagerUtil.GameplayUIManager.GameplayPanel.DashChargePanel;
         }
 
         private static void Charges(Entity hero, int max, int ready)
         {
             hero._character.MaxDashCharges = max;
             hero._character.CurrentDashCharges = ready;
-        }
-
-        // Once the game has given the players their overhead bars, each has the bar's hull sprite.
-        private static void GiveBarsTheirHull()
-        {
-            Host.Seconds(1.1f);
-            var bars = GameManagerUtil.GameplayUIManager.WorldSpaceHealthBarPanel.ActiveItems;
-            Assert.True(bars.Count >= 2);
-            foreach (var bar in bars)
-            {
-                bar.SpriteRenderer = bar.gameObject.AddComponent<SpriteRenderer>();
-                bar.SpriteRenderer.sprite = Sprite.Create(new Texture2D(200, 20), new Rect(0f, 0f, 200f, 20f), new Vector2(0.5f, 0.5f));
-            }
         }
 
         // The alpha of each pip of the hero's row, on the bar that follows them.
