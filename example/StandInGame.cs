@@ -875,8 +875,8 @@ namespace Example
 
     /// <summary>
     /// The match interface's part each frame: a new overhead bar gets the bar's picture (its hull
-    /// sprite, drawn by the bar shader with its texture), each minimap icon without a picture gets
-    /// its icon view, and the overhead panels and the minimap update.
+    /// sprite, drawn by the bar shader with its texture), each minimap icon without a view gets its
+    /// view with the icons' picture, and the overhead panels and the minimap update.
     /// </summary>
     public class InterfaceRules : MonoBehaviour
     {
@@ -904,12 +904,27 @@ namespace Example
                 var go = new GameObject("MinimapIcon" + item.ItemId);
                 var refs = go.AddComponent<MinimapItemReferences>();
                 refs.RectTransform = go.AddComponent<RectTransform>();
-                go.AddComponent<Image>().color = new Color(1f, 1f, 1f, 0.8f);
+                var image = go.AddComponent<Image>();
+                image.sprite = IconSprite();
+                image.color = new Color(1f, 1f, 1f, 0.8f);
                 item.References = refs;
             }
             ui.WorldSpaceHealthBarPanel?.OnUpdate();
             ui.WorldSpaceOverheadCombatTextPanel?.OnUpdate();
             MinimapManager.OnUpdate();
+        }
+
+        // The minimap icons' picture (one sprite for every icon): a white 8x8 square.
+        private static Sprite _icon;
+
+        private static Sprite IconSprite()
+        {
+            if (_icon != null) return _icon;
+            var tex = new Texture2D(8, 8) { name = "MinimapIcons" };
+            tex.SetPixels(Enumerable.Repeat(Color.white, 64).ToArray());
+            _icon = Sprite.Create(tex, new Rect(0f, 0f, 8f, 8f), new Vector2(0.5f, 0.5f));
+            _icon.name = "icon_enemy";
+            return _icon;
         }
     }
 

@@ -339,15 +339,15 @@ namespace SoulstoneCoop
                         if (items[i] != null) _allReplaceable.Add(items[i]);
                 }
                 if (_allReplaceable.Count == 0) return;
+                // Only the items hidden here are shown again, before any is copied. An item the game
+                // itself turned off stays off.
+                foreach (var go in _hiddenReplaceable)
+                    if (go != null) go.SetActive(true);
+                _hiddenReplaceable.Clear();
                 int want = slots.Count;
                 while (_allReplaceable.Count < want && AddReplaceableItem()) { }
                 int shown = Math.Min(want, _allReplaceable.Count);
                 int before = items.Count;
-                // Only the items hidden here are shown again. An item the game itself turned off
-                // stays off.
-                foreach (var go in _hiddenReplaceable)
-                    if (go != null) go.SetActive(true);
-                _hiddenReplaceable.Clear();
                 // The panel's own list is refilled in place, because the game keeps reading that
                 // same object.
                 items.Clear();

@@ -419,9 +419,22 @@ namespace SoulstoneCoop
                 System.Collections.Generic.List<string> changed = log ? new() : null;
                 foreach (Graphic graphic in rt.GetComponentsInChildren<Graphic>(includeInactive: true))
                 {
+                    // A picture with a sprite shows the sprite's coloured copy, drawn in white; the
+                    // game's sprite is kept, so a copy is never made of a copy.
+                    var tint = color;
+                    var image = graphic.TryCast<Image>();
+                    if (image != null && image.sprite != null)
+                    {
+                        var orig = _bakedOf.TryGetValue(image.Pointer, out var was) && _baked.TryGetValue(was.key, out var mine) && image.sprite == mine
+                            ? was.sprite : image.sprite;
+                        image.sprite = Baked(orig, color, out string key);
+                        _bakedOf[image.Pointer] = (orig, key);
+                        tint = Color.white;
+                        if (!_loggedNeutral) { _loggedNeutral = true; Plugin.Log.LogInfo("[Minimap] pictures with a sprite show its colored copy, drawn in white."); }
+                    }
                     // Only the colour is replaced, so faded or hidden parts of the icon stay as the
                     // asset made them.
-                    Color c = new(color.r, color.g, color.b, graphic.color.a);  // the alpha stays the asset's
+                    Color c = new(tint.r, tint.g, tint.b, graphic.color.a);  // the alpha stays the asset's
                     if (graphic.color != c) graphic.color = c;
                     n++;
                     changed?.Add($"'{graphic.name}' {graphic.GetIl2CppType().Name}{(graphic.gameObject.activeInHierarchy ? "" : " (off)")}");

@@ -996,7 +996,7 @@ internal static partial class CoopOptionsTab
     static bool UsingGamepad()
     {
         var input = MainUIManager.Instance?.InputManager;
-        return input != null && input.ActiveInputType == ActiveInputType.Controller;
+        return input != null && input.ActiveInputType == ActiveInputType.Gamepad;
     }
     static void Ensure(OptionsScreenPanel panel)
     {

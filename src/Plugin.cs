@@ -446,6 +446,12 @@ namespace SoulstoneCoop
             EnemyHealthBonus = Config.Bind("Coop", "EnemyHealthBonus", 0f, "Host: extra enemy health in percent for each partner in the run (25 = enemies take 1/1.25 of the damage with one partner, 1/1.5 with two). 0 = off.");
             EnemyScalePerPlayer = Config.Bind("Coop", "EnemyScalePerPlayer", 0f, new ConfigDescription("Host: more enemies alive at once, this much more for each player in the run beyond the first (0.5 = 1.5x with 2 players, 2x with 3). 0 = the game's own numbers.", new AcceptableValueRange<float>(0f, 2f)));
             ReplicaCastRadius = Config.Bind("Coop", "ReplicaCastRadius", 0f, "A partner's skills are replayed on your screen only while the partner is within this distance (m) of you. 0 = at any distance.");
+            // A simulated bad link on what this game receives (NetSim), for tests: 0 everywhere is off.
+            Net.NetSim.Configure(
+                Config.Bind("NetSim", "LatencyMs", 0, "Simulated latency (ms) on what this game receives. 0 = off.").Value,
+                Config.Bind("NetSim", "JitterMs", 0, "Simulated jitter (ms) on what this game receives. 0 = off.").Value,
+                Config.Bind("NetSim", "LossPercent", 0, "Simulated loss (%) of what this game receives. 0 = off.").Value);
+            Net.NetSim.LogBanner();
 
             // Line B's launch options: "--test NAME", "--name NAME", "--host", "--connect ADDRESS".
             string[] args = Environment.GetCommandLineArgs();
@@ -487,11 +493,12 @@ namespace SoulstoneCoop
             // (RelockHero in the mod's INI).
             Patch(typeof(CoopRelock), "relock");
             // Online play through Steam: only patched when OnlineEnabled is on. See Online/.
+            // The one Steam callback pump, for line B's Steam lobby as well as the online rooms.
+            Patch(typeof(Steam.SteamRunCallbacksPatch), "online.dispatch");
             if (OnlineEnabled.Value)
             {
                 // The Online classes are only patched when OnlineEnabled is on, so with it off
                 // none of their hooks run.
-                Patch(typeof(Steam.SteamRunCallbacksPatch), "online.dispatch");
                 Patch(typeof(Online.OnlineSession), "online.session");
                 Patch(typeof(Online.OnlineFlow), "online.flow");
                 Patch(typeof(Online.NetStart), "online.start");

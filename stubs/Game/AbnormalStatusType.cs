@@ -1,5 +1,5 @@
-// Stand-in for the game's AbnormalStatusType (Assembly-CSharp): only the members src names, with the
-// numbers src relies on (they match the status slots of SoulstoneCoop.Enemies.ProxyStatusForward).
+// Stand-in for the game's AbnormalStatusType (Assembly-CSharp): the enemies' statuses, only the
+// members the plug-in names.
 
 public enum AbnormalStatusType
 {

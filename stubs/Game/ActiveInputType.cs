@@ -4,5 +4,4 @@ public enum ActiveInputType
 {
     KeyboardAndMouse,
     Gamepad,
-    Controller,
 }

@@ -135,13 +135,11 @@ namespace SoulstoneCoop.Tests
         {
             var p1 = Host.Match(2);
             var p2 = Host.Player(2);
-            SkillSlots(p1, 2);
-            SkillSlots(p2, 3);
+            StandInGame.MatchInterface();                       // a row of two replace items
+            StandInGame.GiveSkills(p1, "Arrow", "Shield");
+            StandInGame.GiveSkills(p2, "Arrow", "Shield", "Frost");
             var panel = Panel();
-            var row = new GameObject("ReplaceRow");
-            row.AddComponent<RectTransform>();
-            var items = new[] { ReplaceItem(row, 0f), ReplaceItem(row, 120f) };
-            foreach (var i in items) panel.ReplaceableSkillItems.Add(i);
+            var items = panel.ReplaceableSkillItems.ToArray();
 
             Queue(panel, 2);
             Queue(panel, 3);
@@ -158,6 +156,26 @@ namespace SoulstoneCoop.Tests
             StandInGame.PickCard("Ice");
             Assert.Equal(2, panel.ReplaceableSkillItems.Count);
             Assert.False(copy.gameObject.activeSelf);
+        }
+
+        [Fact]
+        public void ACopyOfAnItemHiddenOnTheLastTurnIsShown()
+        {
+            var p1 = Host.Match(2);
+            var p2 = Host.Player(2);
+            StandInGame.MatchInterface();
+            StandInGame.GiveSkills(p1, "Fireball");             // the second item is hidden on P1's turn
+            StandInGame.GiveSkills(p2, "Arrow", "Shield", "Frost");
+            var panel = Panel();
+            Queue(panel, 2);
+            Queue(panel, 3);
+            Open(panel);
+            Assert.Single(panel.ReplaceableSkillItems);
+
+            StandInGame.PickCard("Fire");
+
+            Assert.Equal(3, panel.ReplaceableSkillItems.Count);
+            Assert.All(panel.ReplaceableSkillItems, item => Assert.True(item.gameObject.activeSelf));
         }
 
         [Fact]
@@ -218,22 +236,6 @@ namespace SoulstoneCoop.Tests
                 return true;
             }
             return false;
-        }
-
-        private static void SkillSlots(Entity hero, int count)
-        {
-            var slots = hero.gameObject.AddComponent<PlayerSkillSlotsComponent>();
-            for (int i = 0; i < count; i++) slots.Slots.Add(new GameObject("Skill" + i).AddComponent<Skill>());
-            hero._playerSkillSlots = slots;
-        }
-
-        private static LevelUpPanelReplaceableSkillItem ReplaceItem(GameObject row, float x)
-        {
-            var go = new GameObject("ReplaceItem");
-            var rt = go.AddComponent<RectTransform>();
-            rt.SetParent(row.transform, false);
-            rt.anchoredPosition = new Vector2(x, 0f);
-            return go.AddComponent<LevelUpPanelReplaceableSkillItem>();
         }
     }
 }

@@ -1,6 +1,6 @@
-// CoopMinimap: every player of a co-op match gets a minimap icon of his own in his colour (the game's
-// icon of P1 kept off), the big map is placed as for the middle of the map, and a match that would start
-// on the big map starts with the map in its corner.
+// CoopMinimap: every player of a co-op match gets a minimap icon of his own, a copy of the game's picture
+// in his colour (the game's icon of P1 kept off), the big map is placed as for the middle of the map, and
+// a match that would start on the big map starts with the map in its corner.
 using System.Linq;
 using Example;
 using UnityEngine;
@@ -22,7 +22,9 @@ namespace SoulstoneCoop.Tests
                 var hero = Host.Player(i + 1);
                 var icon = Items().Single(it => it.TransformToFollow == hero.transform && it != gameIcon);
                 var picture = icon.References.RectTransform.GetComponent<Image>();
-                Assert.Equal(new Color(CoopPlayers.ColorOf(i).r, CoopPlayers.ColorOf(i).g, CoopPlayers.ColorOf(i).b, 0.8f), picture.color);
+                var color = CoopPlayers.ColorOf(i);
+                Assert.Equal(new Color(color.r, color.g, color.b, 1f), picture.sprite.texture.GetPixel(4, 4));   // a coloured copy of the white icon
+                Assert.Equal(new Color(1f, 1f, 1f, 0.8f), picture.color);
                 Assert.True(Host.Logged($"[Minimap] icon {icon.ItemId} tinted: 1 picture(s)"));
             }
             var gamePicture = gameIcon.References.RectTransform.GetComponent<Image>();

@@ -158,7 +158,7 @@ namespace SoulstoneCoop.Tests
                 var screen = new OptionsScreen();
                 var input = MainUIManager.Instance.InputManager;
                 var was = input.ActiveInputType;
-                input.ActiveInputType = ActiveInputType.Controller;
+                input.ActiveInputType = ActiveInputType.Gamepad;      // as the game sets it while a pad is in use
                 var pad = Host.Pads[0];
                 pad.MakeCurrent();
                 try

@@ -77,11 +77,23 @@ namespace SoulstoneCoop.Tests
             ReloadWith(new[] { ("Online", "Enabled", "false") }, null, _ =>
             {
                 var off = PatchOwners();
-                Assert.DoesNotContain(off, o => o.StartsWith("SoulstoneCoop.online."));
+                Assert.DoesNotContain(off, o => o.StartsWith("SoulstoneCoop.online.") && o != "SoulstoneCoop.online.dispatch");
+                Assert.Contains("SoulstoneCoop.online.dispatch", off);     // the Steam callback pump serves line B too
                 Assert.DoesNotContain("SoulstoneCoop.cursor", off);
                 Assert.Contains("SoulstoneCoop.xp", off);
                 Assert.Contains("SoulstoneCoop.loc", off);
             });
+        }
+
+        [Fact]
+        public void TheNetworkSimulationIsSetFromTheConfigWithItsBanner()
+        {
+            ReloadWith(new[] { ("NetSim", "LatencyMs", "120") }, null, log =>
+            {
+                Assert.Equal(120, Net.NetSim.LatencyMs);
+                Assert.Contains(log, l => l.Contains("[netsim] ### SIMULACAO DE REDE LIGADA: 120"));
+            });
+            Assert.False(Net.NetSim.Enabled);
         }
 
         [Fact]
