@@ -117,6 +117,11 @@ namespace Example
             HeroPrefab = MakeUnit("Hero", Team.Player, 100f, player: true);
             EnemyPrefab = MakeUnit("Skeleton", Team.Enemy, 100f, player: false);
             AutomatedTestsUtils.PlayerPrefab = HeroPrefab;
+            // The map's task (an altar: kill the elites in its area), loaded by its address.
+            var altar = new GameObject("EliteAltar");
+            altar.transform.SetParent(_assets.transform, false);
+            altar.AddComponent<MapKillElitesInAreaTask>();
+            Resources.Add(TaskAddress, altar);
             _enemyData = new EntityByEnemyPrefabData { Prefab = EnemyPrefab, Tier = 1 };
         }
 
@@ -261,7 +266,8 @@ namespace Example
         /// <summary>
         /// The game's part of a match start: loads the map, spawns P1 from the player prefab and
         /// registers it, sets up the match state (game manager, game data, the player list with P1, the
-        /// gameplay interface with its level-up panel, the camera and what it turns around), then calls the game's
+        /// gameplay interface with its level-up panel, the camera and what it turns around, the map's
+        /// task spawner), then calls the game's
         /// GameManagerUtil.StartMatch and runs a few frames.
         /// </summary>
         public static Entity StartMatch(string mapId = MapId)
@@ -308,6 +314,7 @@ namespace Example
             P1 = p1;
 
             new GameObject("MatchRules").AddComponent<StandInRules>();
+            new GameObject("MapTaskSpawner").AddComponent<GameManagerMapTaskSpawnerComponent>().Setup();
             camGo.AddComponent<CameraRules>();
 
             GameManagerUtil.StartMatch(mapId);
@@ -351,6 +358,17 @@ namespace Example
         }
 
         // ---- What happens in a match -----------------------------------------------------------
+
+        /// <summary>The address of the map's task.</summary>
+        public const string TaskAddress = "Tasks/EliteAltar";
+
+        /// <summary>The map's task spawner starts the map's task through its loader; returns the task.</summary>
+        public static MapTask StartTask()
+        {
+            var spawner = UnityEngine.Object.FindObjectOfType<GameManagerMapTaskSpawnerComponent>();
+            spawner.StartCoroutine(spawner.SpawnTask(TaskAddress));
+            return UnityEngine.Object.FindObjectsOfType<MapTask>().Last();
+        }
 
         /// <summary>A wave spawns one regular enemy through the game's spawn; the game registers it.</summary>
         public static Entity SpawnEnemy(Vector3 position)

@@ -47,6 +47,8 @@ internal static class NetTaskGoals
 	private static readonly Dictionary<nint, Goal> _host = new();
 	/// <summary>The last scores received, for tasks that were not yet here.</summary>
 	private static readonly Dictionary<ushort, byte[]> _lastScore = new();
+	/// <summary>The activations received for tasks that were not yet here.</summary>
+	private static readonly HashSet<ushort> _activated = new();
 #nullable restore
 
 	/// <summary>A new Crusade run: the goals of the last run go.</summary>
@@ -58,6 +60,7 @@ internal static class NetTaskGoals
 		_host.Clear();
 		_panel = null;
 		_lastScore.Clear();
+		_activated.Clear();
 	}
 
 	/// <summary>
@@ -205,8 +208,17 @@ internal static class NetTaskGoals
 		_lastScore[id] = b;
 	}
 
+	internal static void KeepActivation(ushort id)
+	{
+		_activated.Add(id);
+	}
+
+	/// <summary>A guest's copy of the host's task is made: an activation that came before it is
+	/// applied, and so is a score, which the host only sends for an activated task.</summary>
 	internal static void TaskMade(ushort id, MapTask t)
 	{
+		if (_activated.Remove(id) | _lastScore.ContainsKey(id))
+			GuestActivated(id, t);
 	}
 
 	/// <summary>A guest joined again: every score is sent anew on the next update.</summary>

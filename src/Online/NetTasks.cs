@@ -428,6 +428,10 @@ internal static class NetTasks
             {
                 NetTaskGoals.KeepScore(id, b);
             }
+            else if (b[1] == KindTriggered)
+            {
+                NetTaskGoals.KeepActivation(id);
+            }
             return;
         }
         Apply(b);
@@ -469,6 +473,8 @@ internal static class NetTasks
             {
                 if (b[1] == KindProgress)
                     NetTaskGoals.KeepScore(id, b);   // gone: let the copy be kept
+                else if (b[1] == KindTriggered)
+                    NetTaskGoals.KeepActivation(id);   // the copy is still loading: applied once made
                 return;    // the guest reset or left this map since
             }
             // Set so that Interacted lets game calls made from here through on a guest. It is

@@ -2,6 +2,7 @@
 // tasks, only the members the plug-in uses.
 using System;
 using UnityEngine;
+using Object = UnityEngine.Object;
 
 public class GameManagerMapTaskSpawnerComponent : GameManagerBaseComponent
 {
@@ -17,7 +18,8 @@ public class GameManagerMapTaskSpawnerComponent : GameManagerBaseComponent
 
     public Il2CppSystem.Collections.IEnumerator SpawnTask(string taskAddress) => new _SpawnTask_d__17(0) { __4__this = this, taskAddress = taskAddress };
 
-    // The compiler-generated coroutine of SpawnTask: it ends on its first step.
+    // The compiler-generated coroutine of SpawnTask: its one step loads the task at its address,
+    // sets it up and starts it at the spawner.
     public sealed class _SpawnTask_d__17 : Il2CppSystem.Object, Il2CppSystem.Collections.IEnumerator
     {
         public int __1__state;
@@ -30,7 +32,13 @@ public class GameManagerMapTaskSpawnerComponent : GameManagerBaseComponent
 
         public bool MoveNext()
         {
+            if (__1__state != 0) return false;
             __1__state = -1;
+            var prefab = Resources.Load<MapTask>(taskAddress);
+            if (prefab == null) return false;
+            var task = Object.Instantiate(prefab);
+            task.Setup();
+            task.StartTaskAtPosition(__4__this.transform.position, Quaternion.identity);
             return false;
         }
 

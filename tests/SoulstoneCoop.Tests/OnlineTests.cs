@@ -464,6 +464,18 @@ namespace SoulstoneCoop.Tests
         }
 
         [Fact]
+        public void AHostsTaskActivatedWhileItsCopyLoadsIsActivatedOnTheGuest()
+        {
+            MatchTogether();
+
+            var task = StandInGame.StartTask();
+            task.OnTriggerInteracted();                 // the host's hero is on its altar at once
+
+            Assert.NotNull(_guest.WaitFor("[Tasks] host's task #1 'EliteAltar(Clone)' made here"));
+            Assert.NotNull(_guest.WaitFor("[Tasks] host's task #1 activated: its barrier here none."));
+        }
+
+        [Fact]
         public void WhenTheHostLeavesTheMatchTheGuestTakesTheRoomOver()
         {
             MatchTogether();
