@@ -5,7 +5,8 @@
  *
  * - Each process is one user. Its id comes from the environment variable STEAMSTUB_USER or the
  *   command-line pair "+steamstub_user <id>", else from the process id; its persona name from
- *   STEAMSTUB_NAME or "+steamstub_name <name>", else "User <id>".
+ *   STEAMSTUB_NAME or "+steamstub_name <name>", else "User <id>"; its overlay is on unless
+ *   STEAMSTUB_OVERLAY or "+steamstub_overlay" says 0.
  * - The users and lobbies live in a registry directory (STEAMSTUB_DIR, default /tmp/steam_api_stub):
  *   users/<id> holds a user's process id, UDP port and name; lobbies/<id> holds a lobby's owner,
  *   type, member limit, members, lobby data and member data, read and written under flock.
@@ -93,6 +94,7 @@ static char g_name[128];
 static char g_dir[512];
 static int g_sock = -1;
 static int g_port;
+static int g_overlay;
 static int g_relay;
 static u64 g_next_call;
 static int64_t g_next_msgnum = 1;
@@ -636,7 +638,7 @@ static void check_alive(void)
 
 /* ------------------------------------------------------------------ start and end */
 
-static void read_command_line(char *user, size_t user_n, char *name, size_t name_n)
+static void read_command_line(char *user, size_t user_n, char *name, size_t name_n, char *overlay, size_t overlay_n)
 {
     FILE *f = fopen("/proc/self/cmdline", "r");
     if (!f) return;
@@ -649,6 +651,7 @@ static void read_command_line(char *user, size_t user_n, char *name, size_t name
         const char *arg = buf + i;
         if (prev && strcmp(prev, "+steamstub_user") == 0) snprintf(user, user_n, "%s", arg);
         if (prev && strcmp(prev, "+steamstub_name") == 0) snprintf(name, name_n, "%s", arg);
+        if (prev && strcmp(prev, "+steamstub_overlay") == 0) snprintf(overlay, overlay_n, "%s", arg);
         prev = arg;
     }
 }
@@ -685,12 +688,15 @@ static void ensure_init(void)
     snprintf(path, sizeof path, "%s/lobbies", g_dir);
     mkdir(path, 0777);
 
-    char user[64] = "", name[128] = "";
+    char user[64] = "", name[128] = "", overlay[8] = "";
     const char *e = getenv("STEAMSTUB_USER");
     if (e && *e) snprintf(user, sizeof user, "%s", e);
     e = getenv("STEAMSTUB_NAME");
     if (e && *e) snprintf(name, sizeof name, "%s", e);
-    read_command_line(user, sizeof user, name, sizeof name);
+    e = getenv("STEAMSTUB_OVERLAY");
+    if (e && *e) snprintf(overlay, sizeof overlay, "%s", e);
+    read_command_line(user, sizeof user, name, sizeof name, overlay, sizeof overlay);
+    g_overlay = strcmp(overlay, "0") != 0;
     g_me = user[0] ? strtoull(user, NULL, 10) : 0;
     /* Without a given id, the individual-account base plus the process id. */
     if (g_me == 0) g_me = 76561197960265728ull + (u64)getpid();
@@ -864,7 +870,7 @@ EXPORT void SteamAPI_ISteamFriends_ClearRichPresence(void *self)
 }
 
 /* The overlay is there, as a recorder. */
-EXPORT uint8_t SteamAPI_ISteamUtils_IsOverlayEnabled(void *self) { (void)self; ENTER(); UNLOCK(); return 1; }
+EXPORT uint8_t SteamAPI_ISteamUtils_IsOverlayEnabled(void *self) { (void)self; ENTER(); UNLOCK(); return (uint8_t)g_overlay; }
 
 /* ------------------------------------------------------------------ ISteamMatchmaking */
 

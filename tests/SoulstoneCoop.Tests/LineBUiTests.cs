@@ -122,12 +122,12 @@ namespace SoulstoneCoop.Tests
             try
             {
                 OpenPanel();
-                AddressBox().text = " 10.0.0.7 ";
+                AddressBox().text = " 127.0.0.7 ";
                 Click("Join");
-                Assert.True(Host.Logged("[ui] Join pressed: 10.0.0.7"));
+                Assert.True(Host.Logged("[ui] Join pressed: 127.0.0.7"));
                 Assert.Equal(NetRole.Client, NetworkManager.Role);
-                Assert.Equal("10.0.0.7", NetworkManager.TargetAddress);
-                Assert.Equal("10.0.0.7", Plugin.LastAddress.Value);
+                Assert.Equal("127.0.0.7", NetworkManager.TargetAddress);
+                Assert.Equal("127.0.0.7", Plugin.LastAddress.Value);
             }
             finally { Plugin.LastAddress.Value = before; }
         }
