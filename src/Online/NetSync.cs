@@ -177,8 +177,9 @@ namespace SoulstoneCoop.Online
             if (!_targets.TryGetValue(OnlineSession.MyId, out Target t)) return;
             Entity me = GameManagerUtil.PlayerEntity;
             if (me == null) return;
-            // voraus rechnen: der Gastgeber schickt nur zwanzigmal in der Sekunde
-            Vector3 want = t.Pos + t.Vel * 0.1f - me.transform.position;
+            // The host's place as sent, not looked ahead: the host's copy already runs ahead of this
+            // hero's own reports, and a lead on both sides would feed itself.
+            Vector3 want = t.Pos - me.transform.position;
             want.y = 0f;
             PlayerCharacter ch = me.GetComponent<PlayerCharacter>();
             if (want.sqrMagnitude > 5f * 5f)
@@ -190,8 +191,9 @@ namespace SoulstoneCoop.Online
                 _pull = Vector3.zero;
                 return;
             }
-            // nah genug: GuestTick zieht sie den Rest langsam hin
-            _pull = want;
+            // nah genug: GuestTick zieht sie den Rest langsam hin, only while the host's copy stands
+            // (under 0.5 m/s): a walking hero's copy trails it, and is not pulled back to.
+            _pull = t.Vel.sqrMagnitude < 0.25f ? want : Vector3.zero;
         }
 
         /// <summary>

@@ -149,6 +149,21 @@ namespace SoulstoneCoop.Tests
         }
 
         [Fact]
+        public void AGuestWhoStopsStaysWhereTheyStoppedOnBothPCs()
+        {
+            MatchTogether();
+            var stop = new Vector3(-6f, 0f, 2f);
+
+            _guest.Do("walk -6 2");
+            var state = _guest.StateWhen(s => Position(s, "players", 0) == stop);
+            OnlineGame.Run(10f);
+
+            state = _guest.State();
+            Assert.True((Position(state, "players", 0) - stop).magnitude < 0.5f, state);
+            Assert.True((Host.Player(2).transform.position - stop).magnitude < 0.5f, "on the host at " + Host.Player(2).transform.position);
+        }
+
+        [Fact]
         public void AGuestsPauseMenuHoldsTheHostsMatch()
         {
             MatchTogether();
