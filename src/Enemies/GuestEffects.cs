@@ -78,8 +78,9 @@ public static class GuestEffects
     internal static void OnClientAbnormal(AbnormalStatusComponent target, Entity applier,
         in AbnormalStatusApplyData d, bool ignoreWounds, bool ignoreSynergies)
     {
-        // Applied by a puppet (an enemy of the host) → skip.
-        if (applier != null && ClientPuppets.TryGetNetId(applier, out _)) return;
+        // Applied by a puppet (an enemy of the host), or by the replica of another player's cast
+        // (a remote caster: that player's PC sends its own) → skip.
+        if (applier != null && (ClientPuppets.TryGetNetId(applier, out _) || Skills.RemoteCaster.IsCaster(applier))) return;
         if (!PuppetId(target, out ushort id)) return;
         var counts = ProxyStatusForward.CountStatuses(in d);
         if (counts.Count == 0 || !TakeBudget()) return; // no budget → dropped (counted as throttled)
