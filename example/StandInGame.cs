@@ -778,6 +778,8 @@ namespace Example
             var font = ScriptableObject.CreateInstance<TMP_FontAsset>();
             font.name = "GameFont";
             font.material = new Material((Shader)null) { name = "GameFont Material" };
+            // The font draws the Latin letters (U+0020 to U+024F).
+            font.TryAddCharacters(string.Concat(Enumerable.Range(0x20, 0x250 - 0x20).Select(c => (char)c)));
             var canvas = new GameObject("MenuCanvas");
             canvas.AddComponent<RectTransform>().sizeDelta = new Vector2(1920f, 1080f);
             canvas.AddComponent<Canvas>().renderMode = RenderMode.ScreenSpaceOverlay;

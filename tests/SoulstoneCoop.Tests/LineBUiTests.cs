@@ -321,10 +321,12 @@ namespace SoulstoneCoop.Tests
                 // The game's menu now draws its labels in another font (the new language's).
                 var font = ScriptableObject.CreateInstance<TMP_FontAsset>();
                 font.name = "GameFontCyrillic";
+                font.TryAddCharacters("АБВГДЕЖЗИЙКЛМНОПРСТУФХЦЧШЩЪЫЬЭЮЯабвгдежзийклмнопрстуфхцчшщъыьэюя");
                 menu.FightButton.GetComponentInChildren<TextMeshProUGUI>().font = font;
                 LocalizationManager.CurrentLanguageCode = code == "ru" ? "uk" : "ru";
                 Host.Frames(2);
                 Assert.True(Host.Logged("[ui] Font GameFontCyrillic for language en."));
+                Assert.True(Host.Logged("[loc] Font GameFontCyrillic (co-op UI) can't draw"));   // the English texts
                 Assert.All(CoopMenuScene.Ui("CoopPanel").GetComponentsInChildren<TextMeshProUGUI>(true), t => Assert.Same(font, t.font));
                 Assert.Same(font, CoopMenuScene.Ui("CoopBanner").GetComponentInChildren<TextMeshProUGUI>(true).font);
             }

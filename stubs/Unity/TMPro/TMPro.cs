@@ -27,8 +27,10 @@ namespace TMPro
         public TMP_FontAsset() { }
         public TMP_FontAsset(IntPtr pointer) : base(pointer) { }
         public Material material { get; set; }
-        /// <summary>Drawing does nothing here, so every character counts as present.</summary>
-        public bool HasCharacter(char character, bool searchFallbacks = false, bool tryAddCharacter = false) => true;
+        private readonly System.Collections.Generic.HashSet<char> _characters = new();
+        /// <summary>The characters the font's atlas holds (the host gives them).</summary>
+        public bool TryAddCharacters(string characters) { _characters.UnionWith(characters); return true; }
+        public bool HasCharacter(char character, bool searchFallbacks = false, bool tryAddCharacter = false) => _characters.Contains(character);
     }
 
     public class TMP_Settings : ScriptableObject
