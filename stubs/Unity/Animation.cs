@@ -1,7 +1,6 @@
 // Stand-in for UnityEngine's Animator (UnityEngine.AnimationModule): the controller lists the
 // parameters, layers and states the host gives it; the animator keeps parameter values, each
-// layer's weight and current state, and advances the state's normalized time by speed on Update.
-// Nothing is posed.
+// layer's weight and current state, and completes a cross-fade on Update. Nothing is posed.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -50,7 +49,6 @@ namespace UnityEngine
         public int shortNameHash => StateName == null ? 0 : Animator.StringToHash(StateName);
         public int fullPathHash => StateName == null ? 0 : Animator.StringToHash(LayerName + "." + StateName);
         public float normalizedTime { get; internal set; }
-        public float length => 1f;
     }
 
     public class Animator : Behaviour
@@ -147,16 +145,10 @@ namespace UnityEngine
             if (s != null) _next[l] = s.Value;
         }
 
-        /// <summary>Advances each layer's state by deltaTime times speed; a pending cross-fade completes.</summary>
+        /// <summary>A pending cross-fade completes; nothing is posed, so no state's time moves on.</summary>
         public void Update(float deltaTime)
         {
             foreach (var l in _next.Keys.ToList()) { _current[l] = _next[l]; _next.Remove(l); }
-            foreach (var l in _current.Keys.ToList())
-            {
-                var s = _current[l];
-                s.normalizedTime += deltaTime * speed / s.length;
-                _current[l] = s;
-            }
         }
 
         /// <summary>Back to the controller's defaults: parameters and states.</summary>
