@@ -9,9 +9,10 @@
 //                   box holds 127.0.0.1), then asks the bridge for "state" in its request file and
 //                   prints the reply file
 // In the two sessions the host starts the run from its map page, the partner follows it into the
-// match, and both show the other player's ghost, its moves, the host's pause and the host's enemies.
+// match, and both show the other player's ghost, its moves, the partner's cast replayed on the host,
+// the host's pause and the host's enemies.
 //   --lineb-partner the partner (started by the runs above): the main menu, then the match when the
-//                   host's run start loads the map; it walks, and tells what it sees, when asked on
+//                   host's run start loads the map; it walks, casts, and tells what it sees, when asked on
 //                   its standard input
 using System;
 using System.Collections.Generic;
@@ -104,6 +105,14 @@ namespace Example
                    $"time scale {Time.timeScale.ToString(CultureInfo.InvariantCulture)}, enemies {enemies.Count}{(enemies.Count > 0 ? " at " + string.Join(" ", enemies.Select(e => V(e.transform.position))) : "")}";
         }
 
+        /// <summary>The skills cast on this PC, each with the unit that cast it last.</summary>
+        private static string Casts()
+        {
+            var casts = UnityEngine.Object.FindObjectsOfType<SkillCasterComponent>().Where(c => c.LastCastSkill != null)
+                .Select(c => $"{c.LastCastSkill.name} by '{c.gameObject.name}'").ToList();
+            return casts.Count > 0 ? string.Join(", ", casts) : "none";
+        }
+
         // ---- The host's side of a session -----------------------------------------------------
 
         private static int Session(bool steam)
@@ -158,6 +167,10 @@ namespace Example
                 Console.WriteLine("[example] host: " + Sight());
                 partner.Tell("sight");
                 StandInGame.RunFor(0.5f);
+
+                partner.Tell("cast");
+                StandInGame.RunFor(1f);
+                Console.WriteLine("[example] host: casts on this PC: " + Casts());
 
                 Console.WriteLine("[example] host: the pause menu opens");
                 TimeUtil.PauseTime = 0f;
@@ -246,8 +259,9 @@ namespace Example
                 // The host's run start loaded the map here: the game starts its match in it.
                 if (!GameManagerUtil.HasGameManager && SceneManager.GetActiveScene().name == StandInGame.MapId)
                 {
-                    Console.WriteLine("[example] partner: the map is loaded; the game starts its match");
+                    Console.WriteLine("[example] partner: the map is loaded; the game starts its match (P1 has Fireball in the skill bar)");
                     StartMatch();
+                    StandInGame.GiveSkills(GameManagerUtil.PlayerEntity, "Fireball");
                 }
                 var me = GameManagerUtil.PlayerEntity;
                 if (walkTo is Vector3 to && me != null)
@@ -263,6 +277,12 @@ namespace Example
                     if (parts[0] == "walk")
                         walkTo = new Vector3(float.Parse(parts[1], CultureInfo.InvariantCulture), 0f, float.Parse(parts[2], CultureInfo.InvariantCulture));
                     if (parts[0] == "sight") Console.WriteLine("[example] partner: " + Sight());
+                    if (parts[0] == "cast" && me != null)
+                    {
+                        var skill = me._playerSkillSlots.Slots[0];
+                        Console.WriteLine($"[example] partner: P1 casts {skill.SkillName}");
+                        me._skillCaster.CastSkillAtTarget(skill, null);
+                    }
                 }
             }
             return 0;

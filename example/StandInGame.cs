@@ -107,6 +107,7 @@ namespace Example
             EnemyPrefab = MakeUnit("Skeleton", Team.Enemy, 100f, player: false);
             AutomatedTestsUtils.PlayerPrefab = HeroPrefab;
             _enemyData = new EntityByEnemyPrefabData { Prefab = EnemyPrefab, Tier = 1 };
+            GameAssets();
         }
 
         private static Entity MakeUnit(string name, Team team, float health, bool player)
@@ -131,6 +132,26 @@ namespace Example
                 go.AddComponent<ECM2.Characters.PlayerCharacter>().Entity = e;
             }
             return e;
+        }
+
+        // ---- The game's assets: skills ------------------------------------------------------------
+
+        /// <summary>The skills the game's heroes cast here, by name.</summary>
+        public static readonly string[] SkillNames = { "Fireball", "Arrow", "Shield", "Frost" };
+
+        /// <summary>
+        /// The game's assets that the plug-in loads from its Resources folder: each skill's prefab
+        /// ("Skill-Prefabs/NAME", a skill of that name).
+        /// </summary>
+        private static void GameAssets()
+        {
+            foreach (var name in SkillNames)
+            {
+                var skill = new GameObject(name);
+                skill.transform.SetParent(_assets.transform, false);
+                skill.AddComponent<Skill>().SkillName = name;
+                Resources.Add("Skill-Prefabs/" + name, skill);
+            }
         }
 
         // ---- Frames ----------------------------------------------------------------------------
@@ -624,12 +645,17 @@ namespace Example
 
         /// <summary>
         /// The game's Resources folder content the plug-in loads by path: the training dummy creep
-        /// ("Creeps/Dummy", a unit of the enemy team) and the regular enemy ("Creeps/Skeleton").
+        /// ("Creeps/Dummy", a unit of the enemy team with a creep's statuses, stun and skill caster)
+        /// and the regular enemy ("Creeps/Skeleton").
         /// </summary>
         public static void AddCreeps()
         {
             if (Resources.Load<Entity>("Creeps/Dummy") != null) return;
-            Resources.Add("Creeps/Dummy", MakeUnit("Dummy", Team.Enemy, 100f, player: false).gameObject);
+            var dummy = MakeUnit("Dummy", Team.Enemy, 100f, player: false);
+            dummy.gameObject.AddComponent<AbnormalStatusComponent>();
+            dummy.gameObject.AddComponent<StunnableComponent>();
+            dummy.gameObject.AddComponent<SkillCasterComponent>().Entity = dummy;
+            Resources.Add("Creeps/Dummy", dummy.gameObject);
             Resources.Add("Creeps/Skeleton", EnemyPrefab.gameObject);
         }
 

@@ -281,7 +281,7 @@ namespace SoulstoneCoop.Tests
         public void TheHostsMeteorIsPlayedOnTheMeteorStandInAtTheHostsAim()
         {
             ClientOfWire();
-            LineBAssets.Dummy();
+            StandInGame.AddCreeps();
             var god = UnityEngine.Object.Instantiate(LineBAssets.Unit("God", Team.Neutral, 1000f), new Vector3(0f, 0f, 30f), Quaternion.identity);
             LineBAssets.Skill(god, "Meteor");
             GameManagerUtil.GameData.GodEntity = god;

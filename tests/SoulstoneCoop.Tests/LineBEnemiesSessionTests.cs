@@ -25,10 +25,9 @@ namespace SoulstoneCoop.Tests
             switch (verb)
             {
                 case "b.h.content":
-                    // The game's content both PCs have: the map's enemy list, the creeps and the skill prefabs.
+                    // The game's content both PCs have: the map's enemy list and the creeps.
                     OnlineGame.MapData();
-                    LineBAssets.Dummy();
-                    Resources.Add("Skill-Prefabs/Fireball", LineBAssets.Skill(LineBAssets.Unit("FireballHolder", Team.Neutral, 1f), "Fireball").gameObject);
+                    StandInGame.AddCreeps();
                     return "done";
                 case "b.h.puppets":
                     // The puppets of the host's enemies: how many alive, and where the first one stands.
@@ -73,7 +72,7 @@ namespace SoulstoneCoop.Tests
         {
             LineBSession.Menu();
             OnlineGame.MapData();
-            LineBAssets.Dummy();
+            StandInGame.AddCreeps();
             LineBGame.Press(Key.Insert);
             _peer = new LineBPeer("--connect", LineBSession.Loopback);
             Assert.True(LineBSession.Until(() => Players.Count == 2), "nobody joined");

@@ -240,7 +240,7 @@ namespace SoulstoneCoop.Tests
         /// <summary>The guest in the run at this point, with the stand-in the host builds for it.</summary>
         private Entity GuestsStandIn(Vector3 at)
         {
-            LineBAssets.Dummy();
+            StandInGame.AddCreeps();
             GuestAt(at);
             Assert.True(Wire.Until(() => RemoteProxy.ProxyOf(1) != null), "no stand-in was built");
             return RemoteProxy.ProxyOf(1);

@@ -262,18 +262,5 @@ namespace SoulstoneCoop.Tests
             go.transform.SetParent(owner.transform, false);
             return go.AddComponent<Skill>();
         }
-
-        private static Entity _dummy;
-
-        /// <summary>
-        /// The game's "Creeps/Dummy", the unit the plug-in makes its stand-ins from: a creep with its
-        /// statuses, stun and skill caster (it takes the place of a barer one put there before).
-        /// </summary>
-        public static Entity Dummy()
-        {
-            _dummy ??= Unit("Dummy", Team.Enemy, 100f);
-            Resources.Add("Creeps/Dummy", _dummy.gameObject);
-            return _dummy;
-        }
     }
 }

@@ -18,7 +18,7 @@ namespace SoulstoneCoop.Tests
         /// <summary>The guest in the run at this point (its stand-in built), alive or down.</summary>
         private void GuestStands(Vector3 at, byte life = 0)
         {
-            LineBAssets.Dummy();
+            StandInGame.AddCreeps();
             GuestAt(at);
             Wire.Send(DeliveryMethod.ReliableOrdered, w =>
             {

@@ -18,7 +18,7 @@ namespace SoulstoneCoop.Tests
         /// <summary>The guest in the run at this point, alive (its stand-in built).</summary>
         private void GuestStands(Vector3 at)
         {
-            LineBAssets.Dummy();
+            StandInGame.AddCreeps();
             GuestAt(at);
             Wire.Send(DeliveryMethod.ReliableOrdered, w =>
             {

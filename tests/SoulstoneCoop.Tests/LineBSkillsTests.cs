@@ -17,18 +17,10 @@ namespace SoulstoneCoop.Tests
         /// <summary>The guest in the run at this point, with the stand-in its casts are replayed on.</summary>
         private Entity GuestsCaster(Vector3 at)
         {
-            LineBAssets.Dummy();
+            StandInGame.AddCreeps();
             GuestAt(at);
             Assert.True(Wire.Until(() => RemoteCaster.CasterOf(1) != null), "no stand-in caster was built");
             return RemoteCaster.CasterOf(1);
-        }
-
-        /// <summary>A skill of the game's skill prefabs (Resources "Skill-Prefabs/KEY").</summary>
-        private static Skill SkillPrefab(string key)
-        {
-            var prefab = LineBAssets.Skill(LineBAssets.Unit(key + "Holder", Team.Neutral, 1f), key);
-            Resources.Add("Skill-Prefabs/" + key, prefab.gameObject);
-            return prefab;
         }
 
         /// <summary>A cast of the guest's, as its plug-in sends it (CastMessage).</summary>
@@ -84,13 +76,12 @@ namespace SoulstoneCoop.Tests
         public void ThePartnersCastIsReplayedWithTheGamesSkillOnItsStandIn()
         {
             HostWithGuest();
-            SkillPrefab("Frostbolt");
             var caster = GuestsCaster(new Vector3(3f, 0f, 0f));
 
-            GuestCasts("Frostbolt", new Vector3(3f, 0f, 8f));
+            GuestCasts("Fireball", new Vector3(3f, 0f, 8f));
             var casts = caster._skillCaster;
             Assert.True(Wire.Until(() => casts.LastCastSkill != null), "the cast was never replayed");
-            Assert.Equal("Frostbolt(Clone)", casts.LastCastSkill.name);
+            Assert.Equal("Fireball(Clone)", casts.LastCastSkill.name);
             Assert.Same(caster, casts.LastCastSkill.CasterEntity);
             Assert.Equal(3, casts.LastCastSkill.SkillLevel);
             Assert.True(ActivationParamsRaw.TryGetVector(casts.LastCastParameters, ActivationParamsRaw.TargetFrontPosition, out var front));
@@ -102,13 +93,12 @@ namespace SoulstoneCoop.Tests
         public void APartnerFartherThanReplicaCastRadiusIsNotReplayed()
         {
             HostWithGuest();
-            SkillPrefab("Frostbolt");
             var caster = GuestsCaster(new Vector3(30f, 0f, 0f));
             float was = Plugin.ReplicaCastRadius.Value;
             try
             {
                 Plugin.ReplicaCastRadius.Value = 10f;
-                GuestCasts("Frostbolt", Vector3.zero);
+                GuestCasts("Fireball", Vector3.zero);
                 Assert.True(Wire.Until(() => Host.Logged("culledFar=1")), "the far cast was not culled");
                 Assert.Null(caster._skillCaster.LastCastSkill);
             }
