@@ -134,17 +134,45 @@ namespace Example
             return e;
         }
 
-        // ---- The game's assets: skills ------------------------------------------------------------
+        // ---- The game's assets: heroes' models, skills --------------------------------------------
 
         /// <summary>The skills the game's heroes cast here, by name.</summary>
         public static readonly string[] SkillNames = { "Fireball", "Arrow", "Shield", "Frost" };
 
         /// <summary>
-        /// The game's assets that the plug-in loads from its Resources folder: each skill's prefab
-        /// ("Skill-Prefabs/NAME", a skill of that name).
+        /// The game's assets: in its Resources folder, each hero's model under its default skin
+        /// ("Characters/SKIN", with a collider) and each skill's prefab ("Skill-Prefabs/NAME", a skill
+        /// of that name); the heroes' prefab carries a hero's model and its dash effect (its
+        /// afterimage prefab, a mesh, and the effect's numbers).
         /// </summary>
         private static void GameAssets()
         {
+            var animator = new RuntimeAnimatorController { name = "HeroAnimator" };
+            foreach (var (name, type) in new[] { ("ForwardMovement", AnimatorControllerParameterType.Float), ("SidewaysMovement", AnimatorControllerParameterType.Float),
+                                                 ("OnGround", AnimatorControllerParameterType.Bool), ("Dash", AnimatorControllerParameterType.Bool) })
+                animator.AddParameter(new AnimatorControllerParameter { name = name, type = type });
+            animator.AddLayer("Base Layer", new[] { "Locomotion", "Dash" }.Concat(SkillNames).ToArray());
+
+            foreach (CharactersType hero in Enum.GetValues(typeof(CharactersType)))
+            {
+                var model = CharacterModel(hero + "Default", _assets.transform, animator);
+                model.gameObject.AddComponent<BoxCollider>();
+                Resources.Add("Characters/" + model.name, model.gameObject);
+            }
+            CharacterModel("Model", HeroPrefab.transform, animator);
+
+            var image = new GameObject("DashImage");
+            image.transform.SetParent(_assets.transform, false);
+            image.AddComponent<MeshFilter>();
+            image.AddComponent<MeshRenderer>();
+            var dash = HeroPrefab.gameObject.AddComponent<DashEffect>();
+            dash.DashEffectPrefab = image;
+            dash.TimeBetweenImages = 0.05f;
+            dash.FadeSpeed = 0.3f;
+            dash.PoolSize = 6;
+            dash.ColorProperty = "_Color";
+            dash.FadeProperty = "_Fade";
+
             foreach (var name in SkillNames)
             {
                 var skill = new GameObject(name);
@@ -152,6 +180,27 @@ namespace Example
                 skill.AddComponent<Skill>().SkillName = name;
                 Resources.Add("Skill-Prefabs/" + name, skill);
             }
+        }
+
+        /// <summary>A hero's model: its references, a rig with the heroes' animator, and under it a skinned body 2 m tall.</summary>
+        private static PlayerPrefabReferences CharacterModel(string name, Transform parent, RuntimeAnimatorController animator)
+        {
+            var model = new GameObject(name);
+            model.transform.SetParent(parent, false);
+            var refs = model.AddComponent<PlayerPrefabReferences>();
+            var rig = new GameObject("Rig");
+            rig.transform.SetParent(model.transform, false);
+            rig.AddComponent<Animator>().runtimeAnimatorController = animator;
+            var body = new GameObject("Body");
+            body.transform.SetParent(rig.transform, false);
+            var mesh = new Mesh
+            {
+                vertices = new Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppStructArray<Vector3>(new[] { Vector3.zero, new Vector3(0f, 2f, 0f), new Vector3(0.5f, 1f, 0f) }),
+                triangles = new Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppStructArray<int>(new[] { 0, 1, 2 }),
+            };
+            mesh.RecalculateBounds();
+            body.AddComponent<SkinnedMeshRenderer>().sharedMesh = mesh;
+            return refs;
         }
 
         // ---- Frames ----------------------------------------------------------------------------

@@ -11,9 +11,8 @@ public class CharacterSkinData : ScriptableObject
     public float CharacterSkinSize = 1f;
     public bool IsSprite2D;
     public bool IsModSkin;
-    /// <summary>The skin's model prefab, as the caller set it.</summary>
-    public PlayerPrefabReferences CharacterSkinPrefab;
 
     public bool IsMod() => IsModSkin;
-    public PlayerPrefabReferences LoadCharacterSkin(bool async) => CharacterSkinPrefab;
+    /// <summary>The skin's model prefab, from the Resources folder ("Characters/" and the skin's id).</summary>
+    public PlayerPrefabReferences LoadCharacterSkin(bool async) => Resources.Load<PlayerPrefabReferences>("Characters/" + CharacterSkinID);
 }

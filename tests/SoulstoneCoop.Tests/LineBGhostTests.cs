@@ -45,17 +45,17 @@ namespace SoulstoneCoop.Tests
         [Fact]
         public void APartnerInTheRunGetsAGhostOfTheirHeroBesideUs()
         {
-            HeroModels.Give(CharactersType.Elementalist);
+            StandInGame.AddHeroData(CharactersType.Elementalist);
             var p1 = HostWithGhost();
             var ghost = Ghost();
             Assert.Equal("SoulstoneCoop_RemoteGhost1", ghost.name);
             Assert.Equal(p1.transform.position + p1.transform.right * 2f, ghost.transform.position);
             Assert.True(CoopSession.Get(1).GhostFromRemote);
-            Assert.Contains(ghost.GetComponentsInChildren<Transform>(true), t => t.name.StartsWith("ElementalistModel"));
+            Assert.Contains(ghost.GetComponentsInChildren<Transform>(true), t => t.name.StartsWith("ElementalistDefault"));
             Assert.Null(ghost.GetComponentInChildren<Entity>(true));
             Assert.Null(ghost.GetComponentInChildren<Collider>(true));
             Assert.NotNull(ghost.GetComponentInChildren<SkinnedMeshRenderer>(true));
-            Assert.True(Host.Logged("VisualGhostFactory: 'SoulstoneCoop_RemoteGhost1' built as slot 1: Elementalist skin 'ElementalistGhost'"));
+            Assert.True(Host.Logged("VisualGhostFactory: 'SoulstoneCoop_RemoteGhost1' built as slot 1: Elementalist skin 'ElementalistDefault'"));
         }
 
         [Fact]
@@ -71,17 +71,17 @@ namespace SoulstoneCoop.Tests
         [Fact]
         public void ASkinOfAnotherHeroFallsBackToTheHerosDefaultSkin()
         {
-            HeroModels.Give(CharactersType.Elementalist);
+            StandInGame.AddHeroData(CharactersType.Elementalist);
             HostWithGuest();
             Wire.HelloAs("Wire", CharactersType.Elementalist, skin: "MinotaurDefault");
             Assert.True(Wire.Until(() => Host.Logged("(skin 'MinotaurDefault' belongs to Minotaur, using the default)")), "not built from the default skin");
-            Assert.Contains(Ghost().GetComponentsInChildren<Transform>(true), t => t.name.StartsWith("ElementalistModel"));
+            Assert.Contains(Ghost().GetComponentsInChildren<Transform>(true), t => t.name.StartsWith("ElementalistDefault"));
         }
 
         [Fact]
         public void TheGhostGoesWhenThePartnerLeavesTheRun()
         {
-            HeroModels.Give(CharactersType.Elementalist);
+            StandInGame.AddHeroData(CharactersType.Elementalist);
             HostWithGhost();
             var ghost = Ghost();
             Wire.Place(LobbyPlace.Menu);
@@ -93,14 +93,13 @@ namespace SoulstoneCoop.Tests
         [Fact]
         public void ANewHeroOfThePartnerRebuildsTheGhost()
         {
-            HeroModels.Give(CharactersType.Elementalist);
+            StandInGame.AddHeroData(CharactersType.Elementalist);
             HostWithGhost();
             var first = Ghost();
-            Wire.HelloAs("Wire", CharactersType.Elementalist, skin: "ElementalistRed");
-            HeroModels.Give(CharactersType.Elementalist, "ElementalistRed");
+            Wire.HelloAs("Wire", CharactersType.Minotaur, skin: "MinotaurDefault");
             Assert.True(Wire.Until(() => first == null && Ghost() != null), "no rebuild");
             Assert.True(Host.Logged("rebuilding the ghost (#1)"));
-            Assert.Equal("2|ElementalistRed|", CoopSession.Get(1).GhostKey);
+            Assert.Equal("1|MinotaurDefault|", CoopSession.Get(1).GhostKey);
         }
 
         // ---- Name tag, health bar, minimap icon -----------------------------------------------
@@ -110,7 +109,7 @@ namespace SoulstoneCoop.Tests
         [Fact]
         public void TheGhostCarriesItsPartnersNameAndHealthOverItsHead()
         {
-            HeroModels.Give(CharactersType.Elementalist);
+            StandInGame.AddHeroData(CharactersType.Elementalist);
             HostWithGhost();
             GameManagerUtil.PlayerCamera.gameObject.tag = "MainCamera";
             Wire.Packet(PacketType.PartnerHealth, w => { w.Put(30f); w.Put(120f); w.Put((byte)0); });
@@ -127,7 +126,7 @@ namespace SoulstoneCoop.Tests
         [Fact]
         public void ALongNameIsCutOnTheTag()
         {
-            HeroModels.Give(CharactersType.Elementalist);
+            StandInGame.AddHeroData(CharactersType.Elementalist);
             HostWithGhost();
             GameManagerUtil.PlayerCamera.gameObject.tag = "MainCamera";
             Wire.HelloAs("Abcdefghijklmnopqrstuvwxyz0123", CharactersType.Elementalist);
@@ -138,7 +137,7 @@ namespace SoulstoneCoop.Tests
         [Fact]
         public void TheTagHidesWhenTheGhostIsBehindTheCamera()
         {
-            HeroModels.Give(CharactersType.Elementalist);
+            StandInGame.AddHeroData(CharactersType.Elementalist);
             HostWithGhost();
             var camera = GameManagerUtil.PlayerCamera;
             camera.gameObject.tag = "MainCamera";
@@ -152,7 +151,7 @@ namespace SoulstoneCoop.Tests
         [Fact]
         public void TheGhostGetsAMinimapIconInItsPlayersColour()
         {
-            HeroModels.Give(CharactersType.Elementalist);
+            StandInGame.AddHeroData(CharactersType.Elementalist);
             HostWithGhost();
             MinimapItem item = null;
             Assert.True(Wire.Until(() => (item = MinimapItems().FirstOrDefault(i => i.TransformToFollow == Ghost().transform)) != null), "no icon");
@@ -179,9 +178,9 @@ namespace SoulstoneCoop.Tests
         [Fact]
         public void APartnersDashLeavesAfterimagesBehindTheirGhost()
         {
-            HeroModels.Give(CharactersType.Elementalist);
+            StandInGame.AddHeroData(CharactersType.Elementalist);
             var p1 = HostWithGhost();
-            var effect = HeroModels.DashEffect(p1);
+            var effect = p1.GetComponent<DashEffect>();
             int before = GhostDashTrail.ImagesShown;
             Wire.Send(LiteNetLib.DeliveryMethod.ReliableOrdered, w => { w.Put((byte)PacketType.DashState); w.Put(true); });
             for (int i = 0; i < 20; i++)
@@ -199,8 +198,11 @@ namespace SoulstoneCoop.Tests
         [Fact]
         public void WithoutTheLocalDashEffectAGhostDashLeavesNoAfterimages()
         {
-            HeroModels.Give(CharactersType.Elementalist);
-            HostWithGhost();
+            StandInGame.AddHeroData(CharactersType.Elementalist);
+            var p1 = HostWithGhost();
+            UnityEngine.Object.DestroyImmediate(p1.GetComponent<DashEffect>());
+            // The look the trails took from an earlier match's hero goes too.
+            typeof(GhostDashTrail).GetField("_template", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).SetValue(null, null);
             int before = GhostDashTrail.ImagesShown;
             Wire.Send(LiteNetLib.DeliveryMethod.ReliableOrdered, w => { w.Put((byte)PacketType.DashState); w.Put(true); });
             for (int i = 0; i < 20; i++)
@@ -213,15 +215,9 @@ namespace SoulstoneCoop.Tests
         }
     }
 
-    /// <summary>
-    /// The game's hero models for the ghost tests: a hero's skin in the game's skin collection with
-    /// its model prefab (the character's references, a skinned body under an animator, a collider),
-    /// and the local hero's dash effect.
-    /// </summary>
+    /// <summary>The game's skin collection for the ghost tests: its heroes kept and put back, or one taken out.</summary>
     internal static class HeroModels
     {
-        private static GameObject _assets;
-
         /// <summary>Takes note of the skin collection's heroes; the action puts them back.</summary>
         public static Action Keep()
         {
@@ -235,57 +231,5 @@ namespace SoulstoneCoop.Tests
         }
 
         public static void Remove(CharactersType hero) => Global.CharacterSkinCollection.SkinsByCharacter.Remove(hero);
-
-        /// <summary>The hero's skin (the default one unless named) with a model the game loads.</summary>
-        public static void Give(CharactersType hero, string skinId = null)
-        {
-            if (_assets == null)
-            {
-                _assets = new GameObject("HeroModelAssets");
-                UnityEngine.Object.DontDestroyOnLoad(_assets);
-                _assets.SetActive(false);
-            }
-            var model = new GameObject(hero + "Model");
-            model.transform.SetParent(_assets.transform, false);
-            var refs = model.AddComponent<PlayerPrefabReferences>();
-            model.AddComponent<BoxCollider>();
-            var rig = new GameObject("Rig");
-            rig.transform.SetParent(model.transform, false);
-            rig.AddComponent<Animator>();
-            var body = new GameObject("Body");
-            body.transform.SetParent(rig.transform, false);
-            var mesh = new Mesh
-            {
-                vertices = new Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppStructArray<Vector3>(new[] { Vector3.zero, new Vector3(0f, 2f, 0f), new Vector3(0.5f, 1f, 0f) }),
-                triangles = new Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppStructArray<int>(new[] { 0, 1, 2 }),
-            };
-            mesh.RecalculateBounds();
-            body.AddComponent<SkinnedMeshRenderer>().sharedMesh = mesh;
-
-            var skin = ScriptableObject.CreateInstance<CharacterSkinData>();
-            skin.CharacterSkinID = skinId ?? hero + "Ghost";
-            skin.CharacterSkinPrefab = refs;
-            var skins = Global.CharacterSkinCollection.SkinsByCharacter;
-            if (skinId == null || !skins.ContainsKey(hero))
-                skins[hero] = new Il2CppSystem.Collections.Generic.List<CharacterSkinData>();
-            skins[hero].Add(skin);
-        }
-
-        /// <summary>The local hero's dash effect: its afterimage prefab (a mesh) and its numbers.</summary>
-        public static DashEffect DashEffect(Entity hero)
-        {
-            var prefab = new GameObject("DashImage");
-            prefab.transform.SetParent(_assets.transform, false);
-            prefab.AddComponent<MeshFilter>();
-            prefab.AddComponent<MeshRenderer>();
-            var effect = hero.gameObject.AddComponent<DashEffect>();
-            effect.DashEffectPrefab = prefab;
-            effect.TimeBetweenImages = 0.05f;
-            effect.FadeSpeed = 0.3f;
-            effect.PoolSize = 6;
-            effect.ColorProperty = "_Color";
-            effect.FadeProperty = "_Fade";
-            return effect;
-        }
     }
 }

@@ -110,24 +110,23 @@ namespace SoulstoneCoop.Tests
         [Fact]
         public void TheGuestsGhostLiesDownWhileTheGuestIsDownAndGetsUpAfter()
         {
-            var p1 = HostWithGuest(inRun: false);
-            var model = new GameObject("Model");
-            model.transform.SetParent(p1.transform, false);
-            model.AddComponent<Animator>();
+            HostWithGuest(inRun: false);
             Wire.Place(Lobby.LobbyPlace.InRun);
             GuestStands(new Vector3(20f, 0f, 0f));
-            var ghostModel = Lobby.CoopSession.Get(1).Ghost.transform.Find("Model");
+            // The ghost's model (the hero's model, its rig holding the animator).
+            var animator = Lobby.CoopSession.Get(1).ModelAnimator;
+            var ghostModel = animator.transform.parent;
             var standing = ghostModel.localRotation;
 
             GuestStands(new Vector3(20f, 0f, 0f), life: 1);
             Assert.True(Wire.Until(() => Host.Logged("[SoulstoneCoop][life] Ghost of slot 1 (Wire) lies down.")), "the ghost never lay down");
             Assert.Equal(-90f, Mathf.DeltaAngle(0f, ghostModel.localEulerAngles.x), 1);
-            Assert.Equal(0f, ghostModel.GetComponent<Animator>().speed);
+            Assert.Equal(0f, animator.speed);
 
             GuestStands(new Vector3(20f, 0f, 0f));
             Assert.True(Wire.Until(() => Host.Logged("[SoulstoneCoop][life] Ghost of slot 1 gets up.")), "the ghost never got up");
             Assert.Equal(standing, ghostModel.localRotation);
-            Assert.Equal(1f, ghostModel.GetComponent<Animator>().speed);
+            Assert.Equal(1f, animator.speed);
         }
 
         // ---- Job 19: heal orbs -----------------------------------------------------------------------

@@ -224,7 +224,7 @@ namespace SoulstoneCoop.Tests
             var heroes = HeroModels.Keep();
             try
             {
-                HeroModels.Give(CharactersType.Elementalist);
+                StandInGame.AddHeroData(CharactersType.Elementalist);
                 HostAtMenu();
                 var holder = MenuHero();
                 Wire.HelloAs("Mira", CharactersType.Elementalist);
@@ -236,7 +236,7 @@ namespace SoulstoneCoop.Tests
                 var tag = GameObject.Find("SoulstoneCoop_LobbyNames").transform.Find("Name1");
                 Assert.True(tag.gameObject.activeSelf);
                 Assert.Equal("Mira", tag.GetComponent<TMPro.TextMeshProUGUI>().text);
-                Assert.True(Host.Logged("[lobby] Mira's character stands in the menu: Elementalist skin 'ElementalistGhost'"));
+                Assert.True(Host.Logged("[lobby] Mira's character stands in the menu: Elementalist skin 'ElementalistDefault'"));
                 Assert.True(Host.Logged("[lobby] Menu partners: 1=2||."));
             }
             finally { heroes(); }
@@ -250,7 +250,7 @@ namespace SoulstoneCoop.Tests
             try
             {
                 LobbyPartners.Enabled.Value = false;
-                HeroModels.Give(CharactersType.Elementalist);
+                StandInGame.AddHeroData(CharactersType.Elementalist);
                 HostAtMenu();
                 MenuHero();
                 Wire.Run(0.3f);
@@ -269,7 +269,7 @@ namespace SoulstoneCoop.Tests
             var heroes = HeroModels.Keep();
             try
             {
-                HeroModels.Give(CharactersType.Elementalist);
+                StandInGame.AddHeroData(CharactersType.Elementalist);
                 HostAtMenu();
                 MenuHero();
                 Assert.True(Wire.Until(() => GameObject.Find("SoulstoneCoop_LobbyPartner1") != null), "no partner model");

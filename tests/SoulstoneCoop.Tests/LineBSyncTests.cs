@@ -118,33 +118,16 @@ namespace SoulstoneCoop.Tests
         [Fact]
         public void APartnersDashIsSentAndDrawnAsAfterimagesOnTheGhost()
         {
-            // The heroes' model (a body mesh the ghost's trail bakes) and the local hero's own dash
-            // look, which the trail copies.
-            var body = new GameObject("Body");
-            body.transform.SetParent(StandInGame.HeroPrefab.transform, false);
-            body.AddComponent<MeshFilter>().sharedMesh = new Mesh();
-            body.AddComponent<MeshRenderer>();
-            try
-            {
-                RunTogether();
-                var effect = StandInGame.P1.gameObject.AddComponent<DashEffect>();
-                effect.DashEffectPrefab = new GameObject("DashImage");
-                effect.DashEffectPrefab.AddComponent<MeshFilter>();
-                effect.DashEffectPrefab.AddComponent<MeshRenderer>();
-                effect.TimeBetweenImages = 0.05f;
-                effect.FadeSpeed = 0.3f;
-                effect.PoolSize = 4;
-                int shown = GhostDashTrail.ImagesShown, received = PlayerSync.DashesReceived;
+            RunTogether();
+            int shown = GhostDashTrail.ImagesShown, received = PlayerSync.DashesReceived;
 
-                _peer.Do("b.dash 1");
-                _peer.Do("walk 6 0");
+            _peer.Do("b.dash 1");
+            _peer.Do("walk 6 0");
 
-                Assert.True(LineBSession.Until(() => PlayerSync.DashesReceived > received, 5f), "no dash came");
-                Assert.True(LineBSession.Until(() => GhostDashTrail.ImagesShown > shown, 5f), "no afterimage");
-                Assert.NotNull(GameObject.Find("SoulstoneCoop_DashTrail1"));
-                Assert.NotNull(_peer.WaitFor("dashes=1/"));
-            }
-            finally { UnityEngine.Object.DestroyImmediate(body); }
+            Assert.True(LineBSession.Until(() => PlayerSync.DashesReceived > received, 5f), "no dash came");
+            Assert.True(LineBSession.Until(() => GhostDashTrail.ImagesShown > shown, 5f), "no afterimage");
+            Assert.NotNull(GameObject.Find("SoulstoneCoop_DashTrail1"));
+            Assert.NotNull(_peer.WaitFor("dashes=1/"));
         }
 
         [Fact]
@@ -299,25 +282,17 @@ namespace SoulstoneCoop.Tests
         [Fact]
         public void AGhostWhoseModelWasClonedInactiveIsRebuiltAtMostThreeTimes()
         {
-            // The heroes' animated model.
-            var model = new GameObject("Model");
-            model.transform.SetParent(StandInGame.HeroPrefab.transform, false);
-            model.AddComponent<Animator>();
-            try
+            RunTogether();
+            for (int i = 0; i < 4; i++)
             {
-                RunTogether();
-                for (int i = 0; i < 4; i++)
-                {
-                    var ghost = CoopSession.Get(1).Ghost;
-                    ghost.GetComponentsInChildren<Animator>(true)[0].gameObject.SetActive(false);
-                    LineBSession.Until(() => CoopSession.Get(1).Ghost != ghost, 1.5f);
-                }
-
-                Assert.Equal(3, Host.Log.Count(l => l.Contains("was cloned inactive - rebuilding the ghost (#")));
-                Assert.True(Host.Logged("[SoulstoneCoop] Ghost 1 model 'Model' was cloned inactive - rebuilding the ghost (#3)."));
-                Assert.NotNull(CoopSession.Get(1).Ghost);
+                var ghost = CoopSession.Get(1).Ghost;
+                ghost.GetComponentsInChildren<Animator>(true)[0].gameObject.SetActive(false);
+                LineBSession.Until(() => CoopSession.Get(1).Ghost != ghost, 1.5f);
             }
-            finally { UnityEngine.Object.DestroyImmediate(model); }
+
+            Assert.Equal(3, Host.Log.Count(l => l.Contains("was cloned inactive - rebuilding the ghost (#")));
+            Assert.True(Host.Logged("[SoulstoneCoop] Ghost 1 model 'Rig' was cloned inactive - rebuilding the ghost (#3)."));
+            Assert.NotNull(CoopSession.Get(1).Ghost);
         }
 
         [Fact]
