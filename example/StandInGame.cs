@@ -330,6 +330,7 @@ namespace Example
             Time.timeScale = 1f;
 
             var camGo = new GameObject("PlayerCamera");
+            camGo.tag = "MainCamera";
             var cam = camGo.AddComponent<Camera>();
             camGo.transform.rotation = Quaternion.Euler(50f, 0f, 0f);
             camGo.transform.position = new Vector3(0f, 15f, -12f);
@@ -777,8 +778,8 @@ namespace Example
 
         /// <summary>
         /// The menu scene's manager with the main-menu bar's tabs (Fight and History, buttons with their
-        /// labels in the game's font, on an overlay canvas), as the game's menu scene has them; the
-        /// menu pages are made first when missing.
+        /// labels in the game's font, on an overlay canvas) and the chosen hero on show (MenuHero), as
+        /// the game's menu scene has them; the menu pages are made first when missing.
         /// </summary>
         public static MenuManager MenuManager()
         {
@@ -808,7 +809,25 @@ namespace Example
             var manager = go.AddComponent<MenuManager>();
             manager.MainMenuPanel = MenuBar;
             go.SetActive(true);
+            MenuHero();
             return manager;
+        }
+
+        /// <summary>
+        /// The menu's hero on show: the menu camera (tagged MainCamera, 6 m in front of the hero at eye
+        /// height, facing it) and the character model holder with the chosen hero's model, its skin's
+        /// prefab from the Resources.
+        /// </summary>
+        private static void MenuHero()
+        {
+            var camera = new GameObject("MenuCamera");
+            camera.tag = "MainCamera";
+            camera.AddComponent<Camera>();
+            camera.transform.position = new Vector3(0f, 1.5f, -6f);
+            var holder = new GameObject("CharacterModelHolder").AddComponent<CharacterModelHolder>();
+            var profile = Global.PlayerProfile;
+            string skin = profile.SelectedSkinPerCharacter.GetCharacterSkinIdByCharacterId(profile.SelectedCharacter.CharacterIdAsEnum);
+            holder.SpawnedCharacter = UnityEngine.Object.Instantiate(Resources.Load<PlayerPrefabReferences>("Characters/" + skin), holder.transform);
         }
 
         /// <summary>The hero page's list of heroes, open: one list item (button and icon) per hero.</summary>

@@ -111,7 +111,6 @@ namespace SoulstoneCoop.Tests
         {
             StandInGame.AddHeroData(CharactersType.Elementalist);
             HostWithGhost();
-            GameManagerUtil.PlayerCamera.gameObject.tag = "MainCamera";
             Wire.Packet(PacketType.PartnerHealth, w => { w.Put(30f); w.Put(120f); w.Put((byte)0); });
             Assert.True(Wire.Until(() => Tag(1) is { } t && t.gameObject.activeSelf && t.Find("HealthBar").gameObject.activeSelf), "no name tag with a bar");
             var tag = Tag(1);
@@ -128,7 +127,6 @@ namespace SoulstoneCoop.Tests
         {
             StandInGame.AddHeroData(CharactersType.Elementalist);
             HostWithGhost();
-            GameManagerUtil.PlayerCamera.gameObject.tag = "MainCamera";
             Wire.HelloAs("Abcdefghijklmnopqrstuvwxyz0123", CharactersType.Elementalist);
             Assert.True(Wire.Until(() => Tag(1)?.Find("Name").GetComponent<TextMeshProUGUI>().text.StartsWith("Abc") == true));
             Assert.Equal("Abcdefghijklmnopqrstu...", Tag(1).Find("Name").GetComponent<TextMeshProUGUI>().text);
@@ -140,7 +138,6 @@ namespace SoulstoneCoop.Tests
             StandInGame.AddHeroData(CharactersType.Elementalist);
             HostWithGhost();
             var camera = GameManagerUtil.PlayerCamera;
-            camera.gameObject.tag = "MainCamera";
             Assert.True(Wire.Until(() => Tag(1) is { } t && t.gameObject.activeSelf), "no name tag");
             camera.transform.position = Ghost().transform.position + new Vector3(0f, 2f, 10f);
             camera.transform.rotation = Quaternion.identity;

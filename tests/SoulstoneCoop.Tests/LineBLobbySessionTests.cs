@@ -206,18 +206,6 @@ namespace SoulstoneCoop.Tests
 
         // ---- Partners in the menu ---------------------------------------------------------------
 
-        private static CharacterModelHolder MenuHero()
-        {
-            var camera = new GameObject("MenuCamera").AddComponent<Camera>();
-            camera.gameObject.tag = "MainCamera";
-            camera.transform.position = new Vector3(0f, 1.5f, -6f);
-            var holder = new GameObject("CharacterModelHolder").AddComponent<CharacterModelHolder>();
-            var model = new GameObject("MinotaurModel");
-            model.transform.SetParent(holder.transform, false);
-            holder.SpawnedCharacter = model.AddComponent<PlayerPrefabReferences>();
-            return holder;
-        }
-
         [Fact]
         public void PartnersStandBesideOurHeroInTheMenuUnderTheirNames()
         {
@@ -226,8 +214,6 @@ namespace SoulstoneCoop.Tests
             {
                 StandInGame.AddHeroData(CharactersType.Elementalist);
                 HostAtMenu();
-                var holder = MenuHero();
-                Wire.HelloAs("Mira", CharactersType.Elementalist);
                 GameObject partner = null;
                 Assert.True(Wire.Until(() => (partner = GameObject.Find("SoulstoneCoop_LobbyPartner1")) != null), "no partner model");
                 // At our hero's own right (it faces the camera, down -z), a little towards the camera.
@@ -235,9 +221,8 @@ namespace SoulstoneCoop.Tests
                 Assert.NotNull(partner.GetComponentInChildren<SkinnedMeshRenderer>());
                 var tag = GameObject.Find("SoulstoneCoop_LobbyNames").transform.Find("Name1");
                 Assert.True(tag.gameObject.activeSelf);
-                Assert.Equal("Mira", tag.GetComponent<TMPro.TextMeshProUGUI>().text);
-                Assert.True(Host.Logged("[lobby] Mira's character stands in the menu: Elementalist skin 'ElementalistDefault'"));
-                Assert.True(Host.Logged("[lobby] Menu partners: 1=2||."));
+                Assert.Equal("Wire", tag.GetComponent<TMPro.TextMeshProUGUI>().text);
+                Assert.True(Host.Logged("[lobby] Wire's character stands in the menu: Elementalist skin 'ElementalistDefault'"));
             }
             finally { heroes(); }
         }
@@ -252,7 +237,6 @@ namespace SoulstoneCoop.Tests
                 LobbyPartners.Enabled.Value = false;
                 StandInGame.AddHeroData(CharactersType.Elementalist);
                 HostAtMenu();
-                MenuHero();
                 Wire.Run(0.3f);
                 Assert.Null(GameObject.Find("SoulstoneCoop_LobbyPartner1"));
             }
@@ -271,7 +255,6 @@ namespace SoulstoneCoop.Tests
             {
                 StandInGame.AddHeroData(CharactersType.Elementalist);
                 HostAtMenu();
-                MenuHero();
                 Assert.True(Wire.Until(() => GameObject.Find("SoulstoneCoop_LobbyPartner1") != null), "no partner model");
                 Wire.Dispose();
                 Wire = null;

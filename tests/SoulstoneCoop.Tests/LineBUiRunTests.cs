@@ -320,13 +320,6 @@ namespace SoulstoneCoop.Tests
 
         // ---- Camera zoom ----------------------------------------------------------------------
 
-        private static PlayerCameraController MainCamera()
-        {
-            var controller = GameManagerUtil.PlayerCamera;
-            controller.gameObject.tag = "MainCamera";
-            return controller;
-        }
-
         [Fact]
         public void CameraZoomsOutByThePercentageInACoopRun()
         {
@@ -337,7 +330,7 @@ namespace SoulstoneCoop.Tests
             {
                 CameraZoom.ZoomOut.Value = 25f;
                 HostWithGuest();
-                var controller = MainCamera();
+                var controller = GameManagerUtil.PlayerCamera;
                 RenderSettings.fog = true;
                 RenderSettings.fogStartDistance = 10f;
                 RenderSettings.fogEndDistance = 100f;
@@ -373,7 +366,7 @@ namespace SoulstoneCoop.Tests
             {
                 CameraZoom.ZoomOut.Value = 50f;
                 HostWithGuest();
-                var controller = MainCamera();
+                var controller = GameManagerUtil.PlayerCamera;
                 RenderSettings.fog = true;
                 RenderSettings.fogStartDistance = 10f;
                 RenderSettings.fogEndDistance = 100f;
@@ -403,7 +396,7 @@ namespace SoulstoneCoop.Tests
             {
                 CameraZoom.ZoomOut.Value = 25f;
                 Host.Match(1);
-                var controller = MainCamera();
+                var controller = GameManagerUtil.PlayerCamera;
                 var offset = controller.transform.localPosition;
                 controller.UpdateAll();
                 Assert.Equal(offset, controller.transform.localPosition);
@@ -419,7 +412,7 @@ namespace SoulstoneCoop.Tests
             {
                 CameraZoom.ZoomOut.Value = 50f;
                 HostWithGuest();
-                var controller = MainCamera();
+                var controller = GameManagerUtil.PlayerCamera;
                 var volume = new GameObject("Fog").AddComponent<VolumetricFogAndMist2.VolumetricFog>();
                 volume.profile = ScriptableObject.CreateInstance<VolumetricFogAndMist2.VolumetricFogProfile>();
                 volume.profile.maxDistance = 200f;
