@@ -340,6 +340,7 @@ namespace Example
             var uiGo = new GameObject("GameplayUI");
             var ui = uiGo.AddComponent<GameplayUIManager>();
             ui.LevelUpPanel = uiGo.AddComponent<LevelUpPanelManager>();
+            LevelUpPopup(ui.LevelUpPanel);
 
             var p1 = UnityEngine.Object.Instantiate(HeroPrefab, Vector3.zero, Quaternion.identity);
             p1.gameObject.name = "Player1";
@@ -534,6 +535,22 @@ namespace Example
             rt.sizeDelta = size;
             return rt;
         }
+
+        /// <summary>
+        /// The level-up panel's own overlay canvas (1920x1080) with its popup, which the game fades in
+        /// and out through the popup's animation group.
+        /// </summary>
+        private static void LevelUpPopup(LevelUpPanelManager panel)
+        {
+            var canvas = new GameObject("LevelUpCanvas");
+            canvas.AddComponent<RectTransform>().sizeDelta = new Vector2(1920f, 1080f);
+            panel.Canvas = canvas.AddComponent<Canvas>();
+            panel.Canvas.renderMode = RenderMode.ScreenSpaceOverlay;
+            panel.PowerUpAnimation = Rect("PowerUpPopup", canvas.transform, Vector2.zero, new Vector2(1500f, 600f)).gameObject.AddComponent<GameSmithing.UIDeltaTimeAnimationGroup>();
+        }
+
+        /// <summary>The game's per-frame update of its level-up panel, in a match (GameplayUIManager runs it).</summary>
+        public static void LevelUpUpdates() => new GameObject("LevelUpUpdates").AddComponent<LevelUpRules>();
 
         /// <summary>The game's per-frame update of the heroes' movement controllers (ECM2).</summary>
         public static void CharacterUpdates() => new GameObject("CharacterUpdates").AddComponent<CharacterRules>();
@@ -900,6 +917,16 @@ namespace Example
         private void Update()
         {
             if (GameManagerUtil.HasGameManager) ECM2.Characters.PlayerCharacter.UpdateAll();
+        }
+    }
+
+    /// <summary>The game's per-frame update of its level-up panel, in a match.</summary>
+    public class LevelUpRules : MonoBehaviour
+    {
+        private void Update()
+        {
+            var panel = GameManagerUtil.HasGameManager ? GameManagerUtil.GameplayUIManager?.LevelUpPanel : null;
+            if (panel != null) panel.OnUpdate(false, false);
         }
     }
 

@@ -114,21 +114,15 @@ namespace SoulstoneCoop.Tests
     }
 
     /// <summary>
-    /// The match's level-up popup as the game lays it out: on its own overlay canvas, the popup (its
-    /// fade-in animation group) with three option cards and their rewards, and the game's per-frame
-    /// update of the panel.
+    /// The match's level-up popup (the game's, on its own canvas) dealing three option cards with
+    /// their rewards, and the game's per-frame update of the panel.
     /// </summary>
     internal static class LevelUpPopup
     {
         public static LevelUpPanelManager Build()
         {
             var panel = GameManagerUtil.GameplayUIManager.LevelUpPanel;
-            var canvas = new GameObject("LevelUpCanvas");
-            canvas.AddComponent<RectTransform>().sizeDelta = new Vector2(1920f, 1080f);
-            panel.Canvas = canvas.AddComponent<Canvas>();
-            panel.Canvas.renderMode = RenderMode.ScreenSpaceOverlay;
-            var popup = Rect("PowerUpPopup", canvas.transform, Vector2.zero, new Vector2(1500f, 600f));
-            panel.PowerUpAnimation = popup.gameObject.AddComponent<GameSmithing.UIDeltaTimeAnimationGroup>();
+            var popup = panel.PowerUpAnimation.transform;
             panel.Items.Clear();
             panel.PowerUpList.Clear();
             for (int i = 0; i < 3; i++)
@@ -141,7 +135,7 @@ namespace SoulstoneCoop.Tests
                 reward.Id = "Reward" + (i + 1);
                 panel.PowerUpList.Add(reward);
             }
-            new GameObject("LevelUpPanelRules").AddComponent<LevelUpPanelRules>();
+            StandInGame.LevelUpUpdates();
             return panel;
         }
 
@@ -167,16 +161,6 @@ namespace SoulstoneCoop.Tests
             rt.anchoredPosition = at;
             rt.sizeDelta = size;
             return rt;
-        }
-    }
-
-    /// <summary>The game's per-frame update of its level-up panel (GameplayUIManager runs it in a match).</summary>
-    internal sealed class LevelUpPanelRules : MonoBehaviour
-    {
-        private void Update()
-        {
-            var panel = GameManagerUtil.HasGameManager ? GameManagerUtil.GameplayUIManager?.LevelUpPanel : null;
-            if (panel != null) panel.OnUpdate(false, false);
         }
     }
 }
