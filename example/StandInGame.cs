@@ -137,7 +137,7 @@ namespace Example
         // ---- The game's assets: heroes' models, skills --------------------------------------------
 
         /// <summary>The skills the game's heroes cast here, by name.</summary>
-        public static readonly string[] SkillNames = { "Fireball", "Arrow", "Shield", "Frost" };
+        private static readonly string[] SkillNames = { "Fireball", "Arrow", "Shield", "Frost" };
 
         /// <summary>
         /// The game's assets: in its Resources folder, each hero's model under its default skin
