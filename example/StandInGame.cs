@@ -123,6 +123,7 @@ namespace Example
             altar.AddComponent<MapKillElitesInAreaTask>();
             Resources.Add(TaskAddress, altar);
             _enemyData = new EntityByEnemyPrefabData { Prefab = EnemyPrefab, Tier = 1 };
+            GameAssets();
         }
 
         private static Entity MakeUnit(string name, Team team, float health, bool player)
@@ -147,6 +148,75 @@ namespace Example
                 go.AddComponent<ECM2.Characters.PlayerCharacter>().Entity = e;
             }
             return e;
+        }
+
+        // ---- The game's assets: heroes' models, skills --------------------------------------------
+
+        /// <summary>The skills the game's heroes cast here, by name.</summary>
+        private static readonly string[] SkillNames = { "Fireball", "Arrow", "Shield", "Frost" };
+
+        /// <summary>
+        /// The game's assets: in its Resources folder, each hero's model under its default skin
+        /// ("Characters/SKIN", with a collider) and each skill's prefab ("Skill-Prefabs/NAME", a skill
+        /// of that name); the heroes' prefab carries a hero's model and its dash effect (its
+        /// afterimage prefab, a mesh, and the effect's numbers).
+        /// </summary>
+        private static void GameAssets()
+        {
+            var animator = new RuntimeAnimatorController { name = "HeroAnimator" };
+            foreach (var (name, type) in new[] { ("ForwardMovement", AnimatorControllerParameterType.Float), ("SidewaysMovement", AnimatorControllerParameterType.Float),
+                                                 ("OnGround", AnimatorControllerParameterType.Bool), ("Dash", AnimatorControllerParameterType.Bool) })
+                animator.AddParameter(new AnimatorControllerParameter { name = name, type = type });
+            animator.AddLayer("Base Layer", new[] { "Locomotion", "Dash" }.Concat(SkillNames).ToArray());
+
+            foreach (CharactersType hero in Enum.GetValues(typeof(CharactersType)))
+            {
+                var model = CharacterModel(hero + "Default", _assets.transform, animator);
+                model.gameObject.AddComponent<BoxCollider>();
+                Resources.Add("Characters/" + model.name, model.gameObject);
+            }
+            CharacterModel("Model", HeroPrefab.transform, animator);
+
+            var image = new GameObject("DashImage");
+            image.transform.SetParent(_assets.transform, false);
+            image.AddComponent<MeshFilter>();
+            image.AddComponent<MeshRenderer>();
+            var dash = HeroPrefab.gameObject.AddComponent<DashEffect>();
+            dash.DashEffectPrefab = image;
+            dash.TimeBetweenImages = 0.05f;
+            dash.FadeSpeed = 0.3f;
+            dash.PoolSize = 6;
+            dash.ColorProperty = "_Color";
+            dash.FadeProperty = "_Fade";
+
+            foreach (var name in SkillNames)
+            {
+                var skill = new GameObject(name);
+                skill.transform.SetParent(_assets.transform, false);
+                skill.AddComponent<Skill>().SkillName = name;
+                Resources.Add("Skill-Prefabs/" + name, skill);
+            }
+        }
+
+        /// <summary>A hero's model: its references, a rig with the heroes' animator, and under it a skinned body 2 m tall.</summary>
+        private static PlayerPrefabReferences CharacterModel(string name, Transform parent, RuntimeAnimatorController animator)
+        {
+            var model = new GameObject(name);
+            model.transform.SetParent(parent, false);
+            var refs = model.AddComponent<PlayerPrefabReferences>();
+            var rig = new GameObject("Rig");
+            rig.transform.SetParent(model.transform, false);
+            rig.AddComponent<Animator>().runtimeAnimatorController = animator;
+            var body = new GameObject("Body");
+            body.transform.SetParent(rig.transform, false);
+            var mesh = new Mesh
+            {
+                vertices = new Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppStructArray<Vector3>(new[] { Vector3.zero, new Vector3(0f, 2f, 0f), new Vector3(0.5f, 1f, 0f) }),
+                triangles = new Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppStructArray<int>(new[] { 0, 1, 2 }),
+            };
+            mesh.RecalculateBounds();
+            body.AddComponent<SkinnedMeshRenderer>().sharedMesh = mesh;
+            return refs;
         }
 
         // ---- Frames ----------------------------------------------------------------------------
@@ -277,6 +347,7 @@ namespace Example
             Time.timeScale = 1f;
 
             var camGo = new GameObject("PlayerCamera");
+            camGo.tag = "MainCamera";
             var cam = camGo.AddComponent<Camera>();
             camGo.transform.rotation = Quaternion.Euler(50f, 0f, 0f);
             camGo.transform.position = new Vector3(0f, 15f, -12f);
@@ -289,6 +360,7 @@ namespace Example
             var uiGo = new GameObject("GameplayUI");
             var ui = uiGo.AddComponent<GameplayUIManager>();
             ui.LevelUpPanel = uiGo.AddComponent<LevelUpPanelManager>();
+            LevelUpPopup(ui.LevelUpPanel);
 
             var p1 = UnityEngine.Object.Instantiate(HeroPrefab, Vector3.zero, Quaternion.identity);
             p1.gameObject.name = "Player1";
@@ -523,6 +595,22 @@ namespace Example
             return rt;
         }
 
+        /// <summary>
+        /// The level-up panel's own overlay canvas (1920x1080) with its popup, which the game fades in
+        /// and out through the popup's animation group.
+        /// </summary>
+        private static void LevelUpPopup(LevelUpPanelManager panel)
+        {
+            var canvas = new GameObject("LevelUpCanvas");
+            canvas.AddComponent<RectTransform>().sizeDelta = new Vector2(1920f, 1080f);
+            panel.Canvas = canvas.AddComponent<Canvas>();
+            panel.Canvas.renderMode = RenderMode.ScreenSpaceOverlay;
+            panel.PowerUpAnimation = Rect("PowerUpPopup", canvas.transform, Vector2.zero, new Vector2(1500f, 600f)).gameObject.AddComponent<GameSmithing.UIDeltaTimeAnimationGroup>();
+        }
+
+        /// <summary>The game's per-frame update of its level-up panel, in a match (GameplayUIManager runs it).</summary>
+        public static void LevelUpUpdates() => new GameObject("LevelUpUpdates").AddComponent<LevelUpRules>();
+
         /// <summary>The game's per-frame update of the heroes' movement controllers (ECM2).</summary>
         public static void CharacterUpdates() => new GameObject("CharacterUpdates").AddComponent<CharacterRules>();
 
@@ -688,12 +776,17 @@ namespace Example
 
         /// <summary>
         /// The game's Resources folder content the plug-in loads by path: the training dummy creep
-        /// ("Creeps/Dummy", a unit of the enemy team) and the regular enemy ("Creeps/Skeleton").
+        /// ("Creeps/Dummy", a unit of the enemy team with a creep's statuses, stun and skill caster)
+        /// and the regular enemy ("Creeps/Skeleton").
         /// </summary>
         public static void AddCreeps()
         {
             if (Resources.Load<Entity>("Creeps/Dummy") != null) return;
-            Resources.Add("Creeps/Dummy", MakeUnit("Dummy", Team.Enemy, 100f, player: false).gameObject);
+            var dummy = MakeUnit("Dummy", Team.Enemy, 100f, player: false);
+            dummy.gameObject.AddComponent<AbnormalStatusComponent>();
+            dummy.gameObject.AddComponent<StunnableComponent>();
+            dummy.gameObject.AddComponent<SkillCasterComponent>().Entity = dummy;
+            Resources.Add("Creeps/Dummy", dummy.gameObject);
             Resources.Add("Creeps/Skeleton", EnemyPrefab.gameObject);
         }
 
@@ -769,8 +862,8 @@ namespace Example
 
         /// <summary>
         /// The menu scene's manager with the main-menu bar's tabs (Fight and History, buttons with their
-        /// labels in the game's font, on an overlay canvas), as the game's menu scene has them; the
-        /// menu pages are made first when missing.
+        /// labels in the game's font, on an overlay canvas) and the chosen hero on show (MenuHero), as
+        /// the game's menu scene has them; the menu pages are made first when missing.
         /// </summary>
         public static MenuManager MenuManager()
         {
@@ -802,7 +895,25 @@ namespace Example
             var manager = go.AddComponent<MenuManager>();
             manager.MainMenuPanel = MenuBar;
             go.SetActive(true);
+            MenuHero();
             return manager;
+        }
+
+        /// <summary>
+        /// The menu's hero on show: the menu camera (tagged MainCamera, 6 m in front of the hero at eye
+        /// height, facing it) and the character model holder with the chosen hero's model, its skin's
+        /// prefab from the Resources.
+        /// </summary>
+        private static void MenuHero()
+        {
+            var camera = new GameObject("MenuCamera");
+            camera.tag = "MainCamera";
+            camera.AddComponent<Camera>();
+            camera.transform.position = new Vector3(0f, 1.5f, -6f);
+            var holder = new GameObject("CharacterModelHolder").AddComponent<CharacterModelHolder>();
+            var profile = Global.PlayerProfile;
+            string skin = profile.SelectedSkinPerCharacter.GetCharacterSkinIdByCharacterId(profile.SelectedCharacter.CharacterIdAsEnum);
+            holder.SpawnedCharacter = UnityEngine.Object.Instantiate(Resources.Load<PlayerPrefabReferences>("Characters/" + skin), holder.transform);
         }
 
         /// <summary>The hero page's list of heroes, open: one list item (button and icon) per hero.</summary>
@@ -875,6 +986,16 @@ namespace Example
         private void Update()
         {
             if (GameManagerUtil.HasGameManager) ECM2.Characters.PlayerCharacter.UpdateAll();
+        }
+    }
+
+    /// <summary>The game's per-frame update of its level-up panel, in a match.</summary>
+    public class LevelUpRules : MonoBehaviour
+    {
+        private void Update()
+        {
+            var panel = GameManagerUtil.HasGameManager ? GameManagerUtil.GameplayUIManager?.LevelUpPanel : null;
+            if (panel != null) panel.OnUpdate(false, false);
         }
     }
 
