@@ -319,6 +319,8 @@ namespace UnityEngine
                         f.SetValue(c, n);
                     else if (IsData(f.GetValue(c)))
                         f.SetValue(c, CopyData(f.GetValue(c)));
+                    else if (c is not Transform && f.GetValue(c) is System.Collections.ICollection own && own.GetType().Namespace == "System.Collections.Generic")
+                        f.SetValue(c, Activator.CreateInstance(own.GetType()));   // runtime state (an animator's, coroutines) starts anew
         }
 
         // Serialized data: a plain class marked serializable, or a list; Unity copies it with the object.

@@ -256,6 +256,35 @@ namespace SoulstoneCoop.Tests
             Assert.Equal((byte)ForceMode.Impulse, f.GetByte());
         }
 
+        [Fact]
+        public void AStatusFromTheReplicaOfTheHostsCastIsNotSentBack()
+        {
+            StandInGame.AddCreeps();
+            ClientOfWire();
+            Listed("Enemies/Brute", LineBAssets.Unit("Brute", Team.Enemy, 100f));
+            var puppet = Puppet(8, "Enemies/Brute", new Vector3(5f, 0f, 0f));
+            int frame = 0;
+            Assert.True(Wire.Until(() =>
+            {
+                // The host streams the players' positions, its own (slot 0) among them.
+                if (frame++ % 5 == 0)
+                    Wire.Send(DeliveryMethod.Unreliable, w =>
+                    {
+                        w.Put((byte)PacketType.PlayersState); w.Put((byte)1); w.Put((byte)0);
+                        new PlayerTransformState { Position = new Vector3(0f, 0f, -3f), SentMs = RemoteClock.NowMs() }.Serialize(w);
+                    });
+                return Skills.RemoteCaster.CasterOf(0) != null;
+            }), "no stand-in for the host's casts");
+            var data = new AbnormalStatusApplyData();
+            data.SlowApplyData.StacksToApply = 4;
+
+            puppet._abnormalStatus.ApplyEffects(Skills.RemoteCaster.CasterOf(0), new SkillModifiers(), 0f, 0f, 0, 0, 0, data, false, false, false);
+            Wire.Run(0.3f);
+
+            Assert.Equal(0, puppet._abnormalStatus.Slow.Count);
+            Assert.Empty(Wire.Of(PacketType.GuestEffect));   // the host's own cast slowed its enemy already
+        }
+
         // ---- Job 6: the boss's look, the client's half ----------------------------------------------
 
         [Fact]

@@ -139,8 +139,7 @@ namespace SoulstoneCoop.Tests
             HostWithGhost();
             var camera = GameManagerUtil.PlayerCamera;
             Assert.True(Wire.Until(() => Tag(1) is { } t && t.gameObject.activeSelf), "no name tag");
-            camera.transform.position = Ghost().transform.position + new Vector3(0f, 2f, 10f);
-            camera.transform.rotation = Quaternion.identity;
+            camera.transform.rotation = Quaternion.Euler(0f, 180f, 0f);   // the camera turns away from the ghost
             Host.Frames(2);
             Assert.False(Tag(1).gameObject.activeSelf);
         }

@@ -328,15 +328,16 @@ namespace SoulstoneCoop.Tests
             float start = RenderSettings.fogStartDistance, end = RenderSettings.fogEndDistance;
             try
             {
-                CameraZoom.ZoomOut.Value = 25f;
+                CameraZoom.ZoomOut.Value = 0f;
                 HostWithGuest();
                 var controller = GameManagerUtil.PlayerCamera;
                 RenderSettings.fog = true;
                 RenderSettings.fogStartDistance = 10f;
                 RenderSettings.fogEndDistance = 100f;
-                var offset = controller.transform.localPosition;
+                var offset = controller.transform.localPosition;   // the game's own, unzoomed
                 float far = controller.Camera.farClipPlane;
 
+                CameraZoom.ZoomOut.Value = 25f;
                 controller.UpdateAll();
                 Assert.Equal(offset * 1.25f, controller.transform.localPosition);
                 Assert.Equal(far * 1.25f, controller.Camera.farClipPlane);
@@ -364,14 +365,15 @@ namespace SoulstoneCoop.Tests
             float start = RenderSettings.fogStartDistance, end = RenderSettings.fogEndDistance;
             try
             {
-                CameraZoom.ZoomOut.Value = 50f;
+                CameraZoom.ZoomOut.Value = 0f;
                 HostWithGuest();
                 var controller = GameManagerUtil.PlayerCamera;
                 RenderSettings.fog = true;
                 RenderSettings.fogStartDistance = 10f;
                 RenderSettings.fogEndDistance = 100f;
-                var offset = controller.transform.localPosition;
+                var offset = controller.transform.localPosition;   // the game's own, unzoomed
                 float far = controller.Camera.farClipPlane;
+                CameraZoom.ZoomOut.Value = 50f;
                 controller.UpdateAll();
 
                 CameraZoom.ZoomOut.Value = 0f;
@@ -412,13 +414,12 @@ namespace SoulstoneCoop.Tests
             {
                 CameraZoom.ZoomOut.Value = 50f;
                 HostWithGuest();
-                var controller = GameManagerUtil.PlayerCamera;
                 var volume = new GameObject("Fog").AddComponent<VolumetricFogAndMist2.VolumetricFog>();
                 volume.profile = ScriptableObject.CreateInstance<VolumetricFogAndMist2.VolumetricFogProfile>();
                 volume.profile.maxDistance = 200f;
-                controller.UpdateAll();
+                Host.Seconds(1.1f);                         // the volumes are gone through once a second
                 Assert.Equal(300f, volume.profile.maxDistance);
-                controller.UpdateAll();
+                Host.Seconds(1.1f);
                 Assert.Equal(300f, volume.profile.maxDistance);
             }
             finally { CameraZoom.ZoomOut.Value = before; }
