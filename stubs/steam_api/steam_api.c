@@ -844,19 +844,12 @@ EXPORT void SteamAPI_ISteamFriends_ActivateGameOverlayInviteDialog(void *self, u
     UNLOCK();
 }
 
-typedef struct rp { struct rp *next; char *k, *v; } rp_t;
-static rp_t *g_rich;
-
 EXPORT uint8_t SteamAPI_ISteamFriends_SetRichPresence(void *self, const char *key, const char *value)
 {
     (void)self;
+    (void)value;
     if (!key) return 0;
     ENTER();
-    rp_t *r;
-    for (r = g_rich; r; r = r->next) if (strcmp(r->k, key) == 0) break;
-    if (!r) { r = calloc(1, sizeof *r); r->k = strdup(key); r->next = g_rich; g_rich = r; }
-    free(r->v);
-    r->v = strdup(value ? value : "");
     UNLOCK();
     return 1;
 }
@@ -865,7 +858,6 @@ EXPORT void SteamAPI_ISteamFriends_ClearRichPresence(void *self)
 {
     (void)self;
     ENTER();
-    while (g_rich) { rp_t *r = g_rich; g_rich = r->next; free(r->k); free(r->v); free(r); }
     UNLOCK();
 }
 
@@ -1135,15 +1127,9 @@ EXPORT void SteamAPI_ISteamNetworkingUtils_InitRelayNetworkAccess(void *self) { 
 EXPORT int SteamAPI_ISteamNetworkingUtils_GetRelayNetworkStatus(void *self, void *details)
 {
     (void)self;
+    (void)details;
     ENTER();
     int status = g_relay ? 100 : 1;
-    if (details) {
-        /* SteamRelayNetworkStatus_t: availability, ping measuring, network config, any relay, message. */
-        memset(details, 0, 16 + 256);
-        put_u32(details, (u32)status);
-        put_u32((unsigned char *)details + 8, (u32)status);
-        put_u32((unsigned char *)details + 12, (u32)status);
-    }
     UNLOCK();
     return status;
 }
@@ -1276,6 +1262,7 @@ EXPORT uint8_t SteamAPI_ISteamNetworkingMessages_CloseSessionWithUser(void *self
 EXPORT int SteamAPI_ISteamNetworkingMessages_GetSessionConnectionInfo(void *self, const void *identity, void *info, void *quickStatus)
 {
     (void)self;
+    (void)info;
     (void)quickStatus;
     u64 peer = identity_steamid(identity);
     ENTER();
@@ -1285,11 +1272,6 @@ EXPORT int SteamAPI_ISteamNetworkingMessages_GetSessionConnectionInfo(void *self
         if (s->failed) state = ConnProblemDetectedLocally;
         else if (s->accepted || s->initiated) state = user_alive(peer) ? ConnConnected : ConnProblemDetectedLocally;
         else state = ConnConnecting;
-    }
-    if (info) {
-        memset(info, 0, ConnInfoSize);
-        make_identity(info, peer);
-        put_u32((unsigned char *)info + ConnInfoState, (u32)state);
     }
     UNLOCK();
     return state;
