@@ -4,17 +4,15 @@ using System;
 using System.IO;
 using BepInEx.Configuration;
 using BepInEx.Logging;
-using UnityEngine;
 
 namespace BepInEx
 {
     [AttributeUsage(AttributeTargets.Class)]
     public class BepInPlugin : Attribute
     {
-        public BepInPlugin(string GUID, string Name, string Version) { this.GUID = GUID; this.Name = Name; this.Version = Version; }
+        public BepInPlugin(string GUID, string Name, string Version) { this.GUID = GUID; this.Name = Name; }
         public string GUID { get; }
         public string Name { get; }
-        public string Version { get; }
     }
 
     public static class Paths
@@ -44,8 +42,6 @@ namespace BepInEx.Logging
         public void LogInfo(object data) => Write("Info", data);
         public void LogWarning(object data) => Write("Warning", data);
         public void LogError(object data) => Write("Error", data);
-        public void LogDebug(object data) => Write("Debug", data);
-        public void LogMessage(object data) => Write("Message", data);
     }
 }
 
@@ -63,38 +59,14 @@ namespace BepInEx.Unity.IL2CPP
         public ManualLogSource Log { get; }
         public ConfigFile Config { get; }
         public abstract void Load();
-        public virtual bool Unload() => false;
-
-        public T AddComponent<T>() where T : Il2CppSystem.Object
-        {
-            var go = new GameObject(typeof(T).FullName);
-            UnityEngine.Object.DontDestroyOnLoad(go);
-            return (T)(object)go.AddComponent(typeof(T));
-        }
     }
 }
 
 namespace BepInEx.Unity.IL2CPP.Utils
 {
+    // The namespace of BepInEx's IL2CPP helpers; the plug-in imports it but calls none of them.
     public static class MonoBehaviourExtensions
     {
-        /// <summary>Runs a managed iterator as a coroutine, the way BepInEx wraps it for IL2CPP.</summary>
-        public static Coroutine StartCoroutine(this MonoBehaviour self, System.Collections.IEnumerator routine) =>
-            self.StartCoroutine(new ManagedRoutine(routine));
-
-        private sealed class ManagedRoutine : Il2CppSystem.Object, Il2CppSystem.Collections.IEnumerator
-        {
-            private readonly System.Collections.IEnumerator _inner;
-            public ManagedRoutine(System.Collections.IEnumerator inner) { _inner = inner; }
-            public bool MoveNext() => _inner.MoveNext();
-            public Il2CppSystem.Object Current => _inner.Current switch
-            {
-                Il2CppSystem.Object o => o,
-                System.Collections.IEnumerator e => new ManagedRoutine(e),
-                _ => null,
-            };
-            public void Reset() => _inner.Reset();
-        }
     }
 }
 
@@ -105,10 +77,5 @@ namespace BepInEx.Core.Logging.Interpolation
     [System.Runtime.CompilerServices.InterpolatedStringHandler]
     public ref struct BepInExLogInterpolatedStringHandler
     {
-        private System.Text.StringBuilder _sb;
-        public BepInExLogInterpolatedStringHandler(int literalLength, int formattedCount) { _sb = new System.Text.StringBuilder(literalLength); }
-        public void AppendLiteral(string s) => _sb.Append(s);
-        public void AppendFormatted<T>(T value) => _sb.Append(value);
-        public override string ToString() => _sb.ToString();
     }
 }

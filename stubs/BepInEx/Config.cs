@@ -90,11 +90,9 @@ namespace BepInEx.Configuration
         {
             Description = description ?? "";
             AcceptableValues = acceptableValues;
-            Tags = tags;
         }
         public string Description { get; }
         public AcceptableValueBase AcceptableValues { get; }
-        public object[] Tags { get; }
     }
 
     public abstract class AcceptableValueBase
@@ -152,8 +150,6 @@ namespace BepInEx.Configuration
             _value = Clamped(defaultValue);
         }
 
-        public event EventHandler SettingChanged;
-
         public T Value
         {
             get => _value;
@@ -163,7 +159,6 @@ namespace BepInEx.Configuration
                 if (Equals(_value, value)) return;
                 _value = value;
                 if (ConfigFile.SaveOnConfigSet) ConfigFile.Save();
-                SettingChanged?.Invoke(this, EventArgs.Empty);
             }
         }
 
