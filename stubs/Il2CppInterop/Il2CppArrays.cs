@@ -12,7 +12,6 @@ namespace Il2CppInterop.Runtime.InteropTypes.Arrays
         protected Il2CppArrayBase(T[] items) { Items = items ?? Array.Empty<T>(); }
 
         public int Length => Items.Length;
-        public int Count => Items.Length;
 
         public T this[int index]
         {
@@ -42,8 +41,6 @@ namespace Il2CppInterop.Runtime.InteropTypes.Arrays
 
     public class Il2CppStringArray : Il2CppArrayBase<string>
     {
-        public Il2CppStringArray(long size) : base(new string[size]) { }
         public Il2CppStringArray(string[] items) : base(items) { }
-        public static implicit operator Il2CppStringArray(string[] items) => items == null ? null : new Il2CppStringArray(items);
     }
 }

@@ -41,7 +41,6 @@ namespace Il2CppSystem
         public bool hasValue;
         public bool HasValue => hasValue;
         public T Value => hasValue ? value : throw new InvalidOperationException("Nullable object must have a value.");
-        public T GetValueOrDefault() => value;
     }
 
     public class Func<TResult> : Object
@@ -67,14 +66,6 @@ namespace Il2CppSystem
         public void Invoke() => _a();
         public static implicit operator Action(System.Action a) => a == null ? null : new Action(a);
     }
-
-    public class Action<T> : Object
-    {
-        private readonly System.Action<T> _a;
-        public Action(System.Action<T> a) { _a = a; }
-        public void Invoke(T arg) => _a(arg);
-        public static implicit operator Action<T>(System.Action<T> a) => a == null ? null : new Action<T>(a);
-    }
 }
 
 namespace Il2CppSystem.Collections
@@ -94,17 +85,13 @@ namespace Il2CppSystem.Collections.Generic
         private readonly System.Collections.Generic.List<T> _items = new();
 
         public List() { }
-        public List(int capacity) { _items.Capacity = capacity; }
 
         public int Count => _items.Count;
         public T this[int index] { get => _items[index]; set => _items[index] = value; }
         public void Add(T item) => _items.Add(item);
-        public void Insert(int index, T item) => _items.Insert(index, item);
         public bool Remove(T item) => _items.Remove(item);
         public void RemoveAt(int index) => _items.RemoveAt(index);
-        public void RemoveRange(int index, int count) => _items.RemoveRange(index, count);
         public bool Contains(T item) => _items.Contains(item);
-        public int IndexOf(T item) => _items.IndexOf(item);
         public void Clear() => _items.Clear();
         public T[] ToArray() => _items.ToArray();
 
@@ -134,7 +121,6 @@ namespace Il2CppSystem.Collections.Generic
     {
         private readonly System.Collections.Generic.Dictionary<TKey, TValue> _items = new();
 
-        public int Count => _items.Count;
         public TValue this[TKey key] { get => _items[key]; set => _items[key] = value; }
         public void Add(TKey key, TValue value) => _items.Add(key, value);
         public bool Remove(TKey key) => _items.Remove(key);
