@@ -2,8 +2,6 @@
 
 public struct CharacterLayerComponentReference
 {
-    public CharacterLayerComponentReference(CharacterLayerComponent reference) { Reference = reference; HasReference = reference != null; }
-
     public bool HasReference;
     public CharacterLayerComponent Reference;
 }

@@ -30,7 +30,6 @@ public class ConcentrationComponent : MonoBehaviour
         public Entity entity;
 
         public _SetupAscensionModelRoutine_d__22() { }
-        public _SetupAscensionModelRoutine_d__22(int __1__state) { this.__1__state = __1__state; }
 
         public Il2CppSystem.Object Current => __2__current;
 

@@ -28,7 +28,6 @@ public class DemonicBindingComponent : MonoBehaviour
         public string modelPrefabName;
 
         public _SetupAscensionModelRoutine_d__32() { }
-        public _SetupAscensionModelRoutine_d__32(int __1__state) { this.__1__state = __1__state; }
 
         public Il2CppSystem.Object Current => __2__current;
 

@@ -36,7 +36,6 @@ public class DivineInspirationComponent : MonoBehaviour
         public Entity entity;
 
         public _SetupAscensionModelRoutine_d__23() { }
-        public _SetupAscensionModelRoutine_d__23(int __1__state) { this.__1__state = __1__state; }
 
         public Il2CppSystem.Object Current => __2__current;
 

@@ -18,7 +18,6 @@ public class GhostShipTreasure : MonoBehaviour
         public GhostShipTreasure __4__this;
 
         public _OnCompleteDiggingRoutine_d__41() { }
-        public _OnCompleteDiggingRoutine_d__41(int __1__state) { this.__1__state = __1__state; }
 
         public bool MoveNext()
         {

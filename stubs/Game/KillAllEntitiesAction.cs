@@ -8,17 +8,13 @@ public class KillAllEntitiesAction : MonoBehaviour
     public KillAllEntitiesAction() { }
     public KillAllEntitiesAction(IntPtr pointer) : base(pointer) { }
 
-    public Il2CppSystem.Collections.IEnumerator DoExecute() => new _DoExecute_d__3(0) { __4__this = this };
-
     // The compiler-generated coroutine of DoExecute: it ends on its first step.
     public sealed class _DoExecute_d__3 : Il2CppSystem.Object, Il2CppSystem.Collections.IEnumerator
     {
         public int __1__state;
         public Il2CppSystem.Object __2__current;
-        public KillAllEntitiesAction __4__this;
 
         public _DoExecute_d__3() { }
-        public _DoExecute_d__3(int __1__state) { this.__1__state = __1__state; }
 
         public bool MoveNext()
         {

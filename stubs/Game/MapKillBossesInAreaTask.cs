@@ -19,12 +19,10 @@ public class MapKillBossesInAreaTask : MapTask
     {
         public int __1__state;
         public Il2CppSystem.Object __2__current;
-        public MapKillBossesInAreaTask __4__this;
         public int tier;
         public int skillsTier;
 
         public _SpawnBossRoutine_d__16() { }
-        public _SpawnBossRoutine_d__16(int __1__state) { this.__1__state = __1__state; }
 
         public bool MoveNext()
         {

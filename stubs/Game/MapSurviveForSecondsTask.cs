@@ -8,6 +8,5 @@ public class MapSurviveForSecondsTask : MapTask
     public MapSurviveForSecondsTask(IntPtr pointer) : base(pointer) { }
 
     public bool UsePlayerBarrier;
-    public CrusadePlayerBarrier PlayerBarrierPrefab;
     public CrusadePlayerBarrier _playerBarrierInstance;
 }

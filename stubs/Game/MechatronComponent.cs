@@ -31,7 +31,6 @@ public class MechatronComponent : MonoBehaviour
         public Entity entity;
 
         public _SetupAscensionModelRoutine_d__24() { }
-        public _SetupAscensionModelRoutine_d__24(int __1__state) { this.__1__state = __1__state; }
 
         public Il2CppSystem.Object Current => __2__current;
 

@@ -33,7 +33,6 @@ public class MyrmidonFavorComponent : MonoBehaviour
         public Entity entity;
 
         public _SetupAscensionModelRoutine_d__31() { }
-        public _SetupAscensionModelRoutine_d__31(int __1__state) { this.__1__state = __1__state; }
 
         public Il2CppSystem.Object Current => __2__current;
 
@@ -57,7 +56,6 @@ public class MyrmidonFavorComponent : MonoBehaviour
         public MyrmidonFavorComponent __4__this;
 
         public _SpawnTridentRoutine_d__39() { }
-        public _SpawnTridentRoutine_d__39(int __1__state) { this.__1__state = __1__state; }
 
         public Il2CppSystem.Object Current => __2__current;
 

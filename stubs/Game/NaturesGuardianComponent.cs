@@ -36,7 +36,6 @@ public class NaturesGuardianComponent : MonoBehaviour
         public Entity entity;
 
         public _SetupAscensionModelRoutine_d__31() { }
-        public _SetupAscensionModelRoutine_d__31(int __1__state) { this.__1__state = __1__state; }
 
         public Il2CppSystem.Object Current => __2__current;
 

@@ -14,11 +14,9 @@ public class PlayerSkillAutoCastComponent : MonoBehaviour
     public sealed class _CastSkillMultipleTimes_d__27 : Il2CppSystem.Object, Il2CppSystem.Collections.IEnumerator
     {
         public int __1__state;
-        public PlayerSkillAutoCastComponent __4__this;
         public Skill skill;
 
         public _CastSkillMultipleTimes_d__27() { }
-        public _CastSkillMultipleTimes_d__27(int __1__state) { this.__1__state = __1__state; }
 
         public bool MoveNext() { __1__state = -1; return false; }
         public Il2CppSystem.Object Current => null;

@@ -34,7 +34,6 @@ public class SiegeExpertComponent : MonoBehaviour
         public Entity entity;
 
         public _SetupAscensionModelRoutine_d__27() { }
-        public _SetupAscensionModelRoutine_d__27(int __1__state) { this.__1__state = __1__state; }
 
         public Il2CppSystem.Object Current => __2__current;
 
