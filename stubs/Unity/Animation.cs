@@ -87,22 +87,17 @@ namespace UnityEngine
         public string GetLayerName(int layerIndex) => runtimeAnimatorController.Layers[layerIndex].name;
         /// <summary>Layer 0 always weighs 1; the others 0 until set.</summary>
         public float GetLayerWeight(int layerIndex) => layerIndex == 0 ? 1f : _weights.TryGetValue(layerIndex, out var w) ? w : 0f;
-        public void SetLayerWeight(int layerIndex, float weight) { if (layerIndex != 0) _weights[layerIndex] = weight; }
 
         private AnimatorControllerParameter Param(int hash) => Params.FirstOrDefault(p => p.nameHash == hash);
         private T Get<T>(int hash, Func<AnimatorControllerParameter, T> fallback) =>
             _values.TryGetValue(hash, out var v) && v is T t ? t : Param(hash) is { } p ? fallback(p) : default;
 
         public bool GetBool(int id) => Get(id, p => p.defaultBool);
-        public bool GetBool(string name) => GetBool(StringToHash(name));
         public void SetBool(int id, bool value) => _values[id] = value;
-        public void SetBool(string name, bool value) => SetBool(StringToHash(name), value);
         public int GetInteger(int id) => Get(id, p => p.defaultInt);
         public void SetInteger(int id, int value) => _values[id] = value;
-        public void SetInteger(string name, int value) => SetInteger(StringToHash(name), value);
         public float GetFloat(int id) => Get(id, p => p.defaultFloat);
         public void SetFloat(int id, float value) => _values[id] = value;
-        public void SetFloat(string name, float value) => SetFloat(StringToHash(name), value);
         /// <summary>Moves the value toward the target, reaching it in about dampTime.</summary>
         public void SetFloat(int id, float value, float dampTime, float deltaTime) =>
             SetFloat(id, dampTime <= 0f ? value : Mathf.Lerp(GetFloat(id), value, deltaTime / dampTime));
@@ -129,15 +124,6 @@ namespace UnityEngine
         }
         public AnimatorStateInfo GetNextAnimatorStateInfo(int layerIndex) => _next.TryGetValue(layerIndex, out var s) ? s : default;
 
-        /// <summary>Switches the layer to the state at once (a cross-fade ends at the next Update).</summary>
-        public void Play(int stateNameHash, int layer = 0, float normalizedTime = 0f)
-        {
-            var s = StateOf(layer < 0 ? 0 : layer, stateNameHash);
-            if (s == null) return;
-            var v = s.Value; v.normalizedTime = normalizedTime;
-            _current[layer < 0 ? 0 : layer] = v;
-            _next.Remove(layer < 0 ? 0 : layer);
-        }
         public void CrossFade(int stateHashName, float normalizedTransitionDuration, int layer = -1)
         {
             int l = layer < 0 ? 0 : layer;

@@ -151,9 +151,6 @@ namespace UnityEngine
         private Vector3 _normal;
         private float _distance;
         public Plane(Vector3 inNormal, Vector3 inPoint) { _normal = inNormal.normalized; _distance = -Vector3.Dot(_normal, inPoint); }
-        public Plane(Vector3 inNormal, float d) { _normal = inNormal.normalized; _distance = d; }
-        public Vector3 normal { get => _normal; set => _normal = value; }
-        public float distance { get => _distance; set => _distance = value; }
 
         /// <summary>Where the ray meets the plane (enter = distance along the ray); false when parallel or behind.</summary>
         public bool Raycast(Ray ray, out float enter)

@@ -107,7 +107,6 @@ namespace UnityEngine
         public CanvasRenderer() { }
         public CanvasRenderer(IntPtr pointer) : base(pointer) { }
         private float _alpha = 1f;
-        public void SetAlpha(float alpha) => _alpha = alpha;
 
         /// <summary>Its own alpha times the alphas of the canvas groups above it.</summary>
         public float GetInheritedAlpha()

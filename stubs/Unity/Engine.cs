@@ -13,7 +13,6 @@ namespace UnityEngine
         public static bool runInBackground { get; set; }
         public static bool isFocused { get; set; } = true;
         public static string persistentDataPath { get; set; } = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "unity-persistent");
-        public static int targetFrameRate { get; set; } = -1;
         public static bool QuitRequested { get; private set; }
         public static void Quit() => QuitRequested = true;
         public static bool CanStreamedLevelBeLoaded(string sceneName) => SceneManagement.SceneManager.Exists(sceneName);
@@ -21,9 +20,6 @@ namespace UnityEngine
 
     public static class Debug
     {
-        public static void Log(object message) => Console.WriteLine(message);
-        public static void LogWarning(object message) => Console.WriteLine("Warning: " + message);
-        public static void LogError(object message) => Console.Error.WriteLine("Error: " + message);
         public static void LogException(Exception ex) => Console.Error.WriteLine("Exception: " + ex);
     }
 
@@ -73,7 +69,6 @@ namespace UnityEngine
     public class AsyncOperation : YieldInstruction
     {
         public bool isDone { get; private set; }
-        public float progress => isDone ? 1f : 0f;
         internal void Finish() => isDone = true;
         internal override bool KeepWaiting() => !isDone;
     }

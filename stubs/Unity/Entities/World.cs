@@ -4,6 +4,5 @@ namespace Unity.Entities
 {
     public class World : Il2CppSystem.Object
     {
-        public World() { }
     }
 }

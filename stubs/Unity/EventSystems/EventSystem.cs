@@ -25,8 +25,7 @@ namespace UnityEngine.EventSystems
 
     public class BaseEventData : Il2CppSystem.Object
     {
-        public BaseEventData(EventSystem eventSystem) { this.eventSystem = eventSystem; }
-        public EventSystem eventSystem { get; }
+        public BaseEventData(EventSystem eventSystem) { }
     }
 
     public class PointerEventData : BaseEventData

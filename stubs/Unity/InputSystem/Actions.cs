@@ -28,12 +28,10 @@ namespace UnityEngine.InputSystem
         public InputAction(string name = null, InputActionType type = InputActionType.Value, string binding = null)
         {
             this.name = name ?? "";
-            this.type = type;
             if (!string.IsNullOrEmpty(binding)) AddBinding(binding);
         }
 
         public string name { get; }
-        public InputActionType type { get; }
         public bool enabled { get; private set; }
         public ReadOnlyArray<InputBinding> bindings => new(_bindings.ToArray());
 
@@ -54,11 +52,10 @@ namespace UnityEngine.InputSystem
         private static float PressPoint(InputControl c) => c is ButtonControl b ? b.pressPoint : 0.5f;
         private static bool Pressed(InputControl c, bool previous) => c.Actuation(previous) >= PressPoint(c);
 
-        /// <summary>What an action callback is handed: the action and the control that set it off.</summary>
+        /// <summary>What an action callback is handed: the control that set it off.</summary>
         public struct CallbackContext
         {
-            public CallbackContext(InputAction action, InputControl control) { this.action = action; this.control = control; }
-            public InputAction action { get; }
+            public CallbackContext(InputAction action, InputControl control) { this.control = control; }
             public InputControl control { get; }
         }
     }

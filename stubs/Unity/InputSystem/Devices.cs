@@ -39,7 +39,6 @@ namespace UnityEngine.InputSystem
         /// <summary>Makes this the current device of its kind (Unity does it when the device is used).</summary>
         public virtual void MakeCurrent() { }
         internal virtual void Build() { }
-        internal virtual void Removed() { }
     }
 
     public class Keyboard : InputDevice
@@ -64,8 +63,6 @@ namespace UnityEngine.InputSystem
         }
 
         public override void MakeCurrent() => current = this;
-        internal override void Removed() { if (_current == this) _current = null; }
-
         public KeyControl this[Key key] => _keys.TryGetValue(key, out var c) ? c : throw new ArgumentOutOfRangeException(nameof(key));
         public ReadOnlyArray<KeyControl> allKeys => new(_keys.Values.ToArray());
         public AnyKeyControl anyKey { get; private set; }
@@ -140,8 +137,6 @@ namespace UnityEngine.InputSystem
         }
 
         public override void MakeCurrent() => current = this;
-        internal override void Removed() { if (_current == this) _current = null; }
-
         public Vector2Control position { get; private set; }
         public Vector2Control delta { get; private set; }
         public ButtonControl leftButton { get; private set; }
@@ -182,12 +177,6 @@ namespace UnityEngine.InputSystem
         }
 
         public override void MakeCurrent() => _current = this;
-        internal override void Removed()
-        {
-            _all.Remove(this);
-            if (_current == this) _current = _all.LastOrDefault();
-        }
-
         public ButtonControl buttonSouth { get; private set; }
         public ButtonControl buttonNorth { get; private set; }
         public ButtonControl buttonEast { get; private set; }

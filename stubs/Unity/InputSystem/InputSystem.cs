@@ -40,12 +40,6 @@ namespace UnityEngine.InputSystem
             return d;
         }
 
-        public static void RemoveDevice(InputDevice device)
-        {
-            if (device == null || !_devices.Remove(device)) return;
-            device.Removed();
-        }
-
         public static void DisableDevice(InputDevice device, bool keepSendingEvents = false) { if (device != null) device.enabled = false; }
         public static void EnableDevice(InputDevice device) { if (device != null) device.enabled = true; }
 
