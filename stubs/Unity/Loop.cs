@@ -33,11 +33,6 @@ namespace UnityEngine
             InputSystem.InputSystem.EndFrame();
         }
 
-        /// <summary>Runs frames for the given seconds of unscaled time.</summary>
-        public static void Run(float seconds, float deltaTime = 1f / 60f)
-        {
-            for (float t = 0; t < seconds; t += deltaTime) Frame(deltaTime);
-        }
 
         internal static void After(float seconds, Action act) => _timers.Add((Time.time + seconds, act));
 
@@ -116,7 +111,6 @@ namespace UnityEngine
         public static int frameCount { get; set; }
         public static float realtimeSinceStartup { get; set; }
         public static double realtimeSinceStartupAsDouble => realtimeSinceStartup;
-        public static double timeAsDouble => time;
 
         internal static void Advance(float dt)
         {

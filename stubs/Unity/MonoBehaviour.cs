@@ -1,5 +1,5 @@
 // Stand-in for UnityEngine.MonoBehaviour and coroutines: a coroutine is stepped once per frame by the
-// loop; WaitForSeconds and WaitForSecondsRealtime hold it for their time.
+// loop.
 using System;
 using System.Collections.Generic;
 
@@ -22,7 +22,6 @@ namespace UnityEngine
             return c;
         }
 
-        public void StopCoroutine(Coroutine c) { if (c != null) { c.Done = true; _coroutines.Remove(c); } }
         public void StopAllCoroutines() { foreach (var c in _coroutines) c.Done = true; _coroutines.Clear(); }
 
         internal void StepCoroutines()
@@ -74,24 +73,4 @@ namespace UnityEngine
         internal virtual YieldInstruction Begin() => this;
         internal virtual bool KeepWaiting() => false;
     }
-
-    public sealed class WaitForSeconds : YieldInstruction
-    {
-        private readonly float _seconds;
-        private float _until;
-        public WaitForSeconds(float seconds) { _seconds = seconds; }
-        internal override YieldInstruction Begin() { _until = Time.time + _seconds; return this; }
-        internal override bool KeepWaiting() => Time.time < _until;
-    }
-
-    public sealed class WaitForSecondsRealtime : YieldInstruction
-    {
-        private readonly float _seconds;
-        private float _until;
-        public WaitForSecondsRealtime(float seconds) { _seconds = seconds; }
-        internal override YieldInstruction Begin() { _until = Time.unscaledTime + _seconds; return this; }
-        internal override bool KeepWaiting() => Time.unscaledTime < _until;
-    }
-
-    public sealed class WaitForEndOfFrame : YieldInstruction { }
 }

@@ -8,7 +8,6 @@ using Il2CppInterop.Runtime.InteropTypes.Arrays;
 
 namespace UnityEngine
 {
-    public enum HideFlags { None = 0, HideInHierarchy = 1, DontSave = 52, HideAndDontSave = 61 }
 
     public class Object : Il2CppSystem.Object
     {
@@ -33,7 +32,6 @@ namespace UnityEngine
         }
 
         public virtual string name { get => _name; set => _name = value ?? ""; }
-        public HideFlags hideFlags { get; set; }
         public int GetInstanceID() => _id;
         public override string ToString() => $"{name} ({GetType().Name})";
 
@@ -98,14 +96,6 @@ namespace UnityEngine
             if (tr != null) { tr.position = position; tr.rotation = rotation; }
             return c;
         }
-        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object
-        {
-            var c = (T)Clone(original, parent);
-            var tr = (c as GameObject)?.transform ?? (c as Component)?.transform;
-            if (tr != null) { tr.position = position; tr.rotation = rotation; }
-            return c;
-        }
-        public static Object Instantiate(Object original) => Clone(original, null);
 
         private static Object Clone(Object original, Transform parent, bool worldPositionStays = false)
         {
@@ -143,9 +133,6 @@ namespace UnityEngine
         public static Il2CppReferenceArray<T> FindObjectsOfType<T>() where T : Object => FindObjectsOfType<T>(false);
         public static Il2CppReferenceArray<T> FindObjectsOfType<T>(bool includeInactive) where T : Object =>
             new(Live.OfType<T>().Where(o => !o.Destroyed && (includeInactive || IsActiveObject(o))).ToArray());
-        public static Object FindObjectOfType(Il2CppSystem.Type type) => FindObjectsOfType(type).FirstOrDefault();
-        public static Il2CppReferenceArray<Object> FindObjectsOfType(Il2CppSystem.Type type) =>
-            new(Live.Where(o => !o.Destroyed && type.Managed.IsInstanceOfType(o) && IsActiveObject(o)).ToArray());
 
         // Scene objects count only when active (and enabled, for behaviours); assets always count.
         internal static bool IsActiveObject(Object o) => o switch
@@ -168,20 +155,14 @@ namespace UnityEngine
             this.name = name;
             Components.Add(new Transform { gameObjectRef = this });
         }
-        public GameObject(string name, params Type[] components) : this(name)
-        {
-            foreach (var t in components) AddComponent(t);
-        }
         public GameObject(IntPtr pointer) : base(pointer) { Components.Add(new Transform { gameObjectRef = this }); }
 
         public Transform transform => (Transform)Components[0];
-        public GameObject gameObject => this;
         public int layer { get; set; }
         public string tag { get; set; } = "Untagged";
         public bool CompareTag(string t) => tag == t;
         public bool activeSelf => _activeSelf;
         public bool activeInHierarchy => _activeSelf && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
-        public bool isStatic { get; set; }
         public SceneManagement.Scene scene => SceneManagement.SceneManager.SceneOf(this);
 
         public void SetActive(bool value)
@@ -194,7 +175,6 @@ namespace UnityEngine
         }
 
         public T AddComponent<T>() where T : Component => (T)AddComponent(typeof(T));
-        public Component AddComponent(Il2CppSystem.Type type) => AddComponent(type.Managed);
         public Component AddComponent(Type type)
         {
             if (type == typeof(Transform)) return null;
@@ -222,7 +202,6 @@ namespace UnityEngine
         public T GetComponent<T>() => (T)(object)Components.FirstOrDefault(c => c is T && !c.Destroyed);
         public Component GetComponent(Type type) => Components.FirstOrDefault(c => type.IsInstanceOfType(c) && !c.Destroyed);
         public Component GetComponent(Il2CppSystem.Type type) => GetComponent(type.Managed);
-        public bool TryGetComponent<T>(out T component) { component = GetComponent<T>(); return component != null; }
         public Il2CppArrayBase<T> GetComponents<T>() => new ComponentArray<T>(Components.OfType<T>().Where(c => !((Object)(object)c).Destroyed).ToArray());
         public T GetComponentInChildren<T>() => GetComponentInChildren<T>(false);
         public T GetComponentInChildren<T>(bool includeInactive) => GetComponentsInChildren<T>(includeInactive).FirstOrDefault();
@@ -233,8 +212,6 @@ namespace UnityEngine
             Collect(this, includeInactive, found);
             return new ComponentArray<T>(found.ToArray());
         }
-        public Component GetComponentInChildren(Il2CppSystem.Type type, bool includeInactive) =>
-            GetComponentsInChildren<Component>(includeInactive).FirstOrDefault(type.Managed.IsInstanceOfType);
         private static void Collect<T>(GameObject go, bool includeInactive, List<T> found)
         {
             if (!includeInactive && !go.activeInHierarchy) return;
@@ -252,20 +229,10 @@ namespace UnityEngine
             }
             return default;
         }
-        public Il2CppArrayBase<T> GetComponentsInParent<T>(bool includeInactive)
-        {
-            var found = new List<T>();
-            for (var t = transform; t != null; t = t.parent)
-                if (includeInactive || t.gameObject.activeInHierarchy) found.AddRange(t.gameObject.GetComponents<T>());
-            return new ComponentArray<T>(found.ToArray());
-        }
 
         public static GameObject Find(string name) =>
             Live.OfType<GameObject>().FirstOrDefault(g => !g.Destroyed && g.activeInHierarchy && (g.name == name || PathOf(g) == name.TrimStart('/')));
         private static string PathOf(GameObject g) => g.transform.parent == null ? g.name : PathOf(g.transform.parent.gameObject) + "/" + g.name;
-        public static GameObject FindWithTag(string tag) => Live.OfType<GameObject>().FirstOrDefault(g => !g.Destroyed && g.activeInHierarchy && g.tag == tag);
-        public static GameObject FindGameObjectWithTag(string tag) => FindWithTag(tag);
-        public static GameObject[] FindGameObjectsWithTag(string tag) => Live.OfType<GameObject>().Where(g => !g.Destroyed && g.activeInHierarchy && g.tag == tag).ToArray();
 
         internal override void OnDestroyed()
         {
@@ -360,12 +327,8 @@ namespace UnityEngine
         public GameObject gameObject => gameObjectRef;
         public Transform transform => gameObjectRef?.transform;
         public override string name { get => gameObjectRef?.name ?? base.name; set { if (gameObjectRef != null) gameObjectRef.name = value; else base.name = value; } }
-        public string tag { get => gameObject.tag; set => gameObject.tag = value; }
-        public bool CompareTag(string t) => gameObject.CompareTag(t);
         public T GetComponent<T>() => gameObject.GetComponent<T>();
-        public Component GetComponent(Type type) => gameObject.GetComponent(type);
         public Component GetComponent(Il2CppSystem.Type type) => gameObject.GetComponent(type);
-        public bool TryGetComponent<T>(out T component) => gameObject.TryGetComponent(out component);
         public Il2CppArrayBase<T> GetComponents<T>() => gameObject.GetComponents<T>();
         public T GetComponentInChildren<T>() => gameObject.GetComponentInChildren<T>();
         public T GetComponentInChildren<T>(bool includeInactive) => gameObject.GetComponentInChildren<T>(includeInactive);
@@ -373,7 +336,6 @@ namespace UnityEngine
         public Il2CppArrayBase<T> GetComponentsInChildren<T>(bool includeInactive) => gameObject.GetComponentsInChildren<T>(includeInactive);
         public T GetComponentInParent<T>() => gameObject.GetComponentInParent<T>();
         public T GetComponentInParent<T>(bool includeInactive) => gameObject.GetComponentInParent<T>(includeInactive);
-        public Il2CppArrayBase<T> GetComponentsInParent<T>(bool includeInactive) => gameObject.GetComponentsInParent<T>(includeInactive);
 
         internal override void OnDestroyed()
         {
