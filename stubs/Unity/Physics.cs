@@ -13,7 +13,7 @@ namespace UnityEngine
 
     public struct LayerMask
     {
-        // The project's layer names by number (the host names them; Unity's built-in five are there).
+        // The project's layer names by number (Unity's built-in five).
         private static readonly string[] _names = new string[32];
         static LayerMask()
         {
@@ -21,11 +21,6 @@ namespace UnityEngine
         }
 
         public int value;
-        public static implicit operator int(LayerMask mask) => mask.value;
-        public static implicit operator LayerMask(int intVal) => new() { value = intVal };
-
-        /// <summary>Names a layer (the host's side: what the project's tag manager lists).</summary>
-        public static void SetLayerName(int layer, string name) => _names[layer] = name;
         public static string LayerToName(int layer) => layer >= 0 && layer < 32 ? _names[layer] ?? "" : "";
         public static int NameToLayer(string layerName) => string.IsNullOrEmpty(layerName) ? -1 : Array.IndexOf(_names, layerName);
     }
@@ -45,8 +40,6 @@ namespace UnityEngine
                 return id == 0 ? null : Object.Live.OfType<Collider>().FirstOrDefault(c => c.GetInstanceID() == id);
             }
         }
-        public Transform transform => collider?.transform;
-        public Rigidbody rigidbody => collider?.attachedRigidbody;
     }
 
     public class Collider : Component
@@ -132,25 +125,9 @@ namespace UnityEngine
         public Rigidbody(IntPtr pointer) : base(pointer) { }
 
         public bool isKinematic { get; set; }
-        public float mass { get; set; } = 1f;
         public Vector3 velocity { get; set; }
         public Vector3 angularVelocity { get; set; }
         public Vector3 position { get => transform.position; set => transform.position = value; }
-        public Quaternion rotation { get => transform.rotation; set => transform.rotation = value; }
-
-        /// <summary>Changes the velocity as the force mode says (one fixed step for Force/Acceleration).</summary>
-        public void AddForce(Vector3 force, ForceMode mode = ForceMode.Force)
-        {
-            if (isKinematic) return;
-            float m = mass > 0f ? mass : 1f;
-            velocity += mode switch
-            {
-                ForceMode.Force => force * (Time.fixedDeltaTime / m),
-                ForceMode.Acceleration => force * Time.fixedDeltaTime,
-                ForceMode.Impulse => force / m,
-                _ => force,
-            };
-        }
     }
 
     public class Joint : Component
@@ -183,15 +160,6 @@ namespace UnityEngine
 
         /// <summary>Transforms are always in sync here.</summary>
         public static void SyncTransforms() { }
-
-        public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-        {
-            var hits = Cast(origin, direction, maxDistance, layerMask, queryTriggerInteraction);
-            hitInfo = hits.Count > 0 ? hits[0] : default;
-            return hits.Count > 0;
-        }
-        public static bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
-            Raycast(ray.origin, ray.direction, out hitInfo, maxDistance, layerMask, queryTriggerInteraction);
 
         public static Il2CppStructArray<RaycastHit> RaycastAll(Vector3 origin, Vector3 direction, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
             new(Cast(origin, direction, maxDistance, layerMask, queryTriggerInteraction).ToArray());

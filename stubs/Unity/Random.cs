@@ -38,8 +38,6 @@ namespace UnityEngine
         /// <summary>0 to 1, both included.</summary>
         public static float value => (Next() & 0x7FFFFFu) / 8388607f;
 
-        /// <summary>min to max, both included.</summary>
-        public static float Range(float minInclusive, float maxInclusive) => minInclusive + (maxInclusive - minInclusive) * value;
 
         /// <summary>min included, max excluded (min when they are equal).</summary>
         public static int Range(int minInclusive, int maxExclusive)

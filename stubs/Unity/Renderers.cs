@@ -206,8 +206,6 @@ namespace UnityEngine
         public ParticleSystem() { }
         public ParticleSystem(IntPtr pointer) : base(pointer) { }
         public bool isPlaying { get; private set; }
-        public void Play() => isPlaying = true;
-        public void Stop() => isPlaying = false;
     }
 
     public enum FogMode { Linear = 1, Exponential = 2, ExponentialSquared = 3 }

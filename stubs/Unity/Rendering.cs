@@ -89,50 +89,31 @@ namespace UnityEngine
         /// <summary>The material's own queue if set, else its shader's.</summary>
         public int renderQueue { get => _renderQueue ?? shader?.renderQueue ?? 2000; set => _renderQueue = value; }
 
-        public Color color { get => GetColor("_Color"); set => SetColor("_Color", value); }
 
         /// <summary>True when the shader declares it or a value was set.</summary>
         public bool HasProperty(string name) => Props.Has(name) || (shader != null && shader.FindPropertyIndex(name) >= 0);
         public bool HasProperty(int nameID) => HasProperty(Shader.NameOf(nameID) ?? "");
 
         public void SetColor(string name, Color value) => Props.Set(name, value);
-        public void SetColor(int nameID, Color value) => SetColor(Shader.NameOf(nameID), value);
         public Color GetColor(string name) => Props.Get(name, Color.clear);
-        public Color GetColor(int nameID) => GetColor(Shader.NameOf(nameID));
         public void SetFloat(string name, float value) => Props.Set(name, value);
-        public void SetFloat(int nameID, float value) => SetFloat(Shader.NameOf(nameID), value);
         public float GetFloat(string name) => Props.Get(name, 0f);
-        public float GetFloat(int nameID) => GetFloat(Shader.NameOf(nameID));
         public void SetInt(string name, int value) => Props.Set(name, (float)value);
-        public void SetInt(int nameID, int value) => SetInt(Shader.NameOf(nameID), value);
-        public int GetInt(string name) => (int)GetFloat(name);
-        public void SetVector(string name, Vector4 value) => Props.Set(name, value);
-        public void SetVector(int nameID, Vector4 value) => SetVector(Shader.NameOf(nameID), value);
         public void SetTexture(string name, Texture value) => Props.Set(name, value);
-        public void SetTexture(int nameID, Texture value) => SetTexture(Shader.NameOf(nameID), value);
         public Texture GetTexture(string name) => Props.Get<Texture>(name);
         public Texture GetTexture(int nameID) => GetTexture(Shader.NameOf(nameID));
         public void SetTextureScale(string name, Vector2 value) => Props.Set(name + "_ST.scale", value);
-        public Vector2 GetTextureScale(string name) => Props.Get(name + "_ST.scale", Vector2.one);
 
         public void EnableKeyword(string keyword) => _keywords.Add(keyword);
-        public bool IsKeywordEnabled(string keyword) => _keywords.Contains(keyword);
     }
 
     public sealed class MaterialPropertyBlock : Il2CppSystem.Object
     {
         internal PropertyValues Props = new();
         public MaterialPropertyBlock() { }
-        public void Clear() => Props.Values.Clear();
         public void SetColor(int nameID, Color value) => Props.Set(Shader.NameOf(nameID), value);
-        public void SetColor(string name, Color value) => Props.Set(name, value);
-        public Color GetColor(int nameID) => Props.Get(Shader.NameOf(nameID), Color.clear);
         public void SetFloat(int nameID, float value) => Props.Set(Shader.NameOf(nameID), value);
-        public void SetFloat(string name, float value) => Props.Set(name, value);
-        public float GetFloat(int nameID) => Props.Get(Shader.NameOf(nameID), 0f);
-        public void SetVector(int nameID, Vector4 value) => Props.Set(Shader.NameOf(nameID), value);
         public void SetTexture(int nameID, Texture value) => Props.Set(Shader.NameOf(nameID), value);
-        public void SetTexture(string name, Texture value) => Props.Set(name, value);
         public Texture GetTexture(int nameID) => Props.Get<Texture>(Shader.NameOf(nameID));
     }
 
@@ -181,11 +162,9 @@ namespace UnityEngine
         {
             W = Math.Max(0, width); H = Math.Max(0, height);
             Pixels = new Color[W * H];
-            format = textureFormat;
         }
         public Texture2D(IntPtr pointer) : base(pointer) { }
 
-        public TextureFormat format { get; }
         public bool isReadable { get; set; } = true;
 
         public Color GetPixel(int x, int y) => Pixels[Math.Clamp(y, 0, H - 1) * W + Math.Clamp(x, 0, W - 1)];
@@ -228,7 +207,6 @@ namespace UnityEngine
 
         /// <summary>Uploads to the GPU in Unity; here the pixels are already what is read.</summary>
         public void Apply() { }
-        public void Apply(bool updateMipmaps) { }
         public void Apply(bool updateMipmaps, bool makeNoLongerReadable) { if (makeNoLongerReadable) isReadable = false; }
     }
 
@@ -347,8 +325,6 @@ namespace UnityEngine
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot) => Create(texture, rect, pivot, 100f);
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit) =>
             Create(texture, rect, pivot, pixelsPerUnit, 0, SpriteMeshType.Tight, Vector4.zero);
-        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit, uint extrude, SpriteMeshType meshType) =>
-            Create(texture, rect, pivot, pixelsPerUnit, extrude, meshType, Vector4.zero);
         /// <summary>pivot is given in 0..1 of the rect, as Unity takes it.</summary>
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit, uint extrude, SpriteMeshType meshType, Vector4 border) =>
             new() { texture = texture, rect = rect, pivot = Vector2.Scale(pivot, rect.size), pixelsPerUnit = pixelsPerUnit, border = border };

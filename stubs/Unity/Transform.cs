@@ -100,7 +100,6 @@ namespace UnityEngine
         public Vector3 up => rotation * Vector3.up;
 
         public void SetPositionAndRotation(Vector3 p, Quaternion r) { position = p; rotation = r; }
-        public void SetLocalPositionAndRotation(Vector3 p, Quaternion r) { LocalPos = p; _localRotation = r; }
         public Matrix4x4 localToWorldMatrix =>
             parentRef == null ? Matrix4x4.TRS(LocalPos, _localRotation, _localScale) : parentRef.localToWorldMatrix * Matrix4x4.TRS(LocalPos, _localRotation, _localScale);
         public Matrix4x4 worldToLocalMatrix => localToWorldMatrix.inverse;
@@ -111,14 +110,10 @@ namespace UnityEngine
             var l = Quaternion.Inverse(rotation) * (p - position);
             return new Vector3(Div(l.x, s.x), Div(l.y, s.y), Div(l.z, s.z));
         }
-        public Vector3 TransformDirection(Vector3 d) => rotation * d;
         public Vector3 InverseTransformDirection(Vector3 d) => Quaternion.Inverse(rotation) * d;
         public Vector3 TransformVector(Vector3 v) => rotation * Vector3.Scale(lossyScale, v);
-        public void Translate(Vector3 d) => position += rotation * d;
         public void Rotate(Vector3 euler) => _localRotation = _localRotation * Quaternion.Euler(euler);
         public void Rotate(float x, float y, float z) => Rotate(new Vector3(x, y, z));
-        public void LookAt(Vector3 target) { var d = target - position; if (d.sqrMagnitude > 0) rotation = Quaternion.LookRotation(d); }
-        public void LookAt(Transform target) => LookAt(target.position);
 
         // Takes the place of another transform on the same object (AddComponent<RectTransform>).
         internal void TakeOver(Transform old)
@@ -152,7 +147,6 @@ namespace UnityEngine
         public Vector2 anchorMax { get => _anchorMax; set { var p = LocalPos; _anchorMax = value; LocalPos = p; } }
         public Vector2 pivot { get => _pivot; set { var p = LocalPos; _pivot = value; LocalPos = p; } }
         public Vector2 anchoredPosition { get => _anchoredPosition; set => _anchoredPosition = value; }
-        public Vector3 anchoredPosition3D { get => new(_anchoredPosition.x, _anchoredPosition.y, _z); set { _anchoredPosition = value; _z = value.z; } }
         public Vector2 sizeDelta { get => _sizeDelta; set => _sizeDelta = value; }
 
         /// <summary>The lower-left corner's offset from the lower-left anchor.</summary>
@@ -222,18 +216,6 @@ namespace UnityEngine
             _sizeDelta = sd;
         }
 
-        public void SetInsetAndSizeFromParentEdge(Edge edge, float inset, float size)
-        {
-            int axis = edge == Edge.Top || edge == Edge.Bottom ? 1 : 0;
-            bool end = edge == Edge.Top || edge == Edge.Right;
-            float anchor = end ? 1f : 0f;
-            var min = _anchorMin; min[axis] = anchor; _anchorMin = min;
-            var max = _anchorMax; max[axis] = anchor; _anchorMax = max;
-            var sd = _sizeDelta; sd[axis] = size; _sizeDelta = sd;
-            var ap = _anchoredPosition;
-            ap[axis] = end ? -inset - size * (1f - _pivot[axis]) : inset + size * _pivot[axis];
-            _anchoredPosition = ap;
-        }
 
         /// <summary>The rect's corners in local space: bottom-left, top-left, top-right, bottom-right.</summary>
         public void GetLocalCorners(Vector3[] fourCornersArray)
@@ -260,10 +242,8 @@ namespace UnityEngine
             for (int i = 0; i < 4; i++) fourCornersArray[i] = corners[i];
         }
 
-        public void ForceUpdateRectTransforms() { }
 
         public enum Axis { Horizontal = 0, Vertical = 1 }
-        public enum Edge { Left = 0, Right = 1, Top = 2, Bottom = 3 }
 
         // Set by the canvas that drives a root canvas's transform.
         internal void Drive(Vector2 anchoredPosition, float z, Vector2 size)

@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine.AI (UnityEngine.AIModule): the walkable surface is the boxes the host adds;
+// Stand-in for UnityEngine.AI (UnityEngine.AIModule): the walkable surface is a list of boxes;
 // SamplePosition gives the nearest point on them within the distance. Agents store their settings.
 using System;
 using System.Collections.Generic;
@@ -16,9 +16,6 @@ namespace UnityEngine.AI
     {
         public const int AllAreas = -1;
         private static readonly List<Bounds> _surfaces = new();
-
-        /// <summary>Adds a walkable box (the host's side: what the baked navmesh covers).</summary>
-        public static void AddSurface(Bounds walkable) => _surfaces.Add(walkable);
 
         public static bool SamplePosition(Vector3 sourcePosition, out NavMeshHit hit, float maxDistance, int areaMask)
         {

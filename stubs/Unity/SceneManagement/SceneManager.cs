@@ -1,7 +1,6 @@
 // Stand-in for UnityEngine.SceneManagement: named scenes; loading one alone ends every object not kept
-// with DontDestroyOnLoad, loading one additively adds it to the loaded scenes; then sceneLoaded's
-// listeners are told. An async load happens on the next frame. What a scene holds is the host's to
-// make.
+// with DontDestroyOnLoad, loading one additively adds it to the loaded scenes. An async load happens
+// on the next frame. What a scene holds is the host's to make.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -34,14 +33,12 @@ namespace UnityEngine.SceneManagement
         internal static bool IsLoaded(int handle) => _loaded.Any(s => s.Handle == handle);
         internal static Scene SceneOf(GameObject go) => Resources.IsAsset(go) ? default : go.transform.root.gameObject.Persistent ? new Scene { Handle = -1, name = "DontDestroyOnLoad", buildIndex = -1, path = "" } : _active;
 
-        public static event Action<Scene, LoadSceneMode> sceneLoaded;
         public static Scene GetActiveScene() => _active;
         public static int sceneCount => _loaded.Count;
         public static Scene GetSceneAt(int index) => _loaded[index];
         public static Scene GetSceneByName(string name) => _loaded.FirstOrDefault(s => s.name == name);
 
         public static void LoadScene(string name) => LoadScene(name, LoadSceneMode.Single);
-        public static void LoadScene(int buildIndex) => LoadScene(_names[buildIndex], LoadSceneMode.Single);
         public static void LoadScene(string name, LoadSceneMode mode) => Load(name, mode, "");
 
         /// <summary>Loads the scene on the next frame; the operation says when it is in.</summary>
@@ -65,7 +62,6 @@ namespace UnityEngine.SceneManagement
             _loaded.RemoveAll(s => s.Handle == scene.Handle);
             _loaded.Add(scene);
             if (mode == LoadSceneMode.Single || _active.Handle == 0) _active = scene;
-            sceneLoaded?.Invoke(scene, mode);
         }
     }
 }

@@ -49,7 +49,6 @@ namespace TMPro
         protected TMP_Text(IntPtr pointer) : base(pointer) { }
 
         public virtual string text { get => _text; set => _text = value ?? ""; }
-        public void SetText(string sourceText) => text = sourceText;
         public TMP_FontAsset font { get; set; }
         public float fontSize { get; set; } = 36f;
         public float fontSizeMin { get; set; } = 18f;
@@ -77,7 +76,6 @@ namespace TMPro
         // No font metrics here: a glyph counts as half the font size wide and a line as the font
         // size high, rich-text tags left out.
         public float preferredWidth => Lines().Select(l => l.Length).DefaultIfEmpty(0).Max() * fontSize * 0.5f + margin.x + margin.z;
-        public float preferredHeight => Lines().Length * fontSize + margin.y + margin.w;
         private string[] Lines()
         {
             var t = richText ? System.Text.RegularExpressions.Regex.Replace(text, "<[^>]*>", "") : text;
@@ -175,7 +173,6 @@ namespace TMPro
             public OptionData() { }
             public OptionData(string text) { this.text = text; }
             public string text { get; set; }
-            public Sprite image { get; set; }
         }
 
         public class DropdownEvent : UnityEvent<int> { }
@@ -199,7 +196,6 @@ namespace TMPro
             if (notify) onValueChanged?.Invoke(v);
         }
 
-        public void Show() => IsExpanded = true;
         public void Hide() => IsExpanded = false;
         /// <summary>Redraws the caption from the current option (drawing does nothing here).</summary>
         public void RefreshShownValue() { }

@@ -14,7 +14,6 @@ namespace UnityEngine
     public class RectOffset : Il2CppSystem.Object
     {
         public RectOffset() { }
-        public RectOffset(int left, int right, int top, int bottom) { this.left = left; this.right = right; this.top = top; this.bottom = bottom; }
         public int left { get; set; }
         public int right { get; set; }
         public int top { get; set; }
@@ -68,7 +67,6 @@ namespace UnityEngine.UI
         public bool preserveAspect { get; set; }
         public float fillAmount { get; set; } = 1f;
         public float pixelsPerUnitMultiplier { get; set; } = 1f;
-        public float pixelsPerUnit => (sprite != null ? sprite.pixelsPerUnit : 100f) / 100f * pixelsPerUnitMultiplier;
     }
 
     public class CanvasScaler : UIBehaviour

@@ -130,7 +130,6 @@ namespace UnityEngine.UI
         public float minValue { get; set; }
         public float maxValue { get; set; } = 1f;
         public bool wholeNumbers { get; set; }
-        public RectTransform fillRect { get; set; }
         public SliderEvent onValueChanged { get; set; } = new();
 
         public float value { get => _value; set => Set(value, true); }

@@ -1,5 +1,5 @@
-// Stand-in for UnityEngine.Video.VideoPlayer (UnityEngine.VideoModule): Prepare, Play and Stop set the
-// states the player reports; no video is decoded.
+// Stand-in for UnityEngine.Video.VideoPlayer (UnityEngine.VideoModule): the states the player reports;
+// no video is decoded.
 using System;
 
 namespace UnityEngine.Video
@@ -13,9 +13,5 @@ namespace UnityEngine.Video
 
         public bool isPrepared => _prepared;
         public bool isPlaying => _playing;
-
-        public void Prepare() => _prepared = true;
-        public void Play() { _prepared = true; _playing = true; }
-        public void Stop() { _playing = false; _prepared = false; }
     }
 }
