@@ -63,6 +63,7 @@ namespace UnityEngine.InputSystem
         }
 
         public override void MakeCurrent() => current = this;
+
         public KeyControl this[Key key] => _keys.TryGetValue(key, out var c) ? c : throw new ArgumentOutOfRangeException(nameof(key));
         public ReadOnlyArray<KeyControl> allKeys => new(_keys.Values.ToArray());
         public AnyKeyControl anyKey { get; private set; }
@@ -137,6 +138,7 @@ namespace UnityEngine.InputSystem
         }
 
         public override void MakeCurrent() => current = this;
+
         public Vector2Control position { get; private set; }
         public Vector2Control delta { get; private set; }
         public ButtonControl leftButton { get; private set; }
@@ -177,6 +179,7 @@ namespace UnityEngine.InputSystem
         }
 
         public override void MakeCurrent() => _current = this;
+
         public ButtonControl buttonSouth { get; private set; }
         public ButtonControl buttonNorth { get; private set; }
         public ButtonControl buttonEast { get; private set; }

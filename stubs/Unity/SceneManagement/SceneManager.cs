@@ -1,7 +1,6 @@
 // Stand-in for UnityEngine.SceneManagement: named scenes; loading one alone ends every object not kept
 // with DontDestroyOnLoad, loading one additively adds it to the loaded scenes. An async load happens
 // on the next frame. What a scene holds is the host's to make.
-using System;
 using System.Collections.Generic;
 using System.Linq;
 
