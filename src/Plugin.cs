@@ -492,9 +492,9 @@ namespace SoulstoneCoop
             // CoopRelock takes a hero off the save's unlocked list at the main menu
             // (RelockHero in the mod's INI).
             Patch(typeof(CoopRelock), "relock");
-            // Online play through Steam: only patched when OnlineEnabled is on. See Online/.
             // The one Steam callback pump, for line B's Steam lobby as well as the online rooms.
             Patch(typeof(Steam.SteamRunCallbacksPatch), "online.dispatch");
+            // Online play through Steam: only patched when OnlineEnabled is on. See Online/.
             if (OnlineEnabled.Value)
             {
                 // The Online classes are only patched when OnlineEnabled is on, so with it off

@@ -198,7 +198,7 @@ namespace SoulstoneCoop.Tests
         {
             var p1 = HostWithGuest(inRun: false);
             StandInGame.PickUpXp(p1, 6f);
-            Host.Frames(2);
+            Host.Seconds(0.2f);                         // the gain reaches the run's pool (flushed every 0.1 s)
             Wire.Place(LobbyPlace.InRun);
             Assert.True(Wire.Until(() => Wire.Of(PacketType.XpTotal).Count > 0), "no xp total");
             Assert.True(Host.Logged("player entered the run"));
