@@ -586,7 +586,8 @@ namespace Example
             map.MinimapImage.rectTransform.SetParent(expanded ? map.CenterHolder : map.CornerHolder, false);
         }
 
-        private static RectTransform Rect(string name, Transform parent, Vector2 position, Vector2 size)
+        /// <summary>A UI rect of this size at this anchored position under the parent.</summary>
+        public static RectTransform Rect(string name, Transform parent, Vector2 position, Vector2 size)
         {
             var rt = new GameObject(name).AddComponent<RectTransform>();
             rt.SetParent(parent, false);

@@ -338,14 +338,14 @@ namespace SoulstoneCoop.Tests
             public OptionsScreen()
             {
                 Host.MainMenu();
-                var root = Rect("OptionsScreen", null, Vector2.zero, new Vector2(1600f, 900f));
+                var root = StandInGame.Rect("OptionsScreen", null, Vector2.zero, new Vector2(1600f, 900f));
                 Panel = root.gameObject.AddComponent<OptionsScreenPanel>();
                 Panel.AnimationGroup = root.gameObject.AddComponent<UIDeltaTimeAnimationGroup>();
                 Panel.AnimationGroup.TargetVisibility = 1f;
-                Panel.Pointer = Rect("Pointer", root, Vector2.zero, new Vector2(10f, 10f));
+                Panel.Pointer = StandInGame.Rect("Pointer", root, Vector2.zero, new Vector2(10f, 10f));
                 Panel.CurrentOptionsType = OptionsType.General;
 
-                Tabs = Rect("Tabs", root, new Vector2(-600f, 200f), new Vector2(200f, 300f));
+                Tabs = StandInGame.Rect("Tabs", root, new Vector2(-600f, 200f), new Vector2(200f, 300f));
                 string[] names = { "General", "Interface", "StatusEffects", "Camera" };
                 for (int i = 0; i < names.Length; i++)
                 {
@@ -353,29 +353,29 @@ namespace SoulstoneCoop.Tests
                     tab.onClick.AddPersistentListener(Panel, "On" + names[i] + "Selected");
                 }
 
-                var pages = Rect("Pages", root, new Vector2(200f, 0f), new Vector2(1000f, 800f));
-                var general = Rect("GeneralPage", pages, Vector2.zero, new Vector2(1000f, 800f)).gameObject.AddComponent<GeneralOptionsScreenPanel>();
+                var pages = StandInGame.Rect("Pages", root, new Vector2(200f, 0f), new Vector2(1000f, 800f));
+                var general = StandInGame.Rect("GeneralPage", pages, Vector2.zero, new Vector2(1000f, 800f)).gameObject.AddComponent<GeneralOptionsScreenPanel>();
                 general.CheckboxSelectedSprite = On;
                 general.CheckboxUnselectedSprite = Off;
                 general.AutoLevelUpItem = CheckboxRow(general.transform, "Auto level up", 200f);
                 CheckboxRow(general.transform, "Damage numbers", 140f);
                 CheckboxRow(general.transform, "Screen shake", 80f);
-                var cooldown = Rect("CooldownRow", general.transform, new Vector2(0f, 20f), new Vector2(900f, 50f));
+                var cooldown = StandInGame.Rect("CooldownRow", general.transform, new Vector2(0f, 20f), new Vector2(900f, 50f));
                 Text("Label", cooldown, new Vector2(-300f, 0f), "Skill cooldown");
-                general.CooldownSlider = Rect("Slider", cooldown, new Vector2(200f, 0f), new Vector2(300f, 30f)).gameObject.AddComponent<Slider>();
+                general.CooldownSlider = StandInGame.Rect("Slider", cooldown, new Vector2(200f, 0f), new Vector2(300f, 30f)).gameObject.AddComponent<Slider>();
                 general.CooldownLabel = Text("Value", cooldown, new Vector2(400f, 0f), "100%");
                 Panel.GeneralPanel = general;
 
-                var iface = Rect("InterfacePage", pages, Vector2.zero, new Vector2(1000f, 800f)).gameObject.AddComponent<InterfaceOptionsScreenPanel>();
-                var mapRow = Rect("MinimapPositionRow", iface.transform, new Vector2(0f, 200f), new Vector2(900f, 50f));
+                var iface = StandInGame.Rect("InterfacePage", pages, Vector2.zero, new Vector2(1000f, 800f)).gameObject.AddComponent<InterfaceOptionsScreenPanel>();
+                var mapRow = StandInGame.Rect("MinimapPositionRow", iface.transform, new Vector2(0f, 200f), new Vector2(900f, 50f));
                 Text("Label", mapRow, new Vector2(-300f, 0f), "Minimap position");
-                iface.MinimapScreenPositionDropdown = Rect("Dropdown", mapRow, new Vector2(250f, 0f), new Vector2(250f, 40f)).gameObject.AddComponent<TMP_Dropdown>();
+                iface.MinimapScreenPositionDropdown = StandInGame.Rect("Dropdown", mapRow, new Vector2(250f, 0f), new Vector2(250f, 40f)).gameObject.AddComponent<TMP_Dropdown>();
                 Text("Caption", iface.MinimapScreenPositionDropdown.transform, Vector2.zero, "Corner");
-                iface.MinimapScreenPositionTooltip = Rect("Tooltip", mapRow, new Vector2(100f, 0f), new Vector2(30f, 30f)).gameObject.AddComponent<TooltipReferences>();
+                iface.MinimapScreenPositionTooltip = StandInGame.Rect("Tooltip", mapRow, new Vector2(100f, 0f), new Vector2(30f, 30f)).gameObject.AddComponent<TooltipReferences>();
                 iface.gameObject.SetActive(false);
                 Panel.InterfacePanel = iface;
 
-                var camera = Rect("CameraPage", pages, Vector2.zero, new Vector2(1000f, 800f)).gameObject.AddComponent<CameraOptionsScreenPanel>();
+                var camera = StandInGame.Rect("CameraPage", pages, Vector2.zero, new Vector2(1000f, 800f)).gameObject.AddComponent<CameraOptionsScreenPanel>();
                 camera.KeyboardButtonImage = Button("KeyboardButton", camera.transform, new Vector2(0f, 100f), "Keyboard").GetComponent<Image>();
                 camera.gameObject.SetActive(false);
                 Panel.CameraPanel = camera;
@@ -390,20 +390,20 @@ namespace SoulstoneCoop.Tests
 
             private OptionsCheckboxItem CheckboxRow(Transform page, string name, float y)
             {
-                var row = Rect(name + "Row", page, new Vector2(0f, y), new Vector2(900f, 50f));
+                var row = StandInGame.Rect(name + "Row", page, new Vector2(0f, y), new Vector2(900f, 50f));
                 Text("Label", row, new Vector2(-300f, 0f), name);
                 var item = row.gameObject.AddComponent<OptionsCheckboxItem>();
-                var box = Rect("Checkbox", row, new Vector2(400f, 0f), new Vector2(40f, 40f));
+                var box = StandInGame.Rect("Checkbox", row, new Vector2(400f, 0f), new Vector2(40f, 40f));
                 item.Checkbox = box.gameObject.AddComponent<Image>();
                 item.Checkbox.sprite = On;
                 box.gameObject.AddComponent<Button>();
-                item.Tooltip = Rect("Tooltip", row, new Vector2(340f, 0f), new Vector2(30f, 30f)).gameObject.AddComponent<TooltipReferences>();
+                item.Tooltip = StandInGame.Rect("Tooltip", row, new Vector2(340f, 0f), new Vector2(30f, 30f)).gameObject.AddComponent<TooltipReferences>();
                 return item;
             }
 
             private static Button Button(string name, Transform parent, Vector2 at, string label)
             {
-                var rt = Rect(name, parent, at, new Vector2(180f, 50f));
+                var rt = StandInGame.Rect(name, parent, at, new Vector2(180f, 50f));
                 rt.gameObject.AddComponent<Image>();
                 Text("Text", rt, Vector2.zero, label);
                 return rt.gameObject.AddComponent<Button>();
@@ -411,18 +411,9 @@ namespace SoulstoneCoop.Tests
 
             private static TextMeshProUGUI Text(string name, Transform parent, Vector2 at, string text)
             {
-                var t = Rect(name, parent, at, new Vector2(200f, 40f)).gameObject.AddComponent<TextMeshProUGUI>();
+                var t = StandInGame.Rect(name, parent, at, new Vector2(200f, 40f)).gameObject.AddComponent<TextMeshProUGUI>();
                 t.text = text;
                 return t;
-            }
-
-            private static RectTransform Rect(string name, Transform parent, Vector2 at, Vector2 size)
-            {
-                var rt = new GameObject(name).AddComponent<RectTransform>();
-                if (parent != null) rt.SetParent(parent, false);
-                rt.anchoredPosition = at;
-                rt.sizeDelta = size;
-                return rt;
             }
         }
     }

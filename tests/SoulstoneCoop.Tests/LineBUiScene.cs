@@ -127,7 +127,7 @@ namespace SoulstoneCoop.Tests
             panel.PowerUpList.Clear();
             for (int i = 0; i < 3; i++)
             {
-                var card = Rect("Card" + (i + 1), popup, new Vector2(-500f + 500f * i, 0f), new Vector2(400f, 500f));
+                var card = StandInGame.Rect("Card" + (i + 1), popup, new Vector2(-500f + 500f * i, 0f), new Vector2(400f, 500f));
                 var item = card.gameObject.AddComponent<LevelUpPanelItem>();
                 item.Button = card.gameObject.AddComponent<Button>();
                 panel.Items.Add(item);
@@ -152,15 +152,6 @@ namespace SoulstoneCoop.Tests
             panel.OpenPopup();
             panel.PowerUpAnimation.TargetVisibility = 1f;
             panel.PowerUpAnimation.CurrentTime = 1f;
-        }
-
-        private static RectTransform Rect(string name, Transform parent, Vector2 at, Vector2 size)
-        {
-            var rt = new GameObject(name).AddComponent<RectTransform>();
-            rt.SetParent(parent, false);
-            rt.anchoredPosition = at;
-            rt.sizeDelta = size;
-            return rt;
         }
     }
 }
