@@ -117,10 +117,19 @@ namespace Example
             HeroPrefab = MakeUnit("Hero", Team.Player, 100f, player: true);
             EnemyPrefab = MakeUnit("Skeleton", Team.Enemy, 100f, player: false);
             AutomatedTestsUtils.PlayerPrefab = HeroPrefab;
-            // The map's task (an altar: kill the elites in its area), loaded by its address.
+            // The map's task (an altar: kill the elites of its group, five skeletons, inside its
+            // player barrier), loaded by its address.
             var altar = new GameObject("EliteAltar");
             altar.transform.SetParent(_assets.transform, false);
-            altar.AddComponent<MapKillElitesInAreaTask>();
+            var task = altar.AddComponent<MapKillElitesInAreaTask>();
+            task.UsePlayerBarrier = true;
+            task.PlayerBarrierPrefab = PlayerBarrier(Vector3.zero, 10f);
+            task.PlayerBarrierPrefab.transform.SetParent(_assets.transform, false);
+            task._possibleEliteGroupsCachedData.Add(new MapKillElitesInAreaTask.EliteGroupCachedData
+            {
+                PrefabAddresses = new Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppStringArray(Enumerable.Repeat(EnemyAddress, 5).ToArray()),
+                PrefabDataIndex = new Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppStructArray<int>(new int[5]),
+            });
             Resources.Add(TaskAddress, altar);
             _enemyData = new EntityByEnemyPrefabData { Prefab = EnemyPrefab, Tier = 1 };
             GameAssets();
@@ -711,6 +720,46 @@ namespace Example
             t.ColliderHolder = area;
             go.AddComponent<CircleRules>();
             return t;
+        }
+
+        /// <summary>The game's player barrier around an event: four walls (layer 12) at the radius, lowered.</summary>
+        public static CrusadePlayerBarrier PlayerBarrier(Vector3 center, float radius)
+        {
+            var go = new GameObject("PlayerBarrier");
+            go.transform.position = center;
+            var holder = new GameObject("Colliders");
+            holder.transform.SetParent(go.transform, false);
+            foreach (var dir in new[] { Vector3.right, Vector3.left, Vector3.forward, Vector3.back })
+            {
+                var w = new GameObject("Wall");
+                w.layer = 12;
+                w.transform.SetParent(holder.transform, false);
+                w.transform.localPosition = dir * radius;
+                w.AddComponent<BoxCollider>().size = new Vector3(1f, 3f, 1f);
+            }
+            holder.SetActive(false);
+            var barrier = go.AddComponent<CrusadePlayerBarrier>();
+            barrier._colliderHolder = holder;
+            return barrier;
+        }
+
+        /// <summary>A crusade map's boss gate: its gate trigger and the boss room's trigger, idle, at the gate.</summary>
+        public static CrusadeDoorObject CrusadeGate(Vector3 at)
+        {
+            var go = new GameObject("CrusadeDoor");
+            go.transform.position = at;
+            var door = go.AddComponent<CrusadeDoorObject>();
+            door.DoorTrigger = Trigger("DoorTrigger");
+            door.BossRoomTrigger = Trigger("BossRoomTrigger");
+            return door;
+
+            InteractableOneTimeTrigger Trigger(string name)
+            {
+                var t = new GameObject(name).AddComponent<InteractableOneTimeTrigger>();
+                t.transform.SetParent(go.transform, false);
+                t.State = InteractableTriggerState.IDLE;
+                return t;
+            }
         }
 
         /// <summary>The open level-up panel sets up its offers for whoever's pick it is.</summary>

@@ -438,8 +438,8 @@ namespace SoulstoneCoop.Online
             float now = Time.unscaledTime;
             // Velocity is blended at 0.35 toward the latest step. For example, from 0, moving 1
             // unit in 0.1 s gives 10 raw and 3.5 stored. Gaps of 0.5 s or more, or under 1 ms,
-            // reset it to zero.
-            if (s.HasPos && now - s.Time > 0.001f && now - s.Time < 0.5f)
+            // reset it to zero, as does a step of more than 5 m (a move, not a run).
+            if (s.HasPos && now - s.Time > 0.001f && now - s.Time < 0.5f && (p - s.Pos).sqrMagnitude <= 25f)
                 s.Vel = Vector3.Lerp(s.Vel, (p - s.Pos) / (now - s.Time), 0.35f);
             else s.Vel = Vector3.zero;
             s.Pos = p; s.HasPos = true;

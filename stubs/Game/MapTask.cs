@@ -1,5 +1,6 @@
 // Stand-in for the game's MapTask (Assembly-CSharp): a map event (altar, survive, kill-in-area), only
-// the members the plug-in uses. The stage follows the calls made on it.
+// the members the plug-in uses. The stage follows the calls made on it; each frame in progress, it
+// updates.
 using System;
 using UnityEngine;
 
@@ -42,6 +43,9 @@ public class MapTask : MonoBehaviour
         Stage = MapTaskCompletionStage.MISSION_FAILED;
         DoOnTaskCancelled();
     }
+
+    // The game's task update: each frame while the task is in progress.
+    public void Update() { if (Stage == MapTaskCompletionStage.IN_PROGRESS) DoOnUpdate(); }
 
     public virtual void DoOnTrigger() { }
     public virtual void DoOnUpdate() { }

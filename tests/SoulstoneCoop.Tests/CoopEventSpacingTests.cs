@@ -57,7 +57,7 @@ namespace SoulstoneCoop.Tests
         /// <summary>A barrier event already running: its barrier up and measured by the game loop's fixed update.</summary>
         private static void RunningEvent(Vector3 at, float radius)
         {
-            var barrier = CoopGatherTests.Barrier(at, radius);
+            var barrier = Example.StandInGame.PlayerBarrier(at, radius);
             barrier.EnableBarrier();
             CoopGatherTests.FixedUpdate();
         }

@@ -1,6 +1,7 @@
 // CoopGather: the boss-room gather and the one-way barriers, through the game loop's update and fixed
 // update, in a match with extra players.
 using ECM2.Components;
+using Example;
 using UnityEngine;
 using Xunit;
 
@@ -19,7 +20,7 @@ namespace SoulstoneCoop.Tests
             var p2 = Host.Player(2);
             p1.transform.position = new Vector3(10f, 0f, 0f);
             p2.transform.position = new Vector3(30f, 0f, 5f);
-            var gate = BossRoomGate(new Vector3(32f, 0f, 5f));
+            var gate = StandInGame.CrusadeGate(new Vector3(32f, 0f, 5f)).BossRoomTrigger;
             Host.Frames(1);
 
             gate.InteractingEntity = p2;
@@ -40,11 +41,11 @@ namespace SoulstoneCoop.Tests
             p1.transform.position = new Vector3(-20f, 0f, 0f);
             p2.transform.position = new Vector3(8f, 0f, 0f);
             p3.transform.position = new Vector3(2f, 0f, 0f);
-            var enemy = Example.StandInGame.SpawnEnemy(new Vector3(50f, 0f, 50f));
-            Example.StandInGame.Hit(enemy, p3, 1000f);
+            var enemy = StandInGame.SpawnEnemy(new Vector3(50f, 0f, 50f));
+            StandInGame.Hit(enemy, p3, 1000f);
             Host.Frames(2);
             Assert.True(CoopDeath.IsDowned(p3));
-            var gate = BossRoomGate(Vector3.zero);
+            var gate = StandInGame.CrusadeGate(Vector3.zero).BossRoomTrigger;
             Host.Frames(1);
 
             gate.State = InteractableTriggerState.Opened;
@@ -64,14 +65,14 @@ namespace SoulstoneCoop.Tests
             p2.transform.position = new Vector3(30f, 0f, 5f);
 
             // A gate already open when first seen.
-            var open = BossRoomGate(new Vector3(30f, 0f, 5f));
+            var open = StandInGame.CrusadeGate(new Vector3(30f, 0f, 5f)).BossRoomTrigger;
             open.InteractingEntity = p2;
             open.State = InteractableTriggerState.Opened;
             Host.Frames(2);
             Assert.Equal(new Vector3(10f, 0f, 0f), p1.transform.position);
 
             // A gate that opens with GatherForBossRoom off.
-            var gate = BossRoomGate(new Vector3(30f, 0f, 5f));
+            var gate = StandInGame.CrusadeGate(new Vector3(30f, 0f, 5f)).BossRoomTrigger;
             Host.Frames(1);
             bool was = Plugin.GatherForBossRoom.Value;
             Plugin.GatherForBossRoom.Value = false;
@@ -97,7 +98,7 @@ namespace SoulstoneCoop.Tests
             var (p2Body, p2Move) = Body(p2);
             p1.transform.position = new Vector3(2f, 0f, 0f);
             p2.transform.position = new Vector3(20f, 0f, 0f);
-            var barrier = Barrier(Vector3.zero, 10f);
+            var barrier = StandInGame.PlayerBarrier(Vector3.zero, 10f);
             var wall = barrier._colliderHolder.GetComponentInChildren<Collider>(true);
 
             barrier.EnableBarrier();
@@ -136,7 +137,7 @@ namespace SoulstoneCoop.Tests
             var (p2Body, p2Move) = Body(p2);
             p1.transform.position = Vector3.zero;
             p2.transform.position = new Vector3(20f, 0f, 0f);
-            var barrier = Barrier(Vector3.zero, 10f);
+            var barrier = StandInGame.PlayerBarrier(Vector3.zero, 10f);
             var wall = barrier._colliderHolder.GetComponentInChildren<Collider>(true);
             barrier.EnableBarrier();
             FixedUpdate();
@@ -162,7 +163,7 @@ namespace SoulstoneCoop.Tests
             Body(p1);
             var (p2Body, p2Move) = Body(p2);
             p2.transform.position = new Vector3(20f, 0f, 0f);
-            var barrier = Barrier(Vector3.zero, 10f);
+            var barrier = StandInGame.PlayerBarrier(Vector3.zero, 10f);
             var wall = barrier._colliderHolder.GetComponentInChildren<Collider>(true);
             bool was = Plugin.OneWayBarriers.Value;
             Plugin.OneWayBarriers.Value = false;
@@ -178,41 +179,6 @@ namespace SoulstoneCoop.Tests
         }
 
         // ---- The scene's part ------------------------------------------------------------------
-
-        /// <summary>A crusade door with its boss-room trigger, idle.</summary>
-        private static InteractableOneTimeTrigger BossRoomGate(Vector3 at)
-        {
-            var doorGo = new GameObject("CrusadeDoor");
-            doorGo.transform.position = at;
-            var triggerGo = new GameObject("BossRoomTrigger");
-            triggerGo.transform.SetParent(doorGo.transform, false);
-            var trigger = triggerGo.AddComponent<InteractableOneTimeTrigger>();
-            trigger.State = InteractableTriggerState.IDLE;
-            var door = doorGo.AddComponent<CrusadeDoorObject>();
-            door.BossRoomTrigger = trigger;
-            return trigger;
-        }
-
-        /// <summary>A player barrier with four wall colliders at the radius, lowered.</summary>
-        internal static CrusadePlayerBarrier Barrier(Vector3 center, float radius)
-        {
-            var go = new GameObject("PlayerBarrier");
-            go.transform.position = center;
-            var holder = new GameObject("Colliders");
-            holder.transform.SetParent(go.transform, false);
-            foreach (var dir in new[] { Vector3.right, Vector3.left, Vector3.forward, Vector3.back })
-            {
-                var w = new GameObject("Wall");
-                w.layer = WallLayer;
-                w.transform.SetParent(holder.transform, false);
-                w.transform.localPosition = dir * radius;
-                w.AddComponent<BoxCollider>().size = new Vector3(1f, 3f, 1f);
-            }
-            holder.SetActive(false);
-            var barrier = go.AddComponent<CrusadePlayerBarrier>();
-            barrier._colliderHolder = holder;
-            return barrier;
-        }
 
         /// <summary>The hero's body: a solid collider and a character movement with every layer in its mask.</summary>
         private static (Collider, CharacterMovement) Body(Entity hero)

@@ -80,18 +80,7 @@ namespace SoulstoneCoop.Tests
         private static MapSurviveForSecondsAgainstEnemiesTask Task(float radius)
         {
             var task = new GameObject("VoidPresence").AddComponent<MapSurviveForSecondsAgainstEnemiesTask>();
-            var barrier = new GameObject("Barrier").AddComponent<CrusadePlayerBarrier>();
-            var walls = new GameObject("Walls");
-            walls.transform.SetParent(barrier.transform, false);
-            foreach (var at in new[] { Vector3.right, Vector3.left, Vector3.forward, Vector3.back })
-            {
-                var wall = new GameObject("Wall");
-                wall.transform.SetParent(walls.transform, false);
-                wall.transform.localPosition = at * radius;
-                wall.AddComponent<BoxCollider>();
-            }
-            barrier._colliderHolder = walls;
-            task._playerBarrierInstance = barrier;
+            task._playerBarrierInstance = StandInGame.PlayerBarrier(Vector3.zero, radius);
             return task;
         }
 

@@ -538,6 +538,9 @@ namespace SoulstoneCoop.Tests
                     crusade.Open(null, false);
                     Say($"{n} done open={crusade.IsOpen}");
                     return true;
+                case "crusadegate":
+                    StandInGame.CrusadeGate(new Vector3(Arg(0), 0f, Arg(1)));
+                    break;
                 case "hurt":
                     StandInGame.Hit(null, me, Arg(0));
                     break;

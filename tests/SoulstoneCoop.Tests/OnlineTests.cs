@@ -487,7 +487,39 @@ namespace SoulstoneCoop.Tests
             task.OnTriggerInteracted();                 // the host's hero is on its altar at once
 
             Assert.NotNull(_guest.WaitFor("[Tasks] host's task #1 'EliteAltar(Clone)' made here"));
-            Assert.NotNull(_guest.WaitFor("[Tasks] host's task #1 activated: its barrier here none."));
+            Assert.NotNull(_guest.WaitFor("[Tasks] host's task #1 activated: its barrier here on."));
+        }
+
+        [Fact]
+        public void TheHostsEliteAltarScoreReachesTheGuestsCopy()
+        {
+            MatchTogether();
+            var task = (MapKillElitesInAreaTask)StandInGame.StartTask();
+            task.OnTriggerInteracted();                 // its barrier rises: five elites to kill
+            Assert.NotNull(_guest.WaitFor("activated: its barrier here on."));
+
+            task._eliminationObjective.Current = 2;     // two of them killed
+
+            Assert.NotNull(_guest.WaitFor("score 2/5: kept here."));
+        }
+
+        [Fact]
+        public void AfterTheHostEntersTheBossRoomTheGuestsHeroStaysInTheArenaOnBothPCs()
+        {
+            MatchTogether();
+            var arena = new Vector3(40f, 0f, 40f);
+            var map = new GameObject("CrusadeGameManager").AddComponent<CrusadeGameManager>();
+            var gate = StandInGame.CrusadeGate(arena);
+            _guest.Do("crusadegate 40 40");
+
+            gate.BossRoomTrigger.State = InteractableTriggerState.NotInteractable;   // the host's hero went in
+            map.UpdateAll();
+            Assert.NotNull(_guest.WaitFor("[Crusade] host's boss room: 1 hero(es) of this PC moved into the arena (40,40)."));
+            OnlineGame.Run(5f);
+
+            var state = _guest.State();
+            Assert.True((Position(state, "players", 0) - arena).magnitude < 1f, state);
+            Assert.True((Host.Player(2).transform.position - arena).magnitude < 1f, "on the host at " + Host.Player(2).transform.position);
         }
 
         [Fact]
