@@ -54,7 +54,8 @@ p2._character.CurrentDashCharges = 1;
 StandInGame.Seconds(2.5f);
 var p2Bar = GameObject.Find("CoopSkills_P2");
 Console.WriteLine("[example] P2's bottom bar shows: " + (p2Bar == null ? "(no bar)" :
-    string.Join(", ", p2Bar.GetComponentsInChildren<SkillBarItemReferencesSurvivors>(true).Select(s => s.SlotSkill?.SkillName).Where(n => n != null))));
+    string.Join(", ", p2Bar.GetComponentsInChildren<SkillBarItemReferencesSurvivors>(true).Where(s => s.SlotSkill != null)
+        .Select(s => $"{s.SlotSkill.SkillName} (icon {(s.SkillIcon.enabled ? s.SkillIcon.sprite?.name : "none")})"))));
 
 Console.WriteLine("[example] P2 aims with the right stick, straight up");
 pad2.rightStick.Set(new Vector2(0f, 1f));
@@ -88,6 +89,12 @@ var circle = StandInGame.Circle(new Vector3(30f, 0f, 5f));
 p2.transform.position = new Vector3(30f, 0f, 5f);
 StandInGame.Frames(2);
 Console.WriteLine($"[example] the circle is held by {(circle.InteractingEntity != null ? circle.InteractingEntity.name : "nobody")}");
+var playerIcons = MinimapManager._activeMinimap.MinimapIconHolderPlayerPriority;
+foreach (var window in new[] { "Minimap_1", "Minimap_2" })
+{
+    var copies = GameObject.Find(window)?.GetComponentsInChildren<MinimapItemReferences>() ?? Array.Empty<MinimapItemReferences>();
+    Console.WriteLine($"[example] {window} shows {copies.Count(c => playerIcons.Find(c.name.Replace("(Clone)", "")) != null)} of the players' {playerIcons.childCount} icons");
+}
 
 Console.WriteLine("[example] P1 opens the big map, then closes it");
 StandInGame.ExpandMap(true);
@@ -130,5 +137,6 @@ StandInGame.Hit(enemy, p2, 30f);
 Console.WriteLine($"[example] P2 health {p2._health.CurrentHealth:0}");
 StandInGame.Hit(enemy, p2, 200f);
 StandInGame.Seconds(1f);
+Console.WriteLine($"[example] P2 is down; the revive zone {(GameObject.Find("CoopReviveZone") is GameObject zone ? "stands at " + zone.transform.position : "is missing")}");
 Console.WriteLine("[example] done");
 return 0;

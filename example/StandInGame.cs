@@ -78,7 +78,16 @@ namespace Example
             input.UIMap.Enable();
             input.GameplayMap = new InputActionMap("Gameplay");
             input.PlayerInput = ui.AddComponent<PlayerInput>();
+            // The button icons of the game's pads: one icon set, a sprite per input action.
+            var buttons = new GamepadInputSprites();
+            foreach (var action in new[] { "Submit", "Cancel", "Skip" })
+                buttons.SpritePerAction[action] = Picture("gamepad_" + action, Color.white);
+            input.GamepadInputSprites = new Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppReferenceArray<GamepadInputSprites>(new[] { buttons });
             ui.AddComponent<MainUIManager>().InputManager = input;
+
+            // Unity's built-in shaders, which every game has.
+            new Shader { name = "UI/Default" };
+            new Shader { name = "Sprites/Default" };
 
             // The player's options and the save utility with its provider (where the saves live).
             Global.GamePreferences = new GamePreferences { MinimapOpacity = 1f };
@@ -166,8 +175,8 @@ namespace Example
 
         /// <summary>
         /// The game's assets: in its Resources folder, each hero's model under its default skin
-        /// ("Characters/SKIN", with a collider) and each skill's prefab ("Skill-Prefabs/NAME", a skill
-        /// of that name); the heroes' prefab carries a hero's model and its dash effect (its
+        /// ("Characters/SKIN", with a collider), each skill's prefab ("Skill-Prefabs/NAME", a skill
+        /// of that name) and icon ("PowerUpIcons/NAME"; and the placeholder); the heroes' prefab carries a hero's model and its dash effect (its
         /// afterimage prefab, a mesh, and the effect's numbers).
         /// </summary>
         private static void GameAssets()
@@ -204,7 +213,19 @@ namespace Example
                 skill.transform.SetParent(_assets.transform, false);
                 skill.AddComponent<Skill>().SkillName = name;
                 Resources.Add("Skill-Prefabs/" + name, skill);
+                Resources.Add("PowerUpIcons/" + name, Picture("icon_" + name, Color.white));
             }
+            Resources.Add("PowerUpIcons/Placeholder", Picture("icon_placeholder", Color.gray));
+        }
+
+        /// <summary>A picture of the game's: an 8x8 sprite of one colour, by name.</summary>
+        private static Sprite Picture(string name, Color color)
+        {
+            var tex = new Texture2D(8, 8) { name = name };
+            tex.SetPixels(Enumerable.Repeat(color, 64).ToArray());
+            var sprite = Sprite.Create(tex, new Rect(0f, 0f, 8f, 8f), new Vector2(0.5f, 0.5f));
+            sprite.name = name;
+            return sprite;
         }
 
         /// <summary>A hero's model: its references, a rig with the heroes' animator, and under it a skinned body 2 m tall.</summary>
@@ -488,10 +509,10 @@ namespace Example
         /// (1920x1080) with the gameplay panel (P1's bottom bar: health, six skill slots and the rune
         /// slot, dash, Death Guard, the unique-skill holder and the level row; the dash charge panel;
         /// the screen crosshair), the power-up panel's side pieces, the pending level-ups indicator,
-        /// the world-space panels of overhead health bars and combat numbers, the level-up panel's
-        /// option cards and skill replace items, and the minimap. Each frame
-        /// the interface gives a new overhead bar its picture, draws new minimap icons and updates
-        /// its panels.
+        /// the world-space panels of overhead health bars and combat numbers with their camera, the
+        /// level-up panel's option cards and skill replace items, and the minimap with its three icon
+        /// holders. Each frame the interface gives a new overhead bar its picture, draws new minimap
+        /// icons in their holders and updates its panels.
         /// </summary>
         public static void MatchInterface()
         {
@@ -565,10 +586,17 @@ namespace Example
             for (int i = 0; i < 2; i++)
                 panel.ReplaceableSkillItems.Add(Rect("ReplaceItem", row, new Vector2(i * 120f, 0f), new Vector2(100f, 100f)).gameObject.AddComponent<LevelUpPanelReplaceableSkillItem>());
 
+            // The world-space panels and the camera that draws them (orthographic, 100 m before them).
+            var worldUi = new GameObject("WorldUICamera").AddComponent<Camera>();
+            worldUi.transform.position = ui.transform.position + new Vector3(0f, 0f, -100f);
+            worldUi.orthographic = true;
+            worldUi.orthographicSize = 5.4f;
             var bars = new GameObject("WorldSpaceHealthBars");
             bars.transform.SetParent(ui.transform, false);
             ui.WorldSpaceHealthBarPanel = bars.AddComponent<WorldSpaceOverheadHealthBarPanelManager>();
+            ui.WorldSpaceHealthBarPanel.WorldUICamera = worldUi;
             ui.WorldSpaceOverheadCombatTextPanel = new GameObject("CombatTextPanel").AddComponent<WorldSpaceOverheadCombatTextPanelManager>();
+            ui.WorldSpaceOverheadCombatTextPanel.Setup(ui.GameplayCamera, worldUi);
 
             // The minimap panel over a 200-unit map (-100..100 of the world), at the options' opacity:
             // the map image in the corner holder; the centre holder takes it while the map is expanded.
@@ -580,6 +608,9 @@ namespace Example
             map.CenterHolder = Rect("Center", minimap, Vector2.zero, new Vector2(800f, 800f));
             map.CenterHolder.gameObject.SetActive(false);
             map.MinimapImage = Rect("Map", map.CornerHolder, Vector2.zero, new Vector2(200f, 200f)).gameObject.AddComponent<Image>();
+            map.MinimapIconHolderLowPriority = Rect("IconsLow", map.MinimapImage.transform, Vector2.zero, new Vector2(200f, 200f));
+            map.MinimapIconHolderHighPriority = Rect("IconsHigh", map.MinimapImage.transform, Vector2.zero, new Vector2(200f, 200f));
+            map.MinimapIconHolderPlayerPriority = Rect("IconsPlayers", map.MinimapImage.transform, Vector2.zero, new Vector2(200f, 200f));
             MinimapManager._minWorldPosition = new Vector3(-100f, 0f, -100f);
             MinimapManager._maxWorldPosition = new Vector3(100f, 0f, 100f);
             MinimapManager._activeMinimap = map;
@@ -606,8 +637,8 @@ namespace Example
         }
 
         /// <summary>
-        /// The level-up panel's own overlay canvas (1920x1080) with its popup, which the game fades in
-        /// and out through the popup's animation group.
+        /// The level-up panel's own overlay canvas (1920x1080) with its popup (and the prompt of its
+        /// Skip button), which the game fades in and out through the popup's animation group.
         /// </summary>
         private static void LevelUpPopup(LevelUpPanelManager panel)
         {
@@ -616,6 +647,10 @@ namespace Example
             panel.Canvas = canvas.AddComponent<Canvas>();
             panel.Canvas.renderMode = RenderMode.ScreenSpaceOverlay;
             panel.PowerUpAnimation = Rect("PowerUpPopup", canvas.transform, Vector2.zero, new Vector2(1500f, 600f)).gameObject.AddComponent<GameSmithing.UIDeltaTimeAnimationGroup>();
+            // The prompt of its Skip button: the button's icon on the device in use.
+            var prompt = Rect("SkipPrompt", panel.PowerUpAnimation.transform, new Vector2(0f, -260f), new Vector2(40f, 40f)).gameObject.AddComponent<GamepadSpriteAdjuster>();
+            prompt.Image = prompt.gameObject.AddComponent<Image>();
+            prompt.Action = "Skip";
         }
 
         /// <summary>The game's per-frame update of its level-up panel, in a match (GameplayUIManager runs it).</summary>
@@ -1067,7 +1102,8 @@ namespace Example
     /// <summary>
     /// The match interface's part each frame: a new overhead bar gets the bar's picture (its hull
     /// sprite, drawn by the bar shader with its texture), each minimap icon without a view gets its
-    /// view with the icons' picture, and the overhead panels and the minimap update.
+    /// view with the icons' picture in the holder of its kind, and the overhead panels and the
+    /// minimap update.
     /// </summary>
     public class InterfaceRules : MonoBehaviour
     {
@@ -1095,6 +1131,7 @@ namespace Example
                 var go = new GameObject("MinimapIcon" + item.ItemId);
                 var refs = go.AddComponent<MinimapItemReferences>();
                 refs.RectTransform = go.AddComponent<RectTransform>();
+                refs.RectTransform.SetParent(HolderOf(item), false);
                 var image = go.AddComponent<Image>();
                 image.sprite = IconSprite();
                 image.color = new Color(1f, 1f, 1f, 0.8f);
@@ -1103,6 +1140,16 @@ namespace Example
             ui.WorldSpaceHealthBarPanel?.OnUpdate();
             ui.WorldSpaceOverheadCombatTextPanel?.OnUpdate();
             MinimapManager.OnUpdate();
+        }
+
+        // The holder of an icon's kind: the players' icons, the enemies', and the rest (the tasks').
+        private static RectTransform HolderOf(MinimapItem item)
+        {
+            var map = MinimapManager._activeMinimap;
+            if (map == null) return null;
+            if (item.TransformToFollow != null && item.TransformToFollow.GetComponent<Entity>() is Entity e && e.IsPlayer())
+                return map.MinimapIconHolderPlayerPriority;
+            return item.Type == MinimapIconType.Enemy ? map.MinimapIconHolderLowPriority : map.MinimapIconHolderHighPriority;
         }
 
         // The minimap icons' picture (one sprite for every icon): a white 8x8 square.

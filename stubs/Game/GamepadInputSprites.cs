@@ -8,4 +8,6 @@ public class GamepadInputSprites : Il2CppSystem.Object
     public GamepadInputSprites(IntPtr pointer) : base(pointer) { }
 
     public GamepadType GamepadType;
+    // The button sprite of each input action, by the action's name.
+    public Il2CppSystem.Collections.Generic.Dictionary<string, UnityEngine.Sprite> SpritePerAction = new();
 }

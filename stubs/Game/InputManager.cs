@@ -64,5 +64,10 @@ public class InputManager : MonoBehaviour
 
     public GamepadType GetGamepadType(Gamepad gamepad) => GamepadInputType;
 
-    public Sprite GetGamepadSpritePerAction(string actionName) => null;
+    // The current icon set's sprite of the action's button, or null.
+    public Sprite GetGamepadSpritePerAction(string actionName)
+    {
+        var sprites = GetCurrentGamepadInputSprites();
+        return sprites != null && actionName != null && sprites.SpritePerAction.TryGetValue(actionName, out var sprite) ? sprite : null;
+    }
 }

@@ -43,15 +43,19 @@ public class LevelUpPanelManager : MonoBehaviour
     /// <summary>How many times the panel opened.</summary>
     public int OpenCount;
 
-    public void OpenPopup() { OpenCount++; }
+    // The popup is shown when it opens, and hidden when it is closed or the last waiting pick is
+    // made (the pick's own request is still queued then).
+    public void OpenPopup() { OpenCount++; Show(1f); }
 
     public void SetupPopup(bool ignoreSkills, bool reroll, bool keepSelection) { }
 
-    public void ForceClosePopUp() { }
+    public void ForceClosePopUp() => Show(0f);
 
     public void OnUpdate(bool isPaused, bool endGamePanelActive) { }
 
-    public void OnOptionSelected(PowerUpData powerUpCollected) { }
+    public void OnOptionSelected(PowerUpData powerUpCollected) { if (PowerUpRequests.Count <= 1) Show(0f); }
+
+    private void Show(float visibility) { if (PowerUpAnimation != null) PowerUpAnimation.TargetVisibility = visibility; }
 
     public void OnToggleIgnoreActiveSkills() => IgnoreActiveSkills = !IgnoreActiveSkills;
 

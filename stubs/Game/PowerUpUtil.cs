@@ -1,6 +1,6 @@
 // Stand-in for the game's PowerUpUtil (Assembly-CSharp): applying power-up cards to a hero, only the
-// members the plug-in uses. Applying and loading icons are the game's: the stand-in changes nothing and
-// has no icons.
+// members the plug-in uses. Applying is the game's: the stand-in changes nothing. A power-up's icon is
+// loaded from the host's Resources ("PowerUpIcons/ID"; the placeholder is "PowerUpIcons/Placeholder").
 using System;
 using UnityEngine;
 
@@ -15,7 +15,8 @@ public static class PowerUpUtil
 
     public static void Remove(PowerUpData powerUp, Entity entity) { }
 
-    public static Sprite GetOrLoadPowerUpSprite(PowerUpData powerUp) => null;
+    public static Sprite GetOrLoadPowerUpSprite(PowerUpData powerUp) => powerUp != null ? Resources.Load<Sprite>("PowerUpIcons/" + powerUp.Id) : null;
 
-    public static Sprite GetOrLoadPowerUpSprite(string id, SkillIconFallback fallback) => null;
+    public static Sprite GetOrLoadPowerUpSprite(string id, SkillIconFallback fallback) =>
+        Resources.Load<Sprite>("PowerUpIcons/" + id) ?? (fallback == SkillIconFallback.Placeholder ? Resources.Load<Sprite>("PowerUpIcons/Placeholder") : null);
 }

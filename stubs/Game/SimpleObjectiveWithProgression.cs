@@ -15,4 +15,7 @@ public class SimpleObjectiveWithProgression : SimpleObjective
     public int Total;
 
     public override float GetCurrentProgressPercent() => Total > 0 ? Math.Clamp((float)Current / Total, 0f, 1f) : (Completed ? 1f : 0f);
+
+    // Complete once its progress is full, as its progress bar shows.
+    public override bool IsComplete() => GetCurrentProgressPercent() >= 1f;
 }

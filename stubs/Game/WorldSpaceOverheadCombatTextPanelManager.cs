@@ -28,5 +28,16 @@ public class WorldSpaceOverheadCombatTextPanelManager : MonoBehaviour
 
     public void RequestCombatTextWithString(CombatTextType type, Transform transform, string text, bool isCritical) { }
 
-    public void OnUpdate() { }
+    // Each frame: every number is placed where the gameplay camera shows its point, on the world UI
+    // camera's plane through this panel.
+    public void OnUpdate()
+    {
+        if (GameplayCamera == null || WorldUICamera == null) return;
+        for (int i = 0; i < ActiveItems.Count; i++)
+        {
+            var item = ActiveItems[i];
+            if (item != null)
+                item.transform.position = WorldSpaceOverheadHealthBarPanelManager.Place(GameplayCamera, WorldUICamera, transform, item.TransformToFollowPosition);
+        }
+    }
 }

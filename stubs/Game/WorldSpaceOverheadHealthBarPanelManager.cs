@@ -27,5 +27,26 @@ public class WorldSpaceOverheadHealthBarPanelManager : MonoBehaviour
         panel.ActiveItems.Add(item);
     }
 
-    public void OnUpdate() { }
+    // Each frame: every bar is placed over what it follows (at its offset), where the gameplay camera
+    // shows that point, on the world UI camera's plane through this panel.
+    public void OnUpdate()
+    {
+        var gameplay = GameManagerUtil.GameplayUIManager != null ? GameManagerUtil.GameplayUIManager.GameplayCamera : null;
+        if (gameplay == null || WorldUICamera == null) return;
+        for (int i = 0; i < ActiveItems.Count; i++)
+        {
+            var item = ActiveItems[i];
+            if (item != null && item.TransformToFollow != null)
+                item.transform.position = Place(gameplay, WorldUICamera, transform, item.TransformToFollow.position + item.Offset);
+        }
+    }
+
+    // The point of the world UI camera's plane through the panel that shows where the gameplay
+    // camera shows the world point.
+    internal static Vector3 Place(Camera gameplay, Camera worldUi, Transform panel, Vector3 world)
+    {
+        var screen = gameplay.WorldToScreenPoint(world);
+        float depth = Vector3.Dot(panel.position - worldUi.transform.position, worldUi.transform.forward);
+        return worldUi.ScreenToWorldPoint(new Vector3(screen.x, screen.y, depth));
+    }
 }

@@ -254,10 +254,13 @@ namespace SoulstoneCoop.Tests
                 var panel = GameManagerUtil.GameplayUIManager.LevelUpPanel;
                 StandInGame.PickUpXp(Host.Player(2), 40f);         // two levels: P1's pick, then P2's
                 Host.Seconds(0.5f);
+                im.ActiveInputType = ActiveInputType.KeyboardAndMouse;   // the mouse moved last
 
                 panel.SetupPopup(panel.IgnoreActiveSkills, false, false);
                 Host.Frames(1);
                 Assert.Equal(ActiveInputType.Gamepad, im.ActiveInputType);
+                var prompt = panel.PowerUpAnimation.GetComponentInChildren<GamepadSpriteAdjuster>();
+                Assert.Equal("gamepad_Skip", prompt.Image.sprite?.name);     // redrawn with the pad's icon
 
                 panel.OnOptionSelected(ScriptableObject.CreateInstance<PowerUpData>());
                 panel.PowerUpRequests.RemoveAt(0);

@@ -40,22 +40,17 @@ namespace SoulstoneCoop.Tests
         public void WithoutTheGamesDecalTheRingIsBuiltOnTheFloorUnderTheHero()
         {
             var p1 = Host.Match(2);
-            var shader = new Shader { name = "UI/Default" };
-            try
-            {
-                var floor = new GameObject("Floor");
-                floor.transform.position = new Vector3(0f, -0.7f, 0f);
-                floor.AddComponent<BoxCollider>().size = new Vector3(100f, 1f, 100f);
-                p1.transform.position = new Vector3(3f, 0f, 4f);
-                Host.Frames(1);
+            var floor = new GameObject("Floor");
+            floor.transform.position = new Vector3(0f, -0.7f, 0f);
+            floor.AddComponent<BoxCollider>().size = new Vector3(100f, 1f, 100f);
+            p1.transform.position = new Vector3(3f, 0f, 4f);
+            Host.Frames(1);
 
-                var ring = GameObject.Find("CoopPlayerRing_P1");
-                Assert.NotNull(ring);
-                Assert.Equal(3, ring.transform.childCount);
-                Assert.True(new Vector3(3f, -0.15f, 4f) == ring.transform.position);
-                Assert.NotNull(GameObject.Find("CoopPlayerRing_P2"));
-            }
-            finally { Object.Destroy(shader); }
+            var ring = GameObject.Find("CoopPlayerRing_P1");
+            Assert.NotNull(ring);
+            Assert.Equal(3, ring.transform.childCount);
+            Assert.True(new Vector3(3f, -0.15f, 4f) == ring.transform.position);
+            Assert.NotNull(GameObject.Find("CoopPlayerRing_P2"));
         }
 
         [Fact]

@@ -185,11 +185,17 @@ namespace SoulstoneCoop.Tests
                 p2.transform.position = new Vector3(60f, 0f, 0f);
                 StandInGame.MatchInterface();
                 var corner = MinimapManager._activeMinimap.CornerHolder;
-                Host.Seconds(0.5f);
+                Host.Seconds(1.5f);
                 Assert.Equal(0f, corner.GetComponent<CanvasGroup>().alpha);
                 Assert.True(GameObject.Find("Minimap_1").activeSelf);
                 Assert.True(GameObject.Find("Minimap_2").activeSelf);
                 Assert.True(Host.Logged("[Minimap] split minimaps: map 200x200 units"));
+                // Each window shows the players' icons, copied from the game's player holder.
+                var players = MinimapManager._activeMinimap.MinimapIconHolderPlayerPriority;
+                Assert.Equal(2, players.childCount);
+                foreach (var window in new[] { "Minimap_1", "Minimap_2" })
+                    for (int i = 0; i < players.childCount; i++)
+                        Assert.Contains(GameObject.Find(window).GetComponentsInChildren<MinimapItemReferences>(), c => c.name == players.GetChild(i).name + "(Clone)");
 
                 p2.transform.position = new Vector3(3f, 0f, 0f);
                 Host.Seconds(0.5f);

@@ -1,7 +1,7 @@
 // CoopWorldUi: while the screen is split, the world UI of P2 (health bars with their icons, damage
 // numbers), placed by the game through P1's camera, is moved into P2's view and onto that view's layer,
 // after the game's own positioning.
-using ECM2.Characters;
+using Example;
 using UnityEngine;
 using Xunit;
 
@@ -14,29 +14,25 @@ namespace SoulstoneCoop.Tests
         {
             Fixed(() =>
             {
-                Host.Match(2);
+                var (panel, main) = SplitMatch();
                 var p2 = Host.Player(2);
-                p2.transform.position = new Vector3(60f, 0f, 0f);
-                var (panel, ui) = BarPanel();
-                var main = Host.GameUpdates();
-                Host.Seconds(0.5f);
-                Assert.True(Host.Logged("[Split] screen split: 2 players, Fixed."));
-                var bar = Bar(panel, p2, main, ui);
+                var bar = BarOf(panel, p2);
                 var icon = Icon(bar);
-                var p1Bar = Bar(panel, Host.Player(1), main, ui);
-                var p1At = p1Bar.transform.position;
+                var p1Bar = BarOf(panel, Host.Player(1));
 
-                panel.OnUpdate();
+                Host.Frames(1);
 
-                var target = p2.transform.position + bar.Offset;
-                var want = View(1).WorldToScreenPoint(target);
-                var drawn = ui.WorldToScreenPoint(bar.transform.position);
+                var want = View(1).WorldToScreenPoint(p2.transform.position + bar.Offset);
+                var drawn = panel.WorldUICamera.WorldToScreenPoint(bar.transform.position);
                 Assert.Equal(want.x, drawn.x, 1);
                 Assert.Equal(want.y, drawn.y, 1);
                 int layer = ViewLayer(1);
                 Assert.Equal(layer, bar.gameObject.layer);
                 Assert.Equal(layer, icon.gameObject.layer);
-                Assert.Equal(p1At, p1Bar.transform.position);
+                // P1's bar stays where the game put it, as P1's camera shows P1.
+                want = main.WorldToScreenPoint(Host.Player(1).transform.position + p1Bar.Offset);
+                drawn = panel.WorldUICamera.WorldToScreenPoint(p1Bar.transform.position);
+                Assert.Equal(want.x, drawn.x, 1);
                 Assert.Equal(0, p1Bar.gameObject.layer);
             });
         }
@@ -46,20 +42,15 @@ namespace SoulstoneCoop.Tests
         {
             Fixed(() =>
             {
-                Host.Match(2);
+                var (panel, _) = SplitMatch();
                 var p2 = Host.Player(2);
-                p2.transform.position = new Vector3(60f, 0f, 0f);
-                var (panel, ui) = BarPanel();
-                var main = Host.GameUpdates();
-                Host.Seconds(0.5f);
-                var bar = Bar(panel, p2, main, ui);
+                var bar = BarOf(panel, p2);
                 var icon = Icon(bar);
-                panel.OnUpdate();
+                Host.Frames(1);
                 Assert.NotEqual(0, bar.gameObject.layer);
 
                 p2.transform.position = new Vector3(3f, 0f, 0f);
                 Host.Seconds(0.5f);
-                panel.OnUpdate();
 
                 Assert.Equal(0, bar.gameObject.layer);
                 Assert.Equal(0, icon.gameObject.layer);
@@ -71,54 +62,39 @@ namespace SoulstoneCoop.Tests
         {
             Fixed(() =>
             {
-                Host.Match(2);
+                SplitMatch();
                 var p2 = Host.Player(2);
-                p2.transform.position = new Vector3(60f, 0f, 0f);
-                var (_, ui) = BarPanel();
-                var numbers = new GameObject("CombatTexts").AddComponent<WorldSpaceOverheadCombatTextPanelManager>();
-                numbers.WorldUICamera = ui;
-                var main = Host.GameUpdates();
-                Host.Seconds(0.5f);
-                var number = new GameObject("Number").AddComponent<WorldSpaceOverheadCombatTextItemReferences>();
-                number.transform.SetParent(numbers.transform, false);
-                number.TransformToFollowPosition = p2.transform.position + Vector3.up;
-                number.transform.position = AsTheGamePlaces(number.TransformToFollowPosition, main, ui);
-                numbers.ActiveItems.Add(number);
+                var numbers = GameManagerUtil.GameplayUIManager.WorldSpaceOverheadCombatTextPanel;
 
-                numbers.OnUpdate();
+                var number = StandInGame.HitWithNumber(Host.Player(1), p2, 10f, false).GetComponentInParent<WorldSpaceOverheadCombatTextItemReferences>();
+                Host.Frames(1);
 
                 var want = View(1).WorldToScreenPoint(number.TransformToFollowPosition);
-                var drawn = ui.WorldToScreenPoint(number.transform.position);
+                var drawn = numbers.WorldUICamera.WorldToScreenPoint(number.transform.position);
                 Assert.Equal(want.x, drawn.x, 1);
                 Assert.Equal(want.y, drawn.y, 1);
                 Assert.Equal(ViewLayer(1), number.gameObject.layer);
             });
         }
 
-        // The match's world-space health bars and the orthographic camera that draws the world UI.
-        private static (WorldSpaceOverheadHealthBarPanelManager, Camera) BarPanel()
+        // A match with the game's interface, P2 60 m away: the screen splits and each hero has its
+        // bar. Returns the bars' panel and P1's camera.
+        private static (WorldSpaceOverheadHealthBarPanelManager, Camera) SplitMatch()
         {
-            var camGo = new GameObject("WorldUICamera");
-            camGo.transform.position = new Vector3(0f, 0f, -100f);
-            var ui = camGo.AddComponent<Camera>();
-            ui.orthographic = true;
-            ui.orthographicSize = 5.4f;
-            var panel = new GameObject("HealthBars").AddComponent<WorldSpaceOverheadHealthBarPanelManager>();
-            panel.WorldUICamera = ui;
-            GameManagerUtil.GameplayUIManager.WorldSpaceHealthBarPanel = panel;
-            return (panel, ui);
+            Host.Match(2);
+            Host.Player(2).transform.position = new Vector3(60f, 0f, 0f);
+            StandInGame.MatchInterface();
+            var main = Host.GameUpdates();
+            Host.Seconds(1.1f);
+            Assert.True(Host.Logged("[Split] screen split: 2 players, Fixed."));
+            return (GameManagerUtil.GameplayUIManager.WorldSpaceHealthBarPanel, main);
         }
 
-        // A hero's bar, where the game puts it: over the hero as P1's camera shows it.
-        private static WorldSpaceOverheadHealthBarItemReferences Bar(WorldSpaceOverheadHealthBarPanelManager panel, Entity hero, Camera main, Camera ui)
+        private static WorldSpaceOverheadHealthBarItemReferences BarOf(WorldSpaceOverheadHealthBarPanelManager panel, Entity hero)
         {
-            var bar = new GameObject("HealthBar").AddComponent<WorldSpaceOverheadHealthBarItemReferences>();
-            bar.transform.SetParent(panel.transform, false);
-            bar.TransformToFollow = hero.transform;
-            bar.Offset = new Vector3(0f, 2f, 0f);
-            bar.transform.position = AsTheGamePlaces(hero.transform.position + bar.Offset, main, ui);
-            panel.ActiveItems.Add(bar);
-            return bar;
+            foreach (var item in panel.ActiveItems)
+                if (item.TransformToFollow == hero.transform) return item;
+            return null;
         }
 
         // A status icon on the bar.
@@ -128,12 +104,6 @@ namespace SoulstoneCoop.Tests
             icon.transform.SetParent(bar.transform, false);
             bar.AbnormalStatusItems.Add(icon);
             return icon;
-        }
-
-        private static Vector3 AsTheGamePlaces(Vector3 world, Camera main, Camera ui)
-        {
-            var screen = main.WorldToScreenPoint(world);
-            return ui.ScreenToWorldPoint(new Vector3(screen.x, screen.y, 100f));
         }
 
         private static Camera View(int k) => GameObject.Find("CoopView" + k).GetComponent<Camera>();

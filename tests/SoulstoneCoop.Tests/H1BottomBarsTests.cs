@@ -48,6 +48,7 @@ namespace SoulstoneCoop.Tests
             var p2Slots = Slots(hud, "CoopSkills_P2");
             Assert.Same(p2Skills[0], p2Slots[0].SlotSkill);
             Assert.Same(p2Skills[1], p2Slots[1].SlotSkill);
+            Assert.Equal("icon_Arrow", p2Slots[0].SkillIcon.sprite.name);
             Assert.Null(p2Slots[2].SlotSkill);
             Assert.Equal(0.25f, p2Slots[1].CooldownFill.fillAmount, 3);
             Assert.Same(p1Skill, Slots(hud, "CoopSkills_P1")[0].SlotSkill);

@@ -139,18 +139,17 @@ namespace SoulstoneCoop.Tests
             return panel;
         }
 
-        /// <summary>The popup has faded out (the pick was made): the game's animation group is back at nothing.</summary>
+        /// <summary>The game closes the popup, and it has faded out: its animation group is back at nothing.</summary>
         public static void Hide(LevelUpPanelManager panel)
         {
-            panel.PowerUpAnimation.TargetVisibility = 0f;
+            panel.ForceClosePopUp();
             panel.PowerUpAnimation.CurrentTime = 0f;
         }
 
-        /// <summary>The popup has faded in: the game's animation group reached full visibility.</summary>
+        /// <summary>The game opens the popup, and it has faded in: its animation group reached full visibility.</summary>
         public static void Show(LevelUpPanelManager panel)
         {
             panel.OpenPopup();
-            panel.PowerUpAnimation.TargetVisibility = 1f;
             panel.PowerUpAnimation.CurrentTime = 1f;
         }
     }

@@ -193,6 +193,15 @@ namespace SoulstoneCoop.Tests
             Global.PlayerProfile.MapProgression.MapProgression.Add(new PlayerProfileMapProgressionData { MapId = StandInGame.MapId });
         }
 
+        /// <summary>A Mastery match instead: its manager with the main objective (its boss), no survivors manager.</summary>
+        public static MasteryGameManager MasteryMatch()
+        {
+            GameManagerUtil.GameData.SurvivorsGameManager = null;
+            var mastery = new GameObject("MasteryGameManager").AddComponent<MasteryGameManager>();
+            mastery.MainObjective = new SimpleObjectiveWithProgression("KillTheMaster", 0, 1);
+            return mastery;
+        }
+
         /// <summary>One frame, at the wall clock's pace (60 a second).</summary>
         public static void Frame() => StandInGame.PacedFrame();
 
@@ -538,6 +547,9 @@ namespace SoulstoneCoop.Tests
                     crusade.Open(null, false);
                     Say($"{n} done open={crusade.IsOpen}");
                     return true;
+                case "mastery":
+                    OnlineGame.MasteryMatch();
+                    break;
                 case "crusadegate":
                     StandInGame.CrusadeGate(new Vector3(Arg(0), 0f, Arg(1)));
                     break;

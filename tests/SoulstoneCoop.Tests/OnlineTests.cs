@@ -257,6 +257,19 @@ namespace SoulstoneCoop.Tests
         }
 
         [Fact]
+        public void TheHostsMasteryWinCompletesTheGuestsObjective()
+        {
+            MatchTogether();
+            _guest.Do("mastery");
+            var mastery = OnlineGame.MasteryMatch();
+            mastery._bossSpawnFinished = true;
+
+            mastery.MainObjective.Current = 1;          // its boss is down: the progress is full
+
+            Assert.NotNull(_guest.WaitFor("the host won the Mastery: objective 'KillTheMaster' completed here too"));
+        }
+
+        [Fact]
         public void TheGuestsHeroCopyDealsNoDamageOnTheHost()
         {
             MatchTogether();
