@@ -532,6 +532,7 @@ internal static partial class NetCrusade
                     if (c != null) c.Teleport(dpos + off); else e.transform.position = dpos + off;
                     moved++;
                 }
+                if (moved > 0) NetSync.MovedHere();
                 Plugin.Log.LogInfo($"[Crusade] host's boss room: {moved} hero(es) of this PC moved into the arena ({dpos.x:0},{dpos.z:0}).");
             }
             var e2 = GameManagerUtil.PlayerEntity;

@@ -172,8 +172,21 @@ namespace SoulstoneCoop.Online
         private static Vector3 _pull;
         private static int _snaps;
 
+        /// <summary>
+        /// Beim Gast: this PC moved its own hero itself (into the boss room). For a second the host's
+        /// places of it, sent before the host saw the move, don't put it back, and the pull still
+        /// owed to the old place is dropped.
+        /// </summary>
+        internal static void MovedHere()
+        {
+            _heldUntil = Time.unscaledTime + 1f;
+            _pull = Vector3.zero;
+        }
+        private static float _heldUntil;
+
         private static void CorrectMine()
         {
+            if (Time.unscaledTime < _heldUntil) return;
             if (!_targets.TryGetValue(OnlineSession.MyId, out Target t)) return;
             Entity me = GameManagerUtil.PlayerEntity;
             if (me == null) return;

@@ -525,11 +525,16 @@ namespace SoulstoneCoop.Tests
             var gate = StandInGame.CrusadeGate(arena);
             _guest.Do("crusadegate 40 40");
 
+            var copy = Host.Player(2);
+            var start = copy.transform.position;
+
             gate.BossRoomTrigger.State = InteractableTriggerState.NotInteractable;   // the host's hero went in
             map.UpdateAll();
-            Assert.NotNull(_guest.WaitFor("[Crusade] host's boss room: 1 hero(es) of this PC moved into the arena (40,40)."));
-            OnlineGame.Run(5f);
+            float farthest = 0f;                        // how far from where it stood the guest's hero went here
+            OnlineGame.Until(() => (farthest = Mathf.Max(farthest, (copy.transform.position - start).magnitude)) < 0f, 6f);
 
+            Assert.True(_guest.Saw("[Crusade] host's boss room: 1 hero(es) of this PC moved into the arena (40,40)."));
+            Assert.True(farthest < (arena - start).magnitude + 1f, $"the guest's hero went {farthest:0} m on the host");
             var state = _guest.State();
             Assert.True((Position(state, "players", 0) - arena).magnitude < 1f, state);
             Assert.True((Host.Player(2).transform.position - arena).magnitude < 1f, "on the host at " + Host.Player(2).transform.position);
