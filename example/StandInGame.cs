@@ -176,8 +176,9 @@ namespace Example
         /// <summary>
         /// The game's assets: in its Resources folder, each hero's model under its default skin
         /// ("Characters/SKIN", with a collider), each skill's prefab ("Skill-Prefabs/NAME", a skill
-        /// of that name) and icon ("PowerUpIcons/NAME"; and the placeholder); the heroes' prefab carries a hero's model and its dash effect (its
-        /// afterimage prefab, a mesh, and the effect's numbers).
+        /// of that name) and icon ("PowerUpIcons/NAME"; and the placeholder); the heroes' prefab
+        /// carries a hero's model and its dash effect (its afterimage prefab, a mesh, and the
+        /// effect's numbers).
         /// </summary>
         private static void GameAssets()
         {
@@ -219,7 +220,7 @@ namespace Example
         }
 
         /// <summary>A picture of the game's: an 8x8 sprite of one colour, by name.</summary>
-        private static Sprite Picture(string name, Color color)
+        internal static Sprite Picture(string name, Color color)
         {
             var tex = new Texture2D(8, 8) { name = name };
             tex.SetPixels(Enumerable.Repeat(color, 64).ToArray());
@@ -1155,15 +1156,7 @@ namespace Example
         // The minimap icons' picture (one sprite for every icon): a white 8x8 square.
         private static Sprite _icon;
 
-        private static Sprite IconSprite()
-        {
-            if (_icon != null) return _icon;
-            var tex = new Texture2D(8, 8) { name = "MinimapIcons" };
-            tex.SetPixels(Enumerable.Repeat(Color.white, 64).ToArray());
-            _icon = Sprite.Create(tex, new Rect(0f, 0f, 8f, 8f), new Vector2(0.5f, 0.5f));
-            _icon.name = "icon_enemy";
-            return _icon;
-        }
+        private static Sprite IconSprite() => _icon ??= StandInGame.Picture("icon_enemy", Color.white);
     }
 
     /// <summary>The game's per-frame camera update, after the heroes have moved.</summary>
