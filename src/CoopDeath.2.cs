@@ -597,7 +597,7 @@ namespace SoulstoneCoop
                 if (!Plugin.CoopDeathRules.Value || Surrendered || CoopPlayers.Extras.Count == 0
                     || !CoopInput.InMatch() || AliveCount(GameManagerUtil.PlayerEntities) == 0)
                 {
-                    _slowElapsed = -1f;
+                    if (_slowElapsed >= 0f) EndSlowMotion();
                     return true;   // the game's own sequence
                 }
                 StartSlowMotion(__instance.__4__this);

@@ -665,10 +665,9 @@ internal static class CoopDeath
     {
         try
         {
-            // In any of these cases the game's own routine runs and this slow motion stops being
-            // driven.
+            // In any of these cases the game's own routine runs and this slow motion is ended.
             if (!CoopDeathRules.Value || Surrendered || Extras.Count == 0 || !InMatch()
- || AliveCount(GameManagerUtil.PlayerEntities) == 0) { _slowElapsed = -1f; return true; }
+ || AliveCount(GameManagerUtil.PlayerEntities) == 0) { if (_slowElapsed >= 0f) EndSlowMotion(); return true; }
             StartSlowMotion(__instance.__4__this);
             // False ends the coroutine, so the match-ending steps never run.
             __result = false;

@@ -159,9 +159,7 @@ namespace SoulstoneCoop.Tests
         {
             var p1 = Host.Match(2);
             var p2 = AwayFromP1(Host.Player(2));
-            var sequence = new GameObject("DeathSequenceManager").AddComponent<DeathSequenceManager>();
-            sequence.SlowTimeCurve = new AnimationCurve(new Keyframe(0f, 0.2f), new Keyframe(1f, 1f));
-            sequence.SlowTimeDuration = 2f;
+            var sequence = SlowSequence();
             try
             {
                 Kill(p2);
@@ -179,6 +177,33 @@ namespace SoulstoneCoop.Tests
                 Assert.Equal(-1, routine.__1__state);
             }
             finally { Host.MainMenu(); }
+        }
+
+        [Fact]
+        public void TheLastDeathDuringTheSlowMotionPutsThePhysicsStepBack()
+        {
+            var p1 = Host.Match(2);
+            var sequence = SlowSequence();
+            try
+            {
+                Kill(AwayFromP1(Host.Player(2)));
+                sequence.StartCoroutine(new DeathSequenceManager._DeathSequenceRoutine_d__20(0) { __4__this = sequence });
+                Host.Seconds(0.5f);
+                Assert.True(Time.fixedDeltaTime < 0.02f);
+
+                Kill(p1);
+                sequence.StartCoroutine(new DeathSequenceManager._DeathSequenceRoutine_d__20(0) { __4__this = sequence });
+                Assert.Equal(0.02f, Time.fixedDeltaTime);
+            }
+            finally { Host.MainMenu(); }
+        }
+
+        private static DeathSequenceManager SlowSequence()
+        {
+            var sequence = new GameObject("DeathSequenceManager").AddComponent<DeathSequenceManager>();
+            sequence.SlowTimeCurve = new AnimationCurve(new Keyframe(0f, 0.2f), new Keyframe(1f, 1f));
+            sequence.SlowTimeDuration = 2f;
+            return sequence;
         }
 
         [Fact]
