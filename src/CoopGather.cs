@@ -197,7 +197,7 @@ internal static class CoopGather
             foreach (KeyValuePair<IntPtr, Barrier> entry in _barriers)
             {
                 Barrier bar = entry.Value;
-                if (bar.Source == null || bar.Source.WasCollected) { toRemove.Add(entry.Key); continue; }
+                if (bar.Source == null || bar.Source.WasCollected) { Release(bar); toRemove.Add(entry.Key); continue; }
                 GameObject colliders = bar.Source._colliderHolder;
                 bool up = colliders != null && colliders.activeInHierarchy;
                 // When a barrier drops, everyone let through is held again and its measurement is

@@ -153,6 +153,11 @@ namespace SoulstoneCoop.Tests
             FixedUpdate();
             Assert.True(Host.Logged("[Gather] barrier up: 4 wall collider(s)"));
             Assert.True(Physics.GetIgnoreCollision(p2Body, wall));
+
+            // A barrier destroyed while P2 is let through: P2's mask is put back all the same.
+            Object.DestroyImmediate(barrier.gameObject);
+            FixedUpdate();
+            Assert.Equal(-1, p2Move._collisionMask.value);
         }
 
         [Fact]
