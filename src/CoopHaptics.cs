@@ -63,6 +63,8 @@ namespace SoulstoneCoop
                     float strength = Mathf.Clamp(healthPercentageLost * 4f, 0.25f, 1f)
                         * HapticsManager.GlobalIntensityMultiplier;
                     pad.SetMotorSpeeds(0.6f * strength, strength);
+                    if (_rumblingPad != null && _rumblingPad != pad)
+                        _rumblingPad.SetMotorSpeeds(0f, 0f);
                     _rumblingPad = pad;
                     _rumbleUntil = Time.unscaledTime + 0.18f;
                 }

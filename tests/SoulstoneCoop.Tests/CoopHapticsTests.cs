@@ -28,6 +28,16 @@ namespace SoulstoneCoop.Tests
             Host.Seconds(0.2f);
             HapticsManager.OnUpdate();
             Assert.Equal(Vector2.zero, Host.Pads[1].MotorSpeeds);
+
+            // P3 hit within P2's burst: P2's pad stops then, P3's when its own burst has passed.
+            Host.Match(3);
+            enemy = StandInGame.SpawnEnemy(new Vector3(0f, 0f, 10f));
+            StandInGame.Hit(enemy, Host.Player(2), 10f);
+            StandInGame.Hit(enemy, Host.Player(3), 10f);
+            Assert.Equal(Vector2.zero, Host.Pads[1].MotorSpeeds);
+            Host.Seconds(0.2f);
+            HapticsManager.OnUpdate();
+            Assert.Equal(Vector2.zero, Host.Pads[2].MotorSpeeds);
         }
 
         [Fact]
