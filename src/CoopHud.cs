@@ -495,9 +495,15 @@ internal static partial class CoopHud
             if (_alphaId < 0) _alphaId = Shader.PropertyToID("_Alpha");
             // Alpha 1 and a long TweenTime keep the game from fading the bar while the player is
             // standing.
-            item.Alpha = 1f;
-            item.TweenTime = 5f;
-            _block.SetFloat(_alphaId, 1f);
+            var players = GameManagerUtil.PlayerEntities;
+            bool hidden = CoopPortal.Entered
+                || (slot < players.Count && CoopDeath.IsDowned(players[slot]));
+            if (!hidden)
+            {
+                item.Alpha = 1f;
+                item.TweenTime = 5f;
+                _block.SetFloat(_alphaId, 1f);
+            }
 
             if (_percentId < 0) _percentId = Shader.PropertyToID("_Percent");
             // Bounds are checked here because the slot comes from a bar found earlier and the

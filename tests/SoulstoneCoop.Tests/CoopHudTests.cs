@@ -110,6 +110,13 @@ namespace SoulstoneCoop.Tests
             Assert.Equal("CoopHealthBar_P2", tex.name);
             Assert.Equal(CoopPlayers.ColorOf(1), tex.GetPixel(0, 0));
             Assert.Equal(1f, p2Bar.Alpha);
+
+            // Once P1 has taken the portal, the bar stays hidden.
+            GameManagerUtil.PortalEntryAccepted = true;
+            try { GameManagerUtil.ProcessOnPlayerEnterPortal(); }
+            finally { GameManagerUtil.PortalEntryAccepted = false; }
+            Host.Frames(1);
+            Assert.Equal(0f, p2Bar.Alpha);
         }
 
         [Fact]
