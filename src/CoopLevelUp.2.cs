@@ -1009,6 +1009,7 @@ namespace SoulstoneCoop
             _picks = 0;
             _order.Clear();
             _owed.Clear();
+            _setAside.Clear();
             // Only P1's saved toggle is dropped. Extra players' choices carry into the next match.
             _skipSkills.Remove(0);
             _forcedPlayer = -1;
