@@ -1114,6 +1114,7 @@ namespace SoulstoneCoop
             _order.Clear();
             _sequenced = false;
             _owed.Clear();
+            _setAside.Clear();
             // Only P1's choice is dropped. Extras' choices live on until ForgetExtrasSkipSkills.
             _skipSkills.Remove(0);
             _forcedPlayer = -1;

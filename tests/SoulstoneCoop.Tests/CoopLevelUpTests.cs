@@ -91,6 +91,21 @@ namespace SoulstoneCoop.Tests
         }
 
         [Fact]
+        public void RequestsSetAsideForATitanRoundStayInTheirMatch()
+        {
+            Host.Match(2);
+            var panel = Panel();
+            Queue(panel, 2);
+            panel.PowerUpRequests.Add(new PowerUpRequest(0, TitanSoul, false, false));
+            Assert.False(RunUntilOpened(panel, 1.5f));
+            Assert.True(RunUntilOpened(panel, 1f));
+
+            Host.Match(2);
+            Host.Seconds(1f);
+            Assert.False(Host.Logged("set-aside request(s) back in the queue."));
+        }
+
+        [Fact]
         public void WithTitanCardForEachPlayerOffATitanCardIsAnOrdinaryPick()
         {
             Host.Match(2);
