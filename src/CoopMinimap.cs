@@ -210,7 +210,7 @@ namespace SoulstoneCoop
                         _tinted.Add(id);
                 }
                 // The game's icon of P1, found once he is drawn: off, and kept off.
-                if (_gameIcon < 0 && _gameTries++ < 10) _gameIcon = GameIconOf(list[0].transform);
+                if (_gameIcon < 0 && list[0] != null && _gameTries++ < 10) _gameIcon = GameIconOf(list[0].transform);
                 // Once KeepGameIconOff has dropped all destroyed graphics, the list is empty again
                 // and is collected anew.
                 if (_gameIcon >= 0 && _hidden.Count == 0) HideGameIcon();
