@@ -95,7 +95,7 @@ internal static class CoopPlayers
         // Removing an earlier entry first keeps a device from sitting in two slots. Later slots
         // shift down by one.
         int existing = _devices.IndexOf(device);
-        if (existing >= 0)
+        if (existing > 0)
         {
             _devices.RemoveAt(existing);
             _heroes.RemoveAt(existing);
