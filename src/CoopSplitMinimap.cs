@@ -51,6 +51,7 @@ internal static class CoopSplitMinimap
     private static bool _failed;
     private static int _newThisUpdate;
     private static readonly List<nint> _gone = new();
+    private static readonly HashSet<nint> _seen = new();
     private static readonly Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppStructArray<Vector3> _corners = new(4);
 
     /// <summary>Draws the per-player minimaps; <paramref name="amount"/> is 0 for a single player,
@@ -183,20 +184,25 @@ internal static class CoopSplitMinimap
                 // Half the window size in canvas units; despite the name this is the clamp extent
                 // passed on as half.
                 var bl = w.Rt.sizeDelta * 0.5f;
+                _seen.Clear();
                 if (panel.MinimapIconHolderLowPriority != null)
                     SyncIcons(w, panel.MinimapIconHolderLowPriority, centre, zoom, iconScale, origin, gameScale, bl, keepOnEdge: false);
                 if (panel.MinimapIconHolderHighPriority != null)
                     SyncIcons(w, panel.MinimapIconHolderHighPriority, centre, zoom, playerScale, origin, gameScale, bl, keepOnEdge: true);
                 if (panel.MinimapIconHolderPlayerPriority != null)
                     SyncIcons(w, panel.MinimapIconHolderPlayerPriority, centre, zoom, playerScale, origin, gameScale, bl, keepOnEdge: true, syncColors: true);
-                // Entries whose copy was destroyed are swept so the dictionary does not keep dead
-                // keys.
+                // Entries whose copy or source was destroyed are swept, any remaining copy destroyed,
+                // so the dictionary does not keep dead keys.
                 _gone.Clear();
                 foreach (var kv in w.Copies)
-                    if (kv.Value == null || kv.Value.WasCollected)
+                    if (kv.Value == null || kv.Value.WasCollected || !_seen.Contains(kv.Key))
                         _gone.Add(kv.Key);
                 foreach (var g in _gone)
+                {
+                    if (w.Copies.TryGetValue(g, out var dead) && dead != null && !dead.WasCollected)
+                        UnityEngine.Object.Destroy(dead.gameObject);
                     w.Copies.Remove(g);
+                }
             }
 
             if (!_loggedSetup)
@@ -252,6 +258,7 @@ internal static class CoopSplitMinimap
             var src = holder.GetChild(i).TryCast<RectTransform>();
             if (src == null)
                 continue;
+            _seen.Add(src.Pointer);
             var active = src.gameObject.activeSelf;
             // Copies are keyed by the source's native pointer, so a dead or collected copy is
             // rebuilt on the next pass while its source lives.
