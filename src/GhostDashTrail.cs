@@ -225,7 +225,7 @@ internal sealed class GhostDashTrail
 			if (baked >= _baked.Count)
 				_baked.Add(new Mesh());
 			var baked1 = _baked[baked];
-			skinned.BakeMesh(baked1, true);
+			skinned.BakeMesh(baked1, false);
 			parts.Add(Part(baked1, toGhost * skinned.localToWorldMatrix));
 			baked++;
 		}
