@@ -289,12 +289,26 @@ namespace SoulstoneCoop.Loot
             return sum / count;
         }
 
+        // Host: forgets multipliers of slots no longer held by a remote.
+        private static void PruneMultipliers()
+        {
+            var live = new HashSet<byte>();
+            foreach (RemotePlayer remote in CoopSession.Remotes) live.Add(remote.Slot);
+            var stale = new List<byte>();
+            foreach (byte slot in Multipliers.Keys)
+            {
+                if (!live.Contains(slot)) stale.Add(slot);
+            }
+            foreach (byte slot in stale) Multipliers.Remove(slot);
+        }
+
         private static void FlushShare(float unscaledDeltaTime)
         {
             _multiplierTimer += unscaledDeltaTime;
             if (_multiplierTimer >= MultiplierSendInterval)
             {
                 _multiplierTimer = 0f;
+                if (CoopRole.IsHostSide && Multipliers.Count > 0) PruneMultipliers();
                 // Only clients report a multiplier, and only when it moved by more than 0.001
                 // since the last send.
                 if (CoopRole.IsClientSide && NetworkManager.HasPeer && Mathf.Abs(_ownMultiplier - _sentMultiplier) > 0.001f)
@@ -316,6 +330,8 @@ namespace SoulstoneCoop.Loot
             {
                 _shareOut = 0f;
                 _gainOut = 0f;
+                _sentMultiplier = -1f;
+                Multipliers.Clear();
                 return;
             }
 
