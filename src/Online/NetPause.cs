@@ -156,6 +156,7 @@ namespace SoulstoneCoop.Online
             if (alone != _wasAlone)
             {
                 _wasAlone = alone;
+                if (!alone && paused == null) { try { TimeUtil.SetTime(); } catch { } }
                 Info(alone
                     ? "picking a card while the others play: match keeps running, my hero is shielded."
                     : "done picking alone.");
