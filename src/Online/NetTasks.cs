@@ -124,6 +124,7 @@ internal static class NetTasks
         _active.Clear();
         _requested.Clear();
         _loading.Clear();
+        _waiting.Clear();
         if (_queued.Count > 0)
             Plugin.Log.LogInfo($"[Tasks] {_queued.Count} queued task message(s) of the last map " +
                 "dropped: the host resends this map's.");
@@ -352,6 +353,8 @@ internal static class NetTasks
             if (r != null && !r.isDone)
                 continue;
             _loading.RemoveAt(i--);
+            List<byte[]> later = _waiting.FindAll(w => BitConverter.ToUInt16(w, 2) == id);
+            _waiting.RemoveAll(w => BitConverter.ToUInt16(w, 2) == id);
             try
             {
                 // The entry is already removed, so a load that finishes outside a match is
@@ -391,6 +394,8 @@ internal static class NetTasks
                 Plugin.Log.LogInfo($"[Tasks] host's task #{id} '{copy.name}' made here at " +
                     $"{pos.x:0},{pos.z:0}.");
                 NetTaskGoals.TaskMade(id, copy);
+                foreach (byte[] w in later)
+                    Apply(w);
             }
             catch (Exception e)
             {
@@ -471,6 +476,11 @@ internal static class NetTasks
             if (!_copies.TryGetValue(id, out MapTask copy) || copy == null ||
                 copy.WasCollected)
             {
+                if ((b[1] == KindDone || b[1] == KindCancel) && _loading.Exists(l => l.id == id))
+                {
+                    _waiting.Add(b);   // its copy is still loading: applied once made
+                    return;
+                }
                 if (b[1] == KindProgress)
                     NetTaskGoals.KeepScore(id, b);   // gone: let the copy be kept
                 else if (b[1] == KindTriggered)
@@ -536,5 +546,7 @@ internal static class NetTasks
     private static readonly HashSet<ushort> _requested = new HashSet<ushort>();  // made or being loaded here
     private static readonly List<(ushort id, Vector3 pos, float y, string address, ResourceRequest req)> _loading
         = new List<(ushort id, Vector3 pos, float y, string address, ResourceRequest req)>();
+    // Messages for copies still loading, applied once the copy is made.
+    private static readonly List<byte[]> _waiting = new List<byte[]>();
 
 }
