@@ -320,6 +320,7 @@ internal static partial class OnlineSession
         Lobby = lobby;
         Status = "in lobby";
         _myHero = null;
+        _myWeapon = _mySkin = null;
         SetMine(KeyVersion, ModVersion);
         SetMine(KeyName, Name(MyId));
         SetMine(KeyReady, "0");
