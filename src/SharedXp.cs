@@ -127,7 +127,7 @@ internal static class SharedXp
         try
         {
             if (!CoopInput.InMatch()) return true;
-            var first = GameManagerUtil.PlayerEntities[0];
+            var first = GameManagerUtil.PlayerEntities[_swapped]; // P1 sits at the swapped slot during a swap
             var earner = __instance.Entity;
             // Compares native pointers, because two interop wrappers can stand for the same
             // object. P1's own experience passes through, and so does the recursive call from the

@@ -223,7 +223,7 @@ internal static class SharedXp
         try
         {
             if (!CoopInput.InMatch()) return true;
-            var first = GameManagerUtil.PlayerEntities[0];
+            var first = GameManagerUtil.PlayerEntities[_swapped]; // P1 sits at the swapped slot during a swap
             var entity = __instance.Entity;
             // XP already going to the first player, or gained by a non-player entity, passes
             // through to the original method.

@@ -22,14 +22,20 @@ public static class XpDropper
     // The player the last pickup pass collected for: the game's pass checks PlayerEntities[0].
     public static Entity LastPickupPlayer;
 
+    // The pass picks up the crystals on the ground for PlayerEntities[0], who gains their experience.
     public static void OnUpdate()
     {
         var players = GameManagerUtil.PlayerEntities;
         LastPickupPlayer = players != null && players.Count > 0 ? players[0] : null;
+        if (LastPickupPlayer == null) return;
+        for (int i = 0; i < _xpCpuState.Count; i++)
+            if (_xpCpuState[i].Experience > 0f) LastPickupPlayer._experience.AddExperience(_xpCpuState[i].Experience);
+        _xpCpuState.Clear();
     }
 
     public class XpCpuState : Il2CppSystem.Object
     {
         public XpCpuState() { }
+        public float Experience;
     }
 }

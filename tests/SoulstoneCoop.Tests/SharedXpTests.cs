@@ -28,6 +28,22 @@ namespace SoulstoneCoop.Tests
         }
 
         [Fact]
+        public void ACrystalPickedUpOnP2sTurnGoesToP1()
+        {
+            var p1 = Host.Match(2);
+            var p2 = Host.Player(2);
+            if (Time.frameCount % 2 == 0) Host.Frames(1);   // an odd frame is P2's turn
+            float p1Before = p1._experience._experienceToAdd, p2Before = p2._experience._experienceToAdd;
+            XpDropper._xpCpuState.Add(new XpDropper.XpCpuState { Experience = 5f });
+
+            XpDropper.OnUpdate();
+
+            Assert.Same(p2, XpDropper.LastPickupPlayer);
+            Assert.Equal(p1Before + 5f, p1._experience._experienceToAdd);
+            Assert.Equal(p2Before, p2._experience._experienceToAdd);
+        }
+
+        [Fact]
         public void ADownedPlayersTurnStaysWithP1()
         {
             var p1 = Host.Match(2);
