@@ -228,6 +228,15 @@ internal static partial class SteamLobby
         int result = *(int*)p;
         ulong lobby = (ulong)Marshal.ReadInt64(p + 8);
 
+        // The create was abandoned (left, or a join started) before Steam answered; a lobby that
+        // was made anyway is left rather than taken over.
+        if (State != LobbyState.Creating)
+        {
+            if (!ioFailure && result == 1 && lobby != 0)
+                SteamNative.SteamAPI_ISteamMatchmaking_LeaveLobby(_mm, lobby);
+            return;
+        }
+
         if (ioFailure || result != 1 || lobby == 0)
         {
             State = LobbyState.None;
