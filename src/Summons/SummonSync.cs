@@ -92,7 +92,7 @@ namespace SoulstoneCoop.Summons
             // Summons cast by the owned panther count as ours, as well as those cast by the local
             // player.
             bool mine = caster.Pointer == host.Pointer
-                || (Own.TryGetValue(caster.Pointer, out Owned pet) && pet.Kind == Kind.Panther);
+                || IsOwnPanther(caster);
             if (!mine) return;
 
             // A pooled instance reused under the same pointer is dropped first, so the partner
@@ -108,6 +108,18 @@ namespace SoulstoneCoop.Summons
                                   Anim = AnimOf(summoned) };
             Own[o.Ptr] = o;
             Plugin.StaticLog.LogInfo($"[SoulstoneCoop][summons] Own summon #{o.Id} '{pName}' (skill '{o.SkillKey}', anim {o.Anim}).");
+        }
+
+        static bool IsOwnPanther(Entity caster)
+        {
+            foreach (Owned x in Own.Values)
+            {
+                if (x.Kind != Kind.Panther || x.Guardian == null) continue;
+                NavMeshAgent a = x.Guardian.PantherInstance;
+                if (a == null) continue;
+                if (a.transform.IsChildOf(caster.transform) || caster.transform.IsChildOf(a.transform)) return true;
+            }
+            return false;
         }
 
         static string FindSkillKey(Entity local, Entity prefab)
