@@ -9,7 +9,7 @@ using Xunit;
 
 namespace SoulstoneCoop.Tests
 {
-    public class H1BossesTests
+    public class CoopBossesTests
     {
         [Fact]
         public void ALordSpawnGetsAnExtraLordThatSpawnsNearP2()

@@ -7,7 +7,7 @@ using Xunit;
 
 namespace SoulstoneCoop.Tests
 {
-    public class H1DamageColorsTests
+    public class CoopDamageColorsTests
     {
         // The players' normal and critical number colours (P1, P2).
         private static readonly Color P1Normal = new(0.300f, 0.680f, 1.000f);

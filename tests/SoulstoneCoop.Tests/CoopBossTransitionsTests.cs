@@ -8,7 +8,7 @@ using Xunit;
 
 namespace SoulstoneCoop.Tests
 {
-    public class H1BossTransitionsTests
+    public class CoopBossTransitionsTests
     {
         [Fact]
         public void ASceneStepOfACastHoldsTheExtrasDashUntilTwoSecondsAfterIt()

@@ -9,7 +9,7 @@ using Xunit;
 
 namespace SoulstoneCoop.Tests
 {
-    public class H1DeathTests
+    public class CoopDeathTests
     {
         [Fact]
         public void AKilledPlayerIsDownedAndGetsUpWhenTheTimerRunsOut()
@@ -245,7 +245,7 @@ namespace SoulstoneCoop.Tests
             Plugin.ReviveBaseSeconds.Value = baseSeconds;
             Plugin.ReviveIncrementSeconds.Value = increment;
             Plugin.ReviveMaxSeconds.Value = max;
-            return new H1Scene.Undo(() =>
+            return new TestScene.Undo(() =>
             {
                 Plugin.ReviveBaseSeconds.Value = b;
                 Plugin.ReviveIncrementSeconds.Value = i;

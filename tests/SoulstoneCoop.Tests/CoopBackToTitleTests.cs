@@ -8,7 +8,7 @@ using Xunit;
 
 namespace SoulstoneCoop.Tests
 {
-    public class H1BackToTitleTests
+    public class CoopBackToTitleTests
     {
         [Fact]
         public void ConfirmingTheQuestionLoadsTheTitleScreenAgain()

@@ -8,7 +8,7 @@ using Object = UnityEngine.Object;
 
 namespace SoulstoneCoop.Tests
 {
-    public class H1AscensionsTests
+    public class CoopAscensionsTests
     {
         [Fact]
         public void P1sUniqueSkillIsStartedAndPausedOnTheExtrasToo()
@@ -152,7 +152,7 @@ namespace SoulstoneCoop.Tests
                 modelGo.transform.SetParent(prefab.transform, false);
                 modelGo.AddComponent<PlayerPrefabReferences>();
             }
-            return new H1Scene.Undo(() =>
+            return new TestScene.Undo(() =>
             {
                 Object.DestroyImmediate(component);
                 if (modelGo != null) Object.DestroyImmediate(modelGo);
@@ -166,14 +166,14 @@ namespace SoulstoneCoop.Tests
             var go = new GameObject("JobRunner");
             Object.DontDestroyOnLoad(go);
             go.AddComponent<JobRunner>();
-            return new H1Scene.Undo(() => { Object.DestroyImmediate(go); JobRunner.Instance = before; });
+            return new TestScene.Undo(() => { Object.DestroyImmediate(go); JobRunner.Instance = before; });
         }
 
         private static IDisposable FastRevive()
         {
             float before = Plugin.ReviveBaseSeconds.Value;
             Plugin.ReviveBaseSeconds.Value = 1f;
-            return new H1Scene.Undo(() => Plugin.ReviveBaseSeconds.Value = before);
+            return new TestScene.Undo(() => Plugin.ReviveBaseSeconds.Value = before);
         }
 
         // A lethal hit; the game pauses a dead hero's unique skill.

@@ -1,9 +1,9 @@
-// What the H1 tests share: a way to put back what a test changed.
+// What the tests share: a way to put back what a test changed.
 using System;
 
 namespace SoulstoneCoop.Tests
 {
-    internal static class H1Scene
+    internal static class TestScene
     {
         /// <summary>Puts back what a test changed when disposed.</summary>
         internal sealed class Undo : IDisposable

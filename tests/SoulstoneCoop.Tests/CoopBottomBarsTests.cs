@@ -10,7 +10,7 @@ using Xunit;
 
 namespace SoulstoneCoop.Tests
 {
-    public class H1BottomBarsTests
+    public class CoopBottomBarsTests
     {
         [Fact]
         public void EachPlayerGetsABottomBarAndTheGamesOwnIsHidden()

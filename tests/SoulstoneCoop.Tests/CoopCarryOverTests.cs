@@ -7,7 +7,7 @@ using Xunit;
 
 namespace SoulstoneCoop.Tests
 {
-    public class H1CarryOverTests
+    public class CoopCarryOverTests
     {
         [Fact]
         public void ANewRunSharesTheMostExtraLivesAnyHeroWouldHave()
@@ -83,7 +83,7 @@ namespace SoulstoneCoop.Tests
             var oldBundle = Global.SkillTreeCollectionBundle;
             profile.SkillTree = tree;
             Global.SkillTreeCollectionBundle = bundle;
-            return new H1Scene.Undo(() => { profile.SkillTree = oldTree; Global.SkillTreeCollectionBundle = oldBundle; });
+            return new TestScene.Undo(() => { profile.SkillTree = oldTree; Global.SkillTreeCollectionBundle = oldBundle; });
         }
 
         // A new run's first match, in which P2 picked the Elementalist and P1 (the Minotaur) comes in

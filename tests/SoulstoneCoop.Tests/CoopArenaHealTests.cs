@@ -5,7 +5,7 @@ using Xunit;
 
 namespace SoulstoneCoop.Tests
 {
-    public class H1ArenaHealTests
+    public class CoopArenaHealTests
     {
         // The crusade map's manager, as the game sets it up in the match, with the boss room door.
         private static CrusadeGameManager CrusadeMap()

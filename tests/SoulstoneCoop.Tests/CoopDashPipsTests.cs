@@ -7,7 +7,7 @@ using Xunit;
 
 namespace SoulstoneCoop.Tests
 {
-    public class H1DashPipsTests
+    public class CoopDashPipsTests
     {
         [Fact]
         public void EachPlayersBarShowsTheirDashChargesAsPips()

@@ -8,7 +8,7 @@ using Xunit;
 
 namespace SoulstoneCoop.Tests
 {
-    public class H1CrosshairTests
+    public class CoopCrosshairTests
     {
         [Fact]
         public void P2sCrosshairFollowsTheirAimInTheirColour()

@@ -6,7 +6,7 @@ using Xunit;
 
 namespace SoulstoneCoop.Tests
 {
-    public class H1BootWatchTests
+    public class CoopBootWatchTests
     {
         [Fact]
         public void AVideoThatNeverGetsPreparedIsSkippedAfterTenSeconds()
