@@ -1,5 +1,5 @@
 // Line B's Titan Hunt (Crusade) phase played together (src/Lobby/CrusadeSync.cs through the patches
-// of CrusadeSync.2.cs): the host owns the portals, the map choice and the titan blood; clients ask,
+// of CrusadeSyncPatches.cs): the host owns the portals, the map choice and the titan blood; clients ask,
 // suggest and follow, and mirror the host's state. The plug-in plays one PC in a Crusade match; a raw
 // LiteNetLib party (LineBWire) is the other.
 using System.Linq;
