@@ -1,4 +1,4 @@
-// The example's line-B sessions (issue 8): one player per PC, two processes of this machine.
+// The example's line-B sessions: one player per PC, two processes of this machine.
 //   --lineb-ip      this process hosts on UDP 7777 with the Co-op tab's Host button on the main menu;
 //                   it starts its partner, which joins 127.0.0.1 (--connect 127.0.0.1)
 //   --lineb-steam   this process makes a Steam stand-in lobby with the Co-op tab's Invite (then

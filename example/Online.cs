@@ -1,4 +1,4 @@
-// The example's online room (issue 5): two processes of this machine, two Steam users on the native
+// The example's online room: two processes of this machine, two Steam users on the native
 // stand-in, each loading the plug-in and playing the game's part of a room member.
 //   --online        the host: makes the room on the Co-op screen (the pad's north button), starts the
 //                   guest process itself, waits for it to join, starts the match and sees the guest's

@@ -41,7 +41,7 @@ namespace SoulstoneCoop.Tests
             });
         }
 
-        // ---- Job 2: client puppets ------------------------------------------------------------------
+        // ---- client puppets ------------------------------------------------------------------
 
         [Fact]
         public void AHostEnemyGetsAPuppetThatFollowsItsSnapshotsAndDiesWithIt()
@@ -95,7 +95,7 @@ namespace SoulstoneCoop.Tests
             Assert.True(Host.Logged("[SoulstoneCoop][puppets] Boss puppet #11 'Bosses/Colossus' built (bar=True)."));
         }
 
-        // ---- Job 3: guest damage on enemies, the client's half -------------------------------------
+        // ---- guest damage on enemies, the client's half -------------------------------------
 
         [Fact]
         public void TheLocalPlayersDamageToAPuppetGoesToTheHostAndNeverKillsItHere()
@@ -114,7 +114,7 @@ namespace SoulstoneCoop.Tests
             Assert.Equal(150f, r.GetFloat());
         }
 
-        // ---- Job 4: enemy casts, the client's half --------------------------------------------------
+        // ---- enemy casts, the client's half --------------------------------------------------
 
         [Fact]
         public void TheHostsEnemyCastIsPlayedOnItsPuppetAtTheLocalPlayer()
@@ -161,7 +161,7 @@ namespace SoulstoneCoop.Tests
             Assert.True(Wire.Until(() => Host.Logged("blockedDamage=1 blockedStatus=1 blockedPush=1 blockedGodProxy=1")), "no block counts");
         }
 
-        // ---- Job 7: hits on the local player, and what the client reports back ----------------------
+        // ---- hits on the local player, and what the client reports back ----------------------
 
         [Fact]
         public void AHitTheHostForwardsLandsOnTheLocalPlayerWhoseStateGoesBack()
@@ -196,7 +196,7 @@ namespace SoulstoneCoop.Tests
             finally { Plugin.DashDodge.Value = was; p1._character._isDashing = false; }
         }
 
-        // ---- Job 9: statuses and stuns from the host on the local player ----------------------------
+        // ---- statuses and stuns from the host on the local player ----------------------------
 
         [Fact]
         public void AStatusAndAStunTheHostForwardsAreAppliedToTheLocalPlayer()
@@ -220,7 +220,7 @@ namespace SoulstoneCoop.Tests
             Assert.True(Wire.Until(() => status.Slow.Count == 3 && stun.Stunned), "the status or the stun never landed");
         }
 
-        // ---- Job 10: what the local player does to a puppet goes to the host -------------------------
+        // ---- what the local player does to a puppet goes to the host -------------------------
 
         [Fact]
         public void TheLocalPlayersStatusStunAndPushOnAPuppetGoToTheHost()
@@ -285,7 +285,7 @@ namespace SoulstoneCoop.Tests
             Assert.Empty(Wire.Of(PacketType.GuestEffect));   // the host's own cast slowed its enemy already
         }
 
-        // ---- Job 6: the boss's look, the client's half ----------------------------------------------
+        // ---- the boss's look, the client's half ----------------------------------------------
 
         [Fact]
         public void TheHostsBossPartsAreSwitchedOnItsPuppet()
@@ -304,7 +304,7 @@ namespace SoulstoneCoop.Tests
             Assert.True(Host.Logged("[SoulstoneCoop][bossvis] Client: 'Colossus(Clone)' #11: 1 part(s) switched, 0 not found (1 sent)."));
         }
 
-        // ---- Job 5: God-Entity meteors, the client's half -------------------------------------------
+        // ---- God-Entity meteors, the client's half -------------------------------------------
 
         [Fact]
         public void TheHostsMeteorIsPlayedOnTheMeteorStandInAtTheHostsAim()
@@ -327,7 +327,7 @@ namespace SoulstoneCoop.Tests
             Assert.Equal(new Vector3(4f, 0f, 4f), ground);
         }
 
-        // ---- Job 14: statues, the client's half -----------------------------------------------------
+        // ---- statues, the client's half -----------------------------------------------------
 
         [Fact]
         public void TheHostsStatueIsShownFromTheLocalAssetUntilItIsGone()

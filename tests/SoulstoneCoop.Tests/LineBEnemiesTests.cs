@@ -25,7 +25,7 @@ namespace SoulstoneCoop.Tests
         private static bool Sent(LineBWire wire, PacketType type, ushort netId) =>
             wire.Of(type).Any(r => r.GetUShort() == netId);
 
-        // ---- Job 1: host enemy replication ------------------------------------------------------
+        // ---- host enemy replication ------------------------------------------------------
 
         [Fact]
         public void AnEnemyTheHostSpawnsReachesTheGuestWithItsKeyThenInSnapshots()
@@ -124,7 +124,7 @@ namespace SoulstoneCoop.Tests
             Assert.True(Host.Logged($"#{id} '{OnlineGame.EnemyAddress}' not targetable"));
         }
 
-        // ---- Job 3: guest damage on enemies, the host's half ----------------------------------------
+        // ---- guest damage on enemies, the host's half ----------------------------------------
 
         [Fact]
         public void DamageTheGuestDealtToItsPuppetsIsAppliedToTheHostsEnemies()
@@ -145,7 +145,7 @@ namespace SoulstoneCoop.Tests
                 "no damage telemetry");
         }
 
-        // ---- Job 11: enemy health bonus ------------------------------------------------------------
+        // ---- enemy health bonus ------------------------------------------------------------
 
         [Fact]
         public void EnemiesTakeLessDamageForEachPartnerInTheRunButPlayersDoNot()
@@ -205,7 +205,7 @@ namespace SoulstoneCoop.Tests
             finally { NoHealthBonus(was); }
         }
 
-        // ---- Job 12: enemy count scaling -----------------------------------------------------------
+        // ---- enemy count scaling -----------------------------------------------------------
 
         [Fact]
         public void TheAliveEnemyNumbersGrowWithThePlayersInTheRunCappedAndComeBackWhenTheyLeave()
@@ -235,7 +235,7 @@ namespace SoulstoneCoop.Tests
             finally { Plugin.EnemyScalePerPlayer.Value = was; }
         }
     
-        // ---- Job 7: remote player stand-ins and damage routing, the host's half ----------------------
+        // ---- remote player stand-ins and damage routing, the host's half ----------------------
 
         /// <summary>The guest in the run at this point, with the stand-in the host builds for it.</summary>
         private Entity GuestsStandIn(Vector3 at)
@@ -280,7 +280,7 @@ namespace SoulstoneCoop.Tests
             Assert.True(Host.Logged("[SoulstoneCoop][proxy] Client 1 player is now alive (hp=40/120)."));
         }
 
-        // ---- Job 8: enemies chase, spawn around and are kept near the guest --------------------------
+        // ---- enemies chase, spawn around and are kept near the guest --------------------------
 
         [Fact]
         public void ASeekerChasesTheNearestLivingPlayerAndLetsGoOfADownedGuest()
@@ -355,7 +355,7 @@ namespace SoulstoneCoop.Tests
             Assert.True(Host.Logged("[SoulstoneCoop][proxy] Kept the stand-ins out of a team query"));
         }
 
-        // ---- Job 9: statuses and stuns on the guest's stand-in go to the guest ------------------------
+        // ---- statuses and stuns on the guest's stand-in go to the guest ------------------------
 
         [Fact]
         public void AStatusAndAStunOnTheGuestsStandInAreForwardedToTheGuest()
@@ -385,7 +385,7 @@ namespace SoulstoneCoop.Tests
             Assert.True(stun.GetBool());
         }
 
-        // ---- Job 10: what the guest does to its puppets lands on the host's enemies -------------------
+        // ---- what the guest does to its puppets lands on the host's enemies -------------------
 
         [Fact]
         public void TheGuestsStatusStunAndPushOnAPuppetLandOnTheHostsEnemy()
@@ -412,7 +412,7 @@ namespace SoulstoneCoop.Tests
             Assert.Equal(ForceMode.Impulse, enemy._character.LastForceMode);
         }
 
-        // ---- Job 4: enemy casts, the host's half ----------------------------------------------------
+        // ---- enemy casts, the host's half ----------------------------------------------------
 
         [Fact]
         public void AnEnemysCastGoesToTheGuestWithItsSkillAimAndTarget()
@@ -477,7 +477,7 @@ namespace SoulstoneCoop.Tests
             Assert.Equal("Slam", cast.GetString());
         }
 
-        // ---- Job 5: God-Entity meteors, the host's half ---------------------------------------------
+        // ---- God-Entity meteors, the host's half ---------------------------------------------
 
         [Fact]
         public void TheGodEntitysMeteorGoesToTheGuestWithItsAim()
@@ -499,7 +499,7 @@ namespace SoulstoneCoop.Tests
             Assert.Equal(new Vector3(4f, 0f, 4f), new Vector3(r.GetFloat(), r.GetFloat(), r.GetFloat()));
         }
 
-        // ---- Job 6: the boss's look, the host's half ------------------------------------------------
+        // ---- the boss's look, the host's half ------------------------------------------------
 
         [Fact]
         public void ABossesPartsGoToTheGuestWholeThenAsTheyChange()
@@ -531,7 +531,7 @@ namespace SoulstoneCoop.Tests
             Assert.Equal(new[] { ("0", false) }, Parts(Wire.Of(PacketType.BossVisual).Last()));
         }
 
-        // ---- Job 14: statues, the host's half -------------------------------------------------------
+        // ---- statues, the host's half -------------------------------------------------------
 
         [Fact]
         public void AStatueOnTheHostIsAnnouncedToTheGuestAndItsRemovalToo()

@@ -15,7 +15,7 @@ namespace SoulstoneCoop.Tests
         private void RunEnd(CoopLife.EndKind kind) =>
             Wire.Send(DeliveryMethod.ReliableOrdered, w => { w.Put((byte)PacketType.RunEnd); w.Put((byte)kind); });
 
-        // ---- Job 15: the guest goes down, tells the host, and gets up when the host says so ---------
+        // ---- the guest goes down, tells the host, and gets up when the host says so ---------
 
         [Fact]
         public void TheGuestGoesDownTellsTheHostAndGetsUpWhenTheHostSaysSo()
@@ -31,7 +31,7 @@ namespace SoulstoneCoop.Tests
             Assert.True(Wire.Until(() => Host.Logged("[SoulstoneCoop][life] Local player REVIVED (host says so): hp=50.")), "the guest never got up");
         }
 
-        // ---- Job 16: the run's end, agreed -----------------------------------------------------------
+        // ---- the run's end, agreed -----------------------------------------------------------
 
         [Fact]
         public void TheHostsVictoryCompletesTheGuestsObjective()
@@ -60,7 +60,7 @@ namespace SoulstoneCoop.Tests
             Assert.Equal(0, GameManagerUtil.GameData.SurvivorsGameManager.MainObjective.Current);
         }
 
-        // ---- Job 17: the host is lost ----------------------------------------------------------------
+        // ---- the host is lost ----------------------------------------------------------------
 
         [Fact]
         public void WhenTheHostIsLostTheGuestsRunEndsByItselfAfterAWhile()
@@ -90,7 +90,7 @@ namespace SoulstoneCoop.Tests
             finally { Plugin.EndRunWhenHostLeaves.Value = was; }
         }
 
-        // ---- Job 19: heal orbs -----------------------------------------------------------------------
+        // ---- heal orbs -----------------------------------------------------------------------
 
         [Fact]
         public void TheHostsHealOrbsArePlayedOnTheLocalPlayer()

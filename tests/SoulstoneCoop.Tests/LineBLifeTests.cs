@@ -32,7 +32,7 @@ namespace SoulstoneCoop.Tests
         private static bool RunEnd(LineBWire wire, CoopLife.EndKind kind) =>
             wire.Of(PacketType.RunEnd).Any(r => r.GetByte() == (byte)kind);
 
-        // ---- Job 15: downed, revive and defeat ------------------------------------------------------
+        // ---- downed, revive and defeat ------------------------------------------------------
 
         [Fact]
         public void TheHostGoesDownInsteadOfDyingCannotMoveAndGetsUpWithTheGuestStandingBy()
@@ -87,7 +87,7 @@ namespace SoulstoneCoop.Tests
             Assert.True(Host.Logged("[SoulstoneCoop][life] Run end: Defeat (host)."));
         }
 
-        // ---- Job 16: the run's end, agreed -----------------------------------------------------------
+        // ---- the run's end, agreed -----------------------------------------------------------
 
         [Fact]
         public void TheHostsVictoryPortalAndSurrenderEndTheRunForTheGuestToo()
@@ -105,7 +105,7 @@ namespace SoulstoneCoop.Tests
             Assert.True(CoopLife.RunEnding);
         }
 
-        // ---- Job 18: the partner's ghost lies down while they are down -------------------------------
+        // ---- the partner's ghost lies down while they are down -------------------------------
 
         [Fact]
         public void TheGuestsGhostLiesDownWhileTheGuestIsDownAndGetsUpAfter()
@@ -129,7 +129,7 @@ namespace SoulstoneCoop.Tests
             Assert.Equal(1f, animator.speed);
         }
 
-        // ---- Job 19: heal orbs -----------------------------------------------------------------------
+        // ---- heal orbs -----------------------------------------------------------------------
 
         [Fact]
         public void TheHostsHealOrbsGoToTheGuest()
@@ -155,7 +155,7 @@ namespace SoulstoneCoop.Tests
             Assert.False(Host.Logged("[SoulstoneCoop][healorbs]"));
         }
 
-        // ---- Job 20: the partner's health and party status ------------------------------------------
+        // ---- the partner's health and party status ------------------------------------------
 
         [Fact]
         public void TheHostsHealthAndStatusGoToTheGuest()
@@ -182,7 +182,7 @@ namespace SoulstoneCoop.Tests
             Assert.Equal(2, PartyStatus.Of(1).Revives);
         }
 
-        // ---- Job 28: the life debug keys ------------------------------------------------------------
+        // ---- the life debug keys ------------------------------------------------------------
 
         [Fact]
         public void F9DownsTheHostF11RevivesEveryoneAndF10CompletesTheObjective()

@@ -12,7 +12,7 @@ namespace SoulstoneCoop.Tests
 {
     public class LineBLootClientTests : LineBWireTests
     {
-        // ---- Job 22: the host's drops replayed here ----------------------------------------------------
+        // ---- the host's drops replayed here ----------------------------------------------------
 
         /// <summary>A host drop (LootSync's layout): its XP for this owner, three minor soulstones and one sure item.</summary>
         private void HostDrop(byte owner, int xp, bool instant)
@@ -52,7 +52,7 @@ namespace SoulstoneCoop.Tests
             Assert.True(Host.Logged("[SoulstoneCoop][loot] Client picked a boss power-up: OpenPortalAndObjective skipped (portal is the host's)."));
         }
 
-        // ---- Job 23: the shared XP pool --------------------------------------------------------------
+        // ---- the shared XP pool --------------------------------------------------------------
 
         [Fact]
         public void XpPickedUpHereGoesToTheHostsPoolAndComesBackFromIt()
@@ -76,7 +76,7 @@ namespace SoulstoneCoop.Tests
             Assert.True(Host.Logged("[SoulstoneCoop][loot] Client: 5 XP from the shared pool missed while away - applied."));
         }
 
-        // ---- Job 21: chests and map tasks ------------------------------------------------------------
+        // ---- chests and map tasks ------------------------------------------------------------
 
         [Fact]
         public void TheHostsChestIsShownHereWithItsProgressUntilItOpens()
@@ -119,7 +119,7 @@ namespace SoulstoneCoop.Tests
             Assert.True(Wire.Until(() => Host.Logged("[SoulstoneCoop][session] Notice: Task started.")), "no notice");
         }
 
-        // ---- Job 24: quests --------------------------------------------------------------------------
+        // ---- quests --------------------------------------------------------------------------
 
         [Fact]
         public void TheHostsQuestIsShownHereAsAnInertCopyWithItsEggs()

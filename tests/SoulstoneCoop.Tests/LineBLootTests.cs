@@ -32,7 +32,7 @@ namespace SoulstoneCoop.Tests
             LootUtil.ProcessLoot(experience, 0f, new PlayerProfileCurrencies { MinorSoulstones = 3 },
                 new Il2CppSystem.Collections.Generic.List<ItemDropRuntimeData>(), new Il2CppSystem.Collections.Generic.List<PowerUpRequest>(), at, false, 1);
 
-        // ---- Job 22: host-authoritative loot ---------------------------------------------------------
+        // ---- host-authoritative loot ---------------------------------------------------------
 
         [Fact]
         public void TheHostsDropsGoToTheGuestWithTheKillsXpForWhoeverStandsNearest()
@@ -71,7 +71,7 @@ namespace SoulstoneCoop.Tests
             Assert.Empty(Wire.Of(PacketType.LootDrop));
         }
 
-        // ---- Job 23: the shared XP pool --------------------------------------------------------------
+        // ---- the shared XP pool --------------------------------------------------------------
 
         [Fact]
         public void XpPickedUpOnEitherSideGoesIntoOnePoolScaledByTheTeamsMultiplier()
@@ -100,7 +100,7 @@ namespace SoulstoneCoop.Tests
             Assert.Equal(4.0, Wire.Of(PacketType.XpTotal).Single().GetDouble());
         }
 
-        // ---- Job 21: chests and map tasks ------------------------------------------------------------
+        // ---- chests and map tasks ------------------------------------------------------------
 
         /// <summary>A reward chest of the map with its one-time trigger (a 3 s hold).</summary>
         private static InteractableOneTimeTrigger Chest(Vector3 at)
@@ -168,7 +168,7 @@ namespace SoulstoneCoop.Tests
                 "the stage was never sent");
         }
 
-        // ---- Job 24: quests --------------------------------------------------------------------------
+        // ---- quests --------------------------------------------------------------------------
 
         /// <summary>The map's questline, active, with an egg to collect and deliver, and the game's list that holds its path.</summary>
         private static (Questline, CollectableObject) EggQuest()
@@ -221,7 +221,7 @@ namespace SoulstoneCoop.Tests
             Assert.Equal("Questlines/EggHunt", Wire.Of(PacketType.QuestReward).Single().GetString());
         }
 
-        // ---- Job 29: item-throw diagnostics ----------------------------------------------------------
+        // ---- item-throw diagnostics ----------------------------------------------------------
 
         [Fact]
         public void TheThrownItemPipelineIsCounted()

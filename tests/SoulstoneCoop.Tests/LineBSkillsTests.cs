@@ -30,7 +30,7 @@ namespace SoulstoneCoop.Tests
             Wire.Send(DeliveryMethod.ReliableOrdered, w => { w.Put((byte)PacketType.SkillCast); m.Write(w); });
         }
 
-        // ---- Job 25: player cast replication ---------------------------------------------------------
+        // ---- player cast replication ---------------------------------------------------------
 
         [Fact]
         public void TheLocalPlayersCastGoesToThePartnerWithItsAim()
@@ -105,7 +105,7 @@ namespace SoulstoneCoop.Tests
             finally { Plugin.ReplicaCastRadius.Value = was; }
         }
 
-        // ---- Job 26: the stand-in is harmless --------------------------------------------------------
+        // ---- the stand-in is harmless --------------------------------------------------------
 
         [Fact]
         public void TheCastersHitsStatusesAndPushesAreBlockedAndItsNumbersHidden()

@@ -12,7 +12,7 @@ namespace SoulstoneCoop.Tests
 {
     public class LineBSummonsTests : LineBWireTests
     {
-        // ---- Job 27: summons, companions and the panther mirrored -------------------------------------
+        // ---- summons, companions and the panther mirrored -------------------------------------
 
         [Fact]
         public void TheLocalPlayersSummonGoesToThePartnerMovesAndGoes()
