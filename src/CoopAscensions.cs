@@ -254,7 +254,7 @@ internal static partial class CoopAscensions
             if (!hadSkin && skin != null) model.SpawnedCharacterSkinId = skin.CharacterSkinID;
             p._originalModel = model;
             var sel = Global.PlayerProfile.SelectedCharacter;
-            var hero0 = sel.CharacterIdAsEnum;
+            var ownHero = sel.CharacterIdAsEnum;
             try
             {
                 // The selected hero is swapped only around StartCoroutine. Unity runs a coroutine
@@ -263,7 +263,7 @@ internal static partial class CoopAscensions
                 sel.CharacterIdAsEnum = hero;                    // the routine reads the selected hero
                 JobRunner.Instance.StartCoroutine(p.SetupAscensionModelRoutine(e));
             }
-            finally { sel.CharacterIdAsEnum = hero0; }
+            finally { sel.CharacterIdAsEnum = ownHero; }
             Plugin.Log.LogInfo($"[Ascension] P{slot + 1}'s panther wasn't set up; set up again (model {(hadModel ? "ok" : "was missing")}, skin {(hadSkin ? "ok" : "was missing")}).");
         }
         catch (Exception ex) { Plugin.Log.LogWarning($"[Ascension] P{slot + 1}'s panther setup: {ex.Message}"); }

@@ -243,9 +243,9 @@ namespace SoulstoneCoop
             // slot pitch measured from the first two slot instances
             if (items.Length >= 2)
             {
-                var frI = items[0].GetComponent<RectTransform>();
-                var frI1 = items[1].GetComponent<RectTransform>();
-                float gap = Math.Abs(frI1.anchoredPosition.x - frI.anchoredPosition.x);
+                var firstRect = items[0].GetComponent<RectTransform>();
+                var secondRect = items[1].GetComponent<RectTransform>();
+                float gap = Math.Abs(secondRect.anchoredPosition.x - firstRect.anchoredPosition.x);
                 if (gap > 10f)
                     _slotPitch = gap;
             }

@@ -730,10 +730,10 @@ internal static partial class CoopOptionsTab
         // A row without a tooltip to skip could have a number as its first text. A text with three
         // or more letters is preferred, with the first text as the fallback.
         if (skip1 == null) label = WordLabel(template, skip2) ?? label; // with no tooltip to skip, a text with letters comes first
-        var name2 = label != null ? Counterpart<TextMeshProUGUI>(template, go.transform, label) : null;
-        if (name2 != null) name2.text = name();
+        var nameText = label != null ? Counterpart<TextMeshProUGUI>(template, go.transform, label) : null;
+        if (nameText != null) nameText.text = name();
         _rowsLang = Loc.Current;
-        return new Row { Root = go, Label = name2, Name = name };
+        return new Row { Root = go, Label = nameText, Name = name };
     }
 
     /// <summary>Puts the rows' names in the current language when it changed.</summary>

@@ -224,9 +224,9 @@ internal sealed class GhostDashTrail
 			// seen.
 			if (baked >= _baked.Count)
 				_baked.Add(new Mesh());
-			var baked1 = _baked[baked];
-			skinned.BakeMesh(baked1, false);
-			parts.Add(Part(baked1, toGhost * skinned.localToWorldMatrix));
+			var bakedMesh = _baked[baked];
+			skinned.BakeMesh(bakedMesh, false);
+			parts.Add(Part(bakedMesh, toGhost * skinned.localToWorldMatrix));
 			baked++;
 		}
 		foreach (var mesh in modelRoot.GetComponentsInChildren<MeshRenderer>())

@@ -367,12 +367,12 @@ internal static class PlayerSpawner
         }
 
         // Add the copy to the game's player entities.
-        var entities2 = GameManagerUtil.PlayerEntities;
-        if (entities2 != null && CoopPlayers.SlotOf(p) < 0) entities2.Add(p);
+        var entities = GameManagerUtil.PlayerEntities;
+        if (entities != null && CoopPlayers.SlotOf(p) < 0) entities.Add(p);
 
         Info($"P{slot + 1} created as a copy of P1.");
         // Unlike a hero, the copy is initialised without a weapon id or a hero.
-        if (entities2 != null) CoopLevelUp.InitPlayer(p, CoopPlayers.SlotOf(p));
+        if (entities != null) CoopLevelUp.InitPlayer(p, CoopPlayers.SlotOf(p));
         return p;
     }
 }

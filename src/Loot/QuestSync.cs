@@ -387,12 +387,12 @@ public static partial class QuestSync
         int lit = 0;
         for (int i = 0; i < runeCount; i++)
         {
-            bool on2 = (mask & (1 << i)) != 0;
-            if (on2) lit++;
+            bool isLit = (mask & (1 << i)) != 0;
+            if (isLit) lit++;
             QuestBossRuneObject rune = runes != null && i < runes.Length ? runes[i] : null;
             if (rune == null) continue;
-            rune.Activated = on2;   // the game's own flag
-            if (rune.RuneActiveVisual != null && rune.RuneActiveVisual.activeSelf != on2) rune.RuneActiveVisual.SetActive(on2);
+            rune.Activated = isLit;   // the game's own flag
+            if (rune.RuneActiveVisual != null && rune.RuneActiveVisual.activeSelf != isLit) rune.RuneActiveVisual.SetActive(isLit);
         }
         // Only a rise in lit runes raises a notice. _runesOn is -1 right after setup, so the first
         // count is taken silently.

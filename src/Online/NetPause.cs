@@ -110,7 +110,7 @@ namespace SoulstoneCoop.Online
             // what the others hold right now. A choice does not hold the others
             // still at all (the timeScale set below is only this device's own).
             string paused = null;
-            string paused2 = null;
+            string pausedBy = null;
             string choosing = null;
             bool allPicking = _mine == Picking;
             foreach (var kv in _states)
@@ -119,15 +119,15 @@ namespace SoulstoneCoop.Online
                 if (kv.Key == OnlineSession.MyId || now - kv.Value.Heard > 3f) continue;
                 if (kv.Value.State == Menu && paused == null)
                 {
-                    paused2 = OnlineSession.Name(kv.Key);
-                    paused = paused2 + " (menu)";
+                    pausedBy = OnlineSession.Name(kv.Key);
+                    paused = pausedBy + " (menu)";
                 }
                 if (kv.Value.State == Picking) choosing ??= OnlineSession.Name(kv.Key);
                 // allPicking stays true only when every device heard from is picking too. Then the
                 // game's own level-up stop is left in place.
                 if (kv.Value.State != Picking) allPicking = false;
             }
-            NetNotice.Status(paused2 != null ? Loc.F("{0} paused the game", "{0} pausou o jogo", paused2)
+            NetNotice.Status(pausedBy != null ? Loc.F("{0} paused the game", "{0} pausou o jogo", pausedBy)
                 : choosing != null ? Loc.F("{0} is picking a card", "{0} está escolhendo uma carta", choosing) : null);
             HeldBy = paused;
 
