@@ -18,12 +18,13 @@ internal static class CoopPortal
 
     [HarmonyPatch(typeof(GameManagerUtil), nameof(GameManagerUtil.ProcessOnPlayerEnterPortal))]
     [HarmonyPostfix]
-    private static void AfterP1Entered()
+    private static void AfterP1Entered(bool __result)
     {
         try
         {
-            // Outside co-op the flag stays false and no one is hidden.
-            if (!CoopPlayers.CoopEnabled) return;
+            // When the game refused P1's entry, or outside co-op, the flag stays false and no one is
+            // hidden.
+            if (!__result || !CoopPlayers.CoopEnabled) return;
             Entered = true;
             var list = GameManagerUtil.PlayerEntities; // index 0 = P1
             int n = 0;
