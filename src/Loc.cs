@@ -175,7 +175,7 @@ internal static class Loc
         string language = Language();
         if (_cached != null && _cachedLanguage == language) return _cached;
         _cachedLanguage = language;
-        _cached = Lookup() ?? T(EnglishName, "");
+        _cached = Lookup() ?? T(EnglishName, "Proteções de Morte");
         return _cached;
     }
 
