@@ -148,10 +148,14 @@ namespace SoulstoneCoop
                     var key = item.Pointer;
                     var ok = CoopSplitScreen.RemapToP2(target, out var shift, out var view);
                     // One remap per bar is shared by the bar and its status icons, so they all
-                    // land in the same view. An icon under the bar moves with it and only takes its layer.
+                    // land in the same view. An icon under the bar moves with it and only takes its
+                    // layer.
                     void Do(Transform t)
                     {
-                        if (t != item.transform && t.IsChildOf(item.transform)) { if (t.gameObject.layer != item.gameObject.layer) SetLayer(t, item.gameObject.layer); }
+                        if (t != item.transform && t.IsChildOf(item.transform))
+                        {
+                            if (t.gameObject.layer != item.gameObject.layer) SetLayer(t, item.gameObject.layer);
+                        }
                         else if (!Unchanged(t)) Apply(t, ok, shift, view, ui);
                     }
                     // A bar moved earlier is walked back once its target leaves P2's view.
